@@ -1,0 +1,12 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Impact levels ordered from Minimal to Significant.
+/// </summary>
+public enum ComparisonImpactLevel
+{
+    Minimal,
+    Minor,
+    Moderate,
+    Significant,
+}

@@ -1,0 +1,4 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>Profile for a container (id or name).</summary>
+public sealed record ContainerProfile(string ContainerIdOrName);

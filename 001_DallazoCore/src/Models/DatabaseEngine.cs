@@ -1,0 +1,11 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Database engines recognized; Unknown is the default.
+/// </summary>
+public enum DatabaseEngine
+{
+    Unknown,
+    MySql,
+    MariaDb,
+}

@@ -1,0 +1,13 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Broad category of a detected framework.
+/// </summary>
+public enum FrameworkCategory
+{
+    Unknown,
+    Web,
+    Desktop,
+    Mobile,
+    Game,
+}

@@ -1,0 +1,12 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Shape of memory growth; Unknown is 0.
+/// </summary>
+public enum MemoryGrowthClassification
+{
+    Unknown = 0,
+    Stable,
+    Growing,
+    LeakShape,
+}

@@ -1,0 +1,10 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Transport protocol of a connection.
+/// </summary>
+public enum NetworkProtocol
+{
+    Tcp,
+    Udp,
+}

@@ -1,0 +1,12 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Metric that triggered a peak snapshot.
+/// </summary>
+public enum PeakTriggerMetric
+{
+    Cpu,
+    Memory,
+    DiskIo,
+    Network,
+}

@@ -1,0 +1,12 @@
+namespace Dallazo.Core.Models;
+
+/// <summary>
+/// Groups used to classify detected tools.
+/// </summary>
+public enum ToolCategory
+{
+    Language,
+    WebServer,
+    Database,
+    Tool
+}

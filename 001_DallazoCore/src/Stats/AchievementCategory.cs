@@ -1,0 +1,12 @@
+namespace Dallazo.Core.Stats;
+
+/// <summary>
+/// Groups of achievements.
+/// </summary>
+public enum AchievementCategory
+{
+    Streak,
+    Launches,
+    Runtime,
+    Discipline,
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Dallazo.Desktop.Services;
+
+/// <summary>
+/// Holds the application's root <see cref="IServiceProvider"/> for factories resolved from the DI container.
+/// </summary>
+internal interface IServiceProviderAccessor
+{
+    IServiceProvider Services { get; }
+}
+
+/// <summary>
+/// Returns the same provider it was built with; it is never replaced.
+/// </summary>
+internal sealed class ServiceProviderAccessor : IServiceProviderAccessor
+{
+    public ServiceProviderAccessor(IServiceProvider services) => Services = services;
+
+    public IServiceProvider Services { get; }
+}
