@@ -8,8 +8,6 @@ namespace Dallazo.Core.Cli;
 /// lintas thread serta mudah diuji. Konsumen membedakannya dengan mencocokkan
 /// tipe peristiwanya (<c>switch (e) { case CliLogEvent...; }</c>).
 /// </summary>
-public abstract record CliEvent;
-
 /// <summary>
 /// Sesi proyek berhasil dimulai.
 /// </summary>

@@ -228,7 +228,7 @@ namespace Dallazo.Core.Inspection
                 webRoot = null;
 
             // This point is reached for any PHP lead, including PHP with no recognised framework.
-            return WebServerProfile.PhpBuiltIn(webRoot: webRoot);
+            return WebServerProfile.PhpBuiltIn(documentRoot: webRoot);
         }
 
         private IReadOnlyList<DetectedTechnology> InspectDirectory(string directory, CancellationToken ct)
@@ -944,7 +944,7 @@ namespace Dallazo.Core.Inspection
             bool hasSwiftFile = HasFileWithExtension(files, ".swift");
             if (!(hasPackageSwift || hasSwiftFile)) return;
 
-            techs.Add(new DetectedTechnology(TechnologyKind.Swift, "Swift"));
+            techs.Add(new DetectedTechnology(TechnologyKind.Swift, "Swift", null));
         }
 
         private static void DetectDart(string dir, IReadOnlyList<string> files, List<DetectedTechnology> techs)
@@ -1066,7 +1066,7 @@ namespace Dallazo.Core.Inspection
                             files.Any(f => f.EndsWith(".cabal", StringComparison.OrdinalIgnoreCase));
             if (!hasStack) return;
 
-            techs.Add(new DetectedTechnology(TechnologyKind.Haskell, "Haskell"));
+            techs.Add(new DetectedTechnology(TechnologyKind.Haskell, "Haskell", null));
         }
 
         private static void DetectCpp(string dir, IReadOnlyList<string> files, List<DetectedTechnology> techs)
@@ -1116,26 +1116,26 @@ namespace Dallazo.Core.Inspection
             // projects that have no C++ extension in the top-level folder.
             if (hasC && hasMakefile)
             {
-                techs.Add(new DetectedTechnology(TechnologyKind.C, "C"));
+                techs.Add(new DetectedTechnology(TechnologyKind.C, "C", null));
             }
         }
 
         private static void DetectShell(string dir, IReadOnlyList<string> files, List<DetectedTechnology> techs)
         {
             if (HasFileWithExtension(files, ".sh"))
-                techs.Add(new DetectedTechnology(TechnologyKind.Shell, "Shell"));
+                techs.Add(new DetectedTechnology(TechnologyKind.Shell, "Shell", null));
         }
 
         private static void DetectPowerShell(string dir, IReadOnlyList<string> files, List<DetectedTechnology> techs)
         {
             if (HasFileWithExtension(files, ".ps1") || HasFileWithExtension(files, ".psm1"))
-                techs.Add(new DetectedTechnology(TechnologyKind.PowerShell, "PowerShell"));
+                techs.Add(new DetectedTechnology(TechnologyKind.PowerShell, "PowerShell", null));
         }
 
         private static void DetectLua(string dir, IReadOnlyList<string> files, List<DetectedTechnology> techs)
         {
             if (HasFileWithExtension(files, ".lua"))
-                techs.Add(new DetectedTechnology(TechnologyKind.Lua, "Lua"));
+                techs.Add(new DetectedTechnology(TechnologyKind.Lua, "Lua", null));
         }
 
         /// <summary>

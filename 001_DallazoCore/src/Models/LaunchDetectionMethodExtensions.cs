@@ -8,9 +8,9 @@ public static class LaunchDetectionMethodExtensions
 {
     /// <summary>True when the method reports itself ready to run (as opposed to a failure or a settle).</summary>
     public static bool IsReadiness(this LaunchDetectionMethod m) =>
-        m is LaunchDetectionMethod.Polling or LaunchDetectionMethod.LogEvent or LaunchDetectionMethod.Gpu;
+        m is LaunchDetectionMethod.PortBind or LaunchDetectionMethod.LogMarker or LaunchDetectionMethod.HttpReady;
 
     /// <summary>True when the method reports that nothing shut the process down during the settle window.</summary>
     public static bool IsSettle(this LaunchDetectionMethod m) =>
-        m is LaunchDetectionMethod.Settle or LaunchDetectionMethod.AppRelaunch;
+        m is LaunchDetectionMethod.CpuStable or LaunchDetectionMethod.MemoryPlateau;
 }

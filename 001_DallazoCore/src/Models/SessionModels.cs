@@ -14,12 +14,6 @@ public enum SessionStatus
     Unclean,
 }
 
-public enum LaunchDetectionMethod
-{
-    Heuristic,
-    WindowReadyOptIn,
-}
-
 /// <summary>
 /// Only SampleCount is non-nullable. Parameters after TotalNetReceivedBytes default to null, so new
 /// figures belong at the end to keep existing positional construction compiling.

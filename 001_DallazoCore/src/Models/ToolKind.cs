@@ -8,22 +8,32 @@ namespace Dallazo.Core.Models;
 public enum ToolKind
 {
     // Language
-    Python = 0,
-    Node = 1,
+    NodeJs = 0,
+    Python = 1,
+    DotnetSdk = 2,
+    Java = 3,
+    Go = 4,
+    Rust = 5,
+    Ruby = 6,
+    Dart = 7,
+    Deno = 8,
+    Bun = 9,
 
     // Database
-    PostgreSQL = 100,
-    Redis = 101,
+    Postgres = 100,
+    MongoDb = 101,
+    Redis = 102,
+    Sqlite = 103,
 
     // Tool
-    Rredis = 200,
-    Frpc = 201,
-    Frps = 202,
-    Docker = 203,
-    VSCode = 204,
-    NginxProxyManager = 205,
-    Neo4j = 206,
-    Chroma = 207,
+    Git = 200,
+    Docker = 201,
+    Npm = 202,
+    Pnpm = 203,
+    Yarn = 204,
+    Pip = 205,
+    Cargo = 206,
+    Composer = 207,
 }
 
 public static class ToolKindExtensions

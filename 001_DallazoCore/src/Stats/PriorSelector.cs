@@ -179,17 +179,17 @@ public static class PriorSelector {
         double medianQuality = ComputeEligibleMedianQuality(eligible, weights);
 
         var report = new PriorSelectionReport(
-            PoolCountBeforeSelection: candidates.Count,
+            TotalCandidates: candidates.Count,
             EligibleCount: eligible.Count,
-            FallbackUsedCount: fallback,
-            ExcludedTooOldCount: tooOld,
-            ExcludedWorkloadShapeMismatchCount: workloadMismatch,
-            ExcludedNoDataCount: noData,
+            WeakSteadyStateCount: fallback,
+            ExcludedTooOld: tooOld,
+            ExcludedWorkloadMismatch: workloadMismatch,
+            ExcludedNoUsableData: noData,
             Decisions: decisions,
-            MedianQualityScoreSelected: medianQuality,
-            WindowTierApplied: windowTier,
-            EffectiveDaysUsed: effectiveAgeDays,
-            QualityBandApplied: qualityBand);
+            MedianQualityWeight: medianQuality,
+            WindowTier: windowTier,
+            ActiveWindowDays: effectiveAgeDays,
+            SelectedBand: qualityBand);
 
         return new SelectionResult(eligible, report);
     }

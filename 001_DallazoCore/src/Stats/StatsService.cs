@@ -365,12 +365,12 @@ public sealed class StatsService : IStatsService
 
         return new OutcomeStats(
             ProjectId: projectId,
-            BestCpuPercent: bestCpu,
-            BestMemoryBytes: bestMemory,
-            AvgCpuWeek1: avgCpuWeek1,
-            AvgCpuWeek2: avgCpuWeek2,
-            SilentStreakRuns: silentStreakRuns,
-            TotalQualifyingSessions: totalQualifying);
+            BestPeakCpuPercent: bestCpu,
+            BestAvgMemoryBytes: bestMemory,
+            ThisWeekAvgCpu: avgCpuWeek1,
+            LastWeekAvgCpu: avgCpuWeek2,
+            SustainedLowCpuStreak: silentStreakRuns,
+            QualifyingSessionCount: totalQualifying);
     }
 
     /// <summary>
@@ -523,7 +523,7 @@ public sealed class StatsService : IStatsService
         var visibleAchievements = new List<Achievement>(achievements.Count);
         foreach (var a in achievements)
         {
-            if (Dallazo.Core.Achievements.AchievementChain.IsVisible(a.Code, unlockedCodes))
+            if (Dallazo.Core.Stats.AchievementChain.IsVisible(a.Code, unlockedCodes))
             {
                 visibleAchievements.Add(a);
             }

@@ -299,11 +299,11 @@ public sealed class ApacheStandaloneTemplate : IServerTemplate
         // itself uses absolute paths throughout, except the Windows module and mime.types paths,
         // which resolve against ServerRoot.
         var plan = new LaunchPlan(
-            executable: apache.Executable,
-            arguments: args,
-            workingDirectory: project.Directory,
-            url: url,
-            filesToWrite: new[] { confPath });
+            Executable: apache.Executable,
+            Arguments: args,
+            WorkingDirectory: project.Directory,
+            PreviewUrl: url,
+            TempFilesToCleanup: new[] { confPath });
 
         return Task.FromResult(ServerLaunchPreflight.Ready(plan, issues.ToArray()));
     }

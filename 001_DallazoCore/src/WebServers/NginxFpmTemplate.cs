@@ -142,7 +142,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
         {
             // This call sits outside any try block, so an allocator exception here propagates to
             // the caller instead of becoming a PreflightIssue.
-            webPort = _ports.AllocateFree(startingAt: 8000);
+            webPort = _ports.AllocateFree(preferredStart: 8000);
         }
 
         int fpmPort;
@@ -151,7 +151,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
             // The FastCGI port is searched from 9100 and the web port from 8000. Both are taken
             // before anything binds them, so the two could coincide if the allocator reserves
             // nothing.
-            fpmPort = _ports.AllocateFree(startingAt: 9100);
+            fpmPort = _ports.AllocateFree(preferredStart: 9100);
         }
         catch (Exception ex)
         {

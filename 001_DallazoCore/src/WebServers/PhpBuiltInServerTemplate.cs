@@ -89,7 +89,7 @@ public sealed class PhpBuiltInServerTemplate : IServerTemplate
         {
             // No try block surrounds this call, so an allocator exception escapes preflight
             // instead of being reported as an issue.
-            port = _ports.AllocateFree(startingAt: 8000);
+            port = _ports.AllocateFree(preferredStart: 8000);
         }
 
         // 4. Ensure the per-project PHP session/temp directory exists. The

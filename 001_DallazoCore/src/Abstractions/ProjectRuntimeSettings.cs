@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Abstractions;
+
+public sealed record ProjectRuntimeSettings(int? CpuCores, long? MemoryBytes, bool AllowInternet);

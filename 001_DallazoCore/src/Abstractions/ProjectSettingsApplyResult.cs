@@ -1,0 +1,5 @@
+using Dallazo.Core.Models;
+
+namespace Dallazo.Core.Abstractions;
+
+public sealed record ProjectSettingsApplyResult(Project Project, ResourceControlResult? LiveResult);

@@ -1,0 +1,5 @@
+using Dallazo.Core.Models;
+
+namespace Dallazo.Core.Auth;
+
+public sealed record HeartbeatResponse(Tier Tier);

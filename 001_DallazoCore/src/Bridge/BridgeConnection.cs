@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Bridge;
+
+public sealed record BridgeConnection(Guid MonitorProjectId, string ProjectName, string ConnectedBy, DateTimeOffset ConnectedAt);

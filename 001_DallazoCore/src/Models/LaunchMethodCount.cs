@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Models;
+
+public sealed record LaunchMethodCount(LaunchDetectionMethod Method, int Count);

@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Models;
+
+public sealed record PreflightIssue(PreflightSeverity Severity, string Message);

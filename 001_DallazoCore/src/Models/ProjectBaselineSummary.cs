@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Models;
+
+public sealed record ProjectBaselineSummary(ProjectBaseline Baseline, ProjectHealth? Health);

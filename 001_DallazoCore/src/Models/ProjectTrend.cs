@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Models;
+
+public sealed record ProjectTrend(TrendBucket Bucket, IReadOnlyList<TrendPoint> Points);

@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Plugins;
+
+public sealed record PluginContext(IServiceProvider Services, string DataDirectory);

@@ -1,0 +1,3 @@
+namespace Dallazo.Core.Updates;
+
+public sealed record UpdateDownloadProgress(long DownloadedBytes, long? TotalBytes);
