@@ -251,17 +251,17 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
                 : 0.0;
 
             var fallbackReport = new PriorSelectionReport(
-                CandidatePoolSize: allPriors.Count,
+                TotalCandidates: allPriors.Count,
                 EligibleCount: allPriors.Count,
-                DroppedAgeCount: 0,
-                DroppedIntentCount: 0,
-                DroppedQualityCount: 0,
-                DroppedSystemTrustCount: 0,
+                WeakSteadyStateCount: 0,
+                ExcludedTooOld: 0,
+                ExcludedWorkloadMismatch: 0,
+                ExcludedNoUsableData: 0,
                 Decisions: fallbackDecisions,
-                EffectiveSampleSizeBeforeShrink: fallbackEffectiveSampleSize,
-                TierUsed: PriorWindowTier.Maximum,
-                AgeCapDaysUsed: _weights.MaxComparisonAgeDays,
-                ResolvedTier: QualityBand.Smoke);
+                MedianQualityWeight: fallbackEffectiveSampleSize,
+                WindowTier: PriorWindowTier.Maximum,
+                ActiveWindowDays: _weights.MaxComparisonAgeDays,
+                SelectedBand: QualityBand.Smoke);
             return (fallbackTargetProfile, fallbackPriorProfiles, fallbackReport);
         }
 
@@ -316,11 +316,11 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         var selector = PriorSelector.Select(
             target: target,
             targetProfile: targetProfile,
-            allPriors: allPriors,
-            priorProfiles: priorProfiles,
-            asOf: now,
+            candidates: allPriors,
+            candidateProfiles: priorProfiles,
+            now: now,
             weights: _weights,
-            targetCount: _weights.ComparisonWindowMaxSize);
+            maxKeep: _weights.ComparisonWindowMaxSize);
 
         return (targetProfile, priorProfiles, selector.Report);
     }

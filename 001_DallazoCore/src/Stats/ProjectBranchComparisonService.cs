@@ -150,8 +150,8 @@ public sealed class ProjectBranchComparisonService : IProjectBranchComparisonSer
             : minCount >= 5 ? ProjectHealthConfidence.Medium
             : ProjectHealthConfidence.Low;
 
-        // Fields the branch view does not compute are passed as null, and sessionsBucketed carries
-        // the baseline count.
+        // Fields the branch view does not compute are passed as null, and WindowCount carries the
+        // baseline count.
         return new ProjectHealth(
             status,
             summaryKey,
@@ -160,21 +160,11 @@ public sealed class ProjectBranchComparisonService : IProjectBranchComparisonSer
             FindDelta(impacts, AnomalyMetric.Cpu),
             FindDelta(impacts, AnomalyMetric.MemoryAvg),
             FindDelta(impacts, AnomalyMetric.NetworkSent),
-            p95PeakMemoryDeltaPercent: null,
+            LaunchMsDeltaPercent: null,
             confidence,
-            sessionsBucketed: baseline.Count,
-            priorRecentImpactScore: null,
-            cpuImpactScore: null,
-            p95PeakMemoryBytes: null,
-            p5AvailableMemoryBytes: null,
-            p95PeakMemoryBytesBaseline: null,
-            p95PeakMemoryBytesTarget: null,
-            gpuDedicatedVramDeltaPercent: null,
-            gpuUtilizationDeltaPercent: null,
-            powerWattsDeltaPercent: null,
-            gpuDedicatedVramImpactScore: null,
-            gpuUtilizationImpactScore: null,
-            powerWattsImpactScore: null);
+            WindowCount: baseline.Count,
+            VramDeltaPercent: null,
+            VramUsageDeltaPercent: null);
     }
 
     /// <summary>

@@ -149,15 +149,15 @@ public sealed class SessionComparisonService : ISessionComparisonService
             maxTrendScore = Math.Max(maxTrendScore, m.TrendScore * ResourceWeightFor(m.Metric));
         }
 
-        // Any positive score below the watch threshold is labelled Improving, and a score of
-        // exactly 0 is labelled Stable.
+        // Any positive score below the watch threshold is labelled Minor, and a score of
+        // exactly 0 is labelled Minimal.
         var impactLevel = maxTrendScore >= _weights.RegressionThreshold
-            ? ComparisonImpactLevel.Regressing
+            ? ComparisonImpactLevel.Significant
             : maxTrendScore >= _weights.WatchThreshold
-                ? ComparisonImpactLevel.Watch
+                ? ComparisonImpactLevel.Moderate
                 : maxTrendScore > 0
-                    ? ComparisonImpactLevel.Improving
-                    : ComparisonImpactLevel.Stable;
+                    ? ComparisonImpactLevel.Minor
+                    : ComparisonImpactLevel.Minimal;
 
         // Confidence depends only on how many scoreable sessions remain after filtering, not on
         // how many were requested.
@@ -169,17 +169,17 @@ public sealed class SessionComparisonService : ISessionComparisonService
 
         return new SessionComparisonResult(
             projectId,
-            RequestedSessionCount: sessionIds.Count,
-            SessionCount: selected.Count,
+            SelectedCount: sessionIds.Count,
+            ScoreableCount: selected.Count,
             Points: points,
             Metrics: metrics,
             Spikes: spikes,
-            Trend: overall,
-            DrivingMetric: drivingMetric,
-            ResourceFactor: resourceFactor,
-            ImprovingMetricCount: improvingCount,
-            StableMetricCount: stableCount,
-            RegressingMetricCount: regressingCount,
+            OverallTrend: overall,
+            OverallDriver: drivingMetric,
+            OverallScore: resourceFactor,
+            ImprovingCount: improvingCount,
+            StableCount: stableCount,
+            RegressingCount: regressingCount,
             ImpactLevel: impactLevel,
             Confidence: confidence);
     }
