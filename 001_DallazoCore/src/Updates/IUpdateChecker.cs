@@ -3,7 +3,7 @@ namespace Dallazo.Core.Updates;
 public interface IUpdateChecker
 {
     /// <summary>
-    /// The result type is non-nullable, so callers get an UpdateInfo on every completed check.
+    /// Null when there is no strictly newer release (or the check could not be made).
     /// </summary>
-    Task<UpdateInfo> CheckAsync(CancellationToken cancellationToken = default);
+    Task<UpdateInfo?> CheckAsync(CancellationToken cancellationToken = default);
 }
