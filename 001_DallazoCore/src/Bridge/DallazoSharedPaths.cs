@@ -44,4 +44,9 @@ public static class DallazoSharedPaths
     }
 
     public static string BridgeDatabaseFile => Path.Combine(SharedDataRoot, BridgeFileName);
+
+    /// <summary>
+    /// The application's own SQLite database (projects, sessions, settings), beside bridge.db.
+    /// </summary>
+    public static string DatabaseFile => Path.Combine(SharedDataRoot, "dallazo.db");
 }
