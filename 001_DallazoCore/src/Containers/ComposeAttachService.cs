@@ -120,7 +120,7 @@ public sealed class ComposeAttachService : IDisposable
             {
                 try
                 {
-                    var summaries = await _docker.ListContainersAsync(includeStopped: false, ct).ConfigureAwait(false);
+                    var summaries = await _docker.ListContainersAsync(allContainers: false, ct).ConfigureAwait(false);
                     var match = FindMatchingContainer(summaries, serviceName, expectedProjectName);
                     if (match is not null)
                     {
