@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Runtime.InteropServices;
 
 namespace Dallazo.Core.Monitoring;
 
@@ -67,7 +69,33 @@ public static class ProcessTreeWalker
         }
     }
 
-    // No parent lookup is available; every process reports -1, so the
-    // resulting tree holds only the root.
-    private static int GetParentId(Process p) => -1;
+    // Linux reads field 4 of /proc/<pid>/stat (after the ")" that closes the name, which may
+    // itself hold spaces); macOS asks libproc and Windows asks ntdll. Any failure throws, and the
+    // caller skips that process.
+    private static int GetParentId(Process p)
+    {
+        if (OperatingSystem.IsLinux())
+        {
+            var stat = File.ReadAllText($"/proc/{p.Id}/stat");
+            return int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1], CultureInfo.InvariantCulture);
+        }
+        if (OperatingSystem.IsMacOS())
+        {
+            // struct proc_bsdinfo is 136 bytes; pbi_ppid is its fifth uint32, at offset 16.
+            var info = new byte[136];
+            if (proc_pidinfo(p.Id, 3 /* PROC_PIDTBSDINFO */, 0, info, info.Length) < info.Length)
+                throw new InvalidOperationException("proc_pidinfo failed");
+            return BitConverter.ToInt32(info, 16);
+        }
+        var basic = new nint[6]; // PROCESS_BASIC_INFORMATION; the parent id is its last field.
+        if (NtQueryInformationProcess(p.Handle, 0, basic, nint.Size * basic.Length, out _) != 0)
+            throw new InvalidOperationException("NtQueryInformationProcess failed");
+        return (int)basic[5];
+    }
+
+    [DllImport("libproc")]
+    private static extern int proc_pidinfo(int pid, int flavor, ulong arg, byte[] buffer, int bufferSize);
+
+    [DllImport("ntdll")]
+    private static extern int NtQueryInformationProcess(nint process, int infoClass, nint[] info, int length, out int returnLength);
 }

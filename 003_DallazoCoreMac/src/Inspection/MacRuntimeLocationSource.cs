@@ -24,7 +24,7 @@ public sealed class MacRuntimeLocationSource : IRuntimeLocationSource
     {
         RuntimeKind.Php => ["php"],
         RuntimeKind.Python => ["python3", "python"],
-        RuntimeKind.NodeJs => ["node"],
+        RuntimeKind.Node => ["node"],
         RuntimeKind.DotNet => ["dotnet"],
         RuntimeKind.Ruby => ["ruby"],
         RuntimeKind.Java => ["java"],
@@ -67,7 +67,7 @@ public sealed class MacRuntimeLocationSource : IRuntimeLocationSource
                 }
 
                 break;
-            case RuntimeKind.NodeJs:
+            case RuntimeKind.Node:
                 list.Add(new RuntimeCandidate("/usr/local/bin/node", "Homebrew"));
                 list.Add(new RuntimeCandidate("/opt/homebrew/bin/node", "Homebrew"));
                 // nvm keeps one directory per Node version under versions/node.

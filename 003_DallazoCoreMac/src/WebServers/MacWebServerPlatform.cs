@@ -50,9 +50,9 @@ public sealed class MacWebServerPlatform : IWebServerPlatform
         return ApacheModuleResolver.ResolveSharedLibrary(
             apache,
             php,
-            defaultOnlyModuleStemWhenNoPhpModPhp: "mpm_event_module",
-            wellKnownModPhpCandidates: ModPhpPaths,
-            wellKnownModulesDirCandidates: ModulesDirs);
+            eventMpmModuleName: "mpm_event_module",
+            modPhpPaths: ModPhpPaths,
+            modulesDirs: ModulesDirs);
     }
 
     /// <summary>

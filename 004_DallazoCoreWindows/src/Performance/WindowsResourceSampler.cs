@@ -140,11 +140,11 @@ public sealed class WindowsResourceSampler : IResourceSampler
                 // pid, or 0 when the parent map has no entry.
                 int.TryParse(parentByPid.TryGetValue(pid, out var ppid) ? ppid.ToString() : "0", out var parent);
 
-                // Only processes classified as owned count toward the
+                // Only processes classified as CoreApp count toward the
                 // session totals; every process still gets a snapshot row.
                 var role = ProcessRoleClassifier.Classify(p.ProcessName, pidsWithChildren.Contains(pid));
 
-                if (role == ProcessRole.Owned)
+                if (role == ProcessRole.CoreApp)
                 {
                     totalCore += cpu;
                     sumWs += wsBytes;

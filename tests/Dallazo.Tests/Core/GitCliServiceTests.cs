@@ -1,0 +1,76 @@
+using System.Diagnostics;
+using Dallazo.Core.Git;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Dallazo.Tests.Core;
+
+public sealed class GitCliServiceTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-git-").FullName;
+    private readonly GitCliService _git = new(NullLogger<GitCliService>.Instance);
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task StatusReportsBranchChangesAndLastCommit()
+    {
+        var repo = Path.Combine(_dir, "repo");
+        Directory.CreateDirectory(repo);
+        Git(repo, "init", "-q", "-b", "main");
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "one");
+        Git(repo, "add", "a.txt");
+        Git(repo, "commit", "-q", "-m", "first commit");
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "two");
+        File.WriteAllText(Path.Combine(repo, "b.txt"), "staged");
+        Git(repo, "add", "b.txt");
+        File.WriteAllText(Path.Combine(repo, "c.txt"), "untracked");
+
+        var status = await _git.GetStatusAsync(repo);
+
+        Assert.NotNull(status);
+        Assert.Equal("main", status.CurrentBranch);
+        Assert.False(status.IsDetachedHead);
+        Assert.True(status.HasStagedChanges);
+        Assert.True(status.HasUnstagedChanges);
+        Assert.True(status.HasUntrackedFiles);
+        Assert.Null(status.UpstreamRef);
+        Assert.Equal("first commit", Assert.Single(status.RecentCommits).Subject);
+    }
+
+    [Fact]
+    public async Task CloneAheadOfItsOriginCountsCommitsAhead()
+    {
+        var origin = Path.Combine(_dir, "origin");
+        Directory.CreateDirectory(origin);
+        Git(origin, "init", "-q", "-b", "main");
+        Git(origin, "commit", "-q", "--allow-empty", "-m", "base");
+        Git(_dir, "clone", "-q", origin, "clone");
+        var clone = Path.Combine(_dir, "clone");
+        Git(clone, "commit", "-q", "--allow-empty", "-m", "local");
+
+        var status = await _git.GetStatusAsync(clone);
+
+        Assert.NotNull(status);
+        Assert.Equal("origin/main", status.UpstreamRef);
+        Assert.Equal(1, status.CommitsAhead);
+        Assert.Equal(0, status.CommitsBehind);
+        Assert.False(status.IsDirty);
+    }
+
+    [Fact]
+    public async Task FolderOutsideAnyRepositoryHasNoStatus()
+    {
+        Assert.Null(await _git.GetStatusAsync(_dir));
+        Assert.False(await _git.IsRepositoryAsync(_dir));
+    }
+
+    private static void Git(string directory, params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo("git") { WorkingDirectory = directory };
+        foreach (var a in new[] { "-c", "user.name=Test", "-c", "user.email=test@example.com" }.Concat(arguments))
+            startInfo.ArgumentList.Add(a);
+        using var process = Process.Start(startInfo)!;
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+}
