@@ -27,7 +27,7 @@ namespace Dallazo.Core.Windows.Performance;
 /// Environment.ProcessorCount is reported as the core-equivalent reading.
 ///
 /// Memory: Process.WorkingSet64, Process.PrivateMemorySize64, and the
-/// PROCESS_MEMORY_COUNTERS_EX.PrivateWorkingSetSize value the Win10 1809+
+/// PROCESS_MEMORY_COUNTERS_EX2.PrivateWorkingSetSize value the Win10 1809+
 /// "Memory (active private working set)" column displays.
 ///
 /// Disk: per-session read/write B/s from the job object's I/O counters.
@@ -207,7 +207,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
                     0,
                     0.0,
                     CpuFrequencyMhz: cpuFreqMhz,
-                    GpuUtilizationPercent: gpu.UtilizationPercent,
+                    GpuPercent: gpu.UtilizationPercent,
                     GpuDedicatedVramBytes: gpu.DedicatedVramBytes,
                     GpuSharedVramBytes: gpu.SharedVramBytes,
                     GpuSupported: gpu.Supported,
@@ -238,7 +238,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
             sumPrivWs,
             cpuPercentNormalised,
             CpuFrequencyMhz: cpuFreqMhz,
-            GpuUtilizationPercent: gpu.UtilizationPercent,
+            GpuPercent: gpu.UtilizationPercent,
             GpuDedicatedVramBytes: gpu.DedicatedVramBytes,
             GpuSharedVramBytes: gpu.SharedVramBytes,
             GpuSupported: gpu.Supported,
@@ -516,7 +516,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
     private static long SafePrivateWorkingSet(Process p)
     {
-        // K32GetProcessMemoryInfo with the EX struct populates PrivateWorkingSetSize.
+        // K32GetProcessMemoryInfo with the EX2 struct populates PrivateWorkingSetSize.
         try { return PsapiNative.TryGetPrivateWorkingSet(p.Handle); } catch { return 0; }
     }
 

@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging;
 namespace Dallazo.Core.Windows.Processes;
 
 /// <summary>
-/// Starts an inference engine with redirected streams, places it in a Job object, and hands its output
+/// Starts a project's process with redirected streams, places it in a Job object, and hands its output
 /// to a bounded log channel owned by the session.
 /// </summary>
 [SupportedOSPlatform("windows")]

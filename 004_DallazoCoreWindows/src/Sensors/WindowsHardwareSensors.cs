@@ -26,7 +26,7 @@ public sealed class WindowsHardwareSensors : IDisposable
         public double? CpuLoadPercent { get; init; }
         public double? CpuTempC { get; init; }
         public double? CpuClockMhz { get; init; }
-        public IReadOnlyList<GpuReading> Gpus { get; init; }
+        public IReadOnlyList<GpuReading>? Gpus { get; init; }
     }
 
     private readonly object _gate = new();
