@@ -10,4 +10,5 @@ public enum ShellKind
     ConPty,
     GitBash,
     PowerShell,
+    Wsl,
 }

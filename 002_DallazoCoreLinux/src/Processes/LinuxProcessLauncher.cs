@@ -81,7 +81,7 @@ public sealed class LinuxProcessLauncher : IProcessLauncher
             throw new InvalidOperationException($"Failed to start {request.Executable}");
         }
 
-        var logChannel = new LogChannel(ringCapacity: 8192, initialBackfill: 200);
+        var logChannel = new LogChannel(capacity: 8192, tailSize: 200);
         var session = new LinuxProcessSession(request, process, logChannel);
 
         var cgroup = CgroupHandle.TryCreate(session.Id);

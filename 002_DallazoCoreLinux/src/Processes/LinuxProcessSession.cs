@@ -68,12 +68,12 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
             // A null Data marks the end of the redirected stream and is not forwarded as a log
             // line.
             if (e.Data is null) return;
-            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StandardOutput, e.Data));
+            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdOut, e.Data));
         };
         _process.ErrorDataReceived += (_, e) =>
         {
             if (e.Data is null) return;
-            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StandardError, e.Data));
+            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdErr, e.Data));
         };
 
         try

@@ -82,7 +82,7 @@ public sealed class LinuxShellResolver : IShellResolver
             ShellKind.Default => ResolveDefault(),
             ShellKind.Cmd => ResolveDefault(),
             ShellKind.Wsl => ResolveDefault(),
-            ShellKind.PowerShellCore => Pwsh(),
+            ShellKind.PowerShell => Pwsh(),
             ShellKind.GitBash => GitBash(),
             _ => ResolveDefault()
         };
@@ -92,7 +92,7 @@ public sealed class LinuxShellResolver : IShellResolver
     {
         return kind switch
         {
-            ShellKind.PowerShellCore => FindFirstExisting(PwshCandidates) is not null,
+            ShellKind.PowerShell => FindFirstExisting(PwshCandidates) is not null,
             ShellKind.GitBash => TryFindBash() is not null,
             ShellKind.Wsl => true,
             ShellKind.Cmd => File.Exists("/bin/sh"),
@@ -107,15 +107,15 @@ public sealed class LinuxShellResolver : IShellResolver
         if (exe is null)
         {
             throw new ShellNotAvailableException(
-                ShellKind.PowerShellCore,
+                ShellKind.PowerShell,
                 "PowerShell (pwsh) is not installed. Install it via `apt install powershell` / your distro's package manager or pick another shell.");
         }
 
         return new ShellInfo(
-            ShellKind.PowerShellCore,
+            ShellKind.PowerShell,
             exe,
-            args: new[] { "-NoLogo", "-NoProfile" },
-            commandArgument: "-Command");
+            DefaultArguments: new[] { "-NoLogo", "-NoProfile" },
+            CommandFlag: "-Command");
     }
 
     private ShellInfo GitBash()
@@ -126,8 +126,8 @@ public sealed class LinuxShellResolver : IShellResolver
             return new ShellInfo(
                 ShellKind.GitBash,
                 _gitBashOverride,
-                args: new[] { "-i", "-l" },
-                commandArgument: "-lc");
+                DefaultArguments: new[] { "-i", "-l" },
+                CommandFlag: "-lc");
         }
 
         var bash = TryFindBash();
@@ -141,18 +141,18 @@ public sealed class LinuxShellResolver : IShellResolver
         return new ShellInfo(
             ShellKind.GitBash,
             bash,
-            args: new[] { "-i", "-l" },
-            commandArgument: "-lc");
+            DefaultArguments: new[] { "-i", "-l" },
+            CommandFlag: "-lc");
     }
 
     private static ShellInfo MakePosixShell(ShellKind kind, string executable)
     {
-        return new ShellInfo(kind, executable, args: Array.Empty<string>(), commandArgument: "-c");
+        return new ShellInfo(kind, executable, DefaultArguments: Array.Empty<string>(), CommandFlag: "-c");
     }
 
     private static ShellInfo MakeLoginShell(ShellKind kind, string executable)
     {
-        return new ShellInfo(kind, executable, args: new[] { "-l" }, commandArgument: "-c");
+        return new ShellInfo(kind, executable, DefaultArguments: new[] { "-l" }, CommandFlag: "-c");
     }
 
     private string? TryFindBash()

@@ -298,7 +298,7 @@ public sealed class LinuxSystemInfoProvider : SystemInfoProviderBase
                     : line;
                 if (name.Length > 0)
                 {
-                    gpus.Add(new GpuInfo(name));
+                    gpus.Add(new GpuInfo(name, DedicatedVramBytes: null, DriverVersion: null, IsDiscrete: null));
                 }
             }
         }

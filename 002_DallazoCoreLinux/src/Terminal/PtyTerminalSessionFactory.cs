@@ -51,6 +51,9 @@ public sealed class PtyTerminalSessionFactory : ITerminalSessionFactory {
                 Check(PosixPty.posix_spawn_file_actions_addopen(ref actions, PosixPty.STDIN_FILENO, slavePath, PosixPty.O_RDWR, 0), "addopen(slave→0)");
                 Check(PosixPty.posix_spawn_file_actions_adddup2(ref actions, PosixPty.STDIN_FILENO, PosixPty.STDOUT_FILENO), "adddup2(0→1)");
                 Check(PosixPty.posix_spawn_file_actions_adddup2(ref actions, PosixPty.STDIN_FILENO, PosixPty.STDERR_FILENO), "adddup2(0→2)");
+                // The child starts in the requested directory; without one it inherits ours.
+                if (!string.IsNullOrEmpty(workingDirectory))
+                    Check(PosixPty.posix_spawn_file_actions_addchdir_np(ref actions, workingDirectory), "addchdir_np(workingDirectory)");
 
                 var argvList = new List<string> { shellExecutable };
                 if (shellArguments is not null) foreach (var a in shellArguments) if (a is not null) argvList.Add(a);
