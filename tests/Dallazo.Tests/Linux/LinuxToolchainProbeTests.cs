@@ -1,0 +1,29 @@
+using Dallazo.Core.Abstractions;
+using Dallazo.Core.Linux.WebServers;
+using Dallazo.Core.Models;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Dallazo.Tests.Linux;
+
+public sealed class LinuxToolchainProbeTests
+{
+    private sealed class FixedClock : ISystemClock
+    {
+        public DateTimeOffset UtcNow => new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
+    }
+
+    [Fact]
+    public async Task FindsGitOnPathWithItsVersion()
+    {
+        var probe = new LinuxToolchainProbe(NullLogger<LinuxToolchainProbe>.Instance, new FixedClock());
+        ToolchainSnapshot? raised = null;
+        probe.Updated += (_, s) => raised = s;
+
+        var snapshot = await probe.EnsureProbedAsync();
+
+        var git = Assert.Single(snapshot.Tools, t => t.Kind == ToolKind.Git);
+        Assert.Matches(@"^\d+\.\d+", git.Version);
+        Assert.True(probe.HasEverProbed);
+        Assert.Same(snapshot, raised);
+    }
+}
