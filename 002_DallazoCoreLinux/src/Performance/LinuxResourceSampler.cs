@@ -168,57 +168,57 @@ public sealed class LinuxResourceSampler : IResourceSampler
         {
             return ValueTask.FromResult(new SessionSnapshot(
                 SessionId: session.Id,
-                Resources: new ResourceSnapshot(
-                    CapturedAt: DateTimeOffset.UtcNow,
+                Aggregate: new ResourceSnapshot(
+                    Timestamp: DateTimeOffset.UtcNow,
                     CpuPercent: 0,
-                    ResidentBytes: 0,
-                    VirtualBytes: 0,
-                    DiskReadBytesPerSecond: diskReadRate,
-                    DiskWriteBytesPerSecond: diskWriteRate,
-                    NetworkSentBytesPerSecond: netSent,
-                    NetworkReceivedBytesPerSecond: netRecv,
+                    WorkingSetBytes: 0,
+                    PrivateBytes: 0,
+                    DiskReadBytesPerSec: diskReadRate,
+                    DiskWriteBytesPerSec: diskWriteRate,
+                    NetworkSentBytesPerSec: netSent,
+                    NetworkReceivedBytesPerSec: netRecv,
                     ProcessCount: 0,
                     ThreadCount: 0,
-                    FileDescriptorCount: 0,
-                    PrivateResidentBytes: 0,
-                    MachineCpuPercent: 0,
-                    MachineCpuFrequencyMhz: freq,
-                    GpuUtilizationPercent: gpu.UtilizationPercent,
+                    HandleCount: 0,
+                    PrivateWorkingSetBytes: 0,
+                    CpuCoresUsed: 0,
+                    CpuFrequencyMhz: freq,
+                    GpuPercent: gpu.UtilizationPercent,
                     GpuDedicatedVramBytes: gpu.DedicatedVramBytes,
                     GpuSharedVramBytes: gpu.SharedVramBytes,
                     GpuSupported: gpu.Supported,
-                    GpuName: gpu.AdapterName,
+                    GpuAdapterName: gpu.AdapterName,
                     GpuVramSupported: gpu.VramSupported),
                 Processes: [],
                 Connections: connections));
         }
 
         // Per-core (vCPU) units: each logical core contributes 100%. CpuPercent divides by core count for the
-        // HUD/DRS percent. Machine scale is Core0 CPU% × cores.
-        var machineCpu = cpuSum * _cpuCount / 100.0;
+        // HUD/DRS percent; cores used is the same sum over 100.
+        var machineCpu = cpuSum / 100.0;
 
         return ValueTask.FromResult(new SessionSnapshot(
             SessionId: session.Id,
-            Resources: new ResourceSnapshot(
-                CapturedAt: DateTimeOffset.UtcNow,
+            Aggregate: new ResourceSnapshot(
+                Timestamp: DateTimeOffset.UtcNow,
                 CpuPercent: Math.Min(SessionCpuPercent.FromPerVcpu(cpuSum), 100.0),
-                ResidentBytes: rss,
-                VirtualBytes: vms,
-                DiskReadBytesPerSecond: diskReadRate,
-                DiskWriteBytesPerSecond: diskWriteRate,
-                NetworkSentBytesPerSecond: netSent,
-                NetworkReceivedBytesPerSecond: netRecv,
+                WorkingSetBytes: rss,
+                PrivateBytes: vms,
+                DiskReadBytesPerSec: diskReadRate,
+                DiskWriteBytesPerSec: diskWriteRate,
+                NetworkSentBytesPerSec: netSent,
+                NetworkReceivedBytesPerSec: netRecv,
                 ProcessCount: counted,
                 ThreadCount: threads,
-                FileDescriptorCount: fds,
-                PrivateResidentBytes: privateResident,
-                MachineCpuPercent: machineCpu,
-                MachineCpuFrequencyMhz: freq,
-                GpuUtilizationPercent: gpu.UtilizationPercent,
+                HandleCount: fds,
+                PrivateWorkingSetBytes: privateResident,
+                CpuCoresUsed: machineCpu,
+                CpuFrequencyMhz: freq,
+                GpuPercent: gpu.UtilizationPercent,
                 GpuDedicatedVramBytes: gpu.DedicatedVramBytes,
                 GpuSharedVramBytes: gpu.SharedVramBytes,
                 GpuSupported: gpu.Supported,
-                GpuName: gpu.AdapterName,
+                GpuAdapterName: gpu.AdapterName,
                 GpuVramSupported: gpu.VramSupported),
             Processes: breakdown,
             Connections: connections));
