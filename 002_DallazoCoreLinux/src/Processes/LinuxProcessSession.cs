@@ -57,7 +57,13 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
             finally
             {
                 // Runs in finally so readers of ReadLogsAsync and exit waiters are released even
-                // when reading the exit code failed.
+                // when reading the exit code failed. Exited can fire before the last redirected
+                // lines arrive, so those are drained first (at most 2 s, in case a grandchild
+                // keeps the pipes open).
+                using (var drain = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                {
+                    try { _process.WaitForExitAsync(drain.Token).Wait(); } catch { }
+                }
                 _logs.Complete();
                 _exited.TrySetResult();
             }
