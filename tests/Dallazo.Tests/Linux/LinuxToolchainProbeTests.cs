@@ -1,21 +1,16 @@
-using Dallazo.Core.Abstractions;
 using Dallazo.Core.Linux.WebServers;
 using Dallazo.Core.Models;
+using Dallazo.Core.SystemInfo;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dallazo.Tests.Linux;
 
 public sealed class LinuxToolchainProbeTests
 {
-    private sealed class FixedClock : ISystemClock
-    {
-        public DateTimeOffset UtcNow => new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
-    }
-
     [Fact]
     public async Task FindsGitOnPathWithItsVersion()
     {
-        var probe = new LinuxToolchainProbe(NullLogger<LinuxToolchainProbe>.Instance, new FixedClock());
+        var probe = new LinuxToolchainProbe(NullLogger<LinuxToolchainProbe>.Instance, new SystemClock());
         ToolchainSnapshot? raised = null;
         probe.Updated += (_, s) => raised = s;
 
