@@ -48,11 +48,17 @@ internal static class DesktopBoot
                 UseShellExecute = false,
                 CreateNoWindow  = true,
                 WorkingDirectory = Path.GetDirectoryName(desktopPath)!,
+                // Not the CLI's own stdout/stderr: a desktop holding them open would keep
+                // `$(dallazo list)` or `dallazo list | jq` waiting until it exits.
+                RedirectStandardOutput = true,
+                RedirectStandardError  = true,
             };
             psi.ArgumentList.Add("--tray");
             // We intentionally don’t keep a Process handle — the desktop
             // should out-live this short-lived CLI invocation.
-            using var _ = Process.Start(psi);
+            using var desktop = Process.Start(psi);
+            desktop?.StandardOutput.Close();
+            desktop?.StandardError.Close();
         }
         catch (Exception ex)
         {

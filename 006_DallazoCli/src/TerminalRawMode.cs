@@ -126,26 +126,28 @@ internal static class TerminalRawMode
 
         private const int TCSANOW = 0;
 
-        // Input flags to clear.
+        private static readonly bool IsMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
+
+        // Input flags to clear. Where Linux and macOS differ, the macOS value comes first.
         private const uint INLCR = 0x0000_0040;
         private const uint ICRNL = 0x0000_0100;
-        private const uint IXON  = 0x0000_0400;
+        private static readonly uint IXON  = IsMac ? 0x0000_0200u : 0x0000_0400u;
         private const uint IGNBRK = 0x0000_0001;
         private const uint BRKINT = 0x0000_0002;
         private const uint PARMRK = 0x0000_0008;
         private const uint ISTRIP = 0x0000_0020;
-        private const uint IXOFF  = 0x0000_1000;
+        private static readonly uint IXOFF  = IsMac ? 0x0000_0400u : 0x0000_1000u;
 
         // Local flags to clear.
         private const uint ECHO   = 0x0000_0008;
-        private const uint ECHONL = 0x0000_0040;
-        private const uint ICANON = 0x0000_0100;
+        private static readonly uint ECHONL = IsMac ? 0x0000_0010u : 0x0000_0040u;
+        private static readonly uint ICANON = IsMac ? 0x0000_0100u : 0x0000_0002u;
         /// <summary>
         /// Clearing ISIG means Ctrl+C reaches stdin as a byte instead of raising SIGINT while raw
         /// mode is active.
         /// </summary>
-        private const uint ISIG   = 0x0000_0080;
-        private const uint IEXTEN = 0x0000_8000;
+        private static readonly uint ISIG   = IsMac ? 0x0000_0080u : 0x0000_0001u;
+        private static readonly uint IEXTEN = IsMac ? 0x0000_0400u : 0x0000_8000u;
 
         [DllImport("libc", SetLastError = true)]
         private static extern int tcgetattr(int fd, nint termios);

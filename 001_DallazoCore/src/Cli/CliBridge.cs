@@ -133,12 +133,12 @@ public sealed class CliBridge : ICliBridge
         {
             var session = _sessions.GetActiveSessionForProject(p.Id);
             rows.Add(new CliProjectInfo(
-                ProjectId: p.Id.ToString(),
+                Id: p.Id.ToString(),
                 Name: p.Name,
                 Directory: p.Directory,
                 LaunchCommand: p.LaunchCommand,
                 IsRunning: session is not null,
-                ActiveSessionId: session?.Id.ToString()));
+                SessionId: session?.Id.ToString()));
         }
 
         await writer.WriteAsync(new CliProjectListEvent(rows.ToArray()), ct).ConfigureAwait(false);
@@ -147,7 +147,7 @@ public sealed class CliBridge : ICliBridge
     private async Task HandleStartAsync(CliStartRequest request, CliResponseWriter writer, CancellationToken ct)
     {
         // These checks run before any project lookup, so a bad path never registers a project.
-        if (string.IsNullOrWhiteSpace(request.Directory))
+        if (string.IsNullOrWhiteSpace(request.WorkingDirectory))
         {
             await writer.WriteAsync(new CliErrorEvent("Working directory is required."), ct).ConfigureAwait(false);
             return;
@@ -156,7 +156,7 @@ public sealed class CliBridge : ICliBridge
         string directory;
         try
         {
-            directory = NormalizeDirectory(request.Directory);
+            directory = NormalizeDirectory(request.WorkingDirectory);
         }
         catch (Exception ex)
         {
@@ -194,7 +194,7 @@ public sealed class CliBridge : ICliBridge
         }
         else
         {
-            project = await AutoRegisterAsync(directory, request.Command, request.Name, ct)
+            project = await AutoRegisterAsync(directory, request.Command, request.NameArg, ct)
                 .ConfigureAwait(false);
             wasAutoRegistered = true;
         }
@@ -237,8 +237,8 @@ public sealed class CliBridge : ICliBridge
             await writer.WriteAsync(new CliAlreadyRunningEvent(
                 SessionId: existingSession.Id.ToString(),
                 ProjectId: project.Id.ToString(),
-                Name: project.Name,
-                Source: sourceString,
+                ProjectName: project.Name,
+                LaunchSourceLabel: sourceString,
                 StartedAt: existingSession.StartedAt
             ), ct).ConfigureAwait(false);
         }
@@ -248,7 +248,7 @@ public sealed class CliBridge : ICliBridge
         {
             // A launch failure is reported as an ErrorEvent. The auto-registered project, if any,
             // stays saved.
-            session = await _projects.RunAsync(project, LaunchSource.Cli, container: null, ct).ConfigureAwait(false);
+            session = await _projects.RunAsync(project, LaunchSource.Cli, plan: null, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -259,8 +259,8 @@ public sealed class CliBridge : ICliBridge
         await writer.WriteAsync(new CliSessionStartedEvent(
             SessionId: session.Id.ToString(),
             ProjectId: project.Id.ToString(),
-            Name: project.Name,
-            NewlyRegistered: wasAutoRegistered), ct).ConfigureAwait(false);
+            ProjectName: project.Name,
+            WasAutoRegistered: wasAutoRegistered), ct).ConfigureAwait(false);
 
         // Subscribe to forward logs as [CliLogEvent]. Dispose unsubscribes on exit/cancel.
         using var logSubscription = session.SubscribeLogs(entry =>
@@ -398,15 +398,15 @@ public sealed class CliBridge : ICliBridge
             Shell: ShellKind.Default,
             EnvironmentOverrides: new Dictionary<string, string>(),
             Throttling: ThrottlingProfile.Unlimited,
-            ContainerProfileId: null,
+            Notes: null,
             CreatedAt: createdAt,
             UpdatedAt: createdAt,
             LastRunAt: null,
-            Favorite: true,
-            IsDraft: true,
-            SelectedGitClient: GitClient.Default,
-            ExposedWebServer: detection.SuggestedWebServer,
-            DependencyPlan: detection.SuggestedDependencies,
+            AllowInternet: true,
+            IsFloatingEnabled: true,
+            GitClient: GitClient.Default,
+            WebServer: detection.SuggestedWebServer,
+            Dependencies: detection.SuggestedDependencies,
             null,
             5,
             null,
@@ -534,10 +534,10 @@ public sealed class CliBridge : ICliBridge
                     Timestamp: r.Timestamp,
                     CpuPercent: r.CpuPercent,
                     MemoryBytes: r.WorkingSetBytes,
-                    DiskReadBytesPerSec: r.DiskReadBytesPerSec,
-                    DiskWriteBytesPerSec: r.DiskWriteBytesPerSec,
-                    NetworkSentBytesPerSec: r.NetworkSentBytesPerSec,
-                    NetworkReceivedBytesPerSec: r.NetworkReceivedBytesPerSec);
+                    DiskReadBps: r.DiskReadBytesPerSec,
+                    DiskWriteBps: r.DiskWriteBytesPerSec,
+                    NetSentBps: r.NetworkSentBytesPerSec,
+                    NetReceivedBps: r.NetworkReceivedBytesPerSec);
             }
 
             current = new CliCurrentSessionInfo(
@@ -545,7 +545,7 @@ public sealed class CliBridge : ICliBridge
                 StartedAt: activeSession.StartedAt,
                 DurationMs: (long)(DateTimeOffset.UtcNow - activeSession.StartedAt).TotalMilliseconds,
                 GitBranch: gitBranch,
-                LastSample: sample);
+                LatestSample: sample);
         }
         else
         {
@@ -565,12 +565,12 @@ public sealed class CliBridge : ICliBridge
 
         await writer.WriteAsync(new CliStatusEvent(
             ProjectId: project.Id.ToString(),
-            Name: project.Name,
+            ProjectName: project.Name,
             Directory: project.Directory,
             LaunchCommand: project.LaunchCommand,
             IsRunning: activeSession is not null,
-            Current: current,
-            Last: last), ct).ConfigureAwait(false);
+            CurrentSession: current,
+            LastSession: last), ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -622,7 +622,7 @@ public sealed class CliBridge : ICliBridge
                 ExitedAt: s.ExitedAt,
                 ExitCode: s.ExitCode,
                 Outcome: MapOutcomeForCli(outcome),
-                WasManuallyStopped: s.WasManuallyStopped,
+                ManuallyStopped: s.WasManuallyStopped,
                 WasOrphaned: s.WasOrphaned,
                 DurationMs: ComputeDurationMs(s),
                 GitBranch: s.GitBranch,
@@ -636,7 +636,7 @@ public sealed class CliBridge : ICliBridge
         ExitedAt: s.ExitedAt,
         ExitCode: s.ExitCode,
         Outcome: MapOutcomeForCli(SessionOutcomeClassifier.Classify(s)),
-        WasManuallyStopped: s.WasManuallyStopped,
+        ManuallyStopped: s.WasManuallyStopped,
         WasOrphaned: s.WasOrphaned,
         DurationMs: ComputeDurationMs(s),
         GitBranch: s.GitBranch,
@@ -754,7 +754,7 @@ public sealed class CliBridge : ICliBridge
         IProcessSession session;
         try
         {
-            session = await _projects.RunAsync(launchProject, LaunchSource.Cli, container: null, ct).ConfigureAwait(false);
+            session = await _projects.RunAsync(launchProject, LaunchSource.Cli, plan: null, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -765,8 +765,8 @@ public sealed class CliBridge : ICliBridge
         await writer.WriteAsync(new CliSessionStartedEvent(
             SessionId: session.Id.ToString(),
             ProjectId: launchProject.Id.ToString(),
-            Name: launchProject.Name,
-            NewlyRegistered: false), ct).ConfigureAwait(false);
+            ProjectName: launchProject.Name,
+            WasAutoRegistered: false), ct).ConfigureAwait(false);
 
         using var logSubscription = session.SubscribeLogs(entry =>
         {
@@ -894,7 +894,7 @@ public sealed class CliBridge : ICliBridge
             return;
         }
 
-        // Register a synthetic LaunchRequest with the CliShell source and Tty=true so the
+        // Register a synthetic LaunchRequest with the CliShell source so the
         // session is recognisable as an interactive shell by the exclusivity checks in
         // `dallazo start` / `dallazo exec` during the shell's lifetime.
         var launchRequest = new LaunchRequest(
@@ -903,8 +903,8 @@ public sealed class CliBridge : ICliBridge
             WorkingDirectory: project.Directory,
             EnvironmentOverrides: null,
             Throttling: null,
-            AutoRestartOnFailure: false,
-            Tty: true,
+            AppContainerRequired: false,
+            AllowInternet: true,
             Source: LaunchSource.CliShell,
             null);
 
@@ -922,8 +922,8 @@ public sealed class CliBridge : ICliBridge
                 await writer.WriteAsync(new CliShellStartedEvent(
                     SessionId: adapter.Id.ToString(),
                     ProjectId: project.Id.ToString(),
-                    Name: project.Name,
-                    Executable: shellInfo.Executable), ct).ConfigureAwait(false);
+                    ProjectName: project.Name,
+                    ShellExecutable: shellInfo.Executable), ct).ConfigureAwait(false);
 
                 // Run three concurrent loops:
                 //   1) pty Output → CliShellOutputEvent frames (pty → client)
@@ -1360,7 +1360,7 @@ public sealed class CliBridge : ICliBridge
             ProjectId: project.Id.ToString(),
             ProjectName: project.Name,
             SessionId: session.Id.ToString(),
-            Result: overall,
+            Verdict: overall,
             Checks: checks.ToArray()), ct).ConfigureAwait(false);
     }
 
@@ -1372,7 +1372,7 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "exit_code", Status: "inconclusive",
-                Message: "Session is still running; exit code not yet available.");
+                Detail: "Session is still running; exit code not yet available.");
         }
         // A session that has exited but has a null exit code is not treated as 0. It falls through
         // to fail, and the message reports "(unknown)".
@@ -1380,13 +1380,13 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "exit_code", Status: "pass",
-                Message: "Session exited cleanly (code 0).",
-                ActualValue: 0);
+                Detail: "Session exited cleanly (code 0).",
+                Observed: 0);
         }
         return new CliVerifyCheckResult(
             Name: "exit_code", Status: "fail",
-            Message: $"Session exited with code {session.ExitCode?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "(unknown)"}.",
-            ActualValue: session.ExitCode, ThresholdValue: 0);
+            Detail: $"Session exited with code {session.ExitCode?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "(unknown)"}.",
+            Observed: session.ExitCode, Limit: 0);
     }
 
     private async Task<CliVerifyCheckResult> RunNoAnomaliesCheckAsync(PersistedSession session, CancellationToken ct)
@@ -1401,7 +1401,7 @@ public sealed class CliBridge : ICliBridge
             _logger.LogWarning(ex, "Anomaly store read failed for verify({SessionId})", session.Id);
             return new CliVerifyCheckResult(
                 Name: "no_anomalies", Status: "inconclusive",
-                Message: $"Failed to read anomalies: {ex.Message}");
+                Detail: $"Failed to read anomalies: {ex.Message}");
         }
 
         var elevated = 0;
@@ -1416,13 +1416,13 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "no_anomalies", Status: "pass",
-                Message: "No Warning or Critical anomalies detected.",
-                ActualValue: 0, ThresholdValue: 0);
+                Detail: "No Warning or Critical anomalies detected.",
+                Observed: 0, Limit: 0);
         }
         return new CliVerifyCheckResult(
             Name: "no_anomalies", Status: "fail",
-            Message: $"Session had {elevated} Warning+ anomal{(elevated == 1 ? "y" : "ies")}.",
-            ActualValue: elevated, ThresholdValue: 0);
+            Detail: $"Session had {elevated} Warning+ anomal{(elevated == 1 ? "y" : "ies")}.",
+            Observed: elevated, Limit: 0);
     }
 
     private async Task<CliVerifyCheckResult> RunRegressionCheckAsync(Guid projectId, PersistedSession session, CancellationToken ct)
@@ -1438,7 +1438,7 @@ public sealed class CliBridge : ICliBridge
             {
                 return new CliVerifyCheckResult(
                     Name: "regression", Status: "inconclusive",
-                    Message: $"Regression check only applies to the latest session for the project; " +
+                    Detail: $"Regression check only applies to the latest session for the project; " +
                              $"target is an older session ({session.Id:N}).");
             }
         }
@@ -1447,7 +1447,7 @@ public sealed class CliBridge : ICliBridge
             _logger.LogWarning(ex, "Latest-session lookup failed for regression check ({ProjectId})", projectId);
             return new CliVerifyCheckResult(
                 Name: "regression", Status: "inconclusive",
-                Message: $"Latest-session lookup failed: {ex.Message}");
+                Detail: $"Latest-session lookup failed: {ex.Message}");
         }
 
         ProjectBaselineSummary? summary;
@@ -1462,7 +1462,7 @@ public sealed class CliBridge : ICliBridge
             _logger.LogWarning(ex, "Baseline service failed for verify({ProjectId})", projectId);
             return new CliVerifyCheckResult(
                 Name: "regression", Status: "inconclusive",
-                Message: $"Baseline service failed: {ex.Message}");
+                Detail: $"Baseline service failed: {ex.Message}");
         }
 
         // A null summary and a summary without Health both map to inconclusive, never to pass.
@@ -1470,7 +1470,7 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "regression", Status: "inconclusive",
-                Message: "Not enough history to score regression (need at least 2 sessions with aggregates).");
+                Detail: "Not enough history to score regression (need at least 2 sessions with aggregates).");
         }
 
         var status = summary.Health.Status;
@@ -1479,19 +1479,19 @@ public sealed class CliBridge : ICliBridge
             case ProjectHealthStatus.Regression:
                 return new CliVerifyCheckResult(
                     Name: "regression", Status: "fail",
-                    Message: $"Project health is REGRESSION ({summary.Health.Confidence} confidence).",
-                    ActualValue: (int)status);
+                    Detail: $"Project health is REGRESSION ({summary.Health.Confidence} confidence).",
+                    Observed: (int)status);
             case ProjectHealthStatus.Unavailable:
                 return new CliVerifyCheckResult(
                     Name: "regression", Status: "inconclusive",
-                    Message: "Target session has no usable aggregate data for comparison.");
+                    Detail: "Target session has no usable aggregate data for comparison.");
             // Every health status other than Regression and Unavailable counts as pass. That
             // includes any status added to the enum later.
             default:
                 return new CliVerifyCheckResult(
                     Name: "regression", Status: "pass",
-                    Message: $"Project health is {status} ({summary.Health.Confidence} confidence).",
-                    ActualValue: (int)status);
+                    Detail: $"Project health is {status} ({summary.Health.Confidence} confidence).",
+                    Observed: (int)status);
         }
     }
 
@@ -1502,8 +1502,8 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "max_memory_bytes", Status: "inconclusive",
-                Message: "Session has no memory aggregate (no samples were captured).",
-                ThresholdValue: limit);
+                Detail: "Session has no memory aggregate (no samples were captured).",
+                Limit: limit);
         }
 
         // The limit is inclusive: a peak exactly equal to the limit passes. The same holds for the
@@ -1512,13 +1512,13 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "max_memory_bytes", Status: "pass",
-                Message: $"Peak memory {actual:N0} B within limit {limit:N0} B.",
-                ActualValue: actual.Value, ThresholdValue: limit);
+                Detail: $"Peak memory {actual:N0} B within limit {limit:N0} B.",
+                Observed: actual.Value, Limit: limit);
         }
         return new CliVerifyCheckResult(
             Name: "max_memory_bytes", Status: "fail",
-            Message: $"Peak memory {actual:N0} B exceeds limit {limit:N0} B.",
-            ActualValue: actual.Value, ThresholdValue: limit);
+            Detail: $"Peak memory {actual:N0} B exceeds limit {limit:N0} B.",
+            Observed: actual.Value, Limit: limit);
     }
 
     private static CliVerifyCheckResult RunMaxCpuCheck(PersistedSession session, double limitPercent)
@@ -1528,21 +1528,21 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "max_cpu_percent", Status: "inconclusive",
-                Message: "Session has no CPU aggregate (no samples were captured).",
-                ThresholdValue: limitPercent);
+                Detail: "Session has no CPU aggregate (no samples were captured).",
+                Limit: limitPercent);
         }
 
         if (actual <= limitPercent)
         {
             return new CliVerifyCheckResult(
                 Name: "max_cpu_percent", Status: "pass",
-                Message: $"Peak CPU {actual:F1} % within limit {limitPercent:F1} %.",
-                ActualValue: actual.Value, ThresholdValue: limitPercent);
+                Detail: $"Peak CPU {actual:F1} % within limit {limitPercent:F1} %.",
+                Observed: actual.Value, Limit: limitPercent);
         }
         return new CliVerifyCheckResult(
             Name: "max_cpu_percent", Status: "fail",
-            Message: $"Peak CPU {actual:F1} % exceeds limit {limitPercent:F1} %.",
-            ActualValue: actual.Value, ThresholdValue: limitPercent);
+            Detail: $"Peak CPU {actual:F1} % exceeds limit {limitPercent:F1} %.",
+            Observed: actual.Value, Limit: limitPercent);
     }
 
     private static CliVerifyCheckResult RunMaxDurationCheck(PersistedSession session, long limitMs)
@@ -1551,8 +1551,8 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "max_duration_ms", Status: "inconclusive",
-                Message: "Session is still running; duration not yet final.",
-                ThresholdValue: limitMs);
+                Detail: "Session is still running; duration not yet final.",
+                Limit: limitMs);
         }
 
         // The cast truncates toward zero, so 1999.9 ms is compared as 1999.
@@ -1561,13 +1561,13 @@ public sealed class CliBridge : ICliBridge
         {
             return new CliVerifyCheckResult(
                 Name: "max_duration_ms", Status: "pass",
-                Message: $"Duration {actual:N0} ms within limit {limitMs:N0} ms.",
-                ActualValue: actual, ThresholdValue: limitMs);
+                Detail: $"Duration {actual:N0} ms within limit {limitMs:N0} ms.",
+                Observed: actual, Limit: limitMs);
         }
         return new CliVerifyCheckResult(
             Name: "max_duration_ms", Status: "fail",
-            Message: $"Duration {actual:N0} ms exceeds limit {limitMs:N0} ms.",
-            ActualValue: actual, ThresholdValue: limitMs);
+            Detail: $"Duration {actual:N0} ms exceeds limit {limitMs:N0} ms.",
+            Observed: actual, Limit: limitMs);
     }
 
     /// <summary>

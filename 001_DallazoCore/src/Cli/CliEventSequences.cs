@@ -11,7 +11,7 @@ public sealed record CliHistorySessionEvent : CliEvent
     /// let a "with" expression change single fields on a copy.
     /// </summary>
     public CliHistorySessionEvent(string SessionId, string ProjectId, DateTimeOffset StartedAt, DateTimeOffset? ExitedAt, int? ExitCode, string Outcome,
-        bool ManuallyStopped, bool WasOrphaned, long? DurationMs, string? GitBranch, CliSessionAggregates Aggregates)
+        bool ManuallyStopped, bool WasOrphaned, long? DurationMs, string? GitBranch, CliSessionAggregates? Aggregates)
     {
         this.SessionId = SessionId;
         this.ProjectId = ProjectId;
@@ -36,7 +36,7 @@ public sealed record CliHistorySessionEvent : CliEvent
     public bool WasOrphaned { get; init; }
     public long? DurationMs { get; init; }
     public string? GitBranch { get; init; }
-    public CliSessionAggregates Aggregates { get; init; }
+    public CliSessionAggregates? Aggregates { get; init; }
 
     /// <summary>
     /// Out parameters follow the constructor's order, so positional patterns line up with
@@ -44,7 +44,7 @@ public sealed record CliHistorySessionEvent : CliEvent
     /// SessionId and ProjectId.
     /// </summary>
     public void Deconstruct(out string SessionId, out string ProjectId, out DateTimeOffset StartedAt, out DateTimeOffset? ExitedAt, out int? ExitCode,
-        out string Outcome, out bool ManuallyStopped, out bool WasOrphaned, out long? DurationMs, out string? GitBranch, out CliSessionAggregates Aggregates)
+        out string Outcome, out bool ManuallyStopped, out bool WasOrphaned, out long? DurationMs, out string? GitBranch, out CliSessionAggregates? Aggregates)
     {
         SessionId = this.SessionId;
         ProjectId = this.ProjectId;

@@ -20,7 +20,7 @@ public sealed record CliCurrentSessionInfo(
     string SessionId,
     DateTimeOffset StartedAt,
     long DurationMs,
-    string GitBranch,
+    string? GitBranch,
     CliResourceSample? LatestSample);
 
 /// <summary>
@@ -35,8 +35,8 @@ public sealed record CliLastSessionInfo(
     bool ManuallyStopped,
     bool WasOrphaned,
     long? DurationMs,
-    string GitBranch,
-    CliSessionAggregates Aggregates);
+    string? GitBranch,
+    CliSessionAggregates? Aggregates);
 
 /// <summary>
 /// One periodic resource-usage sample for a session.
@@ -49,3 +49,35 @@ public sealed record CliResourceSample(
     long DiskWriteBps,
     long NetSentBps,
     long NetReceivedBps);
+
+
+/// <summary>
+/// A session's summary figures; null where no sample carried the figure.
+/// </summary>
+public sealed record CliSessionAggregates(
+    int SampleCount,
+    double? AvgCpuPercent,
+    double? PeakCpuPercent,
+    double? P95CpuPercent,
+    long? AvgMemoryBytes,
+    long? PeakMemoryBytes,
+    long? PeakDiskReadBps,
+    long? PeakDiskWriteBps,
+    long? TotalDiskReadBytes,
+    long? TotalDiskWriteBytes,
+    long? PeakNetSentBps,
+    long? PeakNetReceivedBps,
+    long? TotalNetSentBytes,
+    long? TotalNetReceivedBytes);
+
+/// <summary>
+/// One check of <c>dallazo verify</c>: its name (<c>exit_code</c>, <c>max_cpu_percent</c>, ...), its
+/// status (<c>pass</c> / <c>fail</c> / <c>inconclusive</c>), a readable detail, and the limit and
+/// observed value when the check has them.
+/// </summary>
+public sealed record CliVerifyCheckResult(
+    string Name,
+    string Status,
+    string Detail,
+    double? Limit = null,
+    double? Observed = null);

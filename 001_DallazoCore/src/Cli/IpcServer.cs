@@ -54,12 +54,18 @@ public sealed class IpcServer : IAsyncDisposable
 
     private async Task RunListenerAsync(CancellationToken ct)
     {
+        // On Unix all instances share one listening socket, which closes when the last waiting
+        // instance accepts; the spare instance keeps it listening across each hand-off, so a client
+        // that connects meanwhile is queued rather than reset.
+        NamedPipeServerStream? spare = null;
         while (!ct.IsCancellationRequested)
         {
             NamedPipeServerStream? pipe = null;
             try
             {
-                pipe = CreateServerPipe();
+                pipe = spare ?? CreateServerPipe();
+                spare = null;
+                spare = CreateServerPipe();
                 await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
 
                 // Fire-and-forget per connection so a slow client can't stall the listener.
@@ -91,6 +97,7 @@ public sealed class IpcServer : IAsyncDisposable
                 pipe = null;
             }
         }
+        spare?.Dispose();
     }
 
     /// <summary>

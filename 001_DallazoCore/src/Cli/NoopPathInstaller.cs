@@ -13,7 +13,7 @@ internal sealed class NoopPathInstaller : IPathInstaller
 {
     /// <summary>
     /// Installed means the binary resolves on PATH, whatever the location; the expected path only
-    /// feeds NativeBinaryExists.
+    /// feeds BinaryAvailable.
     /// </summary>
     public PathInstallStatus GetStatus()
     {
@@ -22,8 +22,8 @@ internal sealed class NoopPathInstaller : IPathInstaller
         return new PathInstallStatus(
             IsInstalled: resolved is not null,
             ResolvedPath: resolved,
-            ExpectedPath: expectedPath,
-            NativeBinaryExists: File.Exists(expectedPath));
+            ExpectedBinaryPath: expectedPath,
+            BinaryAvailable: File.Exists(expectedPath));
     }
 
     /// <summary>
@@ -34,11 +34,11 @@ internal sealed class NoopPathInstaller : IPathInstaller
         Task.FromResult(new PathInstallResult(
             Success: false,
             Message: "PATH installation is not supported on this platform yet.",
-            Detail: null));
+            RequiresUserAction: null));
 
     public Task<PathInstallResult> UninstallAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult(new PathInstallResult(
             Success: false,
             Message: "PATH uninstallation is not supported on this platform yet.",
-            Detail: null));
+            RequiresUserAction: null));
 }

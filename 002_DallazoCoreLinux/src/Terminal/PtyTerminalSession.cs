@@ -22,8 +22,9 @@ internal sealed class PtyTerminalSession : ITerminalSession, IAsyncDisposable {
         _pid = pid;
         _rawMasterFd = rawMasterFd;
         // The stream reads and writes the PTY master, so the child's output appears on Output and
-        // writes become its input.
-        _stream = new FileStream(masterHandle, FileAccess.ReadWrite, bufferSize: 4096, isAsync: false);
+        // writes become its input. Unbuffered: a buffered write would queue behind the pending
+        // read, so keys would reach the shell only when output arrived.
+        _stream = new FileStream(masterHandle, FileAccess.ReadWrite, bufferSize: 0, isAsync: false);
     }
 
     public Stream Output {

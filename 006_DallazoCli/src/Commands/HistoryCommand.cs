@@ -31,7 +31,7 @@ internal static class HistoryCommand
 
         // Await using disposes the enumerator even when an error event returns early from inside
         // the loop.
-        await using (var enumerator = IpcClient.StreamAsync(request, cancellationToken: ct).GetAsyncEnumerator())
+        await using (var enumerator = IpcClient.StreamAsync(request, ct: ct).GetAsyncEnumerator())
         {
             // In JSON mode each session is written as it arrives. The table is buffered in rows so
             // column output waits for the whole stream.
@@ -166,7 +166,7 @@ internal static class HistoryCommand
             StartedAt: row.StartedAt,
             ExitedAt: row.ExitedAt,
             ExitCode: row.ExitCode,
-            Status: row.Outcome,
+            Outcome: row.Outcome,
             ManuallyStopped: row.ManuallyStopped,
             WasOrphaned: row.WasOrphaned,
             DurationMs: row.DurationMs,

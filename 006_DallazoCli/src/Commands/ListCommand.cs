@@ -24,7 +24,7 @@ internal static class ListCommand
 
         var request = new CliListRequest();
         // Await using disposes the stream even when an error event returns early.
-        await using (var enumerator = IpcClient.StreamAsync(request, cancellationToken: ct).GetAsyncEnumerator())
+        await using (var enumerator = IpcClient.StreamAsync(request, ct: ct).GetAsyncEnumerator())
         {
             while (await enumerator.MoveNextAsync())
             {

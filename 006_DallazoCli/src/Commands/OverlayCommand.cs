@@ -42,7 +42,7 @@ internal static class OverlayCommand
             return CliExit.Error;
         }
 
-        await foreach (var ev in IpcClient.StreamAsync(new CliOverlayRequest(action), cancellationToken: ct)
+        await foreach (var ev in IpcClient.StreamAsync(new CliOverlayRequest(action), ct: ct)
             .ConfigureAwait(false))
         {
             switch (ev)

@@ -38,7 +38,7 @@ internal static class PingCommand
         }
 
         // Events other than ack and error are ignored; a stream with no events still returns Ok.
-        await foreach (var ev in IpcClient.StreamAsync(new CliPingRequest(), cancellationToken: ct)
+        await foreach (var ev in IpcClient.StreamAsync(new CliPingRequest(), ct: ct)
             .ConfigureAwait(false))
         {
             if (ev is CliAckEvent ack)

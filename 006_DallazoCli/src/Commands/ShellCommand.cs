@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Dallazo.Core.Cli;
+using Microsoft.Win32.SafeHandles;
 
 namespace Dallazo.Cli.Commands;
 
@@ -187,7 +188,11 @@ internal static class ShellCommand
   {
     try
     {
-      using var stdin = Console.OpenStandardInput();
+      // On Unix fd 0 is read directly: Console's stdin stream goes through .NET's line reader,
+      // which holds keys back until Enter and echoes them.
+      using var stdin = OperatingSystem.IsWindows()
+        ? Console.OpenStandardInput()
+        : new FileStream(new SafeFileHandle(0, ownsHandle: false), FileAccess.Read, bufferSize: 0);
       var buffer = new byte[1024];
       while (!ct.IsCancellationRequested)
       {
@@ -363,6 +368,9 @@ internal static class ShellCommand
     private readonly Stream _stream;
     private readonly byte[] _readBuffer = new byte[4096];
     private readonly MemoryStream _line = new();
+    // Kept between calls: one read can hold several events, returned one per call.
+    private int _offset;
+    private int _read;
 
     public ServerEventReader(Stream stream)
     {
@@ -373,39 +381,42 @@ internal static class ShellCommand
     {
       while (true)
       {
-        int read;
-        try
+        if (_offset >= _read)
         {
-          read = await _stream.ReadAsync(_readBuffer.AsMemory(), ct).ConfigureAwait(false);
-        }
-        catch (IOException)
-        {
-          return null;
+          try
+          {
+            _read = await _stream.ReadAsync(_readBuffer.AsMemory(), ct).ConfigureAwait(false);
+          }
+          catch (IOException)
+          {
+            return null;
+          }
+          _offset = 0;
+
+          if (_read <= 0)
+            return null;
         }
 
-        if (read <= 0)
-          return null;
-
-        int offset = 0;
-        while (offset < read)
+        while (_offset < _read)
         {
           // Lines are split on '\n' only. A line may span several reads and accumulates in _line
           // until its newline arrives.
-          int nl = Array.IndexOf(_readBuffer, (byte)'\n', offset, read - offset);
+          int nl = Array.IndexOf(_readBuffer, (byte)'\n', _offset, _read - _offset);
           if (nl < 0)
           {
-            _line.Write(_readBuffer, offset, read - offset);
+            _line.Write(_readBuffer, _offset, _read - _offset);
+            _offset = _read;
             break;
           }
 
-          _line.Write(_readBuffer, offset, nl - offset);
+          _line.Write(_readBuffer, _offset, nl - _offset);
           // Bytes are decoded only once the line is complete, so a multi-byte UTF-8 character
           // split across reads still decodes correctly.
           var text = Encoding.UTF8.GetString(_line.ToArray());
           // Reset before parsing, so a malformed line is discarded rather than prepended to the
           // next one.
           _line.SetLength(0);
-          offset = nl + 1;
+          _offset = nl + 1;
 
           try
           {

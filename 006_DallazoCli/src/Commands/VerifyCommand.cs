@@ -41,7 +41,7 @@ internal static partial class VerifyCommand
         // Starts at 2 so a stream that ends without any verdict counts as Inconclusive. If several
         // verdicts arrive, each is printed and the last one decides the exit code.
         var exitCode = 2;
-        await foreach (var ev in IpcClient.StreamAsync(request, cancellation: ct))
+        await foreach (var ev in IpcClient.StreamAsync(request, ct: ct))
         {
             if (ev is CliVerifyEvent verdict)
             {

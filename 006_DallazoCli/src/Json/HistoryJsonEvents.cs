@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dallazo.Cli;
-using Dallazo.Domain.Models;
 
 namespace Dallazo.Cli.Json;
 

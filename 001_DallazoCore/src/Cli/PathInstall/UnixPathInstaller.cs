@@ -34,8 +34,8 @@ public sealed class UnixPathInstaller : IPathInstaller
         return new PathInstallStatus(
             IsInstalled: resolved is not null,
             ResolvedPath: resolved,
-            ExpectedPath: expectedPath,
-            NativeBinaryExists: File.Exists(expectedPath));
+            ExpectedBinaryPath: expectedPath,
+            BinaryAvailable: File.Exists(expectedPath));
     }
 
     public Task<PathInstallResult> InstallAsync(CancellationToken cancellationToken = default)
@@ -46,7 +46,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: false,
                 Message: $"CLI binary not found at {sourcePath}. Build the Dallazo.Cli project first.",
-                Detail: null));
+                RequiresUserAction: null));
         }
 
         try
@@ -71,7 +71,7 @@ public sealed class UnixPathInstaller : IPathInstaller
                     return Task.FromResult(new PathInstallResult(
                         Success: false,
                         Message: $"Could not replace existing file at {SymlinkPath}: {ex.Message}",
-                        Detail: null));
+                        RequiresUserAction: null));
                 }
             }
 
@@ -80,7 +80,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             File.CreateSymbolicLink(SymlinkPath, sourcePath);
 
             string? advisory = null;
-            // Install still succeeds when the directory is off PATH; the advisory in Detail is the
+            // Install still succeeds when the directory is off PATH; the advisory in RequiresUserAction is the
             // only signal to the user.
             if (!IsLocalBinOnPath())
             {
@@ -91,7 +91,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: true,
                 Message: $"Linked {SymlinkPath} -> {sourcePath}",
-                Detail: advisory));
+                RequiresUserAction: advisory));
         }
         catch (UnauthorizedAccessException uaex)
         {
@@ -99,7 +99,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: false,
                 Message: $"Permission denied writing to {LocalBinDir}.",
-                Detail: null));
+                RequiresUserAction: null));
         }
         catch (IOException ioex)
         {
@@ -107,7 +107,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: false,
                 Message: $"Symlink creation failed: {ioex.Message}",
-                Detail: null));
+                RequiresUserAction: null));
         }
         catch (Exception ex)
         {
@@ -115,7 +115,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: false,
                 Message: $"PATH install failed: {ex.Message}",
-                Detail: null));
+                RequiresUserAction: null));
         }
     }
 
@@ -131,7 +131,7 @@ public sealed class UnixPathInstaller : IPathInstaller
                 return Task.FromResult(new PathInstallResult(
                     Success: true,
                     Message: "Dallazo CLI symlink was not present.",
-                    Detail: null));
+                    RequiresUserAction: null));
             }
 
             // Never delete a real file that happens to share the name —
@@ -141,7 +141,7 @@ public sealed class UnixPathInstaller : IPathInstaller
                 return Task.FromResult(new PathInstallResult(
                     Success: false,
                     Message: $"{SymlinkPath} exists but is not a symlink — refusing to remove.",
-                    Detail: null));
+                    RequiresUserAction: null));
             }
 
             // Deleting the link removes only the link itself; the binary it points at stays in
@@ -150,7 +150,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: true,
                 Message: $"Removed {SymlinkPath}.",
-                Detail: null));
+                RequiresUserAction: null));
         }
         catch (Exception ex)
         {
@@ -158,7 +158,7 @@ public sealed class UnixPathInstaller : IPathInstaller
             return Task.FromResult(new PathInstallResult(
                 Success: false,
                 Message: $"PATH uninstall failed: {ex.Message}",
-                Detail: null));
+                RequiresUserAction: null));
         }
     }
 
