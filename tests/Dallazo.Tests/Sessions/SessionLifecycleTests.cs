@@ -131,6 +131,7 @@ public sealed class SessionLifecycleTests : IAsyncDisposable
     public void ContainerResolvesEveryRegisteredService()
     {
         var services = new ServiceCollection().AddLogging().AddDallazoCore().AddDallazoLinux();
+        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "resolve.db")));
         using var provider = services.BuildServiceProvider();
         foreach (var descriptor in services.Where(d => !d.ServiceType.IsGenericTypeDefinition))
         {
