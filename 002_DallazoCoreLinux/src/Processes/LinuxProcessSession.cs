@@ -57,7 +57,13 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
             finally
             {
                 // Runs in finally so readers of ReadLogsAsync and exit waiters are released even
-                // when reading the exit code failed.
+                // when reading the exit code failed. Exited can fire before the last redirected
+                // lines arrive, so those are drained first (at most 2 s, in case a grandchild
+                // keeps the pipes open).
+                using (var drain = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                {
+                    try { _process.WaitForExitAsync(drain.Token).Wait(); } catch { }
+                }
                 _logs.Complete();
                 _exited.TrySetResult();
             }
@@ -68,12 +74,12 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
             // A null Data marks the end of the redirected stream and is not forwarded as a log
             // line.
             if (e.Data is null) return;
-            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StandardOutput, e.Data));
+            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdOut, e.Data));
         };
         _process.ErrorDataReceived += (_, e) =>
         {
             if (e.Data is null) return;
-            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StandardError, e.Data));
+            _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdErr, e.Data));
         };
 
         try
