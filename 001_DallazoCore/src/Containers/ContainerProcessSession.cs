@@ -113,6 +113,13 @@ public sealed class ContainerProcessSession : IProcessSession
             {
                 _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdOut, line));
             }
+
+            // A followed log ends when the container stops. Its "die" event can be missed when the
+            // container stopped before the event stream connected, so the state is read here too.
+            if (await _docker.InspectContainerAsync(ContainerId, ct).ConfigureAwait(false) is { State: { Running: false } state })
+            {
+                MarkExited(state.ExitCode);
+            }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

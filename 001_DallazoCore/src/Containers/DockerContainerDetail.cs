@@ -9,4 +9,4 @@ public sealed record DockerContainerDetail(string Id, string? Name, DockerContai
 /// <summary>
 /// <paramref name="Pid"/> is the host pid of the container's main process (0 when not running).
 /// </summary>
-public sealed record DockerContainerState(bool Running, int Pid);
+public sealed record DockerContainerState(bool Running, int Pid, int ExitCode = 0);

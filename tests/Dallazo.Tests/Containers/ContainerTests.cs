@@ -26,7 +26,7 @@ public sealed class ContainerTests
         Assert.Equal("web", running[0].Labels!["com.docker.compose.service"]);
         Assert.Equal(2, all.Count);
         Assert.Equal(DockerStandIn.WebId, web!.Id);
-        Assert.Equal(new DockerContainerState(true, 4242), web.State);
+        Assert.Equal((true, 4242), (web.State!.Running, web.State.Pid));
         Assert.Null(await docker.Client.InspectContainerAsync("missing"));
     }
 
