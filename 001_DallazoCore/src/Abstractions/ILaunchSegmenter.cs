@@ -9,7 +9,7 @@ public interface ILaunchSegmenter
 {
     bool LaunchPhaseEnded { get; }
 
-    LaunchAnalysis Result { get; }
+    LaunchAnalysis? Result { get; }
 
     void Observe(ResourceSnapshot snapshot);
 

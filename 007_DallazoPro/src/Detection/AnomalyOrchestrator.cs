@@ -108,7 +108,7 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
         if (_memory.Observe(snapshot.WorkingSetBytes, isLaunchPhase))
         {
             (anomalies ??= new List<Anomaly>(1)).Add(
-                BuildSpikeAnomaly(_memory, AnomalyMetric.Memory, snapshot.Timestamp,
+                BuildSpikeAnomaly(_memory, AnomalyMetric.MemoryAvg, snapshot.Timestamp,
                     FormatBytesComparison(_memory.LastFireValue, _memory.LastFireBaseline)));
         }
         if (_diskRead.Observe(snapshot.DiskReadBytesPerSec, isLaunchPhase))
@@ -140,7 +140,7 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
         if (snapshot.GpuSupported && _gpu.Observe(snapshot.GpuPercent, isLaunchPhase))
         {
             (anomalies ??= new List<Anomaly>(1)).Add(
-                BuildSpikeAnomaly(_gpu, AnomalyMetric.Gpu, snapshot.Timestamp,
+                BuildSpikeAnomaly(_gpu, AnomalyMetric.GpuPercent, snapshot.Timestamp,
                     FormatPercentComparison(_gpu.LastFireValue, _gpu.LastFireBaseline)));
         }
 
@@ -188,13 +188,13 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
             ProjectId: _projectId,
             Kind: AnomalyKind.Spike,
             Metric: metric,
-            DetectedAt: capturedAt,
+            CapturedAt: capturedAt,
             Severity: severity,
             Score: detector.LastFireScore,
-            Value: detector.LastFireValue,
-            Baseline: detector.LastFireBaseline,
+            ObservedValue: detector.LastFireValue,
+            BaselineValue: detector.LastFireBaseline,
             ComparisonText: comparisonText,
-            DetailsJson: JsonSerializer.Serialize(details));
+            PayloadJson: JsonSerializer.Serialize(details));
     }
 
     private Anomaly BuildDriftAnomaly(DateTimeOffset capturedAt)
@@ -216,14 +216,14 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
             SessionId: _sessionId,
             ProjectId: _projectId,
             Kind: AnomalyKind.Drift,
-            Metric: AnomalyMetric.MemoryDrift,
-            DetectedAt: capturedAt,
+            Metric: AnomalyMetric.MemoryAvg,
+            CapturedAt: capturedAt,
             Severity: AnomalySeverity.Warning,
             Score: _memoryDrift.LastFireScore,
-            Value: _memoryDrift.LastFireValue,
-            Baseline: _memoryDrift.Target,
+            ObservedValue: _memoryDrift.LastFireValue,
+            BaselineValue: _memoryDrift.Target,
             ComparisonText: FormatBytesComparison(_memoryDrift.LastFireValue, _memoryDrift.Target),
-            DetailsJson: JsonSerializer.Serialize(details));
+            PayloadJson: JsonSerializer.Serialize(details));
     }
 
     private static string FormatPercentComparison(double value, double baseline)

@@ -88,7 +88,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
                 {
                     var byCpu = CpuStable();
                     // Settle is credited to CPU when CPU is stable, even if memory also plateaued.
-                    EndLaunch(byCpu ? LaunchDetectionMethod.Settle : LaunchDetectionMethod.MemoryPlateau, elapsedMs);
+                    EndLaunch(byCpu ? LaunchDetectionMethod.CpuStable : LaunchDetectionMethod.MemoryPlateau, elapsedMs);
                     return;
                 }
             }
@@ -96,7 +96,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
 
             // The hard cap applies only when settle did not end the launch on this sample.
             if (elapsedMs >= HardCapSeconds * 1000)
-                EndLaunch(LaunchDetectionMethod.HardCapFallback, elapsedMs);
+                EndLaunch(LaunchDetectionMethod.HardCap, elapsedMs);
         }
     }
 
@@ -109,7 +109,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
             // Only the first marker counts; later lines cannot move the ready time.
             if (_ended || _readyAtMs.HasValue) return;
             if (!LaunchReadyMarkers.IsReadinessMarker(line)) return;
-            SetReady(LaunchDetectionMethod.StackOutputReady, ElapsedMs(timestamp));
+            SetReady(LaunchDetectionMethod.LogMarker, ElapsedMs(timestamp));
         }
     }
 
@@ -118,7 +118,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
         lock (_lock)
         {
             if (_ended) return;
-            EndLaunch(LaunchDetectionMethod.SessionEnded, ElapsedMs(_lastTs));
+            EndLaunch(LaunchDetectionMethod.ProcessExit, ElapsedMs(_lastTs));
         }
     }
 
@@ -163,7 +163,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
         // Observe.
         if (_httpResponded)
         {
-            SetReady(LaunchDetectionMethod.HttpResponder, elapsedMs);
+            SetReady(LaunchDetectionMethod.HttpReady, elapsedMs);
             return;
         }
 
@@ -173,7 +173,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
         // already set.
         if (_portBoundAtMs is { } portBoundTime && elapsedMs - portBoundTime >= PortBindHttpFallbackMs)
         {
-            SetReady(LaunchDetectionMethod.PortListen, portBoundTime);
+            SetReady(LaunchDetectionMethod.PortBind, portBoundTime);
             return;
         }
 
@@ -190,7 +190,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
 
         if (_httpProbe is null)
         {
-            SetReady(LaunchDetectionMethod.PortListen, _portBoundAtMs.Value);
+            SetReady(LaunchDetectionMethod.PortBind, _portBoundAtMs.Value);
             return;
         }
 
