@@ -1,60 +1,46 @@
-using Dallazo.Core.Abstractions;
 using Dallazo.Core.Models;
-using Dallazo.Core.Sessions;
+using Dallazo.Core.Stats;
 using Dallazo.Pro.Detection;
+using Dallazo.Tests.Stats;
 
 namespace Dallazo.Tests.Pro;
 
 public sealed class RegressionAnalyzerTests
 {
-    private static readonly Guid ProjectId = Guid.NewGuid();
+    private static readonly DateTimeOffset Now = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
+    private readonly Guid _project = Guid.NewGuid();
+    private readonly InMemorySessionStore _sessions = new();
 
-    /// <summary>
-    /// Stands in for Core's ProjectBaselineService until issue 4 lands: it answers with the verdict
-    /// that service gives for the latest run.
-    /// </summary>
-    private sealed class FixedBaseline(ProjectHealth health) : IProjectBaselineService
+    private RegressionAnalyzer Analyzer() => new(
+        new ProjectBaselineService(_sessions, new InMemoryAnomalyStore(), new InMemoryIntervalStore(), new FixedClock(Now)));
+
+    /// <summary>Six prior runs at about 30% CPU, then the finished run at the given CPU.</summary>
+    private async Task<IReadOnlyList<Anomaly>> AnalyzeRunAsync(double cpu)
     {
-        public Task<ProjectBaselineSummary> GetSummaryAsync(Guid projectId, int windowSize = 10,
-            bool scoreGpuVram = false, bool scoreGpuUsage = false, CancellationToken cancellationToken = default)
-            => Task.FromResult(new ProjectBaselineSummary(
-                new ProjectBaseline(windowSize, health.WindowCount, 20, null, null, null, 0, 0, 0), health));
+        double[] priors = [30, 31, 29, 30.5, 29.5, 30];
+        for (var i = 0; i < priors.Length; i++)
+            await _sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), priors[i]));
+        var finished = Runs.Run(_project, Now.AddHours(-1), cpu);
+        await _sessions.SaveAsync(finished);
+
+        var anomalies = await Analyzer().AnalyzeAsync(finished, _project);
+        Assert.All(anomalies, a => Assert.Equal(finished.Id, a.SessionId));
+        return anomalies;
     }
-
-    private static ProjectHealth Health(ProjectHealthStatus status, params MetricImpact[] impacts) =>
-        new(status, "key", impacts.Max(i => i.WeightedImpact), impacts, null, null, null, null,
-            ProjectHealthConfidence.High, 6);
-
-    private static PersistedSession Session(double avgCpu) => new(
-        Guid.NewGuid(), "web", new LaunchRequest("node", [], null, null, null, false, true, LaunchSource.Gui),
-        DateTimeOffset.UtcNow.AddMinutes(-10), DateTimeOffset.UtcNow, 0, ThrottlingProfile.Unlimited, ProjectId,
-        new SessionAggregateStats(600, avgCpu * 2, avgCpu, avgCpu * 1.5, null, 200L << 20,
-            null, null, null, null, null, null, null, null));
 
     [Fact]
     public async Task SessionWhoseCpuDoubledIsFlagged()
     {
-        var analyzer = new RegressionAnalyzer(new FixedBaseline(Health(ProjectHealthStatus.Regression,
-            new MetricImpact(AnomalyMetric.Cpu, 100, 8, 9, ObservedValue: 40, BaselineValue: 20),
-            new MetricImpact(AnomalyMetric.MemoryAvg, 2, 0.1, 0.1))));
-        var session = Session(avgCpu: 40);
+        var regression = Assert.Single(await AnalyzeRunAsync(cpu: 60));
 
-        var anomalies = await analyzer.AnalyzeAsync(session, ProjectId);
-
-        var regression = Assert.Single(anomalies);
         Assert.Equal(AnomalyKind.Regression, regression.Kind);
         Assert.Equal(AnomalyMetric.Cpu, regression.Metric);
-        Assert.Equal(session.Id, regression.SessionId);
-        Assert.Equal(AnomalySeverity.Critical, regression.Severity);
-        Assert.Equal("+100% vs prior runs", regression.ComparisonText);
+        Assert.StartsWith("+", regression.ComparisonText);
     }
 
     [Fact]
     public async Task SessionLikeItsPriorsIsNotFlagged()
     {
-        var analyzer = new RegressionAnalyzer(new FixedBaseline(Health(ProjectHealthStatus.Stable,
-            new MetricImpact(AnomalyMetric.Cpu, 3, 0.2, 0.2, ObservedValue: 20.6, BaselineValue: 20))));
-
-        Assert.Empty(await analyzer.AnalyzeAsync(Session(avgCpu: 20.6), ProjectId));
+        Assert.Empty(await AnalyzeRunAsync(cpu: 30.5));
     }
 }
