@@ -126,7 +126,7 @@ public sealed class CliBridge : ICliBridge
 
     private async Task HandleListAsync(CliResponseWriter writer, CancellationToken ct)
     {
-        // IsRunning and ActiveSessionId come from the live session manager, not from the store.
+        // IsRunning and SessionId come from the live session manager, not from the store.
         var projects = await _projects.ListAsync(ct).ConfigureAwait(false);
         var rows = new List<CliProjectInfo>(projects.Count);
         foreach (var p in projects)
@@ -179,7 +179,7 @@ public sealed class CliBridge : ICliBridge
         bool wasAutoRegistered = false;
         Project project;
         // When no project matches the directory, a new one is created and flagged, so the started
-        // event can report NewlyRegistered.
+        // event can report WasAutoRegistered.
         if (existing is not null)
         {
             project = existing;
@@ -525,7 +525,7 @@ public sealed class CliBridge : ICliBridge
 
             // Live sample from the monitoring hub; null means "no sample yet".
             CliResourceSample? sample = null;
-            // Null means no sample yet. Current is then written with LastSample null.
+            // Null means no sample yet. Current is then written with LatestSample null.
             var latest = _monitoringHub.TryGetLatest(activeSession.Id);
             if (latest is not null)
             {
