@@ -64,6 +64,7 @@ public static class CoreServiceCollectionExtensions
         services.AddSingleton<MonitoringHub>();
         services.AddSingleton<IMonitoringHub>(sp => sp.GetRequiredService<MonitoringHub>());
         services.AddSingleton<IAnomalyHub, AnomalyHub>();
+        services.AddSingleton<ILaunchHttpProbe, LaunchHttpProbe>();
         services.AddSingleton<SessionGpuRegistry>();
         services.AddSingleton<SessionGpuInclusionTracker>();
         services.AddSingleton<ProjectManager>();
