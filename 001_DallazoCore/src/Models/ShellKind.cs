@@ -11,4 +11,5 @@ public enum ShellKind
     GitBash,
     PowerShell,
     Wsl,
+    Sh,
 }

@@ -30,9 +30,13 @@ internal static class LibProc
     // proc_pidinfo flavors
     public const int PROC_PIDTBSDINFO   = 3;
     public const int PROC_PIDTASKINFO   = 4;
-    public const int PROC_PIDTASKALLINFO = 5;
+    public const int PROC_PIDTASKALLINFO = 2;
     public const int PROC_PIDLISTFDS    = 1;
+    // proc_pidfdinfo flavor
     public const int PROC_PIDFDSOCKETINFO = 3;
+
+    // proc_fdinfo.proc_fdtype
+    public const uint PROX_FDTYPE_SOCKET = 2;
 
     // Maximum path length for proc_pidpath
     public const int PROC_PIDPATHINFO_MAXSIZE = 4096; // MAXPATHLEN
@@ -41,7 +45,7 @@ internal static class LibProc
     public const int RUSAGE_INFO_V2 = 2;
 
     // --- proc_listpids ---
-    // Returns pid count or -1 on failure
+    // Returns the bytes written (4 per pid), or 0 on failure
     [DllImport(LibProcDylib, SetLastError = false)]
     public static extern int proc_listpids(uint type, uint typeinfo, IntPtr buffer, int buffersize);
 
@@ -49,6 +53,11 @@ internal static class LibProc
     // Returns bytes written or -1 on failure
     [DllImport(LibProcDylib, SetLastError = false)]
     public static extern int proc_pidinfo(int pid, int flavor, ulong arg, IntPtr buffer, int buffersize);
+
+    // --- proc_pidfdinfo ---
+    // Returns bytes written, or 0 on failure
+    [DllImport(LibProcDylib, SetLastError = false)]
+    public static extern int proc_pidfdinfo(int pid, int fd, int flavor, IntPtr buffer, int buffersize);
 
     // --- proc_pidpath ---
     // Returns path length or -1 on failure
@@ -141,5 +150,131 @@ internal static class LibProc
 
         // Same sentinel for failure and for a process whose parent reads as 0.
         return 0;
+    }
+
+    /// <summary>
+    /// Pids from proc_listpids, e.g. (PROC_PPID_ONLY, ppid) for the direct children of a process
+    /// or (PROC_ALL_PIDS, 0) for every process; empty when the call fails.
+    /// </summary>
+    public static IReadOnlyList<int> ListPids(uint type, uint typeinfo)
+    {
+        // A first call with no buffer returns the size needed; a few spare slots cover processes
+        // started between the two calls.
+        int needed = proc_listpids(type, typeinfo, IntPtr.Zero, 0);
+        if (needed <= 0)
+        {
+            return [];
+        }
+
+        int size = needed + 16 * sizeof(int);
+        IntPtr buf = Marshal.AllocHGlobal(size);
+        try
+        {
+            int written = proc_listpids(type, typeinfo, buf, size);
+            var pids = new List<int>(Math.Max(0, written / sizeof(int)));
+            for (int i = 0; i < written / sizeof(int); i++)
+            {
+                int pid = Marshal.ReadInt32(buf, i * sizeof(int));
+                if (pid > 0)
+                {
+                    pids.Add(pid);
+                }
+            }
+            return pids;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buf);
+        }
+    }
+
+    /// <summary>
+    /// Name and thread count from PROC_PIDTBSDINFO (pbi_name at 64, pbi_comm at 48) and
+    /// PROC_PIDTASKINFO (pti_threadnum at 84 of the 96-byte proc_taskinfo); null / 0 when unreadable.
+    /// </summary>
+    public static (string? Name, int Threads) TryGetNameAndThreads(int pid)
+    {
+        string? name = null;
+        int threads = 0;
+        IntPtr buf = Marshal.AllocHGlobal(256);
+        try
+        {
+            if (proc_pidinfo(pid, PROC_PIDTBSDINFO, 0, buf, 256) >= 96)
+            {
+                name = Marshal.PtrToStringUTF8(buf + 64);
+                if (string.IsNullOrEmpty(name))
+                {
+                    name = Marshal.PtrToStringUTF8(buf + 48);
+                }
+            }
+            if (proc_pidinfo(pid, PROC_PIDTASKINFO, 0, buf, 256) >= 96)
+            {
+                threads = Marshal.ReadInt32(buf, 84);
+            }
+        }
+        catch
+        {
+            // Process exited mid-read
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buf);
+        }
+
+        return (string.IsNullOrEmpty(name) ? null : name, threads);
+    }
+
+    /// <summary>Full executable path from proc_pidpath, or null.</summary>
+    public static string? TryGetPath(int pid)
+    {
+        IntPtr buf = Marshal.AllocHGlobal(PROC_PIDPATHINFO_MAXSIZE);
+        try
+        {
+            int len = proc_pidpath(pid, buf, PROC_PIDPATHINFO_MAXSIZE);
+            return len > 0 ? Marshal.PtrToStringUTF8(buf, len) : null;
+        }
+        catch
+        {
+            return null;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buf);
+        }
+    }
+
+    /// <summary>
+    /// Open descriptors of a process as (fd, proc_fdtype) pairs from PROC_PIDLISTFDS, whose
+    /// proc_fdinfo entries are 8 bytes: int32 fd, uint32 type.
+    /// </summary>
+    public static IReadOnlyList<(int Fd, uint Type)> ListFds(int pid)
+    {
+        // With no buffer the call returns the size needed for the current table.
+        int needed = proc_pidinfo(pid, PROC_PIDLISTFDS, 0, IntPtr.Zero, 0);
+        if (needed <= 0)
+        {
+            return [];
+        }
+
+        int size = needed + 16 * 8;
+        IntPtr buf = Marshal.AllocHGlobal(size);
+        try
+        {
+            int written = proc_pidinfo(pid, PROC_PIDLISTFDS, 0, buf, size);
+            var fds = new List<(int, uint)>(Math.Max(0, written / 8));
+            for (int i = 0; i < written / 8; i++)
+            {
+                fds.Add((Marshal.ReadInt32(buf, i * 8), (uint)Marshal.ReadInt32(buf, i * 8 + 4)));
+            }
+            return fds;
+        }
+        catch
+        {
+            return [];
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buf);
+        }
     }
 }

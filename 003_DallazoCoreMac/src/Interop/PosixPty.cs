@@ -23,6 +23,10 @@ internal static class PosixPty
     // termios ioctl: TIOCSWINSZ
     public const ulong TIOCSWINSZ = 2148037735UL; // 0x80087467
 
+    public const int STDIN_FILENO  = 0;
+    public const int STDOUT_FILENO = 1;
+    public const int STDERR_FILENO = 2;
+
     /// <summary>
     /// Sequential layout must match the native winsize order: rows, columns, then pixel width and
     /// height.
@@ -83,21 +87,35 @@ internal static class PosixPty
 
     // --- ioctl (termios window size) ---
 
-    [DllImport(Libc, SetLastError = true)]
-    public static extern int ioctl(int fd, ulong request, ref WinSize ws);
+    /// <summary>
+    /// ioctl is variadic. On Apple silicon a variadic argument is read from the stack, not from a
+    /// register, so there the pointer is passed after six unused register slots (x2..x7), which
+    /// puts it first on the stack; x86-64 reads it from the third register as declared.
+    /// </summary>
+    public static int ioctl(int fd, ulong request, ref WinSize ws)
+        => RuntimeInformation.ProcessArchitecture == Architecture.Arm64
+            ? ioctl_variadic_arm64(fd, request, 0, 0, 0, 0, 0, 0, ref ws)
+            : ioctl_fixed(fd, request, ref ws);
+
+    [DllImport(Libc, EntryPoint = "ioctl", SetLastError = true)]
+    private static extern int ioctl_fixed(int fd, ulong request, ref WinSize ws);
+
+    [DllImport(Libc, EntryPoint = "ioctl", SetLastError = true)]
+    private static extern int ioctl_variadic_arm64(int fd, ulong request, nint x2, nint x3, nint x4, nint x5, nint x6, nint x7, ref WinSize ws);
 
     // --- posix_spawnp ---
 
     /// <summary>
-    /// Spawns a process with PTY slave attached.
+    /// Spawns a process with PTY slave attached. Darwin takes pointers to the file-action and
+    /// attribute handles, so both go by reference like in the calls below.
     /// Returns 0 on success (pid in the out param), an error number otherwise.
     /// </summary>
     [DllImport(Libc, SetLastError = true)]
     public static extern int posix_spawnp(
         out int pid,
         string path,
-        IntPtr file_actions,
-        IntPtr attrp,
+        ref IntPtr file_actions,
+        ref IntPtr attrp,
         IntPtr argv,
         IntPtr envp);
 
@@ -123,6 +141,11 @@ internal static class PosixPty
     [DllImport(Libc, SetLastError = true)]
     public static extern int posix_spawn_file_actions_addopen(
         ref IntPtr file_actions, int fd, string path, int oflag, uint mode);
+
+    /// <summary>macOS 10.15+: the child changes to <paramref name="path"/> before exec.</summary>
+    [DllImport(Libc, SetLastError = true)]
+    public static extern int posix_spawn_file_actions_addchdir_np(
+        ref IntPtr file_actions, string path);
 
     // posix_spawnattr_t
     [DllImport(Libc, SetLastError = true)]

@@ -56,7 +56,7 @@ public sealed class MacProcessSession : IProcessSession
             // Null Data marks end of stream and is not published as a line.
             if (e.Data is not null)
             {
-                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.Stdout, e.Data));
+                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdOut, e.Data));
             }
         };
 
@@ -64,7 +64,7 @@ public sealed class MacProcessSession : IProcessSession
         {
             if (e.Data is not null)
             {
-                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.Stderr, e.Data));
+                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdErr, e.Data));
             }
         };
 

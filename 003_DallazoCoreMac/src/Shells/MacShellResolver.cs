@@ -72,7 +72,7 @@ public sealed class MacShellResolver : IShellResolver
         // through to the candidate search instead of failing at launch.
         if (!string.IsNullOrWhiteSpace(shell) && File.Exists(shell))
         {
-            return MakeLoginShell(ShellKind.System, shell);
+            return MakeLoginShell(ShellKind.Default, shell);
         }
 
         var zsh = FindFirstExisting(ZshCandidates);
@@ -81,14 +81,14 @@ public sealed class MacShellResolver : IShellResolver
             var bash = FindFirstExisting(BashCandidates);
             if (bash is not null)
             {
-                return MakeLoginShell(ShellKind.System, bash);
+                return MakeLoginShell(ShellKind.Default, bash);
             }
 
             // Last resort, with no "-l" flag.
-            return MakePosixShell(ShellKind.System, "/bin/sh");
+            return MakePosixShell(ShellKind.Default, "/bin/sh");
         }
 
-        return MakeLoginShell(ShellKind.System, zsh);
+        return MakeLoginShell(ShellKind.Default, zsh);
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ public sealed class MacShellResolver : IShellResolver
     {
         return kind switch
         {
-            ShellKind.System => ResolveDefault(),
+            ShellKind.Default => ResolveDefault(),
             ShellKind.Sh => ResolveDefault(),
             ShellKind.Cmd => ResolveDefault(),
             ShellKind.PowerShell => Pwsh(),
@@ -108,14 +108,14 @@ public sealed class MacShellResolver : IShellResolver
     }
 
     /// <summary>
-    /// System and Cmd report true because ResolveDefault always returns a shell, ending at /bin/sh.
+    /// Default and Cmd report true because ResolveDefault always returns a shell, ending at /bin/sh.
     /// </summary>
     public bool IsAvailable(ShellKind kind) => kind switch
     {
         ShellKind.PowerShell => FindFirstExisting(PwshCandidates) is not null,
         ShellKind.GitBash => TryFindBash() is not null,
         ShellKind.Sh => File.Exists("/bin/sh"),
-        ShellKind.System => true,
+        ShellKind.Default => true,
         ShellKind.Cmd => true, // system shell fallback
         _ => false,
     };
@@ -132,8 +132,8 @@ public sealed class MacShellResolver : IShellResolver
         return new ShellInfo(
             ShellKind.PowerShell,
             exe,
-            FixedArguments: new[] { "-NoLogo", "-NoProfile" },
-            CommandSwitch: "-Command");
+            DefaultArguments: new[] { "-NoLogo", "-NoProfile" },
+            CommandFlag: "-Command");
     }
 
     private ShellInfo GitBash()
@@ -145,8 +145,8 @@ public sealed class MacShellResolver : IShellResolver
             return new ShellInfo(
                 ShellKind.GitBash,
                 _gitBashOverride,
-                FixedArguments: new[] { "-i", "-l" },
-                CommandSwitch: "-lc");
+                DefaultArguments: new[] { "-i", "-l" },
+                CommandFlag: "-lc");
         }
 
         var bash = TryFindBash()
@@ -157,8 +157,8 @@ public sealed class MacShellResolver : IShellResolver
         return new ShellInfo(
             ShellKind.GitBash,
             bash,
-            FixedArguments: new[] { "-i", "-l" },
-            CommandSwitch: "-lc");
+            DefaultArguments: new[] { "-i", "-l" },
+            CommandFlag: "-lc");
     }
 
     private static ShellInfo MakePosixShell(ShellKind kind, string executable)
