@@ -46,6 +46,12 @@ public sealed class MacProcessSession : IProcessSession
             }
             finally
             {
+                // Exited can fire before the last redirected lines arrive, so those are drained
+                // first (at most 2 s, in case a grandchild keeps the pipes open).
+                using (var drain = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                {
+                    try { _process.WaitForExitAsync(drain.Token).Wait(); } catch { }
+                }
                 _logs.Complete();
                 _exited.TrySetResult();
             }
