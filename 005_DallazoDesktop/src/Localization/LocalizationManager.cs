@@ -49,8 +49,8 @@ public sealed class LocalizationManager
         // Any language other than French gets the English dictionary.
         var resourcePath = language switch
         {
-            AppLanguage.French => new Uri("avares://MidaRia/Strings/Strings.fr.axaml"),
-            _ => new Uri("avares://MidaRia/Strings/Strings.en.axaml")
+            AppLanguage.French => new Uri("avares://DallazoMonitor/Strings/Strings.fr.axaml"),
+            _ => new Uri("avares://DallazoMonitor/Strings/Strings.en.axaml")
         };
 
         ResourceInclude include;
@@ -76,7 +76,7 @@ public sealed class LocalizationManager
 
             var loaded = candidate.Loaded;
             if (loaded is not null
-                && loaded.TryGetResource(MarkerKey, themeVariant: null, out var markerValue)
+                && loaded.TryGetResource(MarkerKey, theme: null, out var markerValue)
                 && markerValue is string mk
                 && mk == MarkerValue)
             {

@@ -88,7 +88,7 @@ public sealed class DialogService : IDialogService
             var confirmed = result == true;
             // The checkbox value counts only when the user confirmed, so cancelling or closing the
             // dialog always reports the option as unchecked.
-            return new ConfirmWithOptionResult(Confirmed: confirmed, OptionChecked: confirmed && vm.IsOptionChecked);
+            return new ConfirmWithOptionResult(Confirmed: confirmed, OptionEnabled: confirmed && vm.IsOptionChecked);
         });
     }
 

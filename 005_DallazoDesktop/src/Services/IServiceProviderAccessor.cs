@@ -5,7 +5,7 @@ namespace Dallazo.Desktop.Services;
 /// <summary>
 /// Holds the application's root <see cref="IServiceProvider"/> for factories resolved from the DI container.
 /// </summary>
-internal interface IServiceProviderAccessor
+public interface IServiceProviderAccessor
 {
     IServiceProvider Services { get; }
 }
@@ -13,7 +13,7 @@ internal interface IServiceProviderAccessor
 /// <summary>
 /// Returns the same provider it was built with; it is never replaced.
 /// </summary>
-internal sealed class ServiceProviderAccessor : IServiceProviderAccessor
+public sealed class ServiceProviderAccessor : IServiceProviderAccessor
 {
     public ServiceProviderAccessor(IServiceProvider services) => Services = services;
 

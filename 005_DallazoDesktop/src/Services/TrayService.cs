@@ -31,12 +31,12 @@ public sealed class TrayService : IDisposable
     /// </summary>
     private static readonly TimeSpan StopAllTimeout = TimeSpan.FromSeconds(8);
 
-    private const string TrayIconAssetUri = "avares://MidaRia/Assets/dallazo.png";
+    private const string TrayIconAssetUri = "avares://DallazoMonitor/Assets/dallazo.png";
 
     /// <summary>
     /// Dedicated tray glyph used for the macOS menu bar.
     /// </summary>
-    private const string TrayIconAssetUriMac = "avares://MidaRia/Assets/dallazo-tray-mac.png";
+    private const string TrayIconAssetUriMac = "avares://DallazoMonitor/Assets/dallazo-tray-mac.png";
 
     private readonly SessionManager _sessions;
     private readonly ILogger<TrayService> _logger;
@@ -167,7 +167,7 @@ public sealed class TrayService : IDisposable
         _trayIcon = new TrayIcon
         {
             Icon = LoadTrayIcon(),
-            ToolTipText = "MidaRia",
+            ToolTipText = "Dallazo",
             Menu = menu,
             IsVisible = true
         };
