@@ -1,0 +1,53 @@
+using Dallazo.Core.Cli;
+using Dallazo.Core.DependencyInjection;
+using Dallazo.Core.Linux.DependencyInjection;
+using Dallazo.Desktop.Localization;
+using Dallazo.Desktop.Services;
+using Dallazo.Desktop.ViewModels;
+using Dallazo.Desktop.ViewModels.Pages;
+// using Dallazo.Pro.DependencyInjection; (waits for issue 9: 007 in the build)
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Dallazo.Desktop.DependencyInjection;
+
+/// <summary>
+/// The desktop's composition root: Core's registrations, then the platform's, then Pro's, then
+/// logging, then the desktop's own services and view models (shared/DESIGN.md, "Start").
+/// </summary>
+public static class DesktopComposition
+{
+    public static ServiceProvider BuildServices()
+    {
+        var services = new ServiceCollection();
+        services.AddDallazoCore();
+        if (OperatingSystem.IsLinux())
+            services.AddDallazoLinux();
+        // AddDallazoMac (issue 18) and AddDallazoWindows (issue 19) join here when they build.
+        // services.AddDallazoPro(); (waits for issue 9: 007 in the build)
+        services.AddLogging(logging => logging.AddSimpleConsole(o => o.SingleLine = true).SetMinimumLevel(LogLevel.Information));
+        services.AddDallazoDesktop();
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>The desktop's services and view models.</summary>
+    public static IServiceCollection AddDallazoDesktop(this IServiceCollection services)
+    {
+        services.AddSingleton<IServiceProviderAccessor>(sp => new ServiceProviderAccessor(sp));
+        services.AddSingleton<INavigationService, NavigationService>();
+        services.AddSingleton<UiThreadDispatcher>();
+        services.AddSingleton<LocalizationManager>();
+        services.AddSingleton<TrayService>();
+        services.AddSingleton<IMainWindowActivator, MainWindowActivator>();
+        // The global overlay (GamingOverlayController) arrives with issue 14; until then the CLI's
+        // overlay verb is told there is none.
+        services.AddSingleton<IGlobalOverlayControl, OverlayNotAvailable>();
+        // Later pages add theirs here: DialogService, ProjectLauncher, ProjectCreationFlow (issue 12), ...
+
+        // Page view models subscribe to long-lived events, so they are singletons.
+        services.AddSingleton<MainWindowViewModel>();
+        services.AddSingleton<DashboardPageViewModel>();
+        services.AddSingleton<SettingsPageViewModel>();
+        return services;
+    }
+}

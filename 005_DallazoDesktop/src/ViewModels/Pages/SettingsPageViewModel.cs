@@ -1,0 +1,91 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Dallazo.Core.Models;
+using Dallazo.Core.Settings;
+using Microsoft.Extensions.Logging;
+
+namespace Dallazo.Desktop.ViewModels.Pages;
+
+/// <summary>
+/// Edits the <see cref="AppSettings"/> fields the program reads: look (theme, accent, language),
+/// terminal shell, monitoring interval, tray, deleted-project retention, update check, GPU stats
+/// and the overlay's look. Each change is saved at once through <see cref="SettingsService"/>,
+/// whose <see cref="SettingsService.Changed"/> applies it (theme, strings, overlay).
+/// </summary>
+public sealed partial class SettingsPageViewModel : ViewModelBase
+{
+    private readonly SettingsService _settings;
+    private readonly ILogger<SettingsPageViewModel> _logger;
+
+    // The enum-backed choices are lists of localized items in the view, so they bind by index:
+    // ThemeMode, AccentTint, AppLanguage, ShellKind and GamingOverlayStyle in declaration order.
+    [ObservableProperty] private int _themeIndex;
+    [ObservableProperty] private int _accentIndex;
+    [ObservableProperty] private int _languageIndex;
+    [ObservableProperty] private int _shellIndex;
+    [ObservableProperty] private int _overlayStyleIndex;
+    [ObservableProperty] private decimal _monitoringIntervalSeconds;
+    [ObservableProperty] private bool _minimizeToTray;
+    [ObservableProperty] private decimal _deletedProjectRetentionDays;
+    [ObservableProperty] private bool _autoUpdateCheckEnabled;
+    [ObservableProperty] private bool _showGpuStats;
+    [ObservableProperty] private double _gamingOverlayOpacity;
+    [ObservableProperty] private double _overlayFontScalePercent;
+    [ObservableProperty] private bool _gamingOverlayShowFps;
+
+    private bool _loading;
+
+    public SettingsPageViewModel(SettingsService settings, ILogger<SettingsPageViewModel> logger)
+    {
+        _settings = settings;
+        _logger = logger;
+        Load(settings.Current);
+    }
+
+    private void Load(AppSettings s)
+    {
+        _loading = true;
+        ThemeIndex = (int)s.Theme;
+        AccentIndex = (int)s.AccentTint;
+        LanguageIndex = (int)s.Language;
+        ShellIndex = (int)s.PreferredShell;
+        OverlayStyleIndex = (int)s.GamingOverlayStyle;
+        MonitoringIntervalSeconds = (decimal)s.MonitoringInterval.TotalSeconds;
+        MinimizeToTray = s.MinimizeToTray;
+        DeletedProjectRetentionDays = s.DeletedProjectRetentionDays;
+        AutoUpdateCheckEnabled = s.AutoUpdateCheckEnabled;
+        ShowGpuStats = s.ShowGpuStats;
+        GamingOverlayOpacity = s.GamingOverlayOpacity;
+        OverlayFontScalePercent = s.OverlayFontScalePercent;
+        GamingOverlayShowFps = s.GamingOverlayShowFps;
+        _loading = false;
+    }
+
+    partial void OnThemeIndexChanged(int value) => Save(s => s with { Theme = (ThemeMode)value });
+    partial void OnAccentIndexChanged(int value) => Save(s => s with { AccentTint = (AccentTint)value });
+    partial void OnLanguageIndexChanged(int value) => Save(s => s with { Language = (AppLanguage)value });
+    partial void OnShellIndexChanged(int value) => Save(s => s with { PreferredShell = (ShellKind)value });
+    partial void OnOverlayStyleIndexChanged(int value) => Save(s => s with { GamingOverlayStyle = (GamingOverlayStyle)value });
+    partial void OnMonitoringIntervalSecondsChanged(decimal value) => Save(s => s with { MonitoringInterval = TimeSpan.FromSeconds((double)value) });
+    partial void OnMinimizeToTrayChanged(bool value) => Save(s => s with { MinimizeToTray = value });
+    partial void OnDeletedProjectRetentionDaysChanged(decimal value) => Save(s => s with { DeletedProjectRetentionDays = (int)value });
+    partial void OnAutoUpdateCheckEnabledChanged(bool value) => Save(s => s with { AutoUpdateCheckEnabled = value });
+    partial void OnShowGpuStatsChanged(bool value) => Save(s => s with { ShowGpuStats = value });
+    partial void OnGamingOverlayOpacityChanged(double value) => Save(s => s with { GamingOverlayOpacity = (int)Math.Round(value) });
+    partial void OnOverlayFontScalePercentChanged(double value) => Save(s => s with { OverlayFontScalePercent = (int)Math.Round(value) });
+    partial void OnGamingOverlayShowFpsChanged(bool value) => Save(s => s with { GamingOverlayShowFps = value });
+
+    /// <summary>Saves one edit (not the values <see cref="Load"/> puts in place).</summary>
+    private async void Save(Func<AppSettings, AppSettings> update)
+    {
+        if (_loading)
+            return;
+        try
+        {
+            await _settings.UpdateAsync(update);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving settings failed");
+        }
+    }
+}
