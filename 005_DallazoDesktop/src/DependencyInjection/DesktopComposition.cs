@@ -17,9 +17,11 @@ namespace Dallazo.Desktop.DependencyInjection;
 /// </summary>
 public static class DesktopComposition
 {
-    public static ServiceProvider BuildServices()
+    public static ServiceProvider BuildServices() => new ServiceCollection().AddDallazoApp().BuildServiceProvider();
+
+    /// <summary>Every registration of the program, in the order above.</summary>
+    public static IServiceCollection AddDallazoApp(this IServiceCollection services)
     {
-        var services = new ServiceCollection();
         services.AddDallazoCore();
         if (OperatingSystem.IsLinux())
             services.AddDallazoLinux();
@@ -27,7 +29,7 @@ public static class DesktopComposition
         // services.AddDallazoPro(); (waits for issue 9: 007 in the build)
         services.AddLogging(logging => logging.AddSimpleConsole(o => o.SingleLine = true).SetMinimumLevel(LogLevel.Information));
         services.AddDallazoDesktop();
-        return services.BuildServiceProvider();
+        return services;
     }
 
     /// <summary>The desktop's services and view models.</summary>
