@@ -1,11 +1,12 @@
 using Dallazo.Core.Cli;
 using Dallazo.Core.DependencyInjection;
 using Dallazo.Core.Linux.DependencyInjection;
+using Dallazo.Core.Windows.DependencyInjection;
 using Dallazo.Desktop.Localization;
 using Dallazo.Desktop.Services;
 using Dallazo.Desktop.ViewModels;
 using Dallazo.Desktop.ViewModels.Pages;
-// using Dallazo.Pro.DependencyInjection; (waits for issue 9: 007 in the build)
+using Dallazo.Pro.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -25,8 +26,10 @@ public static class DesktopComposition
         services.AddDallazoCore();
         if (OperatingSystem.IsLinux())
             services.AddDallazoLinux();
-        // AddDallazoMac (issue 18) and AddDallazoWindows (issue 19) join here when they build.
-        // services.AddDallazoPro(); (waits for issue 9: 007 in the build)
+        else if (OperatingSystem.IsWindows())
+            services.AddDallazoWindows();
+        // AddDallazoMac (issue 18) joins here when 003 builds.
+        services.AddDallazoPro();
         services.AddLogging(logging => logging.AddSimpleConsole(o => o.SingleLine = true).SetMinimumLevel(LogLevel.Information));
         services.AddDallazoDesktop();
         return services;
