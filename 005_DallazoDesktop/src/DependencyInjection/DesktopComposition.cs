@@ -1,0 +1,60 @@
+using Dallazo.Core.Cli;
+using Dallazo.Core.DependencyInjection;
+using Dallazo.Core.Linux.DependencyInjection;
+using Dallazo.Core.Mac.DependencyInjection;
+using Dallazo.Core.Windows.DependencyInjection;
+using Dallazo.Desktop.Localization;
+using Dallazo.Desktop.Services;
+using Dallazo.Desktop.ViewModels;
+using Dallazo.Desktop.ViewModels.Pages;
+using Dallazo.Pro.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Dallazo.Desktop.DependencyInjection;
+
+/// <summary>
+/// The desktop's composition root: Core's registrations, then the platform's, then Pro's, then
+/// logging, then the desktop's own services and view models (shared/DESIGN.md, "Start").
+/// </summary>
+public static class DesktopComposition
+{
+    public static ServiceProvider BuildServices() => new ServiceCollection().AddDallazoApp().BuildServiceProvider();
+
+    /// <summary>Every registration of the program, in the order above.</summary>
+    public static IServiceCollection AddDallazoApp(this IServiceCollection services)
+    {
+        services.AddDallazoCore();
+        if (OperatingSystem.IsLinux())
+            services.AddDallazoLinux();
+        else if (OperatingSystem.IsWindows())
+            services.AddDallazoWindows();
+        else if (OperatingSystem.IsMacOS())
+            services.AddDallazoMac();
+        services.AddDallazoPro();
+        services.AddLogging(logging => logging.AddSimpleConsole(o => o.SingleLine = true).SetMinimumLevel(LogLevel.Information));
+        services.AddDallazoDesktop();
+        return services;
+    }
+
+    /// <summary>The desktop's services and view models.</summary>
+    public static IServiceCollection AddDallazoDesktop(this IServiceCollection services)
+    {
+        services.AddSingleton<IServiceProviderAccessor>(sp => new ServiceProviderAccessor(sp));
+        services.AddSingleton<INavigationService, NavigationService>();
+        services.AddSingleton<UiThreadDispatcher>();
+        services.AddSingleton<LocalizationManager>();
+        services.AddSingleton<TrayService>();
+        services.AddSingleton<IMainWindowActivator, MainWindowActivator>();
+        // The global overlay (GamingOverlayController) arrives with issue 14; until then the CLI's
+        // overlay verb is told there is none.
+        services.AddSingleton<IGlobalOverlayControl, OverlayNotAvailable>();
+        // Later pages add theirs here: DialogService, ProjectLauncher, ProjectCreationFlow (issue 12), ...
+
+        // Page view models subscribe to long-lived events, so they are singletons.
+        services.AddSingleton<MainWindowViewModel>();
+        services.AddSingleton<DashboardPageViewModel>();
+        services.AddSingleton<SettingsPageViewModel>();
+        return services;
+    }
+}
