@@ -55,6 +55,8 @@ public static class DesktopComposition
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
+        services.AddSingleton<StatsPageViewModel>();
+        services.AddSingleton<LicensePageViewModel>();
         return services;
     }
 }

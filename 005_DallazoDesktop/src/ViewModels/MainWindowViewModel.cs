@@ -65,17 +65,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void GoToProjects() => Open("Projects", () => _navigation.NavigateTo<DashboardPageViewModel>());
 
-    // Until the Stats page (issue 17) lands, its entry shows the Dashboard.
     [RelayCommand]
-    private void GoToStats() => Open("Stats", () => _navigation.NavigateTo<DashboardPageViewModel>());
+    private void GoToStats() => Open("Stats", () => _navigation.NavigateTo<StatsPageViewModel>());
 
     // Until the Utilities page (issue 14) lands, its entry shows Settings.
     [RelayCommand]
     private void GoToUtilities() => Open("Utilities", () => _navigation.NavigateTo<SettingsPageViewModel>());
 
-    // Until the Licence page (issue 17) lands, its entry shows Settings.
     [RelayCommand]
-    private void GoToLicense() => Open("License", () => _navigation.NavigateTo<SettingsPageViewModel>());
+    private void GoToLicense() => Open("License", () => _navigation.NavigateTo<LicensePageViewModel>());
 
     [RelayCommand]
     private void GoToSettings() => Open("Settings", () => _navigation.NavigateTo<SettingsPageViewModel>());

@@ -6,13 +6,10 @@ using Dallazo.Desktop.ViewModels.Pages;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Data.Core;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
@@ -25,46 +22,35 @@ public partial class StatsPageView : UserControl
 {
     private const string MonospaceFonts = "JetBrains Mono, Cascadia Mono, Consolas, SF Mono, Menlo, Monaco, monospace";
 
+    public StatsPageView()
+    {
+        Populate(((App?)Application.Current)?.Services!, this);
+    }
+
     /// <summary>
     /// Builds the whole page in code. Runs between BeginInit and EndInit so the view sees the
     /// styles, bindings and content as one batch. It leaves the view with its own name scope.
     /// </summary>
     internal static void Populate(IServiceProvider serviceProvider, StatsPageView view)
     {
-        // The context carries the parent stack, the root object and the name scope that the
-        // resource lookups and deferred templates below resolve against. It must exist before any
-        // Resource or Property call.
-        var context = new XamlIlContext.Context<StatsPageView>(
-            serviceProvider,
-            new object[] { AppStyles.SingletonHolder.Singleton },
-            "avares://MidaRia/Views/Pages/StatsPageView.axaml");
-        // The root and intermediate root are both the view. Relative lookups made during
-        // construction resolve against this page.
-        context.RootObject = view;
-        context.IntermediateRoot = view;
+        // The name scope the view gets at the end.
+        var nameScope = new NameScope();
 
         ((ISupportInitialize)view).BeginInit();
-        // Pushed before any style or binding is created, so resource lookups walk up from the
-        // view. PopParent near the end must balance this push.
-        context.PushParent(view);
 
         // Dynamic resources are looked up when the control is attached and again when the resource
         // changes. A theme or language switch restyles and retranslates the page without
         // rebuilding it.
-        IBinding Resource(string key) => new DynamicResourceExtension(key).ProvideValue(context);
+        IBinding Resource(string key) => new DynamicResourceExtension(key);
 
-        // Builds a one-step compiled binding from the data context through an
-        // INotifyPropertyChanged accessor. The shown figures follow property change notifications;
-        // there is no polling.
-        IBinding Property(IPropertyInfo info) =>
-            new CompiledBindingExtension(new CompiledBindingPathBuilder()
-                .Property(info, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                .Build()).ProvideValue(context);
+        // Builds a one-step binding from the data context (StatsPageViewModel). The shown figures
+        // follow property change notifications; there is no polling.
+        IBinding Property(string path) => new Binding(path);
 
         // One summary figure: an icon and a label on the first row, the bound value on a 32-unit
         // second row. The fixed height keeps the numeric cells and the smaller textual cell on the
         // same baseline. valueClass picks one of the two stat-value styles added below.
-        Grid StatCell(double minWidth, string iconValue, string iconBrushKey, string labelKey, IPropertyInfo value, string valueClass)
+        Grid StatCell(double minWidth, string iconValue, string iconBrushKey, string labelKey, string value, string valueClass)
         {
             var icon = new Icon
             {
@@ -119,19 +105,12 @@ public partial class StatsPageView : UserControl
         // Shared builder for the bound lists. The panel and item template are deferred factories,
         // so every ItemsControl gets fresh panel and item controls instead of one shared instance.
         // itemType must match the runtime type of the items, or the template is not applied.
-        ItemsControl ItemsList(IPropertyInfo source, Func<IServiceProvider, object> panel, Type itemType, Func<IServiceProvider, object> template)
+        ItemsControl ItemsList(string source, Func<IServiceProvider, object> panel, Type itemType, Func<IServiceProvider, object> template)
         {
             var list = new ItemsControl();
             list.Bind(ItemsControl.ItemsSourceProperty, Property(source));
-            list.ItemsPanel = new ItemsPanelTemplate
-            {
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(panel, context),
-            };
-            list.ItemTemplate = new DataTemplate
-            {
-                DataType = itemType,
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(template, context),
-            };
+            list.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)panel(serviceProvider));
+            list.ItemTemplate = new FuncDataTemplate(itemType, (_, _) => (Control)template(serviceProvider));
             return list;
         }
 
@@ -341,7 +320,7 @@ public partial class StatsPageView : UserControl
         Grid.SetColumn(refreshButton, 1);
         // The command is bound, so the button follows whatever command the data context exposes.
         // The icon-only button gets its text only from the tooltip.
-        refreshButton.Bind(Button.CommandProperty, Property(XamlIlHelpers.hvo()));
+        refreshButton.Bind(Button.CommandProperty, Property(nameof(StatsPageViewModel.RefreshCommand)));
         refreshButton.Bind(ToolTip.TipProperty, Resource("Common_Refresh"));
 
         var header = new Grid
@@ -421,7 +400,7 @@ public partial class StatsPageView : UserControl
         Grid.SetRow(emptyCard, 1);
         // Visibility of the empty card is bound on its own. The summary and progress sections
         // share the other binding below, so they show and hide together.
-        emptyCard.Bind(Visual.IsVisibleProperty, Property(XamlIlHelpers.hvq()));
+        emptyCard.Bind(Visual.IsVisibleProperty, Property(nameof(StatsPageViewModel.IsEmpty)));
 
         // Summary rail
         var summary = new Border
@@ -436,17 +415,17 @@ public partial class StatsPageView : UserControl
             {
                 Children =
                 {
-                    WithDivider(StatCell(120, "fa-solid fa-fire", "CategoryStreakBrush", "Stats_CurrentStreak", XamlIlHelpers.hvw(), "stat-value-numeric")),
-                    WithDivider(StatCell(120, "fa-solid fa-trophy", "GoldBrush", "Stats_LongestStreak", XamlIlHelpers.hvz(), "stat-value-numeric")),
-                    WithDivider(StatCell(120, "fa-solid fa-circle-dot", "SuccessBrush", "Stats_SessionsToday", XamlIlHelpers.hwc(), "stat-value-numeric")),
-                    WithDivider(StatCell(130, "fa-solid fa-calendar-week", "CategoryLaunchesBrush", "Stats_SessionsThisWeek", XamlIlHelpers.hwf(), "stat-value-numeric")),
-                    StatCell(130, "fa-solid fa-stopwatch", "CategoryRuntimeBrush", "Stats_TotalRuntime", XamlIlHelpers.hwi(), "stat-value-textual"),
+                    WithDivider(StatCell(120, "fa-solid fa-fire", "CategoryStreakBrush", "Stats_CurrentStreak", nameof(StatsPageViewModel.CurrentStreak), "stat-value-numeric")),
+                    WithDivider(StatCell(120, "fa-solid fa-trophy", "GoldBrush", "Stats_LongestStreak", nameof(StatsPageViewModel.LongestStreak), "stat-value-numeric")),
+                    WithDivider(StatCell(120, "fa-solid fa-circle-dot", "SuccessBrush", "Stats_SessionsToday", nameof(StatsPageViewModel.SessionsToday), "stat-value-numeric")),
+                    WithDivider(StatCell(130, "fa-solid fa-calendar-week", "CategoryLaunchesBrush", "Stats_SessionsThisWeek", nameof(StatsPageViewModel.SessionsThisWeek), "stat-value-numeric")),
+                    StatCell(130, "fa-solid fa-stopwatch", "CategoryRuntimeBrush", "Stats_TotalRuntime", nameof(StatsPageViewModel.TotalRuntime), "stat-value-textual"),
                 },
             },
         };
         Grid.SetRow(summary, 2);
         // Same visibility binding as the progress section at row 4.
-        summary.Bind(Visual.IsVisibleProperty, Property(XamlIlHelpers.hvt()));
+        summary.Bind(Visual.IsVisibleProperty, Property(nameof(StatsPageViewModel.HasData)));
         summary.Bind(Border.BackgroundProperty, Resource("CardBackgroundBrush"));
         summary.Bind(Border.BorderBrushProperty, Resource("CardBorderBrush"));
 
@@ -460,7 +439,7 @@ public partial class StatsPageView : UserControl
         recordsLabel.Bind(TextBlock.TextProperty, Resource("Stats_PersonalRecords"));
 
         // Personal records, one row per ProjectRecordViewModel.
-        var recordsList = ItemsList(XamlIlHelpers.hwn(), ItemsPanelSetup.Build, typeof(ProjectRecordViewModel), ProjectRecordTemplate.Build);
+        var recordsList = ItemsList(nameof(StatsPageViewModel.PersonalRecords), ItemsPanelSetup.Build, typeof(ProjectRecordViewModel), ProjectRecordTemplate.Build);
         Grid.SetRow(recordsList, 1);
 
         var records = new Grid
@@ -472,7 +451,7 @@ public partial class StatsPageView : UserControl
         Grid.SetRow(records, 3);
         // The records block has its own visibility binding, so it can hide when there are no
         // records even while the summary is shown.
-        records.Bind(Visual.IsVisibleProperty, Property(XamlIlHelpers.hwl()));
+        records.Bind(Visual.IsVisibleProperty, Property(nameof(StatsPageViewModel.HasPersonalRecords)));
 
         // Daily streak calendar and achievements
         var streakIcon = new Icon
@@ -507,14 +486,14 @@ public partial class StatsPageView : UserControl
                             Spacing = 12,
                             Children = { streakIconBox, streakTitle },
                         },
-                        ItemsList(XamlIlHelpers.hwz(), StreakItemsPanel.Build, typeof(StreakDayCellViewModel), StreakDayTemplate.Build),
+                        ItemsList(nameof(StatsPageViewModel.StreakDays), StreakItemsPanel.Build, typeof(StreakDayCellViewModel), StreakDayTemplate.Build),
                     },
                 },
-                ItemsList(XamlIlHelpers.hxe(), AchievementItemsPanel.Build, typeof(AchievementGroupViewModel), AchievementGroupTemplate.Build),
+                ItemsList(nameof(StatsPageViewModel.AchievementGroups), AchievementItemsPanel.Build, typeof(AchievementGroupViewModel), AchievementGroupTemplate.Build),
             },
         };
         Grid.SetRow(progress, 4);
-        progress.Bind(Visual.IsVisibleProperty, Property(XamlIlHelpers.hvt()));
+        progress.Bind(Visual.IsVisibleProperty, Property(nameof(StatsPageViewModel.HasData)));
 
         // Horizontal scrolling is disabled, so the content is measured to the window width and the
         // wrap panels can wrap. Vertical scrolling appears only when the sections overflow.
@@ -530,14 +509,12 @@ public partial class StatsPageView : UserControl
             },
         };
 
-        // Balances PushParent above. EndInit follows, so the view finishes initialising only once
-        // its content is set.
-        context.PopParent();
+        // EndInit follows, so the view finishes initialising only once its content is set.
         ((ISupportInitialize)view).EndInit();
 
         // Attach the name scope, then complete it. Named lookups work only after Complete, and no
         // names can be added after it.
-        NameScope.SetNameScope(view, context.AvaloniaNameScope);
-        context.AvaloniaNameScope.Complete();
+        NameScope.SetNameScope(view, nameScope);
+        nameScope.Complete();
     }
 }
