@@ -131,7 +131,7 @@ internal static class AchievementGroupTemplate
 
         var title = new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
         title.Bind(TextBlock.TextProperty, new Binding(nameof(AchievementCardViewModel.Title)));
-        var bar = new ProgressBar { Minimum = 0, Maximum = 100, Height = 6, MinHeight = 6 };
+        var bar = new ProgressBar { Minimum = 0, Maximum = 100, Height = 6, MinHeight = 6, MinWidth = 0 };
         bar.Bind(RangeBase.ValueProperty, new Binding(nameof(AchievementCardViewModel.ProgressPercent)));
         var progress = new TextBlock { Classes = { "muted" }, FontSize = 11 };
         progress.Bind(TextBlock.TextProperty, new Binding(nameof(AchievementCardViewModel.ProgressText)));

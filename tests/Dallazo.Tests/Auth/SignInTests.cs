@@ -34,6 +34,14 @@ public sealed class SignInStandInFixture : IDisposable
     }
 }
 
+/// <summary>Tests that point <see cref="CloudConfig.BaseUrlVariable"/> at a stand-in run one at a time.</summary>
+[CollectionDefinition(Name)]
+public sealed class SignInStandInCollection
+{
+    public const string Name = "Sign-in stand-in";
+}
+
+[Collection(SignInStandInCollection.Name)]
 public sealed class SignInTests : IClassFixture<SignInStandInFixture>
 {
     private static readonly StoredTokens StoredPro = new(
@@ -130,7 +138,7 @@ public sealed class SignInTests : IClassFixture<SignInStandInFixture>
         Assert.False(new FeatureGate(license).CanSeeRegressionVerdict);
     }
 
-    private sealed class MemoryTokenStore : ITokenStore
+    internal sealed class MemoryTokenStore : ITokenStore
     {
         public StoredTokens? Tokens { get; set; }
 
@@ -149,7 +157,7 @@ public sealed class SignInTests : IClassFixture<SignInStandInFixture>
         }
     }
 
-    private sealed class Fingerprint : IDeviceFingerprintProvider
+    internal sealed class Fingerprint : IDeviceFingerprintProvider
     {
         public string GetFingerprint() => "fp-0123456789abcdef";
     }

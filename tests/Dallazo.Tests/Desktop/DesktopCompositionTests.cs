@@ -45,15 +45,15 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
         var navigation = _provider.GetRequiredService<INavigationService>();
         var shell = _provider.GetRequiredService<MainWindowViewModel>();
 
-        // Projects and Stats show the Dashboard, Utilities and Licence show Settings, until their pages land.
+        // Projects shows the Dashboard and Utilities shows Settings, until their pages land.
         (Action Open, Type Page, Func<bool> Active)[] entries =
         [
             (() => shell.GoToSettingsCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsSettingsActive),
             (() => shell.GoToDashboardCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsDashboardActive),
-            (() => shell.GoToLicenseCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsLicenseActive),
+            (() => shell.GoToLicenseCommand.Execute(null), typeof(LicensePageViewModel), () => shell.IsLicenseActive),
             (() => shell.GoToProjectsCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsProjectsActive),
             (() => shell.GoToUtilitiesCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsUtilitiesActive),
-            (() => shell.GoToStatsCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsStatsActive),
+            (() => shell.GoToStatsCommand.Execute(null), typeof(StatsPageViewModel), () => shell.IsStatsActive),
         ];
         foreach (var (open, page, active) in entries)
         {
