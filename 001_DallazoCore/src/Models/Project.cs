@@ -76,7 +76,11 @@ public sealed record Project(
     /// VRAM delta to a process with near-zero utilization, which would otherwise keep
     /// unrelated projects at score 0 and strip "show recommended" entirely.
     /// </summary>
-    bool ScoreGpuUsage = false)
+    bool ScoreGpuUsage = false,
+    /// <summary>The runtime install the project is pinned to; null runs whatever the shell finds.</summary>
+    RuntimeSelection? Runtime = null,
+    /// <summary>Whether the "Private memory" category counts in the project's memory score. Off by default.</summary>
+    bool ScorePrivateMemory = false)
 {
     /// <summary>Composes an "unsaved" project with sensible defaults - used by the drafts UI.</summary>
     public static Project NewDraft(string? suggestedName = null) =>

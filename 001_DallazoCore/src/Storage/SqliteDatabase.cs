@@ -106,6 +106,8 @@ public sealed class SqliteDatabase
             EnsureColumn(connection, "projects", "score_gpu_vram", "INTEGER NOT NULL DEFAULT 1");
             EnsureColumn(connection, "projects", "score_gpu_usage", "INTEGER NOT NULL DEFAULT 0");
             EnsureColumn(connection, "projects", "deleted_at", "TEXT NULL");
+            EnsureColumn(connection, "projects", "runtime", "TEXT NULL");
+            EnsureColumn(connection, "projects", "score_private_memory", "INTEGER NOT NULL DEFAULT 0");
             // accent_tint and language are also in the app_settings CREATE statement, so for fresh
             // databases these calls find the column and do nothing.
             EnsureColumn(connection, "app_settings", "accent_tint", "INTEGER NOT NULL DEFAULT 0");

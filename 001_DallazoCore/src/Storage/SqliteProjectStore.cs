@@ -18,7 +18,7 @@ public sealed class SqliteProjectStore : IProjectStore
         "throttling_profile", "notes", "created_at", "updated_at", "last_run_at", "allow_internet",
         "is_floating_enabled", "git_client", "web_server_profile", "dependencies", "container_profile",
         "interval_snapshot_seconds", "linked_compose_service", "include_gpu", "score_gpu_vram",
-        "score_gpu_usage", "deleted_at",
+        "score_gpu_usage", "runtime", "score_private_memory", "deleted_at",
     ];
 
     private static readonly string SaveSql = SqliteStoreExtensions.UpsertSql("projects", Columns);
@@ -68,6 +68,8 @@ public sealed class SqliteProjectStore : IProjectStore
         command.Bind("$include_gpu", project.IncludeGpu);
         command.Bind("$score_gpu_vram", project.ScoreGpuVram);
         command.Bind("$score_gpu_usage", project.ScoreGpuUsage);
+        command.Bind("$runtime", project.Runtime is null ? null : JsonSerializer.Serialize(project.Runtime));
+        command.Bind("$score_private_memory", project.ScorePrivateMemory);
         command.Bind("$deleted_at", null);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -137,5 +139,7 @@ public sealed class SqliteProjectStore : IProjectStore
         LinkedComposeService: r.GetStringOrNull("linked_compose_service"),
         IncludeGpu: r.GetBool("include_gpu"),
         ScoreGpuVram: r.GetBool("score_gpu_vram"),
-        ScoreGpuUsage: r.GetBool("score_gpu_usage"));
+        ScoreGpuUsage: r.GetBool("score_gpu_usage"),
+        Runtime: r.GetJsonOrNull<RuntimeSelection>("runtime"),
+        ScorePrivateMemory: r.GetBool("score_private_memory"));
 }

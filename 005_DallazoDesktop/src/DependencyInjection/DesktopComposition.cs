@@ -49,7 +49,15 @@ public static class DesktopComposition
         // The global overlay (GamingOverlayController) arrives with issue 14; until then the CLI's
         // overlay verb is told there is none.
         services.AddSingleton<IGlobalOverlayControl, OverlayNotAvailable>();
-        // Later pages add theirs here: DialogService, ProjectLauncher, ProjectCreationFlow (issue 12), ...
+        // Projects page (issue 12): dialogs, launching and creating projects; the editor and the
+        // settings dialog's view model are made per use.
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<IProjectLauncher, ProjectLauncher>();
+        services.AddSingleton<ProjectCreationFlow>();
+        services.AddTransient<ProjectEditorViewModel>();
+        services.AddTransient<ProjectSettingsViewModel>();
+        services.AddSingleton<ProjectsPageViewModel>();
+        // Later pages add theirs here.
 
         // Page view models subscribe to long-lived events, so they are singletons.
         services.AddSingleton<MainWindowViewModel>();

@@ -48,7 +48,7 @@ public sealed class ProjectLauncher : IProjectLauncher
         // A clean pre-flight launches without any dialog. The plan it produced is passed on, so
         // the run uses what was checked.
         if (preflight.IsClean)
-            return await _projects.RunAsync(project, LaunchSource.Headless, preflight.Plan, cancellationToken).ConfigureAwait(false);
+            return await _projects.RunAsync(project, LaunchSource.Gui, preflight.Plan, cancellationToken).ConfigureAwait(false);
 
         var choice = await _dialogs.ShowLaunchPreflightAsync(project, preflight).ConfigureAwait(false);
         // Any answer other than Launch, including closing the dialog, returns null.
@@ -67,6 +67,6 @@ public sealed class ProjectLauncher : IProjectLauncher
             return null;
         }
 
-        return await _projects.RunAsync(project, LaunchSource.Headless, preflight.Plan, cancellationToken).ConfigureAwait(false);
+        return await _projects.RunAsync(project, LaunchSource.Gui, preflight.Plan, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -61,9 +61,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void GoToDashboard() => Open("Dashboard", () => _navigation.NavigateTo<DashboardPageViewModel>());
 
-    // Until the Projects page (issue 12) lands, its entry shows the Dashboard.
     [RelayCommand]
-    private void GoToProjects() => Open("Projects", () => _navigation.NavigateTo<DashboardPageViewModel>());
+    private void GoToProjects() => Open("Projects", () => _navigation.NavigateTo<ProjectsPageViewModel>());
 
     // Until the Stats page (issue 17) lands, its entry shows the Dashboard.
     [RelayCommand]

@@ -100,7 +100,7 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
     /// <summary>Available Git clients, in display order.</summary>
     public IReadOnlyList<GitClientOption> GitClientOptions { get; } = new[]
     {
-        new GitClientOption(GitClient.System, "System Git", "Uses whatever `git` is on your PATH. Works with Windows Credential Manager auth."),
+        new GitClientOption(GitClient.Default, "System Git", "Uses whatever `git` is on your PATH. Works with Windows Credential Manager auth."),
         new GitClientOption(GitClient.GitHubDesktop, "GitHub Desktop", "Uses GitHub Desktop's bundled `git`. Picks up GitHub Desktop's signed-in account for private repos."),
     };
 
@@ -372,18 +372,17 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
 
     /// <summary>
     /// Maps the detected technology to the language whose interpreters the runtime picker
-    /// enumerates (JavaScript and TypeScript both resolve to Node).
+    /// enumerates (JavaScript and TypeScript projects are detected as Node.js; Maven and Gradle
+    /// both resolve to Java).
     /// </summary>
     private static RuntimeKind? MapToRuntimeKind(TechnologyKind kind) => kind switch
     {
-        TechnologyKind.Node => RuntimeKind.Node,
+        TechnologyKind.NodeJs => RuntimeKind.Node,
         TechnologyKind.Python => RuntimeKind.Python,
-        TechnologyKind.Java => RuntimeKind.Java,
+        TechnologyKind.JavaMaven or TechnologyKind.JavaGradle => RuntimeKind.Java,
         TechnologyKind.Php => RuntimeKind.Php,
         TechnologyKind.DotNet => RuntimeKind.DotNet,
         TechnologyKind.Ruby => RuntimeKind.Ruby,
-        TechnologyKind.JavaScript => RuntimeKind.Node,
-        TechnologyKind.TypeScript => RuntimeKind.Node,
         _ => null,
     };
 
@@ -415,7 +414,7 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
                 ScoreGpuVram = ScoreGpuVram,
                 ScoreGpuUsage = ScoreGpuUsage,
                 ScorePrivateMemory = ScorePrivateMemory,
-                GitClient = SelectedGitClient?.Value ?? GitClient.System,
+                GitClient = SelectedGitClient?.Value ?? GitClient.Default,
                 IntervalSnapshotSeconds = Math.Clamp(IntervalSnapshotSeconds, 1, 600),
                 // Saving before detection+probe completes (HasRuntimeChoices is still false)
                 // keeps whatever's on the project until the picker is populated.
@@ -441,7 +440,7 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
                         "working-set limits. CPU cores are still enforced. Click \"Restart as administrator\" below " +
                         "to enable memory enforcement.";
                 }
-                else if (live.NetworkState == NetworkBlockState.Unavailable)
+                else if (live.NetworkState == NetworkBlockState.SoftBlocked)
                 {
                     WarningMessage = "Outbound firewall rule not active — requires Pro tier or administrator rights. " +
                         "Network is marked as blocked at the application layer only.";
@@ -527,7 +526,7 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
         // A saved GitHub-Desktop preference silently falls back to System if GitHub Desktop was
         // since uninstalled — otherwise the combobox would show a blank/orphaned value.
         var savedClient = project.GitClient == GitClient.GitHubDesktop && !IsGitHubDesktopAvailable
-            ? GitClient.System
+            ? GitClient.Default
             : project.GitClient;
         // A value with no matching option falls back to the first option, System Git.
         SelectedGitClient = GitClientOptions.FirstOrDefault(o => o.Value == savedClient) ?? GitClientOptions[0];
@@ -554,7 +553,8 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
     private void Upgrade()
     {
         CloseRequested?.Invoke(this, null);
-        _navigation.NavigateTo<LicensePageViewModel>();
+        // Until the Licence page (issue 17) lands, the upgrade opens Settings, as the project cap does.
+        _navigation.NavigateTo<SettingsPageViewModel>();
     }
 
     public void Cleanup()
