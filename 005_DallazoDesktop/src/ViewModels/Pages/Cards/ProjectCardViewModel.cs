@@ -23,6 +23,7 @@ public sealed partial class ProjectCardViewModel : ViewModelBase
     private readonly ProjectManager _projects;
     private readonly SessionManager _sessions;
     private readonly IProjectInspector _inspector;
+    // Opening the project on its Monitor page waits for that page (issue 13).
     private readonly INavigationService _navigation;
     private readonly IServiceProviderAccessor _services;
     private string? _detectedLanguage;
