@@ -45,13 +45,13 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
         var navigation = _provider.GetRequiredService<INavigationService>();
         var shell = _provider.GetRequiredService<MainWindowViewModel>();
 
-        // Projects shows the Dashboard and Utilities shows Settings, until their pages land.
+        // Utilities shows Settings, until its page lands.
         (Action Open, Type Page, Func<bool> Active)[] entries =
         [
             (() => shell.GoToSettingsCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsSettingsActive),
             (() => shell.GoToDashboardCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsDashboardActive),
             (() => shell.GoToLicenseCommand.Execute(null), typeof(LicensePageViewModel), () => shell.IsLicenseActive),
-            (() => shell.GoToProjectsCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsProjectsActive),
+            (() => shell.GoToProjectsCommand.Execute(null), typeof(ProjectsPageViewModel), () => shell.IsProjectsActive),
             (() => shell.GoToUtilitiesCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsUtilitiesActive),
             (() => shell.GoToStatsCommand.Execute(null), typeof(StatsPageViewModel), () => shell.IsStatsActive),
         ];
