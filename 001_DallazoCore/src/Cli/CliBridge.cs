@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Threading.Channels;
 using Dallazo.Core.Abstractions;
+using Dallazo.Core.Logging;
 using Dallazo.Core.Models;
 using Dallazo.Core.Projects;
 using Dallazo.Core.Sessions;
@@ -222,8 +223,7 @@ public sealed class CliBridge : ICliBridge
             return;
         }
 
-        // After reporting the running session, execution continues into RunAsync. Whether a second
-        // launch succeeds is decided there.
+        // A running session is reported and then tailed below; nothing is launched for it.
         if (existingSession is not null)
         {
             // Sources other than Gui and Cli use their enum name lowercased, so adding a source
@@ -244,30 +244,38 @@ public sealed class CliBridge : ICliBridge
         }
 
         IProcessSession session;
-        try
+        if (existingSession is not null)
         {
-            // A launch failure is reported as an ErrorEvent. The auto-registered project, if any,
-            // stays saved.
-            session = await _projects.RunAsync(project, LaunchSource.Cli, plan: null, ct).ConfigureAwait(false);
+            session = existingSession;
         }
-        catch (Exception ex)
+        else
         {
-            await writer.WriteAsync(new CliErrorEvent($"Launch failed: {ex.Message}"), ct).ConfigureAwait(false);
-            return;
+            try
+            {
+                // A launch failure is reported as an ErrorEvent. The auto-registered project, if any,
+                // stays saved.
+                session = await _projects.RunAsync(project, LaunchSource.Cli, plan: null, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                await writer.WriteAsync(new CliErrorEvent($"Launch failed: {ex.Message}"), ct).ConfigureAwait(false);
+                return;
+            }
+
+            await writer.WriteAsync(new CliSessionStartedEvent(
+                SessionId: session.Id.ToString(),
+                ProjectId: project.Id.ToString(),
+                ProjectName: project.Name,
+                WasAutoRegistered: wasAutoRegistered), ct).ConfigureAwait(false);
         }
 
-        await writer.WriteAsync(new CliSessionStartedEvent(
-            SessionId: session.Id.ToString(),
-            ProjectId: project.Id.ToString(),
-            ProjectName: project.Name,
-            WasAutoRegistered: wasAutoRegistered), ct).ConfigureAwait(false);
-
-        // Subscribe to forward logs as [CliLogEvent]. Dispose unsubscribes on exit/cancel.
-        using var logSubscription = session.SubscribeLogs(entry =>
-        {
-            // Fire-and-forget — do not await from an arbitrary thread.
-            _ = writer.WriteAsync(new CliLogEvent(entry.Stream, entry.Text), ct);
-        });
+        // Forward logs as [CliLogEvent]. Dispose unsubscribes on exit/cancel. A session launched
+        // here first replays what it wrote before the subscription; an attached one is tailed live.
+        var live = Channel.CreateUnbounded<LogEntry>(new UnboundedChannelOptions { SingleReader = true });
+        using var logSubscription = session.SubscribeLogs(entry => live.Writer.TryWrite(entry));
+        var forwarding = ForwardLogsAsync(
+            weLaunchedThisSession ? session.SnapshotLogTail(LogChannel.DefaultTailSize) : Array.Empty<LogEntry>(),
+            live.Reader, writer, ct);
 
         // Race session exit against client disconnect. If the client disconnects FIRST (Ctrl-C,
         // terminal-window close, broken pipe on the response stream), we treat it as an intent to
@@ -305,7 +313,33 @@ public sealed class CliBridge : ICliBridge
             return;
         }
 
+        live.Writer.TryComplete();
+        await forwarding.ConfigureAwait(false);
         await writer.WriteAsync(new CliSessionExitedEvent(session.ExitCode), ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Writes <paramref name="replay"/>, then the live lines in arrival order until
+    /// <paramref name="live"/> completes, so every line precedes the exit event. The live lines
+    /// that open the queue and are also in the replay (published between subscription and
+    /// snapshot) are skipped.
+    /// </summary>
+    private static async Task ForwardLogsAsync(
+        IReadOnlyList<LogEntry> replay,
+        ChannelReader<LogEntry> live,
+        CliResponseWriter writer,
+        CancellationToken ct)
+    {
+        var overlap = new HashSet<LogEntry>(replay);
+        foreach (var entry in replay)
+            await writer.WriteAsync(new CliLogEvent(entry.Stream, entry.Text), ct).ConfigureAwait(false);
+
+        await foreach (var entry in live.ReadAllAsync(ct).ConfigureAwait(false))
+        {
+            if (overlap.Remove(entry)) continue;
+            overlap.Clear();
+            await writer.WriteAsync(new CliLogEvent(entry.Stream, entry.Text), ct).ConfigureAwait(false);
+        }
     }
 
     /// <summary>
@@ -768,10 +802,9 @@ public sealed class CliBridge : ICliBridge
             ProjectName: launchProject.Name,
             WasAutoRegistered: false), ct).ConfigureAwait(false);
 
-        using var logSubscription = session.SubscribeLogs(entry =>
-        {
-            _ = writer.WriteAsync(new CliLogEvent(entry.Stream, entry.Text), ct);
-        });
+        var live = Channel.CreateUnbounded<LogEntry>(new UnboundedChannelOptions { SingleReader = true });
+        using var logSubscription = session.SubscribeLogs(entry => live.Writer.TryWrite(entry));
+        var forwarding = ForwardLogsAsync(session.SnapshotLogTail(LogChannel.DefaultTailSize), live.Reader, writer, ct);
 
         // Race session exit against client disconnect — same pattern as HandleStartAsync.
         // If the client disconnects (Ctrl-C, terminal-window close, broken pipe on the
@@ -810,6 +843,8 @@ public sealed class CliBridge : ICliBridge
             return;
         }
 
+        live.Writer.TryComplete();
+        await forwarding.ConfigureAwait(false);
         await writer.WriteAsync(new CliSessionExitedEvent(session.ExitCode), ct).ConfigureAwait(false);
     }
 
@@ -955,6 +990,11 @@ public sealed class CliBridge : ICliBridge
                         .ConfigureAwait(false);
                 }
                 catch { /* tightly time-boxed; drop on the floor */ }
+
+                // The output pump usually ends first (EIO once the shell exits), before the
+                // adapter's exit poll has the code; give that poll a moment.
+                try { await adapter.WaitForExitAsync(ct).WaitAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false); }
+                catch (TimeoutException) { /* still running: the client left */ }
 
                 // Tell the client the shell is gone.
                 await writer.WriteAsync(new CliSessionExitedEvent(

@@ -88,7 +88,7 @@ internal static class StartCommand
                         if (mode == AttachMode.Refuse)
                         {
                             CliConsole.Status(
-                                $"not attaching. The session keeps running; tail it later with `dallazo start --attach {already.ProjectName}`.");
+                                $"not attaching. The session keeps running; tail it later with `dallazo start --attach` in the project's folder.");
                             // Returning exits the loop and the finally disposes the stream; the
                             // session itself is left running in the desktop app.
                             return 0;
