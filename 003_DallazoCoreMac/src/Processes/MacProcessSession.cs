@@ -46,6 +46,12 @@ public sealed class MacProcessSession : IProcessSession
             }
             finally
             {
+                // Exited can fire before the last redirected lines arrive, so those are drained
+                // first (at most 2 s, in case a grandchild keeps the pipes open).
+                using (var drain = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                {
+                    try { _process.WaitForExitAsync(drain.Token).Wait(); } catch { }
+                }
                 _logs.Complete();
                 _exited.TrySetResult();
             }
@@ -56,7 +62,7 @@ public sealed class MacProcessSession : IProcessSession
             // Null Data marks end of stream and is not published as a line.
             if (e.Data is not null)
             {
-                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.Stdout, e.Data));
+                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdOut, e.Data));
             }
         };
 
@@ -64,7 +70,7 @@ public sealed class MacProcessSession : IProcessSession
         {
             if (e.Data is not null)
             {
-                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.Stderr, e.Data));
+                _logs.Publish(new LogEntry(DateTimeOffset.UtcNow, LogStream.StdErr, e.Data));
             }
         };
 
