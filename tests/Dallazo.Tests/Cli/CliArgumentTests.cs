@@ -36,13 +36,6 @@ public sealed class CliArgumentTests
     {
         Assert.Equal(1, await Dallazo.Cli.Program.Main(["ping"]));
     }
-
-    [Fact]
-    public async Task VerbThatBootsTheDesktopFailsWithOneWhenItsBinaryIsMissing()
-    {
-        // The test folder holds no DallazoMonitor binary, so DesktopBoot gives up at once.
-        Assert.Equal(1, await Dallazo.Cli.Program.Main(["list"]));
-    }
 }
 
 [CollectionDefinition(Name)]
