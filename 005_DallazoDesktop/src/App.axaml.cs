@@ -88,6 +88,7 @@ public sealed partial class App : Application
             desktop.Exit += (_, _) =>
             {
                 tray.Dispose();
+                services.GetRequiredService<GamingOverlayController>().Dispose();
                 services.GetRequiredService<IpcServer>().DisposeAsync().AsTask().GetAwaiter().GetResult();
             };
         }

@@ -20,6 +20,12 @@ public sealed class ViewLocator : IDataTemplate
             name = name[..^"Model".Length];
 
         var type = param.GetType().Assembly.GetType(name);
+        // A page whose view lives in its own folder: Pages.XPageViewModel -> Pages.X.XView.
+        if (type is null && name.EndsWith("PageView", StringComparison.Ordinal))
+        {
+            var stem = name[(name.LastIndexOf('.') + 1)..^"PageView".Length];
+            type = param.GetType().Assembly.GetType($"{name[..name.LastIndexOf('.')]}.{stem}.{stem}View");
+        }
         return type is not null
             ? (Control)Activator.CreateInstance(type)!
             : new TextBlock { Text = "No view for " + param.GetType().Name };

@@ -77,6 +77,8 @@ public static class LinuxServiceCollectionExtensions
         // Linux version is the one resolved, whatever the registration order.
         services.Replace(ServiceDescriptor.Singleton<ISystemInfoProvider, LinuxSystemInfoProvider>());
         services.Replace(ServiceDescriptor.Singleton<IToolchainProbe, LinuxToolchainProbe>());
+        // The global overlay's whole-machine readings, from /proc.
+        services.AddSingleton<ISystemMonitorSampler, LinuxSystemMonitorSampler>();
         services.Replace(ServiceDescriptor.Singleton<IRuntimeLocationSource, LinuxRuntimeLocationSource>());
         services.Replace(ServiceDescriptor.Singleton<IWebServerPlatform, LinuxWebServerPlatform>());
         // A factory is used because the flavor argument can't come from the container.

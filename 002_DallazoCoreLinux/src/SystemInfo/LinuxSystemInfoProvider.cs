@@ -86,7 +86,7 @@ public sealed class LinuxSystemInfoProvider : SystemInfoProviderBase
         }, (null, null));
     }
 
-    private static (string? Model, string? Vendor, int? Cores) ReadCpuInfo()
+    internal static (string? Model, string? Vendor, int? Cores) ReadCpuInfo()
     {
         return Safe(() =>
         {
@@ -163,7 +163,7 @@ public sealed class LinuxSystemInfoProvider : SystemInfoProviderBase
     /// highest of the readable ones because on heterogeneous cores the first
     /// entry is often a little or efficiency core, not the package average.
     /// </summary>
-    private static (double? CurrentMhz, double? MaxMhz) ReadFrequencies()
+    internal static (double? CurrentMhz, double? MaxMhz) ReadFrequencies()
     {
         // Prefer scaling_* over cpuinfo_* for *current* — cpuinfo_cur_freq on
         // many SBCs/Chrome OS reports max or a silly value when idle, while
@@ -230,7 +230,7 @@ public sealed class LinuxSystemInfoProvider : SystemInfoProviderBase
         }, null);
     }
 
-    private static (long? Total, long? Used) ReadMemory()
+    internal static (long? Total, long? Used) ReadMemory()
     {
         return Safe(() =>
         {

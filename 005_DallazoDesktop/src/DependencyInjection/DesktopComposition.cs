@@ -46,15 +46,20 @@ public static class DesktopComposition
         services.AddSingleton<LocalizationManager>();
         services.AddSingleton<TrayService>();
         services.AddSingleton<IMainWindowActivator, MainWindowActivator>();
-        // The global overlay (GamingOverlayController) arrives with issue 14; until then the CLI's
-        // overlay verb is told there is none.
-        services.AddSingleton<IGlobalOverlayControl, OverlayNotAvailable>();
+        // One overlay, toggled from the Utilities page and by the CLI's overlay verb.
+        services.AddSingleton<GamingOverlayController>();
+        services.AddSingleton<IGlobalOverlayControl>(sp => sp.GetRequiredService<GamingOverlayController>());
         // Later pages add theirs here: DialogService, ProjectLauncher, ProjectCreationFlow (issue 12), ...
 
         // Page view models subscribe to long-lived events, so they are singletons.
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
+        // Utilities, Toolchains, System information (issue 14); ProjectOverviewViewModel joins them
+        // when its view model builds (DallazoMonitor.csproj).
+        services.AddSingleton<UtilitiesPageViewModel>();
+        services.AddSingleton<ToolchainPageViewModel>();
+        services.AddSingleton<SystemInformationPageViewModel>();
         return services;
     }
 }

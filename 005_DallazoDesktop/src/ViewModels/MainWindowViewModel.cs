@@ -69,9 +69,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void GoToStats() => Open("Stats", () => _navigation.NavigateTo<DashboardPageViewModel>());
 
-    // Until the Utilities page (issue 14) lands, its entry shows Settings.
     [RelayCommand]
-    private void GoToUtilities() => Open("Utilities", () => _navigation.NavigateTo<SettingsPageViewModel>());
+    private void GoToUtilities() => Open("Utilities", () => _navigation.NavigateTo<UtilitiesPageViewModel>());
 
     // Until the Licence page (issue 17) lands, its entry shows Settings.
     [RelayCommand]

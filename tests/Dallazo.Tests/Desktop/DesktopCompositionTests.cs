@@ -45,14 +45,14 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
         var navigation = _provider.GetRequiredService<INavigationService>();
         var shell = _provider.GetRequiredService<MainWindowViewModel>();
 
-        // Projects and Stats show the Dashboard, Utilities and Licence show Settings, until their pages land.
+        // Projects and Stats show the Dashboard, Licence shows Settings, until their pages land.
         (Action Open, Type Page, Func<bool> Active)[] entries =
         [
             (() => shell.GoToSettingsCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsSettingsActive),
             (() => shell.GoToDashboardCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsDashboardActive),
             (() => shell.GoToLicenseCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsLicenseActive),
             (() => shell.GoToProjectsCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsProjectsActive),
-            (() => shell.GoToUtilitiesCommand.Execute(null), typeof(SettingsPageViewModel), () => shell.IsUtilitiesActive),
+            (() => shell.GoToUtilitiesCommand.Execute(null), typeof(UtilitiesPageViewModel), () => shell.IsUtilitiesActive),
             (() => shell.GoToStatsCommand.Execute(null), typeof(DashboardPageViewModel), () => shell.IsStatsActive),
         ];
         foreach (var (open, page, active) in entries)

@@ -462,7 +462,7 @@ public sealed partial class ProjectOverviewViewModel : ViewModelBase
         try
         {
             // Per-project shell wins; else app default.
-            var kind = project.Shell != ShellKind.Unknown
+            var kind = project.Shell != ShellKind.Default
                 ? project.Shell
                 : _settings.Current.PreferredShell;
             return _shells.Resolve(kind);

@@ -24,11 +24,17 @@ namespace Dallazo.Desktop.Views.Pages;
 
 public partial class ProjectOverviewView : UserControl
 {
+    public ProjectOverviewView()
+    {
+        // Built without a service provider: nothing below reads from it.
+        Populate(null!, this);
+    }
+
     internal static void Populate(IServiceProvider serviceProvider, ProjectOverviewView view)
     {
         // The factory runs on the first lookup of "TechIcon", not here. Anything it reads from the
         // provider must already be resolvable by the time a technology item is realised.
-        view.Resources.AddDeferred("TechIcon", provider => BuildTechIcon(provider));
+        ((ResourceDictionary)view.Resources).AddDeferred("TechIcon", provider => BuildTechIcon(provider!));
 
         view.Styles.Add(new Style(x => x.OfType<Border>().Class("overview-card"))
         {
@@ -138,11 +144,11 @@ public partial class ProjectOverviewView : UserControl
         var header = new ProjectPageHeader();
         Grid.SetRow(header, 0);
         header.Bind(ProjectPageHeader.TitleProperty, new Binding("ProjectName"));
-        header.Bind(ProjectPageHeader.SubtitleProperty, new Binding("ProjectPath"));
+        header.Bind(ProjectPageHeader.SubtitleProperty, new Binding("ProjectDirectory"));
         header.Bind(ProjectPageHeader.BackCommandProperty, new Binding("GoToDashboardCommand"));
         header.Bind(ProjectPageHeader.BackLabelProperty, Resource("Header_GoToDashboard"));
-        header.Bind(ProjectPageHeader.StopCommandProperty, new Binding("StopCommand"));
-        header.Bind(ProjectPageHeader.IsRunningProperty, new Binding("IsRunning"));
+        header.Bind(ProjectPageHeader.StopCommandProperty, new Binding("StopProjectCommand"));
+        header.Bind(ProjectPageHeader.IsRunningProperty, new Binding("HasActiveSession"));
         page.Children.Add(header);
 
         var body = new StackPanel { Spacing = 22 };
@@ -153,7 +159,7 @@ public partial class ProjectOverviewView : UserControl
         var topGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
         // The entire tech stack and open-in row stays hidden until the project is loaded. This
         // stops the action buttons from firing commands against no project.
-        topGrid.Bind(Visual.IsVisibleProperty, new Binding("IsProjectLoaded"));
+        topGrid.Bind(Visual.IsVisibleProperty, new Binding("ProjectName") { Converter = StringConverters.IsNotNullOrEmpty });
         body.Children.Add(topGrid);
 
         // 12 px on each inner side gives a 24 px gap between the tech and open-in columns.
@@ -173,15 +179,15 @@ public partial class ProjectOverviewView : UserControl
         Grid.SetColumn(openInColumn, 1);
         openInColumn.Children.Add(SectionLabel("Overview_OpenIn"));
         var actions = new WrapPanel { Orientation = Orientation.Horizontal };
-        var vsCodeButton = ActionChip("OpenInVsCodeCommand", "Launches `code` with this folder as the workspace",
+        var vsCodeButton = ActionChip("OpenInEditorCommand", "Launches `code` with this folder as the workspace",
             "fa-solid fa-code", "AccentBrush", "Overview_OpenVsCode");
         // The editor chip hides when the editor is not available. The other two chips are always
         // shown.
-        vsCodeButton.Bind(Visual.IsVisibleProperty, new Binding("IsVsCodeAvailable"));
+        vsCodeButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpenInEditor"));
         actions.Children.Add(vsCodeButton);
-        actions.Children.Add(ActionChip("OpenTerminalCommand", "Uses your preferred shell (per-project or global)",
+        actions.Children.Add(ActionChip("OpenInTerminalCommand", "Uses your preferred shell (per-project or global)",
             "fa-solid fa-terminal", "SuccessBrush", "Overview_OpenTerminal"));
-        actions.Children.Add(ActionChip("OpenFileExplorerCommand", "Open this folder in the OS file manager",
+        actions.Children.Add(ActionChip("RevealInFileExplorerCommand", "Open this folder in the OS file manager",
             "fa-solid fa-folder-open", "WarningBrush", "Overview_OpenFileExplorer"));
         openInColumn.Children.Add(actions);
         topGrid.Children.Add(openInColumn);
@@ -212,7 +218,7 @@ public partial class ProjectOverviewView : UserControl
         branchRow.Children.Add(branchIcon);
         var branchName = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 16 };
         branchName.Bind(TextBlock.ForegroundProperty, Resource("TextPrimaryBrush"));
-        branchName.Bind(TextBlock.TextProperty, new Binding("BranchName"));
+        branchName.Bind(TextBlock.TextProperty, new Binding("CurrentBranch"));
         branchName.Bind(Visual.IsVisibleProperty, new Binding("IsGitRepository"));
         branchRow.Children.Add(branchName);
         var notAGitRepo = new TextBlock { FontSize = 13 };
@@ -256,11 +262,11 @@ public partial class ProjectOverviewView : UserControl
         // The foreground is set on the whole TextBlock, so the bound count and the literal runs
         // share the accent colour.
         behindText.Bind(TextBlock.ForegroundProperty, Resource("AccentBrush"));
-        behindText.Inlines.Add(BoundRun(new Binding("BehindCount")));
+        behindText.Inlines.Add(BoundRun(new Binding("CommitsBehind")));
         behindText.Inlines.Add(" ");
         behindText.Inlines.Add(new Run { Text = " behind origin · pull suggested" });
         behindContent.Children.Add(behindText);
-        statusPills.Items.Add(StatusPill("AccentSoftBrush", "AccentBrush", new Binding("IsBehind"), behindContent));
+        statusPills.Items.Add(StatusPill("AccentSoftBrush", "AccentBrush", new Binding("HasUpstreamUpdates"), behindContent));
         gitGrid.Children.Add(statusPills);
 
         var trackingGrid = new Grid
@@ -275,26 +281,26 @@ public partial class ProjectOverviewView : UserControl
         trackingText.Classes.Add("muted");
         trackingText.Inlines.Add(new Run { Text = "Tracking " });
         trackingText.Inlines.Add(" ");
-        trackingText.Inlines.Add(BoundRun(new Binding("Upstream") { FallbackValue = "no upstream" }));
+        trackingText.Inlines.Add(BoundRun(new Binding("UpstreamRef") { TargetNullValue = "no upstream" }));
         trackingRow.Children.Add(trackingText);
         var aheadBehindText = new TextBlock { FontSize = 12 };
         aheadBehindText.Classes.Add("muted");
         // Ahead and behind counts only make sense against an upstream, so this text hides whenever
         // Upstream is null.
-        aheadBehindText.Bind(Visual.IsVisibleProperty, new Binding("Upstream") { Converter = ObjectConverters.IsNotNull });
+        aheadBehindText.Bind(Visual.IsVisibleProperty, new Binding("UpstreamRef") { Converter = ObjectConverters.IsNotNull });
         aheadBehindText.Inlines.Add(new Run { Text = "↑ " });
         aheadBehindText.Inlines.Add(" ");
-        aheadBehindText.Inlines.Add(BoundRun(new Binding("AheadCount")));
+        aheadBehindText.Inlines.Add(BoundRun(new Binding("CommitsAhead")));
         aheadBehindText.Inlines.Add(" ");
         aheadBehindText.Inlines.Add(new Run { Text = "   ↓ " });
         aheadBehindText.Inlines.Add(" ");
-        aheadBehindText.Inlines.Add(BoundRun(new Binding("BehindCount")));
+        aheadBehindText.Inlines.Add(BoundRun(new Binding("CommitsBehind")));
         trackingRow.Children.Add(aheadBehindText);
         trackingGrid.Children.Add(trackingRow);
         var lastCommitText = new TextBlock { FontSize = 12 };
         Grid.SetColumn(lastCommitText, 1);
         lastCommitText.Classes.Add("muted");
-        lastCommitText.Bind(TextBlock.TextProperty, new Binding("LastCommitSummary"));
+        lastCommitText.Bind(TextBlock.TextProperty, new Binding("LastFetchedAtText"));
         trackingGrid.Children.Add(lastCommitText);
         gitGrid.Children.Add(trackingGrid);
 
@@ -308,14 +314,14 @@ public partial class ProjectOverviewView : UserControl
         Grid.SetRow(gitErrorBorder, 3);
         // The error box appears for any non-null GitError. An empty string still shows an empty
         // warning box.
-        gitErrorBorder.Bind(Visual.IsVisibleProperty, new Binding("GitError") { Converter = ObjectConverters.IsNotNull });
+        gitErrorBorder.Bind(Visual.IsVisibleProperty, new Binding("GitMessage") { Converter = ObjectConverters.IsNotNull });
         gitErrorBorder.Bind(Border.BackgroundProperty, Resource("WarningSoftBrush"));
         gitErrorBorder.Bind(Border.BorderBrushProperty, Resource("WarningBrush"));
         var gitErrorContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         gitErrorContent.Children.Add(CreateIcon("fa-solid fa-circle-exclamation", 12, "WarningBrush"));
         var gitErrorText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
         gitErrorText.Bind(TextBlock.ForegroundProperty, Resource("WarningBrush"));
-        gitErrorText.Bind(TextBlock.TextProperty, new Binding("GitError"));
+        gitErrorText.Bind(TextBlock.TextProperty, new Binding("GitMessage"));
         gitErrorContent.Children.Add(gitErrorText);
         gitErrorBorder.Child = gitErrorContent;
         gitGrid.Children.Add(gitErrorBorder);
@@ -340,7 +346,7 @@ public partial class ProjectOverviewView : UserControl
         Grid.SetColumn(sideColumn, 1);
         // Hiding the side column leaves its star column in place, so the git card stays at half
         // width rather than stretching.
-        sideColumn.Bind(Visual.IsVisibleProperty, new Binding("HasSidePanels"));
+        sideColumn.Bind(Visual.IsVisibleProperty, new Binding("HasFolderSection"));
         cardsGrid.Children.Add(sideColumn);
 
         var nestedPanel = new StackPanel { Spacing = 12 };
@@ -356,7 +362,7 @@ public partial class ProjectOverviewView : UserControl
         sideColumn.Children.Add(nestedPanel);
 
         var folderPanel = new StackPanel { Spacing = 12 };
-        folderPanel.Bind(Visual.IsVisibleProperty, new Binding("HasFolderStructure"));
+        folderPanel.Bind(Visual.IsVisibleProperty, new Binding("HasTopLevelFolders"));
         folderPanel.Children.Add(SectionLabel("Overview_FolderStructure"));
         folderPanel.Children.Add(Description("Overview_FolderStructureDescription"));
         var folders = new ItemsControl
@@ -364,7 +370,7 @@ public partial class ProjectOverviewView : UserControl
             ItemsPanel = new FuncTemplate<Panel>(() => CreateFolderStructurePanel()),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => CreateFolderItem())
         };
-        folders.Bind(ItemsControl.ItemsSourceProperty, new Binding("FolderStructure"));
+        folders.Bind(ItemsControl.ItemsSourceProperty, new Binding("TopLevelFolders"));
         folderPanel.Children.Add(folders);
         sideColumn.Children.Add(folderPanel);
 
@@ -493,5 +499,111 @@ public partial class ProjectOverviewView : UserControl
         var run = new Run();
         run.Bind(Run.TextProperty, binding);
         return run;
+    }
+    /// <summary>
+    /// The "TechIcon" resource: a template that draws a technology's glyph, tinted with the accent.
+    /// </summary>
+    private static IDataTemplate BuildTechIcon(IServiceProvider provider)
+        => new FuncDataTemplate<DetectedTechnology>((tech, _) => CreateIcon(tech?.Kind switch
+        {
+            TechnologyKind.NodeJs => "fa-brands fa-node-js",
+            TechnologyKind.Python => "fa-brands fa-python",
+            TechnologyKind.JavaMaven or TechnologyKind.JavaGradle or TechnologyKind.Kotlin or TechnologyKind.Scala => "fa-brands fa-java",
+            TechnologyKind.Rust => "fa-brands fa-rust",
+            TechnologyKind.Php => "fa-brands fa-php",
+            TechnologyKind.Swift => "fa-brands fa-swift",
+            TechnologyKind.Go => "fa-brands fa-golang",
+            TechnologyKind.Shell or TechnologyKind.PowerShell => "fa-solid fa-terminal",
+            _ => "fa-solid fa-code",
+        }, 12, "AccentBrush"));
+
+    private static Panel CreateGitStatusPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+
+    private static Panel CreateTechnologiesPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+
+    private static Panel CreateFolderStructurePanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+
+    /// <summary>A technology badge: glyph, name and version.</summary>
+    private static Control CreateTechnologyItem()
+    {
+        var badge = new Border { Margin = new Thickness(0, 0, 8, 8) };
+        badge.Classes.Add("tech-badge");
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var icon = new ContentControl { VerticalAlignment = VerticalAlignment.Center };
+        icon.Bind(ContentControl.ContentProperty, new Binding("."));
+        icon.Bind(ContentControl.ContentTemplateProperty, Resource("TechIcon"));
+        content.Children.Add(icon);
+        var name = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.ForegroundProperty, Resource("TextPrimaryBrush"));
+        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        content.Children.Add(name);
+        var version = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
+        version.Classes.Add("muted");
+        version.Bind(TextBlock.TextProperty, new Binding("Version"));
+        version.Bind(Visual.IsVisibleProperty, new Binding("Version") { Converter = StringConverters.IsNotNullOrEmpty });
+        content.Children.Add(version);
+        badge.Child = content;
+        return badge;
+    }
+
+    /// <summary>A commit line: short SHA, subject, and author on the right.</summary>
+    private static Control CreateCommitItem()
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(0, 0, 0, 8) };
+        var sha = new TextBlock { FontSize = 12, Margin = new Thickness(0, 0, 10, 0) };
+        sha.Classes.Add("mono");
+        sha.Bind(TextBlock.ForegroundProperty, Resource("AccentBrush"));
+        sha.Bind(TextBlock.TextProperty, new Binding("ShortSha"));
+        row.Children.Add(sha);
+        var subject = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+        Grid.SetColumn(subject, 1);
+        subject.Bind(TextBlock.ForegroundProperty, Resource("TextPrimaryBrush"));
+        subject.Bind(TextBlock.TextProperty, new Binding("Subject"));
+        row.Children.Add(subject);
+        var author = new TextBlock { FontSize = 11, Margin = new Thickness(10, 0, 0, 0) };
+        Grid.SetColumn(author, 2);
+        author.Classes.Add("muted");
+        author.Bind(TextBlock.TextProperty, new Binding("Author"));
+        row.Children.Add(author);
+        return row;
+    }
+
+    /// <summary>A folder chip: folder glyph and the folder's name.</summary>
+    private static Control CreateFolderItem()
+    {
+        var chip = new Border { Margin = new Thickness(0, 0, 8, 8) };
+        chip.Classes.Add("tech-badge");
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        content.Children.Add(CreateIcon("fa-solid fa-folder", 12, "WarningBrush"));
+        var name = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.ForegroundProperty, Resource("TextPrimaryBrush"));
+        name.Bind(TextBlock.TextProperty, new Binding("."));
+        content.Children.Add(name);
+        chip.Child = content;
+        return chip;
+    }
+
+    /// <summary>A nested project card: its path inside this project and its technologies.</summary>
+    private static Control CreateNestedProjectItem()
+    {
+        var card = new Border { Margin = new Thickness(0, 0, 0, 8) };
+        card.Classes.Add("overview-card");
+        var content = new StackPanel { Spacing = 8 };
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        header.Children.Add(CreateIcon("fa-solid fa-folder-tree", 12, "AccentBrush"));
+        var path = new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold };
+        path.Bind(TextBlock.ForegroundProperty, Resource("TextPrimaryBrush"));
+        path.Bind(TextBlock.TextProperty, new Binding("RelativePath"));
+        header.Children.Add(path);
+        content.Children.Add(header);
+        var technologies = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel>(() => CreateTechnologiesPanel()),
+            ItemTemplate = new FuncDataTemplate<DetectedTechnology>((_, _) => CreateTechnologyItem())
+        };
+        technologies.Bind(ItemsControl.ItemsSourceProperty, new Binding("Technologies"));
+        content.Children.Add(technologies);
+        card.Child = content;
+        return card;
     }
 }

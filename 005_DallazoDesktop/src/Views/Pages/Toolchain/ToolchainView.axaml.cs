@@ -14,6 +14,9 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Projektanker.Icons.Avalonia;
+using Dallazo.Desktop.Localization;
+using Dallazo.Desktop.ViewModels;
+using Spinner = Dallazo.Desktop.Controls.Spinner;
 
 namespace Dallazo.Desktop.Views.Pages.Toolchain;
 
@@ -51,7 +54,8 @@ public partial class ToolchainView : UserControl
             MaxWidth = 900,
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        view.Content = root;
+        // The tool list can outgrow the window, so the page scrolls.
+        view.Content = new ScrollViewer { Content = root };
 
         // The header is a two-column grid. Title and helper text fill the star column, and the
         // refresh button sits in the Auto column at index 1.
@@ -530,5 +534,130 @@ public partial class ToolchainView : UserControl
             [!TextBlock.TextProperty] = new Binding("DockerEndpoint"),
             [!Visual.IsVisibleProperty] = new Binding("DockerEndpoint") { Converter = StringConverters.IsNotNullOrEmpty },
         };
+    }
+    /// <summary>Items panel of the category pills: one row.</summary>
+    private static class XamlClosure_1956
+    {
+        public static object Build(IServiceProvider serviceProvider)
+            => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
+    }
+
+    /// <summary>A category pill: the category's name in the current language.</summary>
+    private static class XamlClosure_1957
+    {
+        private static readonly IValueConverter CategoryName =
+            new FuncValueConverter<ToolCategory, string>(c => Loc.Get("Toolchain_Category_" + c));
+
+        public static object Build(IServiceProvider serviceProvider)
+            => new TextBlock
+            {
+                FontSize = 12,
+                FontWeight = FontWeight.SemiBold,
+                [!TextBlock.TextProperty] = new Binding(".") { Converter = CategoryName },
+            };
+    }
+
+    /// <summary>Items panel of the tool list: rows stacked with a small gap.</summary>
+    private static class XamlClosure_1958
+    {
+        public static object Build(IServiceProvider serviceProvider) => new StackPanel { Spacing = 8 };
+    }
+
+    /// <summary>
+    /// A tool row: name and executable path on the left; version, where it was found and the
+    /// found / not found pill on the right.
+    /// </summary>
+    private static class XamlClosure_1959
+    {
+        public static object Build(IServiceProvider serviceProvider)
+            => new Border
+            {
+                Classes = { "tool-row" },
+                Child = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                    Children =
+                    {
+                        new StackPanel
+                        {
+                            Spacing = 2,
+                            VerticalAlignment = VerticalAlignment.Center,
+                            Children =
+                            {
+                                new TextBlock
+                                {
+                                    FontSize = 14,
+                                    FontWeight = FontWeight.SemiBold,
+                                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextPrimaryBrush"),
+                                    [!TextBlock.TextProperty] = new Binding(nameof(ToolRowViewModel.Name)),
+                                },
+                                new TextBlock
+                                {
+                                    FontSize = 11,
+                                    FontFamily = new FontFamily(MonospaceFonts),
+                                    TextTrimming = TextTrimming.CharacterEllipsis,
+                                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextMutedBrush"),
+                                    [!TextBlock.TextProperty] = new Binding(nameof(ToolRowViewModel.Executable)),
+                                    [!Visual.IsVisibleProperty] = new Binding(nameof(ToolRowViewModel.IsDetected)),
+                                },
+                            },
+                        },
+                        new StackPanel
+                        {
+                            [Grid.ColumnProperty] = 1,
+                            Orientation = Orientation.Horizontal,
+                            Spacing = 10,
+                            VerticalAlignment = VerticalAlignment.Center,
+                            Children =
+                            {
+                                new TextBlock
+                                {
+                                    FontSize = 12,
+                                    FontFamily = new FontFamily(MonospaceFonts),
+                                    VerticalAlignment = VerticalAlignment.Center,
+                                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextSecondaryBrush"),
+                                    [!TextBlock.TextProperty] = new Binding(nameof(ToolRowViewModel.Version)),
+                                    [!Visual.IsVisibleProperty] = new Binding(nameof(ToolRowViewModel.Version)) { Converter = StringConverters.IsNotNullOrEmpty },
+                                },
+                                new Border
+                                {
+                                    Classes = { "source-tag" },
+                                    VerticalAlignment = VerticalAlignment.Center,
+                                    [!Visual.IsVisibleProperty] = new Binding(nameof(ToolRowViewModel.SourceText)) { Converter = StringConverters.IsNotNullOrEmpty },
+                                    Child = new TextBlock
+                                    {
+                                        FontSize = 10,
+                                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextMutedBrush"),
+                                        [!TextBlock.TextProperty] = new Binding(nameof(ToolRowViewModel.SourceText)),
+                                    },
+                                },
+                                new Border
+                                {
+                                    Classes = { "pill-detected" },
+                                    [!Visual.IsVisibleProperty] = new Binding(nameof(ToolRowViewModel.IsDetected)),
+                                    Child = new TextBlock
+                                    {
+                                        FontSize = 11,
+                                        FontWeight = FontWeight.SemiBold,
+                                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SuccessBrush"),
+                                        [!TextBlock.TextProperty] = new DynamicResourceExtension("Toolchain_Detected"),
+                                    },
+                                },
+                                new Border
+                                {
+                                    Classes = { "pill-missing" },
+                                    [!Visual.IsVisibleProperty] = new Binding(nameof(ToolRowViewModel.IsMissing)),
+                                    Child = new TextBlock
+                                    {
+                                        FontSize = 11,
+                                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextMutedBrush"),
+                                        [!TextBlock.TextProperty] = new DynamicResourceExtension("Toolchain_Missing"),
+                                    },
+                                },
+                            },
+                        },
+                    },
+                },
+            };
     }
 }

@@ -1,0 +1,72 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Dallazo.Core.Models;
+using Dallazo.Core.Storage;
+using Dallazo.Desktop.DependencyInjection;
+using Dallazo.Desktop.Services;
+using Dallazo.Desktop.ViewModels.Pages;
+using Dallazo.Desktop.Views;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dallazo.Tests.Desktop;
+
+/// <summary>
+/// The Utilities pages (overlay, Toolchains), through the view models and services as the desktop's
+/// container builds them (on a temporary database).
+/// </summary>
+public sealed class UtilitiesPagesTests : IAsyncDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-utilities-").FullName;
+    private readonly ServiceProvider _provider;
+
+    public UtilitiesPagesTests()
+    {
+        var services = new ServiceCollection().AddDallazoApp();
+        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
+        _provider = services.BuildServiceProvider();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _provider.DisposeAsync();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task TheToolchainsPageListsAToolThisMachineHas()
+    {
+        // The page's first scan starts when it is built; Rescan (disabled meanwhile) follows it.
+        var page = _provider.GetRequiredService<ToolchainPageViewModel>();
+        await HeadlessUi.Until(() => page.HasScanned && !page.IsScanning);
+        await page.RefreshCommand.ExecuteAsync(null);
+        page.SelectedCategory = ToolCategory.Tool;
+
+        // The tests run git, so the machine has it.
+        var git = Assert.Single(page.VisibleTools, t => t.Name == "Git");
+        Assert.True(git.IsDetected);
+        Assert.False(string.IsNullOrEmpty(git.Version));
+        Assert.All(page.VisibleTools, t => Assert.Equal(ToolCategory.Tool, t.Category));
+    }
+
+    [Fact]
+    public Task TheOverlayControllerShowsAndHidesItsWindow() => HeadlessUi.RunAsync(async () =>
+    {
+        GamingOverlayWindow? opened = null;
+        Window.WindowOpenedEvent.AddClassHandler<GamingOverlayWindow>((w, _) => opened = w);
+        var overlay = _provider.GetRequiredService<GamingOverlayController>();
+        var utilities = _provider.GetRequiredService<UtilitiesPageViewModel>();
+
+        utilities.ToggleGlobalMonitoringCommand.Execute(null);
+        Assert.True(overlay.IsActive);
+        Assert.True(utilities.IsGlobalMonitoringActive);
+        Assert.NotNull(opened);
+        Assert.True(opened.IsVisible);
+
+        // The CLI's overlay verb goes through IGlobalOverlayControl, posted to the UI thread.
+        ((Dallazo.Core.Cli.IGlobalOverlayControl)overlay).Toggle();
+        await HeadlessUi.Until(() => !overlay.IsActive);
+        Assert.False(opened.IsVisible);
+        Assert.False(utilities.IsGlobalMonitoringActive);
+        overlay.Dispose();
+    });
+}
