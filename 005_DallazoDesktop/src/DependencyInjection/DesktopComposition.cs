@@ -49,7 +49,15 @@ public static class DesktopComposition
         // One overlay, toggled from the Utilities page and by the CLI's overlay verb.
         services.AddSingleton<GamingOverlayController>();
         services.AddSingleton<IGlobalOverlayControl>(sp => sp.GetRequiredService<GamingOverlayController>());
-        // Later pages add theirs here: DialogService, ProjectLauncher, ProjectCreationFlow (issue 12), ...
+        // Projects page (issue 12): dialogs, launching and creating projects; the editor and the
+        // settings dialog's view model are made per use.
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<IProjectLauncher, ProjectLauncher>();
+        services.AddSingleton<ProjectCreationFlow>();
+        services.AddTransient<ProjectEditorViewModel>();
+        services.AddTransient<ProjectSettingsViewModel>();
+        services.AddSingleton<ProjectsPageViewModel>();
+        // Later pages add theirs here.
 
         // Page view models subscribe to long-lived events, so they are singletons.
         services.AddSingleton<MainWindowViewModel>();
