@@ -46,9 +46,9 @@ public static class DesktopComposition
         services.AddSingleton<LocalizationManager>();
         services.AddSingleton<TrayService>();
         services.AddSingleton<IMainWindowActivator, MainWindowActivator>();
-        // The global overlay (GamingOverlayController) arrives with issue 14; until then the CLI's
-        // overlay verb is told there is none.
-        services.AddSingleton<IGlobalOverlayControl, OverlayNotAvailable>();
+        // One overlay, toggled from the Utilities page and by the CLI's overlay verb.
+        services.AddSingleton<GamingOverlayController>();
+        services.AddSingleton<IGlobalOverlayControl>(sp => sp.GetRequiredService<GamingOverlayController>());
         // Projects page (issue 12): dialogs, launching and creating projects; the editor and the
         // settings dialog's view model are made per use.
         services.AddSingleton<IDialogService, DialogService>();
@@ -65,6 +65,11 @@ public static class DesktopComposition
         services.AddSingleton<SettingsPageViewModel>();
         services.AddSingleton<StatsPageViewModel>();
         services.AddSingleton<LicensePageViewModel>();
+        // Utilities, Toolchains, System information (issue 14); ProjectOverviewViewModel joins them
+        // when its view model builds (DallazoMonitor.csproj).
+        services.AddSingleton<UtilitiesPageViewModel>();
+        services.AddSingleton<ToolchainPageViewModel>();
+        services.AddSingleton<SystemInformationPageViewModel>();
         return services;
     }
 }

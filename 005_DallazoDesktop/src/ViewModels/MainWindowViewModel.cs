@@ -67,9 +67,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void GoToStats() => Open("Stats", () => _navigation.NavigateTo<StatsPageViewModel>());
 
-    // Until the Utilities page (issue 14) lands, its entry shows Settings.
     [RelayCommand]
-    private void GoToUtilities() => Open("Utilities", () => _navigation.NavigateTo<SettingsPageViewModel>());
+    private void GoToUtilities() => Open("Utilities", () => _navigation.NavigateTo<UtilitiesPageViewModel>());
 
     [RelayCommand]
     private void GoToLicense() => Open("License", () => _navigation.NavigateTo<LicensePageViewModel>());

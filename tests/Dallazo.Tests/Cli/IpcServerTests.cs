@@ -13,6 +13,9 @@ public sealed class IpcServerTests
     {
         await using var server = new IpcServer(new PingBridge(), NullLogger<IpcServer>.Instance);
         server.Start();
+        // Start opens its first listener in the background, as DesktopBoot's polling expects.
+        for (var wait = 0; wait < 50 && !await IpcClient.IsServerAliveAsync(); wait++)
+            await Task.Delay(100);
 
         // As every CLI verb does: probe, then send the request straight away; a few times, since
         // a request landing while the server hands off the previous connection is the risk.
