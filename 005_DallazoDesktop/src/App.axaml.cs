@@ -5,8 +5,11 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using CompiledAvaloniaXaml;
+using Dallazo.Core.Abstractions;
 using Dallazo.Core.Cli;
+using Dallazo.Core.Containers;
 using Dallazo.Core.Models;
+using Dallazo.Core.Sessions;
 using Dallazo.Core.Settings;
 using Dallazo.Desktop.DependencyInjection;
 using Dallazo.Desktop.Localization;
@@ -59,6 +62,10 @@ public sealed partial class App : Application
 
             // The CLI host starts before the first window, so `dallazo` reaches a starting app.
             services.GetRequiredService<IpcServer>().Start();
+            // These follow SessionManager's events, so they subscribe before any session starts.
+            services.GetRequiredService<SessionGpuInclusionTracker>();
+            services.GetRequiredService<ComposeAttachService>();
+            _ = RestoreSignInAsync(services);
 
             Window CreateMainWindow() => new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
 
@@ -94,6 +101,22 @@ public sealed partial class App : Application
         }
 
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Restores a stored sign-in, then starts the heartbeat that keeps the licence current.
+    /// </summary>
+    private static async Task RestoreSignInAsync(IServiceProvider services)
+    {
+        try
+        {
+            await services.GetRequiredService<IAuthService>().RestoreFromStoreAsync();
+            await services.GetRequiredService<IHeartbeatService>().StartAsync();
+        }
+        catch (Exception ex)
+        {
+            services.GetRequiredService<ILogger<App>>().LogWarning(ex, "Restoring the sign-in failed");
+        }
     }
 
     /// <summary>Theme variant from <see cref="AppSettings.Theme"/>, accent brushes from <see cref="AppSettings.AccentTint"/>.</summary>
