@@ -55,6 +55,8 @@ public static class DesktopComposition
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
+        // Project history (issue 15).
+        services.AddSingleton<ProjectHistoryPageViewModel>();
         return services;
     }
 }

@@ -172,7 +172,6 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                     _gate.BaselineWindowSize,
                     project.IncludeGpu && project.ScoreGpuVram,
                     project.IncludeGpu && project.ScoreGpuUsage,
-                    project.ScorePrivateMemory,
                     ct).ConfigureAwait(true);
             } catch (OperationCanceledException) {
                 // Rethrown so the outer handler returns without applying a baseline for a
@@ -190,9 +189,9 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             try {
                 // Hourly and daily are loaded as a pair: if either read fails, both are reset to
                 // null and the trend charts fall back to the session view.
-                _trendHourly = await _trendService.GetTrendAsync(project.Id, TrendBucket.Hourly, maxPoints: 5000, ct)
+                _trendHourly = await _trendService.GetTrendAsync(project.Id, TrendBucket.Hourly, sessionLimit: 5000, ct)
                     .ConfigureAwait(true);
-                _trendDaily = await _trendService.GetTrendAsync(project.Id, TrendBucket.Daily, maxPoints: 5000, ct)
+                _trendDaily = await _trendService.GetTrendAsync(project.Id, TrendBucket.Daily, sessionLimit: 5000, ct)
                     .ConfigureAwait(true);
             } catch (OperationCanceledException) {
                 throw;
@@ -396,24 +395,22 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                 switch (anomaly.Metric)
                 {
                     case AnomalyMetric.Cpu:
-                    case AnomalyMetric.ChildProcessCpu:
                         cpuAnn.Add(pos);
                         break;
-                    case AnomalyMetric.Memory:
-                    case AnomalyMetric.PrivateMemory:
-                    case AnomalyMetric.ChildProcessRam:
+                    case AnomalyMetric.MemoryAvg:
+                    case AnomalyMetric.MemoryPeak:
                         ramAnn.Add(pos);
                         break;
-                    case AnomalyMetric.NetworkBytesSent:
-                    case AnomalyMetric.NetworkBytesReceived:
+                    case AnomalyMetric.NetworkSent:
+                    case AnomalyMetric.NetworkReceived:
                         netAnn.Add(pos);
                         break;
-                    case AnomalyMetric.GpuUsage:
+                    case AnomalyMetric.GpuPercent:
                         gpuAnn.Add(pos);
                         break;
                     // Execution anomalies are marked on the CPU chart. Metrics not listed here get
                     // no chart marker.
-                    case AnomalyMetric.Execution:
+                    case AnomalyMetric.LaunchDuration:
                         cpuAnn.Add(pos);
                         break;
                 }
@@ -510,7 +507,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // Bucket network is a rate converted to MiB/s, while the session view plots total MiB
             // per session.
             net.Add(bucket.NetworkBytesPerSec is { } n ? n / (1024.0 * 1024) : 0);
-            gpu.Add(bucket.GpuVramBytes is { } g ? g / (1024.0 * 1024) : 0);
+            gpu.Add(bucket.GpuDedicatedVramBytes is { } g ? g / (1024.0 * 1024) : 0);
             times.Add(bucket.BucketStart.ToLocalTime());
         }
 
@@ -561,8 +558,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
     {
         IEnumerable<SessionHistoryRowViewModel> filtered = SelectedSessionFilterIndex switch
         {
-            1 => _allSessionRows.Take(SessionPageSize),
-            2 => _allSessionRows.Where(r => r.HasAnomalyMarker),
+            1 => _allSessionRows.Where(r => r.Session.StartedAt >= DateTimeOffset.UtcNow.AddDays(-7)),
+            2 => _allSessionRows.Where(r => r.Session.StartedAt >= DateTimeOffset.UtcNow.AddDays(-30)),
             _ => _allSessionRows
         };
         _filteredSessions = filtered.ToList();
@@ -619,14 +616,14 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                 target.Add($"{label} {formattedValue}");
         }
 
-        AppendSummaryPart("CPU", h.CpuObservedPercent is { } cpu ? FormatPercent(cpu) : "—", parts);
-        AppendSummaryPart("RAM", h.MemoryObservedBytes is { } ram ? FormatBytes(ram) : "—", parts);
-        AppendSummaryPart("Net", h.NetworkObservedBytesPerSec is { } netRate ? FormatBytesPerSec(netRate) : "—", parts);
-        AppendSummaryPart("Disk", h.DiskObservedBytesPerSec is { } diskRate ? FormatBytesPerSec(diskRate) : "—", parts);
-        AppendSummaryPart("GPU", h.GpuUsageObservedPercent is { } gpu ? FormatPercent(gpu) : "—", parts);
+        AppendSummaryPart("CPU", h.LatestCpuPercent is { } cpu ? FormatPercent(cpu) : "—", parts);
+        AppendSummaryPart("RAM", h.LatestMemoryBytes is { } ram ? FormatBytes(ram) : "—", parts);
+        AppendSummaryPart("Net", h.LatestNetworkBytesPerSec is { } netRate ? FormatBytesPerSec(netRate) : "—", parts);
+        AppendSummaryPart("Disk", h.LatestDiskBytesPerSec is { } diskRate ? FormatBytesPerSec(diskRate) : "—", parts);
+        AppendSummaryPart("GPU", h.LatestVramUsagePercent is { } gpu ? FormatPercent(gpu) : "—", parts);
 
         // Duration is added only when it is known and positive.
-        if (h.TargetDurationSeconds is { } seconds && seconds > 0)
+        if (h.LatestSessionDurationSeconds is { } seconds && seconds > 0)
             parts.Add(string.Format(System.Globalization.CultureInfo.CurrentCulture, Loc.Get("ProjectBaseline_FirstRunRanFmt"), FormatDurationSeconds(seconds)));
 
         return string.Join("   ·   ", parts);
@@ -677,15 +674,15 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
     // Formats a raw baseline/observed value in the unit of the given metric.
     private static string FormatImpactValue(AnomalyMetric metric, double value) => metric switch
     {
-        AnomalyMetric.Cpu or AnomalyMetric.ChildProcessCpu or AnomalyMetric.GpuUsage =>
+        AnomalyMetric.Cpu or AnomalyMetric.LaunchPeakCpu or AnomalyMetric.GpuPercent =>
             FormatPercent(value),
-        AnomalyMetric.Memory or AnomalyMetric.ChildProcessRam or AnomalyMetric.PrivateMemory or
-            AnomalyMetric.GpuVram or AnomalyMetric.DiskBytesTotal =>
+        AnomalyMetric.MemoryAvg or AnomalyMetric.MemoryPeak or AnomalyMetric.LaunchPeakMemory or
+            AnomalyMetric.GpuDedicatedVram or AnomalyMetric.GpuSharedVram =>
             FormatBytes((long)value),
-        AnomalyMetric.NetworkBytesSent or AnomalyMetric.NetworkBytesReceived or
-            AnomalyMetric.ChildProcessNetwork or AnomalyMetric.DiskBytesPerSec =>
+        AnomalyMetric.NetworkSent or AnomalyMetric.NetworkReceived or
+            AnomalyMetric.DiskRead or AnomalyMetric.DiskWrite =>
             FormatBytesPerSec(value),
-        AnomalyMetric.Execution => FormatDurationMs(value),
+        AnomalyMetric.LaunchDuration => FormatDurationMs(value),
         _ => value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
     };
 

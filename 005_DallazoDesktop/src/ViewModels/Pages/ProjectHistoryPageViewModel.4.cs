@@ -23,10 +23,10 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
         // Every card gets the same flag, which is set only when the first metric has at least one
         // point in its series; an empty metric list marks all five cards as lacking data.
         var enough = metrics.Count > 0 && metrics[0].Series.Count >= 1;
-        CpuMetricCard = BuildMetricCard(AnomalyMetric.CpuTotalPercent, metrics, enough);
-        RamMetricCard = BuildMetricCard(AnomalyMetric.MemoryPercent, metrics, enough);
-        NetworkMetricCard = BuildMetricCard(AnomalyMetric.NetTotalBytesPerSec, metrics, enough);
-        LaunchMetricCard = BuildMetricCard(AnomalyMetric.ProcessLaunchDuration, metrics, enough);
+        CpuMetricCard = BuildMetricCard(AnomalyMetric.Cpu, metrics, enough);
+        RamMetricCard = BuildMetricCard(AnomalyMetric.MemoryAvg, metrics, enough);
+        NetworkMetricCard = BuildMetricCard(AnomalyMetric.NetworkSent, metrics, enough);
+        LaunchMetricCard = BuildMetricCard(AnomalyMetric.LaunchDuration, metrics, enough);
         GpuMetricCard = BuildMetricCard(AnomalyMetric.GpuPercent, metrics, enough);
     }
 
@@ -54,8 +54,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
 
             // Both a missing baseline and a non-significant change leave the text empty, so the
             // row shows only the neutral dash. This matches the gated state above.
-            if (d.Trend is DeltaTrend.NoBaseline or DeltaTrend.NotSignificant
-                || d.Mode == DeltaPresentationMode.None)
+            if (d.Trend is DeltaTrend.Unknown or DeltaTrend.Flat
+                || d.Mode == DeltaPresentationMode.Unavailable)
             {
                 text = string.Empty;
                 icon = "fa-solid fa-minus";
@@ -63,7 +63,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                 return;
             }
 
-            var worsened = d.Trend == DeltaTrend.Worsened;
+            var worsened = d.Trend == DeltaTrend.Up;
             icon = worsened ? "fa-solid fa-arrow-up" : "fa-solid fa-arrow-down";
             // An improvement is always green, whatever its size. Only a worsening is coloured by
             // how large it is.
@@ -109,6 +109,141 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             BaselineGpuTrendBrushKey = "TextMutedBrush";
         }
 
+        /// <summary>
+        /// Publishes the regression baseline and the latest run's health against it: the prior
+        /// window's medians, the health status, confidence and per-metric deltas, the "vs usual"
+        /// rows, the confidence breakdown and the regression banner. A null summary (no scoreable
+        /// history, or a failed read) puts every baseline surface back to its empty state.
+        /// </summary>
+        private void ApplyBaseline(ProjectBaselineSummary? summary)
+        {
+            var baseline = summary?.Baseline;
+            var h = summary?.Health;
+            HasBaseline = baseline is not null;
+
+            BaselineWindowLabel = baseline is null ? "—" : string.Format(
+                CultureInfo.CurrentCulture,
+                Dallazo.Desktop.Localization.Loc.Get("ProjectBaseline_WindowFmt"),
+                baseline.WindowCount, baseline.WindowSize);
+            BaselineCpuLabel = baseline?.MedianAvgCpuPercent is { } cpu ? FormatPercent(cpu) : "—";
+            BaselineCpuCoresLabel = baseline?.MedianCpuCoresUsed is { } cores
+                ? string.Format(CultureInfo.CurrentCulture, Dallazo.Desktop.Localization.Loc.Get("ProjectBaseline_CoresFmt"), FormatCores(cores))
+                : string.Empty;
+            BaselineCpuFrequencyLabel = baseline?.MedianCpuFrequencyMhz is { } mhz ? FormatFrequency(mhz) : string.Empty;
+            BaselineRamLabel = baseline?.MedianAvgMemoryBytes is { } ram ? FormatBytes(ram) : "—";
+            BaselineNetworkLabel = baseline?.MedianAvgNetworkBytesPerSec is { } net ? FormatBytesPerSec(net) : "—";
+            BaselineLaunchLabel = baseline?.MedianLaunchDurationMs is { } launch ? FormatDurationMs(launch) : "—";
+            BaselineGpuVramLabel = baseline?.MedianVramDedicatedBytes is { } vram ? FormatBytes(vram) : "—";
+            BaselineHasLaunch = baseline?.MedianLaunchDurationMs is not null;
+
+            HasHealth = h is not null;
+            IsCollectingBaseline = h?.Status == ProjectHealthStatus.Collecting;
+            IsUnavailableBaseline = h?.Status == ProjectHealthStatus.Unavailable;
+            IsBaselineFirstRun = h?.Status == ProjectHealthStatus.Baseline;
+            BaselineFirstRunSummary = h is not null && IsBaselineFirstRun ? BuildFirstRunSummary(h) : string.Empty;
+
+            if (h is null)
+            {
+                HealthStatusLabel = "—";
+                HealthSummaryLabel = "—";
+                (HealthStatusBrushKey, HealthStatusSoftBrushKey, HealthStatusIconValue) =
+                    ("TextMutedBrush", "InputBackgroundBrush", "fa-solid fa-circle-check");
+                HealthWorstImpactLabel = string.Empty;
+                HealthConfidenceLabel = string.Empty;
+                HealthSampleSizeLabel = string.Empty;
+                IsLowConfidence = false;
+                IsRegressionBannerVisible = false;
+                ConfidenceFactors.Clear();
+                HasConfidenceBreakdown = false;
+                ClearBaselineHealthTrends();
+                return;
+            }
+
+            HealthStatusLabel = Dallazo.Desktop.Localization.Loc.Get(StatusLabelKey(h.Status));
+            HealthSummaryLabel = Dallazo.Desktop.Localization.Loc.Get(h.SummaryKey);
+            (HealthStatusBrushKey, HealthStatusSoftBrushKey, HealthStatusIconValue) = StatusBrushes(h.Status);
+            // Impacts come worst first; the label shows only a positive weighted impact.
+            var worst = h.Impacts.Count > 0 && h.Impacts[0].WeightedImpact > 0 ? h.Impacts[0] : null;
+            HealthWorstImpactLabel = worst is null ? string.Empty : string.Format(
+                CultureInfo.CurrentCulture,
+                Dallazo.Desktop.Localization.Loc.Get("ProjectBaseline_WorstImpactFmt"),
+                Dallazo.Desktop.Localization.Loc.Get(MetricLabelKey(worst.Metric)),
+                worst.RobustZ);
+
+            HealthConfidenceLabel = Dallazo.Desktop.Localization.Loc.Get(ConfidenceLabelKey(h.Confidence));
+            (HealthConfidenceBrushKey, HealthConfidenceSoftBrushKey, HealthConfidenceIconValue) =
+                ConfidenceBrushes(h.Confidence, h.ConfidenceReport?.OverallScore);
+            HealthSampleSizeLabel = string.Format(
+                CultureInfo.CurrentCulture,
+                Dallazo.Desktop.Localization.Loc.Get("ProjectBaseline_SampleSizeFmt"),
+                h.WindowCount);
+            IsLowConfidence = h.Confidence == ProjectHealthConfidence.Low;
+            BuildConfidenceBreakdown(h);
+
+            ApplySmartMetricDelta(AnomalyMetric.Cpu, h.CpuDeltaPercent, h.BaselineCpuPercent, h.LatestCpuPercent,
+                out var cpuText, out var cpuIcon, out var cpuBrush, out var cpuDetail);
+            (HealthCpuDeltaText, HealthCpuDeltaIcon, HealthCpuDeltaBrushKey, HealthCpuDeltaDetail) = (cpuText, cpuIcon, cpuBrush, cpuDetail);
+            ApplySmartMetricDelta(AnomalyMetric.MemoryAvg, h.MemoryDeltaPercent, h.BaselineMemoryBytes, h.LatestMemoryBytes,
+                out var ramText, out var ramIcon, out var ramBrush, out var ramDetail);
+            (HealthRamDeltaText, HealthRamDeltaIcon, HealthRamDeltaBrushKey, HealthRamDeltaDetail) = (ramText, ramIcon, ramBrush, ramDetail);
+            ApplySmartMetricDelta(AnomalyMetric.NetworkSent, h.NetworkDeltaPercent, h.BaselineNetworkBytesPerSec, h.LatestNetworkBytesPerSec,
+                out var netText, out var netIcon, out var netBrush, out var netDetail);
+            (HealthNetworkDeltaText, HealthNetworkDeltaIcon, HealthNetworkDeltaBrushKey, HealthNetworkDeltaDetail) = (netText, netIcon, netBrush, netDetail);
+            ApplySmartMetricDelta(AnomalyMetric.DiskRead, h.DiskDeltaPercent, h.BaselineDiskBytesPerSec, h.LatestDiskBytesPerSec,
+                out var diskText, out var diskIcon, out var diskBrush, out var diskDetail);
+            (HealthDiskDeltaText, HealthDiskDeltaIcon, HealthDiskDeltaBrushKey, HealthDiskDeltaDetail) = (diskText, diskIcon, diskBrush, diskDetail);
+            ApplySmartMetricDelta(AnomalyMetric.GpuDedicatedVram, h.VramDeltaPercent, h.BaselineVramBytes, h.LatestVramBytes,
+                out var gpuText, out var gpuIcon, out var gpuBrush, out var gpuDetail);
+            (HealthGpuDeltaText, HealthGpuDeltaIcon, HealthGpuDeltaBrushKey, HealthGpuDeltaDetail) = (gpuText, gpuIcon, gpuBrush, gpuDetail);
+            ApplySmartMetricDelta(AnomalyMetric.GpuPercent, h.VramUsageDeltaPercent, h.BaselineVramUsagePercent, h.LatestVramUsagePercent,
+                out var gpuUseText, out var gpuUseIcon, out var gpuUseBrush, out var gpuUseDetail);
+            (HealthGpuUsageDeltaText, HealthGpuUsageDeltaIcon, HealthGpuUsageDeltaBrushKey, HealthGpuUsageDeltaDetail) = (gpuUseText, gpuUseIcon, gpuUseBrush, gpuUseDetail);
+            // The spike card reads the percent change of the latest run's impact on the spike
+            // metric; Core's health has none, so it shows the neutral dash.
+            ApplyMetricDelta(null, out var spikeText, out var spikeIcon, out var spikeBrush);
+            (HealthSpikeDeltaText, HealthSpikeDeltaIcon, HealthSpikeDeltaBrushKey) = (spikeText, spikeIcon, spikeBrush);
+
+            HealthCpuRawLine = FormatRawLine(h.BaselineCpuPercent, h.LatestCpuPercent, FormatPercent);
+            HealthCpuExtraLine = FormatCpuExtra(h);
+            HealthRamRawLine = FormatRawLine(h.BaselineMemoryBytes, h.LatestMemoryBytes, FormatBytes);
+            HealthRamExtraLine = FormatBytesDelta(h.BaselineMemoryBytes, h.LatestMemoryBytes);
+            HealthNetworkRawLine = FormatRawLine(h.BaselineNetworkBytesPerSec, h.LatestNetworkBytesPerSec, FormatBytesPerSec);
+            HealthNetworkExtraLine = FormatBytesPerSecDelta(h.BaselineNetworkBytesPerSec, h.LatestNetworkBytesPerSec);
+            HealthDiskRawLine = FormatRawLine(h.BaselineDiskBytesPerSec, h.LatestDiskBytesPerSec, FormatBytesPerSec);
+            HealthDiskExtraLine = FormatBytesPerSecDelta(h.BaselineDiskBytesPerSec, h.LatestDiskBytesPerSec);
+            HealthGpuRawLine = FormatRawLine(h.BaselineVramBytes, h.LatestVramBytes, FormatBytes);
+            HealthGpuExtraLine = FormatBytesDelta(h.BaselineVramBytes, h.LatestVramBytes);
+            HealthGpuUsageRawLine = FormatRawLine(h.BaselineVramUsagePercent, h.LatestVramUsagePercent, FormatPercent);
+            HealthGpuUsageExtraLine = string.Empty;
+
+            ApplyBaselineTrend(AnomalyMetric.Cpu, h.CpuDeltaPercent, h.BaselineCpuPercent, h.LatestCpuPercent,
+                out var cpuTrend, out var cpuTrendIcon, out var cpuTrendBrush);
+            (BaselineCpuTrendText, BaselineCpuTrendIcon, BaselineCpuTrendBrushKey) = (cpuTrend, cpuTrendIcon, cpuTrendBrush);
+            ApplyBaselineTrend(AnomalyMetric.MemoryAvg, h.MemoryDeltaPercent, h.BaselineMemoryBytes, h.LatestMemoryBytes,
+                out var ramTrend, out var ramTrendIcon, out var ramTrendBrush);
+            (BaselineRamTrendText, BaselineRamTrendIcon, BaselineRamTrendBrushKey) = (ramTrend, ramTrendIcon, ramTrendBrush);
+            ApplyBaselineTrend(AnomalyMetric.NetworkSent, h.NetworkDeltaPercent, h.BaselineNetworkBytesPerSec, h.LatestNetworkBytesPerSec,
+                out var netTrend, out var netTrendIcon, out var netTrendBrush);
+            (BaselineNetworkTrendText, BaselineNetworkTrendIcon, BaselineNetworkTrendBrushKey) = (netTrend, netTrendIcon, netTrendBrush);
+            ApplyBaselineTrend(AnomalyMetric.GpuDedicatedVram, h.VramDeltaPercent, h.BaselineVramBytes, h.LatestVramBytes,
+                out var gpuTrend, out var gpuTrendIcon, out var gpuTrendBrush);
+            (BaselineGpuTrendText, BaselineGpuTrendIcon, BaselineGpuTrendBrushKey) = (gpuTrend, gpuTrendIcon, gpuTrendBrush);
+
+            // The banner names the verdict only where the plan shows it, and only for Watch and
+            // Regression.
+            IsRegressionBannerVisible = CanSeeRegressionVerdict
+                && h.Status is ProjectHealthStatus.Watch or ProjectHealthStatus.Regression;
+            if (!IsRegressionBannerVisible) return;
+            RegressionBannerTitle = Dallazo.Desktop.Localization.Loc.Get(BannerTitleKey(h.Status));
+            (RegressionBannerBrushKey, RegressionBannerSoftBrushKey, RegressionBannerIcon) = StatusBrushes(h.Status);
+            RegressionBannerStatusLabel = HealthStatusLabel;
+            (RegressionBannerHeadline, RegressionBannerDelta) = worst is null
+                ? (HealthSummaryLabel, string.Empty)
+                : BuildVerdictLines(worst);
+            RegressionBannerSecondaryLine = HealthWorstImpactLabel;
+            RegressionBannerContext = HealthSampleSizeLabel;
+        }
+
         // ── Confidence breakdown ──────────────────────────────────────────
 
         private void BuildConfidenceBreakdown(ProjectHealth h)
@@ -116,7 +251,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // The rows are cleared before the early return so a previous project's factors never
             // stay on screen.
             ConfidenceFactors.Clear();
-            var breakdown = h.ConfidenceBreakdown;
+            var breakdown = h.ConfidenceReport;
             if (breakdown is null || breakdown.Factors.Count == 0)
             {
                 HasConfidenceBreakdown = false;
@@ -166,7 +301,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // without re-fetching. Produces the localised headline +
             // subline + severity-tinted brush keys; the card itself
             // hides when this is null or the gate disallows it.
-            ApplySpikeTrend(trend?.SpikeFrequency);
+            ApplySpikeTrend(trend?.SpikeTrend);
 
             // ApplySpikeTrend runs before this gate on purpose. It may set HasSpikeTrend to true,
             // and the gate then forces it back to false. If the call moved below the early return,
@@ -179,7 +314,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                 return;
             }
 
-            var hasTrends = trend is not null && trend.HasEnoughHistory && trend.Trends.Count > 0;
+            var hasTrends = trend is not null && trend.TrendFired && trend.Trends.Count > 0;
             // A spike trend alone keeps the card visible. HasLongTermTrends then becomes true even
             // though no metric rows are added.
             if (!hasTrends && !HasSpikeTrend)
@@ -222,8 +357,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // back to the "Rising" copy.
             var headlineKey = spike.Direction switch
             {
-                LongTermTrendDirection.Surging => "ProjectLongTermTrend_SpikeHeadline_Surging",
-                LongTermTrendDirection.Rising => "ProjectLongTermTrend_SpikeHeadline_Rising",
+                LongTermTrendDirection.StrongIncrease => "ProjectLongTermTrend_SpikeHeadline_Surging",
+                LongTermTrendDirection.MildIncrease => "ProjectLongTermTrend_SpikeHeadline_Rising",
                 LongTermTrendDirection.Improving => "ProjectLongTermTrend_SpikeHeadline_Improving",
                 _ => "ProjectLongTermTrend_SpikeHeadline_Rising",
             };
@@ -244,8 +379,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // Directions without their own case use the Rising headline text but muted colours.
             var (bg, border, icon) = spike.Direction switch
             {
-                LongTermTrendDirection.Surging => ("ErrorBrush", "ErrorSoftBrush", "fa-solid fa-triangle-exclamation"),
-                LongTermTrendDirection.Rising => ("WarningBrush", "WarningSoftBrush", "fa-solid fa-bolt"),
+                LongTermTrendDirection.StrongIncrease => ("ErrorBrush", "ErrorSoftBrush", "fa-solid fa-triangle-exclamation"),
+                LongTermTrendDirection.MildIncrease => ("WarningBrush", "WarningSoftBrush", "fa-solid fa-bolt"),
                 LongTermTrendDirection.Improving => ("SuccessBrush", "SuccessSoftBrush", "fa-solid fa-arrow-trend-down"),
                 _ => ("TextMutedBrush", "InputBackgroundBrush", "fa-solid fa-bolt"),
             };
@@ -345,8 +480,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // Smart per-metric presentation: percent OR honest
             // absolute-with-floor labels through the shared DeltaPresenter.
             ApplySmartMetricDelta(
-                AnomalyMetric.CpuTotalPercent, health.CpuDeltaPercent,
-                health.CpuBaselinePercent, health.CpuObservedPercent,
+                AnomalyMetric.Cpu, health.CpuDeltaPercent,
+                health.BaselineCpuPercent, health.LatestCpuPercent,
                 out var cText, out var cIcon, out var cBrush, out var cDetail);
             BranchCpuDeltaText = cText;
             BranchCpuDeltaIcon = cIcon;
@@ -356,9 +491,9 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // Memory passes byte values with the MemoryPercent metric. AbsoluteSeverityBrush maps
             // MemoryPercent to the byte floor, so the absolute colouring stays in bytes.
             ApplySmartMetricDelta(
-                AnomalyMetric.MemoryPercent, health.MemoryDeltaPercent,
-                health.MemoryBaselineBytes is { } mb ? (double?)mb : null,
-                health.MemoryObservedBytes is { } mo ? (double?)mo : null,
+                AnomalyMetric.MemoryAvg, health.MemoryDeltaPercent,
+                health.BaselineMemoryBytes is { } mb ? (double?)mb : null,
+                health.LatestMemoryBytes is { } mo ? (double?)mo : null,
                 out var ramText, out var ramIcon, out var ramBrush, out var ramDetail);
             BranchRamDeltaText = ramText;
             BranchRamDeltaIcon = ramIcon;
@@ -366,8 +501,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             BranchRamDeltaDetail = ramDetail;
 
             ApplySmartMetricDelta(
-                AnomalyMetric.NetTotalBytesPerSec, health.NetworkDeltaPercent,
-                health.NetworkBaselineBytesPerSec, health.NetworkObservedBytesPerSec,
+                AnomalyMetric.NetworkSent, health.NetworkDeltaPercent,
+                health.BaselineNetworkBytesPerSec, health.LatestNetworkBytesPerSec,
                 out var netText, out var netIcon, out var netBrush, out var netDetail);
             BranchNetworkDeltaText = netText;
             BranchNetworkDeltaIcon = netIcon;
@@ -376,9 +511,9 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
 
             // Index 0 is taken as the worst impact. The label appears only when that impact's
             // weighted value is positive.
-            if (health.MetricImpacts.Count > 0 && health.MetricImpacts[0].WeightedImpact > 0)
+            if (health.Impacts.Count > 0 && health.Impacts[0].WeightedImpact > 0)
             {
-                var worst = health.MetricImpacts[0];
+                var worst = health.Impacts[0];
                 BranchComparisonWorstImpactLabel = string.Format(
                     CultureInfo.CurrentCulture,
                     Dallazo.Desktop.Localization.Loc.Get("ProjectBaseline_WorstImpactFmt"),
@@ -396,19 +531,18 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
         /// </summary>
         private static string MetricLabelKey(AnomalyMetric metric) => metric switch
         {
-            AnomalyMetric.CpuTotalPercent          => "ProjectBaseline_MetricLabel_Cpu",
-            AnomalyMetric.MemoryPercent            => "ProjectBaseline_MetricLabel_Memory",
-            AnomalyMetric.MemoryWorkingSetBytes      => "ProjectBaseline_MetricLabel_Memory",
-            AnomalyMetric.NetTotalBytesPerSec         => "ProjectBaseline_MetricLabel_Network",
-            AnomalyMetric.NetDownloadBytesPerSec      => "ProjectBaseline_MetricLabel_Network",
-            AnomalyMetric.DiskReadBytesPerSec      => "ProjectBaseline_MetricLabel_Disk",
-            AnomalyMetric.DiskWriteBytesPerSec      => "ProjectBaseline_MetricLabel_Disk",
-            AnomalyMetric.Spike                    => "ProjectBaseline_MetricLabel_SpikeFreq",
-            AnomalyMetric.PagefileBytes               => "ProjectBaseline_MetricLabel_Memory",
-            AnomalyMetric.ProcessLaunchDuration          => "ProjectBaseline_MetricLabel_Launch",
-            AnomalyMetric.GpuPercent                  => "ProjectBaseline_MetricLabel_Gpu",
-            AnomalyMetric.GpuSharedMemoryBytes        => "ProjectBaseline_MetricLabel_Gpu",
-            AnomalyMetric.GpuEngineActivePercent      => "ProjectBaseline_MetricLabel_Gpu",
+            AnomalyMetric.Cpu                      => "ProjectBaseline_MetricLabel_Cpu",
+            AnomalyMetric.MemoryAvg                => "ProjectBaseline_MetricLabel_Memory",
+            AnomalyMetric.MemoryPeak               => "ProjectBaseline_MetricLabel_Memory",
+            AnomalyMetric.NetworkSent              => "ProjectBaseline_MetricLabel_Network",
+            AnomalyMetric.NetworkReceived          => "ProjectBaseline_MetricLabel_Network",
+            AnomalyMetric.DiskRead                 => "ProjectBaseline_MetricLabel_Disk",
+            AnomalyMetric.DiskWrite                => "ProjectBaseline_MetricLabel_Disk",
+            AnomalyMetric.LaunchPeakMemory         => "ProjectBaseline_MetricLabel_Memory",
+            AnomalyMetric.LaunchDuration           => "ProjectBaseline_MetricLabel_Launch",
+            AnomalyMetric.GpuPercent               => "ProjectBaseline_MetricLabel_Gpu",
+            AnomalyMetric.GpuSharedVram            => "ProjectBaseline_MetricLabel_Gpu",
+            AnomalyMetric.GpuDedicatedVram         => "ProjectBaseline_MetricLabel_Gpu",
             _                                      => "ProjectBaseline_MetricLabel_Cpu",
         };
 
@@ -425,7 +559,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
         {
             // This uses CPU floors with no baseline or observed value, so only a percent delta can
             // drive the output. The detail text is discarded.
-            ApplySmartMetricDelta(AnomalyMetric.CpuTotalPercent, delta, null, null, out text, out icon, out brushKey, out _);
+            ApplySmartMetricDelta(AnomalyMetric.Cpu, delta, null, null, out text, out icon, out brushKey, out _);
         }
 
         /// <summary>
@@ -454,21 +588,21 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             text = d.PrimaryLabel;
             detail = d.SecondaryLabel ?? string.Empty;
 
-            if (d.Trend == DeltaTrend.NotSignificant
-                || d.Mode == DeltaPresentationMode.None)
+            if (d.Trend == DeltaTrend.Flat
+                || d.Mode == DeltaPresentationMode.Unavailable)
             {
                 icon = "fa-solid fa-minus";
                 brushKey = "TextMutedBrush";
                 return;
             }
 
-            var worsened = d.Trend == DeltaTrend.Worsened;
+            var worsened = d.Trend == DeltaTrend.Up;
             icon = worsened ? "fa-solid fa-arrow-up" : "fa-solid fa-arrow-down";
 
             // For absolute presentation (below-floor / no %), brush
             // reflects severity via the strict floor; for percent
             // presentation it reflects the magnitude.
-            if (d.Trend == DeltaTrend.Improved) { brushKey = "SuccessBrush"; return; }
+            if (d.Trend == DeltaTrend.Down) { brushKey = "SuccessBrush"; return; }
 
             if (d.PercentDelta is { } mag)
             {
@@ -494,17 +628,17 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             var magnitude = Math.Abs(gap);
             var floor = metric switch
             {
-                AnomalyMetric.CpuTotalPercent          => RegressionWeights.Default.CpuFloorPercent,
-                AnomalyMetric.Spike                    => RegressionWeights.Default.CpuFloorPercent,
-                AnomalyMetric.MemoryPercent            => RegressionWeights.Default.MemoryFloorBytes,
-                AnomalyMetric.MemoryWorkingSetBytes      => RegressionWeights.Default.MemoryFloorBytes,
-                AnomalyMetric.PagefileBytes               => RegressionWeights.Default.MemoryFloorBytes,
-                AnomalyMetric.NetTotalBytesPerSec         => RegressionWeights.Default.NetworkFloorBytesPerSec,
-                AnomalyMetric.NetDownloadBytesPerSec      => RegressionWeights.Default.NetworkFloorBytesPerSec,
-                AnomalyMetric.DiskReadBytesPerSec      => RegressionWeights.Default.DiskFloorBytesPerSec,
-                AnomalyMetric.DiskWriteBytesPerSec      => RegressionWeights.Default.DiskFloorBytesPerSec,
-                AnomalyMetric.GpuPercent                  => RegressionWeights.Default.MemoryFloorBytes,
-                AnomalyMetric.GpuSharedMemoryBytes        => RegressionWeights.Default.MemoryFloorBytes,
+                AnomalyMetric.Cpu                      => RegressionWeights.Default.CpuFloorPercent,
+                AnomalyMetric.LaunchPeakCpu            => RegressionWeights.Default.CpuFloorPercent,
+                AnomalyMetric.MemoryAvg                => RegressionWeights.Default.MemoryFloorBytes,
+                AnomalyMetric.MemoryPeak               => RegressionWeights.Default.MemoryFloorBytes,
+                AnomalyMetric.LaunchPeakMemory         => RegressionWeights.Default.MemoryFloorBytes,
+                AnomalyMetric.NetworkSent              => RegressionWeights.Default.NetworkFloorBytesPerSec,
+                AnomalyMetric.NetworkReceived          => RegressionWeights.Default.NetworkFloorBytesPerSec,
+                AnomalyMetric.DiskRead                 => RegressionWeights.Default.DiskFloorBytesPerSec,
+                AnomalyMetric.DiskWrite                => RegressionWeights.Default.DiskFloorBytesPerSec,
+                AnomalyMetric.GpuPercent               => RegressionWeights.Default.MemoryFloorBytes,
+                AnomalyMetric.GpuSharedVram            => RegressionWeights.Default.MemoryFloorBytes,
                 _ => 1.0,
             };
             // A non-positive floor would make the ratio meaningless or infinite, so it is muted

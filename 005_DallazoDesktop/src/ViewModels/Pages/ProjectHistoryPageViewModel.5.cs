@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Dallazo.Core.Models;
-using Dallazo.Core.Persistence;
 using Dallazo.Core.Sessions;
 using Dallazo.Core.Stats;
 using Dallazo.Desktop.Controls;
@@ -68,7 +67,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
         // The method label is set even when there is no latest duration.
         LaunchLatestMethodLabel = Loc.Get(LaunchMethodLabelKey(launch.LatestMethod));
 
-        if (launch.Trend != LaunchTrend.NotEnoughData)
+        if (launch.Trend != LaunchTrend.Insufficient)
         {
             HasLaunchTrend = true;
             (var labelKey, var brushKey, var softKey, var iconVal, var summaryFmt)
@@ -345,8 +344,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
     /// </summary>
     private static string FormatCpuExtra(ProjectHealth h)
     {
-        if (h.CpuObservedFrequencyMhz is { } obsMhz &&
-            h.CpuBaselineFrequencyMhz is { } baseMhz &&
+        if (h.LatestCpuFreqMhz is { } obsMhz &&
+            h.BaselineCpuFreqMhz is { } baseMhz &&
             obsMhz > 0 && baseMhz > 0)
         {
             return string.Format(
@@ -356,7 +355,7 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                 FormatFrequency(obsMhz));
         }
 
-        if (h.CpuObservedPercent is { } obs && h.CpuBaselinePercent is { } baseline)
+        if (h.LatestCpuPercent is { } obs && h.BaselineCpuPercent is { } baseline)
         {
             var delta = obs - baseline;
             if (Math.Abs(delta) < 0.5)

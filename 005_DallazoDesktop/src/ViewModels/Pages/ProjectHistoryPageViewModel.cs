@@ -3,7 +3,6 @@ using Dallazo.Core.Models;
 using Dallazo.Core.Sessions;
 using Dallazo.Desktop.Services;
 using Dallazo.Core.Settings;
-using Dallazo.Desktop.ViewModels.Components;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Dallazo.Desktop.ViewModels.Pages;
@@ -148,4 +147,58 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
     // ── Session detail panel ──────────────────────────────────────────────
 
     [ObservableProperty] private SessionHistoryRowViewModel? _selectedSession;
+
+    // ── Change handlers: the derived flags read these fields, so they are raised here ──
+
+    partial void OnSelectedBaselineTabIndexChanged(int value)
+    {
+        OnPropertyChanged(nameof(IsBaselineTabSelected));
+        OnPropertyChanged(nameof(IsHealthTabSelected));
+        OnPropertyChanged(nameof(IsLaunchTabSelected));
+        OnPropertyChanged(nameof(IsHealthRealContentVisible));
+        OnPropertyChanged(nameof(IsHealthLockedVisible));
+        OnPropertyChanged(nameof(IsLaunchRealContentVisible));
+        OnPropertyChanged(nameof(IsLaunchLockedVisible));
+    }
+
+    partial void OnSelectedChartTabIndexChanged(int value)
+    {
+        OnPropertyChanged(nameof(IsCpuChartSelected));
+        OnPropertyChanged(nameof(IsRamChartSelected));
+        OnPropertyChanged(nameof(IsNetworkChartSelected));
+        OnPropertyChanged(nameof(IsGpuChartSelected));
+    }
+
+    /// <summary>
+    /// The generated setter raises this only when the index actually changes, so assigning the same
+    /// value does not re-render the bucket.
+    /// </summary>
+    partial void OnSelectedTrendBucketIndexChanged(int value)
+    {
+        OnPropertyChanged(nameof(IsSessionBucketSelected));
+        OnPropertyChanged(nameof(IsHourlyBucketSelected));
+        OnPropertyChanged(nameof(IsDailyBucketSelected));
+        ApplyTrendBucket();
+    }
+
+    partial void OnSelectedSessionFilterIndexChanged(int value)
+    {
+        CurrentSessionPage = 0;
+        ApplySessionFilter();
+    }
+
+    partial void OnSelectedSessionChanged(SessionHistoryRowViewModel? value) => OnPropertyChanged(nameof(HasSelectedSession));
+    partial void OnSelectedBaselineBranchChanged(string? value) => OnPropertyChanged(nameof(CanRunBranchComparison));
+    partial void OnSelectedTargetBranchChanged(string? value) => OnPropertyChanged(nameof(CanRunBranchComparison));
+    partial void OnIsLaunchChartVisibleChanged(bool value) => OnPropertyChanged(nameof(LaunchChartChevron));
+    partial void OnHasHealthChanged(bool value) => OnPropertyChanged(nameof(IsHealthGridVisible));
+    partial void OnIsCollectingBaselineChanged(bool value) => OnPropertyChanged(nameof(IsHealthGridVisible));
+    partial void OnIsUnavailableBaselineChanged(bool value) => OnPropertyChanged(nameof(IsHealthGridVisible));
+    partial void OnHasTrendChanged(bool value) => OnPropertyChanged(nameof(ShowTrendArea));
+    partial void OnIsSparseChanged(bool value) => OnPropertyChanged(nameof(ShowTrendArea));
+    partial void OnCpuMetricCardChanged(ComparisonMetricCardViewModel? value) => OnPropertyChanged(nameof(ShowCpuBaselineTrend));
+    partial void OnRamMetricCardChanged(ComparisonMetricCardViewModel? value) => OnPropertyChanged(nameof(ShowRamBaselineTrend));
+    partial void OnNetworkMetricCardChanged(ComparisonMetricCardViewModel? value) => OnPropertyChanged(nameof(ShowNetworkBaselineTrend));
+    partial void OnLaunchMetricCardChanged(ComparisonMetricCardViewModel? value) => OnPropertyChanged(nameof(ShowLaunchBaselineTrend));
+    partial void OnGpuMetricCardChanged(ComparisonMetricCardViewModel? value) => OnPropertyChanged(nameof(ShowGpuBaselineTrend));
 }

@@ -4,21 +4,26 @@ using Dallazo.Desktop.Controls;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
+using CompiledAvaloniaXaml;
 using Projektanker.Icons.Avalonia;
 
 namespace Dallazo.Desktop.Views.Pages.ProjectHistory;
 
 public partial class TrendChartsSection : UserControl
 {
+    /// <summary>
+    /// There is no markup: the section builds itself. The style builder leaves the service
+    /// provider unused, so the app's container is passed when there is one.
+    /// </summary>
     public TrendChartsSection()
     {
-        AvaloniaXamlLoader.Load(this);
+        Populate((Application.Current as App)?.Services!, this);
     }
 
     /// <summary>
@@ -30,11 +35,13 @@ public partial class TrendChartsSection : UserControl
     {
         // Styles go on the section before any child is created, so the class names used below pick
         // them up.
-        section.Styles.Add((IStyle)AppStyles.Build(serviceProvider));
+        var styles = new Styles();
+        AppStyles.Populate2(serviceProvider, styles);
+        section.Styles.Add(styles);
 
         var root = new StackPanel { Spacing = 14, Margin = new Thickness(0, 0, 0, 20) };
         // The whole section, including the sparse hint, hides when ShowTrends is false.
-        root.Bind(Visual.IsVisibleProperty, new Binding("ShowTrends"));
+        root.Bind(Visual.IsVisibleProperty, new Binding("ShowTrendArea"));
         section.Content = root;
 
         var head = new StackPanel();
@@ -52,7 +59,7 @@ public partial class TrendChartsSection : UserControl
         sparseCard.Classes.Add("history-chart-card");
         // This card and the charts panel are bound to separate flags, so the view model alone
         // decides whether both can show at once.
-        sparseCard.Bind(Visual.IsVisibleProperty, new Binding("IsTrendDataSparse"));
+        sparseCard.Bind(Visual.IsVisibleProperty, new Binding("IsSparse"));
         var sparsePanel = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -93,20 +100,20 @@ public partial class TrendChartsSection : UserControl
         root.Children.Add(sparseCard);
 
         var charts = new StackPanel { Spacing = 14 };
-        charts.Bind(Visual.IsVisibleProperty, new Binding("ShowTrendCharts"));
+        charts.Bind(Visual.IsVisibleProperty, new Binding("HasTrend"));
 
         var selectors = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
 
         // Columns 0 and 2 of the "Auto,*,Auto" grid put the metric pills at the left edge and the
         // bucket pills at the right, with the star column as the gap between them.
-        var metricPills = CreatePills(0, HorizontalAlignment.Left, "SelectedTrendMetricIndex");
+        var metricPills = CreatePills(0, HorizontalAlignment.Left, "SelectedChartTabIndex");
         AddPill(metricPills, "ProjectHistory_CpuTitle");
         AddPill(metricPills, "ProjectHistory_RamTitle");
         AddPill(metricPills, "ProjectHistory_NetworkTitle");
         var gpuPill = AddPill(metricPills, "ProjectHistory_GpuTitle");
         // Only the GPU pill can be hidden; it is the last item, so hiding it leaves indices 0 to 2
         // unchanged for the other metrics.
-        gpuPill.Bind(Visual.IsVisibleProperty, new Binding("HasGpuData"));
+        gpuPill.Bind(Visual.IsVisibleProperty, new Binding("HasGpu"));
         selectors.Children.Add(metricPills);
 
         var bucketPills = CreatePills(2, HorizontalAlignment.Right, "SelectedTrendBucketIndex");
@@ -117,25 +124,25 @@ public partial class TrendChartsSection : UserControl
         charts.Children.Add(selectors);
 
         charts.Children.Add(CreateChartCard(
-            "IsCpuTrendSelected", CreateCardTitle("ProjectHistory_CpuTitle"), "CpuTrendSummary",
-            "CpuTrendValues", "CpuTrendAnnotations", "CpuTrendBaseline",
+            "IsCpuChartSelected", CreateCardTitle("ProjectHistory_CpuTitle"), "OverallAvgCpuLabel",
+            "CpuSeries", "CpuAnnotations", "CpuBaselineReference",
             100, "{0:0} %", "ProjectHistory_CpuSeriesLabel", "Accent", SampleTrendData.Cpu));
 
         charts.Children.Add(CreateChartCard(
-            "IsRamTrendSelected", CreateCardTitle("ProjectHistory_RamTitle"), "RamTrendSummary",
-            "RamTrendValues", "RamTrendAnnotations", "RamTrendBaseline",
+            "IsRamChartSelected", CreateCardTitle("ProjectHistory_RamTitle"), "OverallAvgRamLabel",
+            "RamSeries", "RamAnnotations", "RamBaselineReferenceMb",
             null, "{0:0} MB", "ProjectHistory_RamSeriesLabel", "SuccessBrush", SampleTrendData.Memory));
 
         var networkTitle = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         networkTitle.Children.Add(CreateCardTitle("ProjectHistory_NetworkTitle"));
         charts.Children.Add(CreateChartCard(
-            "IsNetworkTrendSelected", networkTitle, "NetworkTrendSummary",
-            "NetworkTrendValues", "NetworkTrendAnnotations", "NetworkTrendBaseline",
+            "IsNetworkChartSelected", networkTitle, "TotalNetworkLabel",
+            "NetworkSeries", "NetworkAnnotations", "NetworkBaselineReferenceMb",
             null, "{0:0.#} MB", "ProjectHistory_NetworkSeriesLabel", "Warning", SampleTrendData.Network));
 
         charts.Children.Add(CreateChartCard(
-            "IsGpuTrendSelected", CreateCardTitle("ProjectHistory_GpuTitle"), "GpuTrendSummary",
-            "GpuTrendValues", "GpuTrendAnnotations", "GpuTrendBaseline",
+            "IsGpuChartSelected", CreateCardTitle("ProjectHistory_GpuTitle"), "OverallAvgGpuVramLabel",
+            "GpuVramSeries", "GpuVramAnnotations", "GpuVramBaselineReferenceMb",
             null, "{0:0} MB", "ProjectHistory_GpuSeriesLabel", "SuccessBrush", SampleTrendData.Memory));
 
         root.Children.Add(charts);
@@ -166,6 +173,12 @@ public partial class TrendChartsSection : UserControl
         pills.Items.Add(pill);
         return pill;
     }
+
+    /// <summary>
+    /// The pills sit in one horizontal row; their spacing comes from the pill style's margin.
+    /// </summary>
+    private static ITemplate<Panel?> CreatePillsPanel() =>
+        new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal });
 
     private static TextBlock CreateCardTitle(string titleKey)
     {
@@ -256,7 +269,7 @@ public partial class TrendChartsSection : UserControl
         // Annotations always use the warning brush, whatever stroke the series uses.
         BindResource(chart, LiveLineChart.AnnotationBrushProperty, "WarningBrush");
         BindResource(chart, LiveLineChart.StrokeBrushProperty, strokeKey);
-        chart.Bind(Visual.IsVisibleProperty, new Binding("IsProUnlocked"));
+        chart.Bind(Visual.IsVisibleProperty, new Binding("CanSeeTrendCharts"));
         body.Children.Add(chart);
 
         var locked = new ProLockedCard();
@@ -264,8 +277,8 @@ public partial class TrendChartsSection : UserControl
         BindResource(locked, ProLockedCard.DescriptionProperty, "Pro_Locked_Trends_Description");
         locked.Bind(ProLockedCard.UpgradeCommandProperty, new Binding("UpgradeCommand"));
         // The "!" prefix negates the binding, so exactly one of the live chart and the locked card
-        // is visible for any value of IsProUnlocked.
-        locked.Bind(Visual.IsVisibleProperty, new Binding("!IsProUnlocked"));
+        // is visible for any value of CanSeeTrendCharts.
+        locked.Bind(Visual.IsVisibleProperty, new Binding("!CanSeeTrendCharts"));
         var sample = new LiveLineChart();
         locked.SampleContent = sample;
         // Sample values are assigned once rather than bound, so the locked preview stays fixed
@@ -286,9 +299,9 @@ public partial class TrendChartsSection : UserControl
         // and right of the chart width. All cards bind the same shared labels.
         var dates = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*"), Margin = new Thickness(0, 6, 0, 0) };
         Grid.SetRow(dates, 2);
-        dates.Children.Add(CreateDateLabel(0, HorizontalAlignment.Left, "TrendStartLabel"));
-        dates.Children.Add(CreateDateLabel(1, HorizontalAlignment.Center, "TrendMiddleLabel"));
-        dates.Children.Add(CreateDateLabel(2, HorizontalAlignment.Right, "TrendEndLabel"));
+        dates.Children.Add(CreateDateLabel(0, HorizontalAlignment.Left, "ChartDateStartLabel"));
+        dates.Children.Add(CreateDateLabel(1, HorizontalAlignment.Center, "ChartDateMidLabel"));
+        dates.Children.Add(CreateDateLabel(2, HorizontalAlignment.Right, "ChartDateEndLabel"));
         layout.Children.Add(dates);
 
         card.Child = layout;

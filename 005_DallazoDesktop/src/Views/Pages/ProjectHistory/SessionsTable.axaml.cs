@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Dallazo.Desktop.Views.Pages.ProjectHistory;
+
+public partial class SessionsTable : UserControl
+{
+    public SessionsTable()
+    {
+        // Loads the paired XAML; its bindings read the history page's view model.
+        InitializeComponent();
+    }
+}
