@@ -55,8 +55,6 @@ public static class DesktopComposition
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
-        // Project history (issue 15).
-        services.AddSingleton<ProjectHistoryPageViewModel>();
         return services;
     }
 }
