@@ -566,7 +566,7 @@ public sealed partial class SessionComparisonPageViewModel : ViewModelBase
             result.ScoreableCount);
         (OverallConfidenceBrushKey, OverallConfidenceSoftBrushKey) = result.Confidence switch
         {
-            ProjectHealthConfidence.Confident => ("SuccessBrush", "SuccessSoftBrush"),
+            ProjectHealthConfidence.High => ("SuccessBrush", "SuccessSoftBrush"),
             ProjectHealthConfidence.Medium => ("AccentBrush", "AccentSoftBrush"),
             _ => ("TextMutedBrush", "InputBackgroundBrush"),
         };
@@ -601,7 +601,7 @@ public sealed partial class SessionComparisonPageViewModel : ViewModelBase
 
     private static string ConfidenceWord(ProjectHealthConfidence confidence) => confidence switch
     {
-        ProjectHealthConfidence.Confident => Loc.Get("SessionComparison_Confidence_High"),
+        ProjectHealthConfidence.High => Loc.Get("SessionComparison_Confidence_High"),
         ProjectHealthConfidence.Medium => Loc.Get("SessionComparison_Confidence_Medium"),
         _ => Loc.Get("SessionComparison_Confidence_Low"),
     };
@@ -612,11 +612,11 @@ public sealed partial class SessionComparisonPageViewModel : ViewModelBase
     private static string MetricName(AnomalyMetric metric) => metric switch
     {
         AnomalyMetric.Cpu => Loc.Get("SessionComparison_Metric_Cpu"),
-        AnomalyMetric.Ram => Loc.Get("SessionComparison_Metric_Ram"),
-        AnomalyMetric.Network => Loc.Get("SessionComparison_Metric_Network"),
-        AnomalyMetric.Disk => Loc.Get("SessionComparison_Metric_Disk"),
-        AnomalyMetric.Gpu => Loc.Get("SessionComparison_Metric_Gpu"),
-        AnomalyMetric.LaunchSpeed => Loc.Get("SessionComparison_Metric_Launch"),
+        AnomalyMetric.MemoryAvg => Loc.Get("SessionComparison_Metric_Ram"),
+        AnomalyMetric.NetworkSent => Loc.Get("SessionComparison_Metric_Network"),
+        AnomalyMetric.DiskRead => Loc.Get("SessionComparison_Metric_Disk"),
+        AnomalyMetric.GpuDedicatedVram => Loc.Get("SessionComparison_Metric_Gpu"),
+        AnomalyMetric.LaunchDuration => Loc.Get("SessionComparison_Metric_Launch"),
         _ => Loc.Get("SessionComparison_Metric_Cpu"),
     };
 

@@ -1,14 +1,9 @@
 using Avalonia.Controls;
-using Dallazo.Desktop.Configuration;
 using Dallazo.Desktop.Localization;
-using Dallazo.Core.Session;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dallazo.Desktop.Services;
 using Microsoft.Extensions.Logging;
-using Projektanker.Icons.Avalonia;
-using Dallazo.Core.Overhead;
-using Dallazo.Core;
 
 namespace Dallazo.Desktop.ViewModels.Pages;
 

@@ -161,7 +161,7 @@ public sealed partial class SessionDetailPageViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Upgrade() => _ = _editionService.UpgradeAsync();
+    private void Upgrade() => _navigation.NavigateTo<LicensePageViewModel>();
 
     // ---- Anomalies sub-tab page nav commands ---------------------------
 

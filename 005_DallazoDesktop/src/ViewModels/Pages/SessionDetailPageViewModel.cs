@@ -36,8 +36,8 @@ public sealed partial class SessionDetailPageViewModel
 
         return c switch
         {
-            ProjectHealthConfidence.Emerging => ("AccentBrush", "AccentSoftBrush", "fa-solid fa-circle-info"),
-            ProjectHealthConfidence.Established => ("SuccessBrush", "SuccessSoftBrush", "fa-solid fa-shield-halved"),
+            ProjectHealthConfidence.Medium => ("AccentBrush", "AccentSoftBrush", "fa-solid fa-circle-info"),
+            ProjectHealthConfidence.High => ("SuccessBrush", "SuccessSoftBrush", "fa-solid fa-shield-halved"),
             _ => ("TextMutedBrush", "InputBackgroundBrush", "fa-solid fa-circle-info")
         };
     }
@@ -50,18 +50,17 @@ public sealed partial class SessionDetailPageViewModel
         => metric switch
         {
             AnomalyMetric.Cpu => "ProjectBaseline_MetricLabel_Cpu",
-            AnomalyMetric.Memory
-                or AnomalyMetric.DotnetHeapAlloc
-                or AnomalyMetric.WorkingSetDelta => "ProjectBaseline_MetricLabel_Memory",
-            AnomalyMetric.NetworkReceivedRate
-                or AnomalyMetric.NetworkSentRate => "ProjectBaseline_MetricLabel_Network",
-            AnomalyMetric.DiskReadRate
-                or AnomalyMetric.DiskWriteRate => "ProjectBaseline_MetricLabel_Disk",
-            AnomalyMetric.ProbeP95LatencyMs => "ProjectBaseline_MetricLabel_SpikeFreq",
-            AnomalyMetric.LaunchToReady => "ProjectBaseline_MetricLabel_Launch",
-            AnomalyMetric.GpuUtilization
-                or AnomalyMetric.GpuMemoryUsed
-                or AnomalyMetric.GpuPowerDraw => "ProjectBaseline_MetricLabel_Gpu",
+            AnomalyMetric.MemoryAvg
+                or AnomalyMetric.MemoryPeak
+                or AnomalyMetric.LaunchPeakMemory => "ProjectBaseline_MetricLabel_Memory",
+            AnomalyMetric.NetworkReceived
+                or AnomalyMetric.NetworkSent => "ProjectBaseline_MetricLabel_Network",
+            AnomalyMetric.DiskRead
+                or AnomalyMetric.DiskWrite => "ProjectBaseline_MetricLabel_Disk",
+            AnomalyMetric.LaunchDuration => "ProjectBaseline_MetricLabel_Launch",
+            AnomalyMetric.GpuPercent
+                or AnomalyMetric.GpuDedicatedVram
+                or AnomalyMetric.GpuSharedVram => "ProjectBaseline_MetricLabel_Gpu",
             _ => "ProjectBaseline_MetricLabel_Cpu"
         };
 
@@ -154,7 +153,7 @@ public sealed partial class SessionDetailPageViewModel
 
     private void BuildRegressionLoadGauge(ProjectHealth h)
     {
-        var score = h.OverallScore;
+        var score = h.PrimaryImpactPercent;
         // NaN and negative scores read as 0, so the label and marker never show them.
         if (double.IsNaN(score) || score < 0)
         {
@@ -188,7 +187,7 @@ public sealed partial class SessionDetailPageViewModel
 
     private void BuildSelectionSummary(ProjectHealth h)
     {
-        var sr = h.SelectionReport;
+        var sr = h.Selection;
         // With no candidates at all, the whole selection summary is hidden.
         if (sr == null || sr.TotalCandidates == 0)
         {
@@ -292,7 +291,7 @@ public sealed partial class SessionDetailPageViewModel
         // The rows are cleared before the early return, so rows never carry over from an earlier
         // rebuild.
         ConfidenceFactors.Clear();
-        var cb = h.ConfidenceBreakdown;
+        var cb = h.ConfidenceReport;
         if (cb == null || cb.Factors.Count == 0)
         {
             HasConfidenceBreakdown = false;
@@ -318,17 +317,17 @@ public sealed partial class SessionDetailPageViewModel
         IsConfidenceBreakdownExpanded = false;
     }
 
-    // Spread hint only fires when DurationSimilarity is below 0.7 — for
+    // Spread hint only fires when the shorter duration is below 0.7 of the longer — for
     // matched-duration comparisons it's noise. We need both target and
     // baseline duration to be known and positive — otherwise the hint
     // contributes nothing.
     private void BuildDurationSpreadHint(ProjectHealth h)
     {
-        if (h.DurationSimilarity >= 0.7
-            || h.TargetDurationSeconds is not { } target
+        if (h.LatestSessionDurationSeconds is not { } target
             || h.PriorMedianDurationSeconds is not { } prior
             || prior <= 0
-            || target <= 0)
+            || target <= 0
+            || Math.Min(target, prior) / Math.Max(target, prior) >= 0.7)
         {
             ComparisonDurationHint = string.Empty;
             HasComparisonDurationHint = false;
@@ -421,10 +420,10 @@ public sealed partial class SessionDetailPageViewModel
                 icon = "fa-solid fa-minus";
                 brushKey = "TextMutedBrush";
                 return;
-            case DeltaTrend.Increase:
+            case DeltaTrend.Up:
                 icon = "fa-solid fa-arrow-up";
                 break;
-            case DeltaTrend.Decrease:
+            case DeltaTrend.Down:
                 icon = "fa-solid fa-arrow-down";
                 break;
             default:
@@ -435,7 +434,7 @@ public sealed partial class SessionDetailPageViewModel
 
         if (presentation.PercentDelta is double pct)
         {
-            if (presentation.Trend == DeltaTrend.Increase)
+            if (presentation.Trend == DeltaTrend.Up)
             {
                 // ≥ 30 % rises become high; 15–30 % medium; smaller stays muted.
                 // Decreases are intentionally colored as success — see below.
@@ -452,7 +451,7 @@ public sealed partial class SessionDetailPageViewModel
         }
 
         // With no reliable percent, increases are graded by absolute delta instead.
-        brushKey = presentation.Trend == DeltaTrend.Increase
+        brushKey = presentation.Trend == DeltaTrend.Up
             ? AbsoluteSeverityBrush(metric, presentation.AbsoluteDelta)
             : "SuccessBrush";
     }
@@ -470,19 +469,19 @@ public sealed partial class SessionDetailPageViewModel
         // and a delta of 12 the ratio is 2.4, a warning; a delta of 15 reaches exactly 3 and
         // becomes an error.
         var magnitude = Math.Abs(v);
-        // Metrics not listed here, such as LaunchToReady and the GPU metrics, use a floor of 1.0,
+        // Metrics not listed here, such as LaunchDuration and the GPU metrics, use a floor of 1.0,
         // so their raw magnitude is compared against 1 and 3.
         var floor = metric switch
         {
             AnomalyMetric.Cpu => RegressionWeights.Default.CpuFloorPercent,
-            AnomalyMetric.ProbeP95LatencyMs => RegressionWeights.Default.CpuFloorPercent,
-            AnomalyMetric.Memory => RegressionWeights.Default.MemoryFloorBytes,
-            AnomalyMetric.DotnetHeapAlloc => RegressionWeights.Default.MemoryFloorBytes,
-            AnomalyMetric.WorkingSetDelta => RegressionWeights.Default.MemoryFloorBytes,
-            AnomalyMetric.NetworkReceivedRate => RegressionWeights.Default.NetworkFloorBytesPerSec,
-            AnomalyMetric.NetworkSentRate => RegressionWeights.Default.NetworkFloorBytesPerSec,
-            AnomalyMetric.DiskReadRate => RegressionWeights.Default.DiskFloorBytesPerSec,
-            AnomalyMetric.DiskWriteRate => RegressionWeights.Default.DiskFloorBytesPerSec,
+            AnomalyMetric.LaunchPeakCpu => RegressionWeights.Default.CpuFloorPercent,
+            AnomalyMetric.MemoryAvg => RegressionWeights.Default.MemoryFloorBytes,
+            AnomalyMetric.MemoryPeak => RegressionWeights.Default.MemoryFloorBytes,
+            AnomalyMetric.LaunchPeakMemory => RegressionWeights.Default.MemoryFloorBytes,
+            AnomalyMetric.NetworkReceived => RegressionWeights.Default.NetworkFloorBytesPerSec,
+            AnomalyMetric.NetworkSent => RegressionWeights.Default.NetworkFloorBytesPerSec,
+            AnomalyMetric.DiskRead => RegressionWeights.Default.DiskFloorBytesPerSec,
+            AnomalyMetric.DiskWrite => RegressionWeights.Default.DiskFloorBytesPerSec,
             _ => 1.0,
         };
 
@@ -578,22 +577,22 @@ public sealed partial class SessionDetailPageViewModel
 
     // "CPU: 4 % → 350 %" values for the regression headline. Reuses the
     // existing formatters so the same rules apply as elsewhere in the UI
-    // (memory/disk rates in human units, CPU as %, LaunchToReady as ms/s).
+    // (memory/disk rates in human units, CPU as %, LaunchDuration as ms/s).
     private static string FormatImpactValue(AnomalyMetric metric, double value) => metric switch
     {
         AnomalyMetric.Cpu
-            or AnomalyMetric.ProbeP95LatencyMs
-            or AnomalyMetric.GpuUtilization => FormatCpu(value),
-        AnomalyMetric.Memory
-            or AnomalyMetric.DotnetHeapAlloc
-            or AnomalyMetric.WorkingSetDelta
-            or AnomalyMetric.GpuMemoryUsed
-            or AnomalyMetric.GpuPowerDraw => FormatBytes((long)value),
-        AnomalyMetric.DiskReadRate
-            or AnomalyMetric.DiskWriteRate
-            or AnomalyMetric.NetworkReceivedRate
-            or AnomalyMetric.NetworkSentRate => FormatBytesPerSec((long)value),
-        AnomalyMetric.LaunchToReady => FormatDurationMs((int)value),
+            or AnomalyMetric.LaunchPeakCpu
+            or AnomalyMetric.GpuPercent => FormatCpu(value),
+        AnomalyMetric.MemoryAvg
+            or AnomalyMetric.MemoryPeak
+            or AnomalyMetric.LaunchPeakMemory
+            or AnomalyMetric.GpuDedicatedVram
+            or AnomalyMetric.GpuSharedVram => FormatBytes((long)value),
+        AnomalyMetric.DiskRead
+            or AnomalyMetric.DiskWrite
+            or AnomalyMetric.NetworkReceived
+            or AnomalyMetric.NetworkSent => FormatBytesPerSec((long)value),
+        AnomalyMetric.LaunchDuration => FormatDurationMs((int)value),
         _ => value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture),
     };
 
