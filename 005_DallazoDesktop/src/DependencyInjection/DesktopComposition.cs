@@ -55,6 +55,11 @@ public static class DesktopComposition
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
+        // Monitor page (issue 13): the page keeps the attached session, so it and its parts live as long as the app.
+        services.AddTransient<ProcessListViewModel>();
+        services.AddTransient<TerminalPanelViewModel>();
+        services.AddSingleton<MonitorPageViewModel>();
+        services.AddSingleton<FloatingWindowController>();
         return services;
     }
 }

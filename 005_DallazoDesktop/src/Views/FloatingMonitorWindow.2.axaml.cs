@@ -7,72 +7,48 @@ namespace Dallazo.Desktop.Views;
 
 public partial class FloatingMonitorWindow : Window
 {
-    private class AnomalySeverityConverterBuilder
+    private static object CreateSeverityBrushConverter(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            // Each call creates a new converter; nothing is cached here.
-            return new AnomalySeverityToBrushConverter();
-        }
+        // Each call creates a new converter; nothing is cached here.
+        return new AnomalySeverityToBrushConverter();
     }
 
-    private class MetricTrendConverterBuilder
+    private static object CreateTrendConverter(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            return new MetricTrendConverter();
-        }
+        return new MetricTrendConverter();
     }
 
-    private class ArgbBrushFF141C2BBuilder
+    private static object CreateCardBackgroundBrush(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            // The leading FF alpha makes this background fully opaque.
-            return new SolidColorBrush { Color = Color.FromUInt32(0xFF141C2B) };
-        }
+        // The leading FF alpha makes this background fully opaque.
+        return new SolidColorBrush { Color = Color.FromUInt32(0xFF141C2B) };
     }
 
-    private class ArgbBrush2EFFFFFFBuilder
+    private static object CreateCardBorderBrush(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            // Color.FromUInt32 reads the value as ARGB, so the top byte 0x2E sets alpha: 46/255,
-            // about 18% opaque white over whatever lies beneath.
-            return new SolidColorBrush { Color = Color.FromUInt32(0x2EFFFFFF) };
-        }
+        // Color.FromUInt32 reads the value as ARGB, so the top byte 0x2E sets alpha: 46/255,
+        // about 18% opaque white over whatever lies beneath.
+        return new SolidColorBrush { Color = Color.FromUInt32(0x2EFFFFFF) };
     }
 
-    private class ArgbBrush22FFFFFFBuilder
+    private static object CreateDividerBrush(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            // Alpha 0x22 is 34/255, about 13%, a fainter white than the 0x2E overlay.
-            return new SolidColorBrush { Color = Color.FromUInt32(0x22FFFFFF) };
-        }
+        // Alpha 0x22 is 34/255, about 13%, a fainter white than the 0x2E overlay.
+        return new SolidColorBrush { Color = Color.FromUInt32(0x22FFFFFF) };
     }
 
-    private class WhiteBrushBuilder
+    private static object CreateTextPrimaryBrush(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            return new SolidColorBrush { Color = Color.FromUInt32(0xFFFFFFFF) };
-        }
+        return new SolidColorBrush { Color = Color.FromUInt32(0xFFFFFFFF) };
     }
 
-    private class ArgbBrushFFE5ECF5Builder
+    private static object CreateTextSecondaryBrush(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            return new SolidColorBrush { Color = Color.FromUInt32(0xFFE5ECF5) };
-        }
+        return new SolidColorBrush { Color = Color.FromUInt32(0xFFE5ECF5) };
     }
 
-    private class ArgbBrushFFC2CEDEBuilder
+    private static object CreateTextMutedBrush(IServiceProvider? serviceProvider)
     {
-        public static object Build(IServiceProvider serviceProvider)
-        {
-            return new SolidColorBrush { Color = Color.FromUInt32(0xFFC2CEDE) };
-        }
+        return new SolidColorBrush { Color = Color.FromUInt32(0xFFC2CEDE) };
     }
 }

@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using FaIcon = Projektanker.Icons.Avalonia.Icon;
@@ -18,6 +19,24 @@ namespace Dallazo.Desktop.Views;
 public partial class FloatingMonitorWindow : Window
 {
     private const string MonospaceFonts = "JetBrains Mono, Cascadia Mono, Consolas, SF Mono, Menlo, Monaco, monospace";
+
+    /// <summary>
+    /// Builds the card. The window has no system frame, so the header moves it and the right-hand
+    /// grip resizes it.
+    /// </summary>
+    public FloatingMonitorWindow(IServiceProvider serviceProvider)
+    {
+        BuildContent(serviceProvider, this);
+        var scope = NameScope.GetNameScope(this)!;
+        scope.Find<Grid>("HeaderGrid")!.PointerPressed += (_, e) =>
+        {
+            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) BeginMoveDrag(e);
+        };
+        scope.Find<Border>("ResizeGripRight")!.PointerPressed += (_, e) =>
+        {
+            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) BeginResizeDrag(WindowEdge.East, e);
+        };
+    }
 
     /// <summary>
     /// Builds the whole card in code rather than from markup. Every binding path ("Title",

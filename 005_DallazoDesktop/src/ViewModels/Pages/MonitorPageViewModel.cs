@@ -123,11 +123,11 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
     public static int TabForMetric(AnomalyMetric metric) => metric switch
     {
         AnomalyMetric.Cpu => TabCpu,
-        AnomalyMetric.LaunchCpu => TabCpu,
+        AnomalyMetric.LaunchPeakCpu => TabCpu,
         AnomalyMetric.LaunchDuration => TabCpu,
-        AnomalyMetric.Memory => TabRam,
-        AnomalyMetric.PrivateMemory => TabRam,
-        AnomalyMetric.LaunchMemory => TabRam,
+        AnomalyMetric.MemoryAvg => TabRam,
+        AnomalyMetric.MemoryPeak => TabRam,
+        AnomalyMetric.LaunchPeakMemory => TabRam,
         AnomalyMetric.NetworkSent => TabNetwork,
         AnomalyMetric.NetworkReceived => TabNetwork,
         AnomalyMetric.DiskRead => TabDisk,
@@ -350,10 +350,12 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         if (sessionId is not Guid sid || ActiveProject is null) return;
         try
         {
+#if ISSUE16_PAGES // until SessionDetailPageViewModel lands (issue 16)
             var page = _services.Services.GetService<SessionDetailPageViewModel>();
             if (page is null) return;
             page.Load(ActiveProject.Id, sid);
             _navigation.NavigateTo(page);
+#endif
         }
         catch (Exception ex)
         {
@@ -799,6 +801,7 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
     private async Task OpenSettingsAsync()
     {
         if (ActiveProject is null) return;
+#if ISSUE12_DIALOGS // until ProjectSettingsViewModel and ProjectSettingsDialog land (issue 12)
         var vm = _services.Services.GetRequiredService<ProjectSettingsViewModel>();
         vm.Load(ActiveProject);
         var dialog = new ProjectSettingsDialog { DataContext = vm };
@@ -812,33 +815,40 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
             ActiveProject = updated;
             ProjectName = updated.Name;
         }
+#endif
     }
 
     [RelayCommand]
     private void OpenOverview()
     {
         if (ActiveProject is null) return;
+#if ISSUE14_PAGES // until ProjectOverviewViewModel lands (issue 14)
         var page = _services.Services.GetRequiredService<ProjectOverviewViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
+#endif
     }
 
     [RelayCommand]
     private void GoToHistory()
     {
         if (ActiveProject is null) return;
+#if ISSUE15_PAGES // until ProjectHistoryPageViewModel lands (issue 15)
         var page = _services.Services.GetRequiredService<ProjectHistoryPageViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
+#endif
     }
 
     [RelayCommand]
     private void GoToComparison()
     {
         if (ActiveProject is null) return;
+#if ISSUE16_PAGES // until SessionComparisonPageViewModel lands (issue 16)
         var page = _services.Services.GetRequiredService<SessionComparisonPageViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
+#endif
     }
 
     /// <summary>
@@ -1134,10 +1144,10 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         var list = anomaly.Metric switch
         {
             AnomalyMetric.Cpu => CpuAnomalies,
-            AnomalyMetric.LaunchCpu => CpuAnomalies,
-            AnomalyMetric.Memory => MemoryAnomalies,
-            AnomalyMetric.PrivateMemory => MemoryAnomalies,
-            AnomalyMetric.LaunchMemory => MemoryAnomalies,
+            AnomalyMetric.LaunchPeakCpu => CpuAnomalies,
+            AnomalyMetric.MemoryAvg => MemoryAnomalies,
+            AnomalyMetric.MemoryPeak => MemoryAnomalies,
+            AnomalyMetric.LaunchPeakMemory => MemoryAnomalies,
             AnomalyMetric.NetworkSent => NetworkAnomalies,
             AnomalyMetric.NetworkReceived => NetworkAnomalies,
             AnomalyMetric.DiskRead => DiskAnomalies,
@@ -1175,10 +1185,10 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         return metric switch
         {
             AnomalyMetric.Cpu => critical ? CpuCriticalSummary : CpuWarningSummary,
-            AnomalyMetric.LaunchCpu => critical ? CpuCriticalSummary : CpuWarningSummary,
-            AnomalyMetric.Memory => critical ? MemoryCriticalSummary : MemoryWarningSummary,
-            AnomalyMetric.PrivateMemory => critical ? MemoryCriticalSummary : MemoryWarningSummary,
-            AnomalyMetric.LaunchMemory => critical ? MemoryCriticalSummary : MemoryWarningSummary,
+            AnomalyMetric.LaunchPeakCpu => critical ? CpuCriticalSummary : CpuWarningSummary,
+            AnomalyMetric.MemoryAvg => critical ? MemoryCriticalSummary : MemoryWarningSummary,
+            AnomalyMetric.MemoryPeak => critical ? MemoryCriticalSummary : MemoryWarningSummary,
+            AnomalyMetric.LaunchPeakMemory => critical ? MemoryCriticalSummary : MemoryWarningSummary,
             AnomalyMetric.NetworkSent => critical ? NetworkCriticalSummary : NetworkWarningSummary,
             AnomalyMetric.NetworkReceived => critical ? NetworkCriticalSummary : NetworkWarningSummary,
             AnomalyMetric.DiskRead => critical ? DiskCriticalSummary : DiskWarningSummary,
@@ -1263,15 +1273,15 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         var section = a.Metric switch
         {
             AnomalyMetric.Cpu => "CPU",
-            AnomalyMetric.Memory => "RAM",
-            AnomalyMetric.PrivateMemory => "RAM",
+            AnomalyMetric.MemoryAvg => "RAM",
+            AnomalyMetric.MemoryPeak => "RAM",
             AnomalyMetric.DiskRead => "Disk read",
             AnomalyMetric.DiskWrite => "Disk write",
             AnomalyMetric.NetworkSent => "Upload",
             AnomalyMetric.NetworkReceived => "Download",
             AnomalyMetric.LaunchDuration => "Launch",
-            AnomalyMetric.LaunchMemory => "Launch RAM",
-            AnomalyMetric.LaunchCpu => "Launch CPU",
+            AnomalyMetric.LaunchPeakMemory => "Launch RAM",
+            AnomalyMetric.LaunchPeakCpu => "Launch CPU",
             _ => "Metric"
         };
 

@@ -7,6 +7,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using CompiledAvaloniaXaml;
 using Projektanker.Icons.Avalonia;
 
 namespace Dallazo.Desktop.Views.Pages.Monitor;
@@ -23,7 +24,12 @@ public partial class TopStatsRow : UserControl
     private const string MegabyteFormat = "{0:0.0} MB";
     private const string MemoryModeTip = "Switch the live RAM figure between the full process working set and the app's private working set (shared runtime pages excluded).";
 
-    internal static void PopulateLayout(IServiceProvider serviceProvider, TopStatsRow row)
+    /// <summary>
+    /// Builds the row; its bindings resolve against the Monitor page's view model.
+    /// </summary>
+    public TopStatsRow() => PopulateLayout((Application.Current as App)?.Services, this);
+
+    internal static void PopulateLayout(IServiceProvider? serviceProvider, TopStatsRow row)
     {
         // Styles and resources are attached before any child is built, because FindConverter looks
         // up converter keys on the row and the label and brush lookups resolve through it; a
@@ -35,7 +41,7 @@ public partial class TopStatsRow : UserControl
         row.Resources = resources;
 
         // Four equal star columns hold CPU, memory, network and disk; the fifth, for the GPU,
-        // takes its width from HasGpu through the BoolToStarGridLength converter, so the other
+        // takes its width from ShowGpuStats through the BoolToStarGridLength converter, so the other
         // cards share the width when no GPU is present.
         var root = new Grid { Margin = new Thickness(0, 0, 0, 16) };
         for (var i = 0; i < 4; i++)
@@ -44,8 +50,8 @@ public partial class TopStatsRow : UserControl
         }
         var gpuColumn = new ColumnDefinition();
         // The column width binding alone does not hide the card, so the GPU card's own visibility
-        // is bound to HasGpu further down.
-        gpuColumn.Bind(ColumnDefinition.WidthProperty, CreateBinding(row, "HasGpu", converterKey: "BoolToStarGridLength"));
+        // is bound to ShowGpuStats further down.
+        gpuColumn.Bind(ColumnDefinition.WidthProperty, CreateBinding(row, "ShowGpuStats", converterKey: "BoolToStarGridLength"));
         root.ColumnDefinitions.Add(gpuColumn);
         row.Content = root;
 
@@ -56,15 +62,15 @@ public partial class TopStatsRow : UserControl
         cpu.Children.Add(cpuLabel);
         // The card body rows are Auto, star, Auto: label in row 0, value in row 1, and the detail
         // row in row 2 so that it sits at the bottom of every card.
-        var cpuLine = CreateValueLine(row, "Cpu", PercentFormat, colorByPercent: true);
+        var cpuLine = CreateValueLine(row, "CpuStats", PercentFormat, colorByPercent: true);
         Grid.SetRow(cpuLine, 1);
         // A fixed 32-unit height gives the single-value CPU and memory cards the same value band
         // as the stacked two-line cards next to them.
         cpuLine.Height = 32;
         cpu.Children.Add(cpuLine);
         cpu.Children.Add(CreateDetailRow(
-            CreateDetail("AVG", CreateBinding(row, "Cpu.Average", PercentFormat)),
-            CreateDetail("MAX", CreateBinding(row, "Cpu.Peak", PercentFormat))));
+            CreateDetail("AVG", CreateBinding(row, "CpuStats.Average", PercentFormat)),
+            CreateDetail("MAX", CreateBinding(row, "CpuStats.Peak", PercentFormat))));
 
         // Memory
         var memory = AddCard(root, 1, new Thickness(8, 0, 8, 0), out _);
@@ -94,21 +100,21 @@ public partial class TopStatsRow : UserControl
         // Two-way, so a click on the toggle writes ShowPrivateMemory back to the data context and
         // the live memory figure switches between full and private working set.
         memoryMode.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowPrivateMemory") { Mode = BindingMode.TwoWay });
-        // The toggle is shown only when CanToggleMemoryMode is true.
-        memoryMode.Bind(Visual.IsVisibleProperty, new Binding("CanToggleMemoryMode"));
+        // The toggle is shown only when HasPrivateMemory is true.
+        memoryMode.Bind(Visual.IsVisibleProperty, new Binding("HasPrivateMemory"));
         memoryMode.Bind(ContentControl.ContentProperty, new Binding("MemoryModeLabel"));
         ToolTip.SetTip(memoryMode, MemoryModeTip);
         memoryHeader.Children.Add(memoryMode);
         memory.Children.Add(memoryHeader);
         // Memory is not coloured by percent; its value is in megabytes, so the PercentToBrush
         // converter does not apply.
-        var memoryLine = CreateValueLine(row, "Memory", MegabyteFormat, colorByPercent: false);
+        var memoryLine = CreateValueLine(row, "ActiveMemoryStats", MegabyteFormat, colorByPercent: false);
         Grid.SetRow(memoryLine, 1);
         memoryLine.Height = 32;
         memory.Children.Add(memoryLine);
         memory.Children.Add(CreateDetailRow(
-            CreateDetail("AVG", CreateBinding(row, "Memory.Average", MegabyteFormat)),
-            CreateDetail("MAX", CreateBinding(row, "Memory.Peak", MegabyteFormat))));
+            CreateDetail("AVG", CreateBinding(row, "ActiveMemoryStats.Average", MegabyteFormat)),
+            CreateDetail("MAX", CreateBinding(row, "ActiveMemoryStats.Peak", MegabyteFormat))));
 
         // Network
         var network = AddCard(root, 2, new Thickness(8, 0, 8, 0), out _);
@@ -118,14 +124,14 @@ public partial class TopStatsRow : UserControl
         var networkLines = CreateLineStack();
         // Each rate line passes its stat path separately from the value binding, so the trend
         // marker reads "<path>.Trend" while the text can come from any converter or format.
-        networkLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-down", "AccentBrush", "NetworkDown",
-            CreateBinding(row, "NetworkDown.Value", converterKey: "BytesPerSecond")));
-        networkLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-up", "WarningBrush", "NetworkUp",
-            CreateBinding(row, "NetworkUp.Value", converterKey: "BytesPerSecond")));
+        networkLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-down", "AccentBrush", "NetworkReceivedStats",
+            CreateBinding(row, "NetworkReceivedStats.Value", converterKey: "BytesPerSecond")));
+        networkLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-up", "WarningBrush", "NetworkSentStats",
+            CreateBinding(row, "NetworkSentStats.Value", converterKey: "BytesPerSecond")));
         network.Children.Add(networkLines);
         network.Children.Add(CreateDetailRow(
-            CreateDetail("PEAK ↓", CreateBinding(row, "NetworkDown.Peak", converterKey: "BytesPerSecond")),
-            CreateDetail("PEAK ↑", CreateBinding(row, "NetworkUp.Peak", converterKey: "BytesPerSecond"))));
+            CreateDetail("PEAK ↓", CreateBinding(row, "NetworkReceivedStats.Peak", converterKey: "BytesPerSecond")),
+            CreateDetail("PEAK ↑", CreateBinding(row, "NetworkSentStats.Peak", converterKey: "BytesPerSecond"))));
 
         // Disk
         var disk = AddCard(root, 3, new Thickness(8, 0, 0, 0), out _);
@@ -133,31 +139,31 @@ public partial class TopStatsRow : UserControl
         Grid.SetRow(diskLabel, 0);
         disk.Children.Add(diskLabel);
         var diskLines = CreateLineStack();
-        diskLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-down-long", "SuccessBrush", "DiskRead",
-            CreateBinding(row, "DiskRead.Value", converterKey: "BytesPerSecond")));
-        diskLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-up-long", "ErrorBrush", "DiskWrite",
-            CreateBinding(row, "DiskWrite.Value", converterKey: "BytesPerSecond")));
+        diskLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-down-long", "SuccessBrush", "DiskReadStats",
+            CreateBinding(row, "DiskReadStats.Value", converterKey: "BytesPerSecond")));
+        diskLines.Children.Add(CreateRateLine(row, "fa-solid fa-arrow-up-long", "ErrorBrush", "DiskWriteStats",
+            CreateBinding(row, "DiskWriteStats.Value", converterKey: "BytesPerSecond")));
         disk.Children.Add(diskLines);
         disk.Children.Add(CreateDetailRow(
-            CreateDetail("PEAK R", CreateBinding(row, "DiskRead.Peak", converterKey: "BytesPerSecond")),
-            CreateDetail("PEAK W", CreateBinding(row, "DiskWrite.Peak", converterKey: "BytesPerSecond"))));
+            CreateDetail("PEAK R", CreateBinding(row, "DiskReadStats.Peak", converterKey: "BytesPerSecond")),
+            CreateDetail("PEAK W", CreateBinding(row, "DiskWriteStats.Peak", converterKey: "BytesPerSecond"))));
 
         // GPU
         var gpu = AddCard(root, 4, new Thickness(8, 0, 0, 0), out var gpuCard);
         // The border's visibility is bound here, not the inner grid's, so the whole card and its
-        // margin vanish when HasGpu is false.
-        gpuCard.Bind(Visual.IsVisibleProperty, new Binding("HasGpu"));
+        // margin vanish when ShowGpuStats is false.
+        gpuCard.Bind(Visual.IsVisibleProperty, new Binding("ShowGpuStats"));
         var gpuLabel = CreateLabel("Monitor_StatGpu");
         Grid.SetRow(gpuLabel, 0);
         gpu.Children.Add(gpuLabel);
         var gpuLines = CreateLineStack();
-        gpuLines.Children.Add(CreateValueLine(row, "Gpu", PercentFormat, colorByPercent: true));
-        gpuLines.Children.Add(CreateRateLine(row, "fa-solid fa-memory", "SuccessBrush", "GpuMemory",
-            CreateBinding(row, "GpuMemory.Value", MegabyteFormat)));
+        gpuLines.Children.Add(CreateValueLine(row, "GpuUtilizationStats", PercentFormat, colorByPercent: true));
+        gpuLines.Children.Add(CreateRateLine(row, "fa-solid fa-memory", "SuccessBrush", "GpuDedicatedVramStats",
+            CreateBinding(row, "GpuDedicatedVramStats.Value", MegabyteFormat)));
         gpu.Children.Add(gpuLines);
         gpu.Children.Add(CreateDetailRow(
-            CreateDetail("PEAK %", CreateBinding(row, "Gpu.Peak", PercentFormat)),
-            CreateDetail("PEAK VRAM", CreateBinding(row, "GpuMemory.Peak", MegabyteFormat))));
+            CreateDetail("PEAK %", CreateBinding(row, "GpuUtilizationStats.Peak", PercentFormat)),
+            CreateDetail("PEAK VRAM", CreateBinding(row, "GpuDedicatedVramStats.Peak", MegabyteFormat))));
     }
 
     /// <summary>
@@ -273,9 +279,9 @@ public partial class TopStatsRow : UserControl
         var details = new StackPanel();
         details.Classes.Add("stat-detail-row");
         Grid.SetRow(details, 2);
-        // Every detail row shares the ShowDetails flag, so average and peak figures are shown or
+        // Every detail row shares the HasSession flag, so average and peak figures are shown or
         // hidden on all cards at once.
-        details.Bind(Visual.IsVisibleProperty, new Binding("ShowDetails"));
+        details.Bind(Visual.IsVisibleProperty, new Binding("HasSession"));
         details.Children.Add(first);
         details.Children.Add(second);
         return details;
