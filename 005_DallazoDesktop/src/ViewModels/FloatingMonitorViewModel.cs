@@ -101,7 +101,7 @@ public sealed partial class FloatingMonitorViewModel : ObservableObject, IDispos
     [ObservableProperty] private string _processIdText;
 
     /// <summary>The card's height follows the rows it shows: header and metrics, then each optional row.</summary>
-    public double WindowHeight => 96 + (HasGpu ? 54 : 0) + (HasAlert ? 40 : 0) + (IsExpanded ? 62 : 0);
+    public double WindowHeight => 96 + (HasGpu ? 54 : 0) + (HasAlert ? 40 : 0) + (IsExpanded ? 52 : 0);
 
     [RelayCommand]
     private void ToggleExpanded() => IsExpanded = !IsExpanded;
@@ -126,7 +126,8 @@ public sealed partial class FloatingMonitorViewModel : ObservableObject, IDispos
         var a = snap.Aggregate;
         CpuText = a.CpuPercent.ToString("0.0", CultureInfo.InvariantCulture) + "%";
         CpuTrend = Trend(nameof(CpuTrend), a.CpuPercent);
-        MemoryText = BytesPerSecondConverter.Format(a.WorkingSetBytes);
+        // Whole megabytes: the card's four columns are narrow.
+        MemoryText = (a.WorkingSetBytes / (1024.0 * 1024)).ToString("0", CultureInfo.InvariantCulture) + " MB";
         MemoryTrend = Trend(nameof(MemoryTrend), a.WorkingSetBytes);
         NetDownText = BytesPerSecondConverter.Format(a.NetworkReceivedBytesPerSec) + "/s";
         NetDownTrend = Trend(nameof(NetDownTrend), a.NetworkReceivedBytesPerSec);

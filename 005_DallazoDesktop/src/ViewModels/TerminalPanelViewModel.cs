@@ -42,7 +42,9 @@ public sealed partial class TerminalPanelViewModel : ViewModelBase, IAsyncDispos
             attachment.Pending.Enqueue(entry);
             _ui.Post(() => Drain(attachment));
         });
-        await _ui.InvokeAsync(() =>
+        // Called on the UI thread (the Monitor page attaches from there), the tail is taken at once,
+        // so the caller's continuation stays on the UI thread.
+        void Seed()
         {
             if (_attachment != attachment) return;
             Lines.Clear();
@@ -55,7 +57,9 @@ public sealed partial class TerminalPanelViewModel : ViewModelBase, IAsyncDispos
             RootPid = session.RootPid;
             IsAttached = true;
             Drain(attachment);
-        }).ConfigureAwait(false);
+        }
+        if (_ui.IsOnUiThread) Seed();
+        else await _ui.InvokeAsync(Seed).ConfigureAwait(false);
     }
 
     /// <summary>Stops following the session; the lines already shown stay until the next attach.</summary>

@@ -50,8 +50,11 @@ public partial class TopStatsRow : UserControl
         }
         var gpuColumn = new ColumnDefinition();
         // The column width binding alone does not hide the card, so the GPU card's own visibility
-        // is bound to ShowGpuStats further down.
-        gpuColumn.Bind(ColumnDefinition.WidthProperty, CreateBinding(row, "ShowGpuStats", converterKey: "BoolToStarGridLength"));
+        // is bound to ShowGpuStats further down. A column definition has no data context of its
+        // own, so the width binding reads the row's.
+        var gpuWidth = CreateBinding(row, "DataContext.ShowGpuStats", converterKey: "BoolToStarGridLength");
+        gpuWidth.Source = row;
+        gpuColumn.Bind(ColumnDefinition.WidthProperty, gpuWidth);
         root.ColumnDefinitions.Add(gpuColumn);
         row.Content = root;
 

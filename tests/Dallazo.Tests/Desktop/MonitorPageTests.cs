@@ -1,0 +1,150 @@
+using Avalonia;
+using Avalonia.Headless;
+using Dallazo.Core.Abstractions;
+using Dallazo.Core.Models;
+using Dallazo.Core.Projects;
+using Dallazo.Core.Sessions;
+using Dallazo.Core.Storage;
+using Dallazo.Desktop.DependencyInjection;
+using Dallazo.Desktop.ViewModels.Pages;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dallazo.Tests.Desktop;
+
+/// <summary>
+/// The Monitor page's view model as the program builds it, attached to real running scripts; the
+/// UI thread is Avalonia's headless one.
+/// </summary>
+public sealed class MonitorPageTests : IAsyncDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-monitor-").FullName;
+    private readonly ServiceProvider _provider;
+    private readonly HeadlessUnitTestSession _ui = HeadlessUnitTestSession.StartNew(typeof(MonitorTestApp));
+
+    public MonitorPageTests()
+    {
+        var services = new ServiceCollection().AddDallazoApp();
+        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
+        services.Configure<MonitoringOptions>(o => o.SampleInterval = TimeSpan.FromMilliseconds(200));
+        _provider = services.BuildServiceProvider();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        var sessions = _provider.GetRequiredService<SessionManager>();
+        foreach (var s in sessions.ActiveSessions.ToList()) await sessions.StopAsync(s.Id);
+        await _provider.DisposeAsync();
+        _ui.Dispose();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    /// <summary>Runs <paramref name="test"/> on the UI thread, which keeps dispatching until it ends.</summary>
+    private Task OnUiThread(Func<Task> test) => _ui.Dispatch(async () =>
+    {
+        await test();
+        return true;
+    }, CancellationToken.None);
+
+    /// <summary>Runs <paramref name="command"/> as a project and opens its Monitor page.</summary>
+    private async Task<MonitorPageViewModel> RunAndAttachAsync(string command)
+    {
+        var projects = _provider.GetRequiredService<ProjectManager>();
+        var project = await projects.SaveAsync(Project.NewDraft("monitored") with { Directory = _dir, LaunchCommand = command });
+        await projects.RunAsync(project, LaunchSource.Gui, plan: null);
+        var monitor = _provider.GetRequiredService<MonitorPageViewModel>();
+        await monitor.AttachToProjectAsync(project);
+        return monitor;
+    }
+
+    private static async Task UntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(50);
+        }
+    }
+
+    [Fact]
+    public Task AttachingToARunningSessionFillsStatsProcessesAndOutputAndStopEndsIt() => OnUiThread(async () =>
+    {
+        var monitor = await RunAndAttachAsync("echo started; while true; do :; done");
+
+        Assert.True(monitor.IsMonitoring);
+        Assert.False(monitor.ShowEmptyState);
+        await UntilAsync(() => monitor.CpuHistory.Count >= 3 && monitor.Processes.Count > 0
+                                && monitor.Terminal.Lines.Any(l => l.Text == "started"));
+        Assert.True(monitor.CpuStats.Peak > 0);
+        Assert.True(monitor.MemoryStats.Value > 0);
+        Assert.Equal(monitor.CpuHistory[^1], monitor.CpuStats.Value);
+
+        await monitor.StopCommand.ExecuteAsync(null);
+        await UntilAsync(() => !monitor.IsMonitoring);
+        Assert.StartsWith("Stopped", monitor.StatusText);
+        Assert.True(monitor.ShowStartButton);
+    });
+
+    [Fact]
+    public Task ASpikeFromTheAnomalyHubShowsTheInlineAlertAndCountsOnceInItsSummary() => OnUiThread(async () =>
+    {
+        var monitor = await RunAndAttachAsync("while true; do sleep 1; done");
+        var hub = _provider.GetRequiredService<IAnomalyHub>();
+        var session = monitor.ActiveSession!;
+        var spike = new Anomaly(Guid.NewGuid(), session.Id, monitor.ActiveProject!.Id, AnomalyKind.Spike, AnomalyMetric.Cpu,
+            DateTimeOffset.UtcNow, AnomalySeverity.Critical, 5, 90, 10, "+89% over the run's baseline", "{}");
+
+        hub.Publish(spike);
+        hub.Publish(spike);
+        hub.Publish(spike with { Id = Guid.NewGuid(), SessionId = Guid.NewGuid() });
+        await UntilAsync(() => monitor.IsInlineAlertVisible);
+        await Task.Delay(200);
+
+        Assert.Equal("CPU spike", monitor.InlineAlertTitle);
+        Assert.Equal("+89%", monitor.InlineAlertDeltaLabel);
+        Assert.Equal("over the run's baseline", monitor.InlineAlertMessage);
+        Assert.Equal(1, monitor.CpuCriticalSummary.Count);
+        Assert.False(monitor.CpuHasNoSpikes);
+        Assert.Single(monitor.CpuAnomaliesPage.Items);
+        Assert.Equal(1, monitor.SpikeHeatmap.Total);
+
+        monitor.SelectedTabIndex = MonitorPageViewModel.TabOutput;
+        monitor.OpenInlineAlertTabCommand.Execute(null);
+        Assert.True(monitor.IsCpuTabSelected);
+        Assert.False(monitor.IsInlineAlertVisible);
+    });
+
+    [Fact]
+    public Task TheConnectionFilterAndTheListeningSwitchNarrowTheList() => OnUiThread(async () =>
+    {
+        var script = "import socket,time\ns=socket.socket();s.bind(('127.0.0.1',0));s.listen();c=socket.create_connection(s.getsockname());a=s.accept()\nprint(s.getsockname()[1],flush=True)\ntime.sleep(60)";
+        File.WriteAllText(Path.Combine(_dir, "listen.py"), script);
+        var monitor = await RunAndAttachAsync("exec python3 listen.py");
+        await UntilAsync(() => monitor.Connections.Count == 3 && monitor.Terminal.Lines.Count == 1);
+        var port = monitor.Terminal.Lines.Single().Text;
+
+        monitor.ShowListeningConnections = false;
+        Assert.Equal(2, monitor.Connections.Count);
+        Assert.DoesNotContain(monitor.Connections, c => c.IsListening);
+
+        monitor.ShowListeningConnections = true;
+        Assert.Equal(3, monitor.Connections.Count);
+        monitor.ConnectionFilter = "no-such-peer";
+        Assert.Empty(monitor.Connections);
+        Assert.Equal(0, monitor.ConnectionCount);
+
+        // The client's own port names the client socket and the server's accepted one, not the listener.
+        monitor.ConnectionFilter = string.Empty;
+        var client = monitor.Connections.Single(c => c.RemoteEndpoint.EndsWith(":" + port));
+        monitor.ConnectionFilter = " " + client.LocalEndpoint[client.LocalEndpoint.LastIndexOf(':')..] + " ";
+        Assert.Equal(2, monitor.Connections.Count);
+        Assert.Equal(2, monitor.ConnectionCount);
+        Assert.DoesNotContain(monitor.Connections, c => c.IsListening);
+    });
+}
+
+/// <summary>The headless application the tests' UI thread runs in: no windows, no styles.</summary>
+public sealed class MonitorTestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MonitorTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
