@@ -46,15 +46,30 @@ public static class DesktopComposition
         services.AddSingleton<LocalizationManager>();
         services.AddSingleton<TrayService>();
         services.AddSingleton<IMainWindowActivator, MainWindowActivator>();
-        // The global overlay (GamingOverlayController) arrives with issue 14; until then the CLI's
-        // overlay verb is told there is none.
-        services.AddSingleton<IGlobalOverlayControl, OverlayNotAvailable>();
-        // Later pages add theirs here: DialogService, ProjectLauncher, ProjectCreationFlow (issue 12), ...
+        // One overlay, toggled from the Utilities page and by the CLI's overlay verb.
+        services.AddSingleton<GamingOverlayController>();
+        services.AddSingleton<IGlobalOverlayControl>(sp => sp.GetRequiredService<GamingOverlayController>());
+        // Projects page (issue 12): dialogs, launching and creating projects; the editor and the
+        // settings dialog's view model are made per use.
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton<IProjectLauncher, ProjectLauncher>();
+        services.AddSingleton<ProjectCreationFlow>();
+        services.AddTransient<ProjectEditorViewModel>();
+        services.AddTransient<ProjectSettingsViewModel>();
+        services.AddSingleton<ProjectsPageViewModel>();
+        // Later pages add theirs here.
 
         // Page view models subscribe to long-lived events, so they are singletons.
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
+        services.AddSingleton<StatsPageViewModel>();
+        services.AddSingleton<LicensePageViewModel>();
+        // Utilities, Toolchains, System information (issue 14); ProjectOverviewViewModel joins them
+        // when its view model builds (DallazoMonitor.csproj).
+        services.AddSingleton<UtilitiesPageViewModel>();
+        services.AddSingleton<ToolchainPageViewModel>();
+        services.AddSingleton<SystemInformationPageViewModel>();
         // Monitor page (issue 13): the page keeps the attached session, so it and its parts live as long as the app.
         services.AddTransient<ProcessListViewModel>();
         services.AddTransient<TerminalPanelViewModel>();

@@ -1,5 +1,4 @@
-using Avalonia;
-using Avalonia.Headless;
+using Avalonia.Threading;
 using Dallazo.Core.Abstractions;
 using Dallazo.Core.Models;
 using Dallazo.Core.Projects;
@@ -12,14 +11,14 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dallazo.Tests.Desktop;
 
 /// <summary>
-/// The Monitor page's view model as the program builds it, attached to real running scripts; the
-/// UI thread is Avalonia's headless one.
+/// The Monitor page's view model as the program builds it, attached to real running scripts. Its
+/// posts to the UI thread run on the headless UI thread when another test has started one, else
+/// on the test's thread, which pumps them while it waits.
 /// </summary>
 public sealed class MonitorPageTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-monitor-").FullName;
     private readonly ServiceProvider _provider;
-    private readonly HeadlessUnitTestSession _ui = HeadlessUnitTestSession.StartNew(typeof(MonitorTestApp));
 
     public MonitorPageTests()
     {
@@ -34,16 +33,14 @@ public sealed class MonitorPageTests : IAsyncDisposable
         var sessions = _provider.GetRequiredService<SessionManager>();
         foreach (var s in sessions.ActiveSessions.ToList()) await sessions.StopAsync(s.Id);
         await _provider.DisposeAsync();
-        _ui.Dispose();
         Directory.Delete(_dir, recursive: true);
     }
 
-    /// <summary>Runs <paramref name="test"/> on the UI thread, which keeps dispatching until it ends.</summary>
-    private Task OnUiThread(Func<Task> test) => _ui.Dispatch(async () =>
-    {
-        await test();
-        return true;
-    }, CancellationToken.None);
+    /// <summary>
+    /// Runs <paramref name="test"/> where Avalonia allows it: the headless UI thread once one runs
+    /// (it stays for the process), else this thread (Avalonia's dispatcher has no thread of its own then).
+    /// </summary>
+    private static Task OnUiThread(Func<Task> test) => Dispatcher.UIThread.CheckAccess() ? test() : HeadlessUi.RunAsync(test);
 
     /// <summary>Runs <paramref name="command"/> as a project and opens its Monitor page.</summary>
     private async Task<MonitorPageViewModel> RunAndAttachAsync(string command)
@@ -59,8 +56,10 @@ public sealed class MonitorPageTests : IAsyncDisposable
     private static async Task UntilAsync(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
+        while (true)
         {
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
+            if (condition()) return;
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(50);
         }
@@ -98,7 +97,9 @@ public sealed class MonitorPageTests : IAsyncDisposable
         hub.Publish(spike);
         hub.Publish(spike with { Id = Guid.NewGuid(), SessionId = Guid.NewGuid() });
         await UntilAsync(() => monitor.IsInlineAlertVisible);
+        await UntilAsync(() => true);
         await Task.Delay(200);
+        await UntilAsync(() => true);
 
         Assert.Equal("CPU spike", monitor.InlineAlertTitle);
         Assert.Equal("+89%", monitor.InlineAlertDeltaLabel);
@@ -143,8 +144,3 @@ public sealed class MonitorPageTests : IAsyncDisposable
     });
 }
 
-/// <summary>The headless application the tests' UI thread runs in: no windows, no styles.</summary>
-public sealed class MonitorTestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MonitorTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}

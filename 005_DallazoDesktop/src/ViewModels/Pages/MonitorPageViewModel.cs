@@ -801,7 +801,6 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
     private async Task OpenSettingsAsync()
     {
         if (ActiveProject is null) return;
-#if ISSUE12_DIALOGS // until ProjectSettingsViewModel and ProjectSettingsDialog land (issue 12)
         var vm = _services.Services.GetRequiredService<ProjectSettingsViewModel>();
         vm.Load(ActiveProject);
         var dialog = new ProjectSettingsDialog { DataContext = vm };
@@ -815,14 +814,13 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
             ActiveProject = updated;
             ProjectName = updated.Name;
         }
-#endif
     }
 
     [RelayCommand]
     private void OpenOverview()
     {
         if (ActiveProject is null) return;
-#if ISSUE14_PAGES // until ProjectOverviewViewModel lands (issue 14)
+#if ISSUE14_PAGES // until ProjectOverviewViewModel builds (issue 14; it waits for issues 15 and 16)
         var page = _services.Services.GetRequiredService<ProjectOverviewViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
