@@ -5,16 +5,19 @@ using Avalonia.Data.Converters;
 namespace Dallazo.Desktop.Converters;
 
 /// <summary>
-/// A grid column that is present when true (one star) and collapsed when false (zero width), so
-/// the cards beside it share the row.
+/// <c>true</c> gives a star row or column (weight from the parameter, 1 by default); <c>false</c>
+/// collapses it to zero width, so its neighbours share the space.
 /// </summary>
 public sealed class BoolToStarGridLengthConverter : IValueConverter
 {
-    public static BoolToStarGridLengthConverter Instance { get; } = new();
+    public static readonly BoolToStarGridLengthConverter Instance = new();
 
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value is true ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var weight = parameter is not null && double.TryParse(parameter.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var w) ? w : 1;
+        return value is true ? new GridLength(weight, GridUnitType.Star) : new GridLength(0, GridUnitType.Pixel);
+    }
 
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
 }

@@ -23,7 +23,6 @@ public sealed partial class ProjectCardViewModel : ViewModelBase
     private readonly ProjectManager _projects;
     private readonly SessionManager _sessions;
     private readonly IProjectInspector _inspector;
-    // Opening the project on its Monitor page waits for that page (issue 13).
     private readonly INavigationService _navigation;
     private readonly IServiceProviderAccessor _services;
     private string? _detectedLanguage;
@@ -97,7 +96,14 @@ public sealed partial class ProjectCardViewModel : ViewModelBase
         IsLaunching = true;
         try
         {
-            await _services.Services.GetRequiredService<IProjectLauncher>().LaunchAsync(Project);
+            // A launched (or already running) session is watched on the Monitor page.
+            var session = await _services.Services.GetRequiredService<IProjectLauncher>().LaunchAsync(Project);
+            if (session is not null)
+            {
+                var monitor = _services.Services.GetRequiredService<MonitorPageViewModel>();
+                await monitor.AttachAsync(session, Project);
+                _navigation.NavigateTo(monitor);
+            }
         }
         catch (Exception ex)
         {
@@ -116,6 +122,15 @@ public sealed partial class ProjectCardViewModel : ViewModelBase
         if (_sessions.GetActiveSessionForProject(Project.Id) is { } session)
             await _sessions.StopAsync(session.Id);
         RefreshRunningState();
+    }
+
+    /// <summary>Opens the project on the Monitor page: its live session, or the Run surface when idle.</summary>
+    [RelayCommand]
+    private async Task OpenMonitorAsync()
+    {
+        var monitor = _services.Services.GetRequiredService<MonitorPageViewModel>();
+        await monitor.AttachToProjectAsync(Project);
+        _navigation.NavigateTo(monitor);
     }
 
     /// <summary>Opens the project settings dialog; a saved project replaces this card's copy.</summary>
