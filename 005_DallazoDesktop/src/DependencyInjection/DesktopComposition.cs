@@ -65,8 +65,8 @@ public static class DesktopComposition
         services.AddSingleton<SettingsPageViewModel>();
         services.AddSingleton<StatsPageViewModel>();
         services.AddSingleton<LicensePageViewModel>();
-        // Utilities, Toolchains, System information (issue 14); ProjectOverviewViewModel joins them
-        // when its view model builds (DallazoMonitor.csproj).
+        // Project overview, Utilities, Toolchains, System information (issue 14).
+        services.AddSingleton<ProjectOverviewViewModel>();
         services.AddSingleton<UtilitiesPageViewModel>();
         services.AddSingleton<ToolchainPageViewModel>();
         services.AddSingleton<SystemInformationPageViewModel>();
@@ -75,6 +75,10 @@ public static class DesktopComposition
         services.AddTransient<TerminalPanelViewModel>();
         services.AddSingleton<MonitorPageViewModel>();
         services.AddSingleton<FloatingWindowController>();
+        // Project history (issue 15), Session detail and comparison (issue 16).
+        services.AddSingleton<ProjectHistoryPageViewModel>();
+        services.AddSingleton<SessionDetailPageViewModel>();
+        services.AddSingleton<SessionComparisonPageViewModel>();
         return services;
     }
 }

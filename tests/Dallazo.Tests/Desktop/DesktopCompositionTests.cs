@@ -13,6 +13,7 @@ namespace Dallazo.Tests.Desktop;
 /// <summary>
 /// The desktop's container as the program builds it (on a temporary database).
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class DesktopCompositionTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-desktop-").FullName;
@@ -33,14 +34,14 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
     }
 
     [Fact]
-    public void EveryRegisteredServiceAndViewModelResolves()
+    public Task EveryRegisteredServiceAndViewModelResolves() => HeadlessUi.RunAsync(async () =>
     {
         foreach (var type in _services.Where(d => !d.ServiceType.IsGenericTypeDefinition).Select(d => d.ServiceType).Distinct())
             Assert.All(_provider.GetServices(type), Assert.NotNull);
-    }
+    });
 
     [Fact]
-    public void EachSidebarEntryShowsItsPage()
+    public Task EachSidebarEntryShowsItsPage() => HeadlessUi.RunAsync(async () =>
     {
         var navigation = _provider.GetRequiredService<INavigationService>();
         var shell = _provider.GetRequiredService<MainWindowViewModel>();
@@ -61,10 +62,10 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
             Assert.Same(navigation.CurrentPage, shell.CurrentPage);
             Assert.True(active());
         }
-    }
+    });
 
     [Fact]
-    public async Task ASettingsEditIsStored()
+    public Task ASettingsEditIsStored() => HeadlessUi.RunAsync(async () =>
     {
         var settings = _provider.GetRequiredService<SettingsService>();
         var page = _provider.GetRequiredService<SettingsPageViewModel>();
@@ -75,5 +76,5 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
 
         Assert.Equal(AppLanguage.French, (await changed.Task.WaitAsync(TimeSpan.FromSeconds(5))).Language);
         Assert.Equal(AppLanguage.French, (await _provider.GetRequiredService<ISettingsStore>().LoadAsync()).Language);
-    }
+    });
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
 
 namespace Dallazo.Tests.Desktop;
 
@@ -11,7 +12,11 @@ internal static class HeadlessUi
 {
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessUi)));
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    /// <summary>The application carries the English strings, as the program's does by default.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+        .AfterSetup(b => b.Instance!.Resources.MergedDictionaries.Add(
+            new ResourceInclude(new Uri("avares://DallazoMonitor/")) { Source = new Uri("avares://DallazoMonitor/Strings/Strings.en.axaml") }));
 
     /// <summary>
     /// Runs <paramref name="body"/> on the UI thread to its end. (A bare Func&lt;Task&gt; would pick the
@@ -28,4 +33,11 @@ internal static class HeadlessUi
             await Task.Delay(20);
         Assert.True(condition());
     }
+}
+
+/// <summary>The desktop tests share one headless UI thread and application, so they run one at a time.</summary>
+[CollectionDefinition(Name)]
+public sealed class DesktopCollection
+{
+    public const string Name = "Desktop";
 }

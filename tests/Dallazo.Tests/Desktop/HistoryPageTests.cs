@@ -13,6 +13,7 @@ namespace Dallazo.Tests.Desktop;
 /// The Project history page's view model as the program builds it, on sessions stored in a
 /// temporary database (free plan: the sign-in stand-in refuses, so no licence is held).
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class HistoryPageTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-history-").FullName;
@@ -60,7 +61,7 @@ public sealed class HistoryPageTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task TheTableShowsTheNewestRunsAndFiltersByWindow()
+    public Task TheTableShowsTheNewestRunsAndFiltersByWindow() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SeedAsync(1, 2, 3, 12, 15, 20, 25, 40, 50, 60, 70, 80);
         var page = await LoadAsync(_provider.GetRequiredService<ProjectHistoryPageViewModel>(), project, 10);
@@ -76,10 +77,10 @@ public sealed class HistoryPageTests : IAsyncDisposable
         page.SelectedSessionFilterIndex = 2;
         Assert.Equal(7, page.SessionRows.Count);
         Assert.All(page.SessionRows, r => Assert.True(r.Session.StartedAt >= DateTimeOffset.UtcNow.AddDays(-30)));
-    }
+    });
 
     [Fact]
-    public async Task ExcludingASessionStoresTheFlag()
+    public Task ExcludingASessionStoresTheFlag() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SeedAsync(1, 2);
         var page = await LoadAsync(_provider.GetRequiredService<ProjectHistoryPageViewModel>(), project, 2);
@@ -90,10 +91,10 @@ public sealed class HistoryPageTests : IAsyncDisposable
         var stored = await _provider.GetRequiredService<ISessionStore>().LoadForProjectAsync(project.Id, 10);
         Assert.True(stored.Single(s => s.Id == row.Session.Id).ExcludedFromHealth);
         Assert.True(page.SessionRows.Single(r => r.Session.Id == row.Session.Id).IsExcludedFromHealth);
-    }
+    });
 
     [Fact]
-    public async Task TheFreePlanShowsTheVerdictTabsLocked()
+    public Task TheFreePlanShowsTheVerdictTabsLocked() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SeedAsync(1, 2, 3, 4);
         var page = await LoadAsync(_provider.GetRequiredService<ProjectHistoryPageViewModel>(), project, 4);
@@ -110,5 +111,5 @@ public sealed class HistoryPageTests : IAsyncDisposable
         Assert.True(page.IsHealthLockedVisible);
         Assert.False(page.IsHealthRealContentVisible);
         Assert.False(page.IsRegressionBannerVisible);
-    }
+    });
 }

@@ -12,7 +12,7 @@ public sealed class LicensePageTests : IClassFixture<SignInStandInFixture>
     private readonly HttpClient _browser = new();
 
     [Fact]
-    public async Task ReportsFreeAndShowsTheRefusalAfterBuyingSignsIn()
+    public Task ReportsFreeAndShowsTheRefusalAfterBuyingSignsIn() => HeadlessUi.RunAsync(async () =>
     {
         // The "browser" follows the stand-in's redirect back to the app's loopback listener.
         var auth = new AuthService(new HttpAuthApiClient(NullLogger<HttpAuthApiClient>.Instance),
@@ -29,5 +29,5 @@ public sealed class LicensePageTests : IClassFixture<SignInStandInFixture>
         Assert.True(page.UserIsFree);
         Assert.False(page.UserIsPro);
         Assert.False(page.UserIsSignedIn);
-    }
+    });
 }

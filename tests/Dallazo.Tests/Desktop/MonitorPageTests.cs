@@ -15,6 +15,7 @@ namespace Dallazo.Tests.Desktop;
 /// posts to the UI thread run on the headless UI thread when another test has started one, else
 /// on the test's thread, which pumps them while it waits.
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class MonitorPageTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-monitor-").FullName;
@@ -40,7 +41,7 @@ public sealed class MonitorPageTests : IAsyncDisposable
     /// Runs <paramref name="test"/> where Avalonia allows it: the headless UI thread once one runs
     /// (it stays for the process), else this thread (Avalonia's dispatcher has no thread of its own then).
     /// </summary>
-    private static Task OnUiThread(Func<Task> test) => Dispatcher.UIThread.CheckAccess() ? test() : HeadlessUi.RunAsync(test);
+    private static Task OnUiThread(Func<Task> test) => HeadlessUi.RunAsync(test);
 
     /// <summary>Runs <paramref name="command"/> as a project and opens its Monitor page.</summary>
     private async Task<MonitorPageViewModel> RunAndAttachAsync(string command)

@@ -11,6 +11,7 @@ namespace Dallazo.Tests.Desktop;
 /// The Project overview's view model as the desktop's container builds it, on repositories and
 /// folders the tests make (and a temporary database).
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class ProjectOverviewTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-overview-").FullName;

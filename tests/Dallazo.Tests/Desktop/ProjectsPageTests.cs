@@ -17,6 +17,7 @@ namespace Dallazo.Tests.Desktop;
 /// The Projects page, its editor, launcher and settings dialog as the program builds them (on a
 /// temporary database). Only the modal dialogs are answered by the test.
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class ProjectsPageTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-projects-").FullName;
@@ -60,7 +61,7 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         Get<ProjectManager>().SaveAsync(Project.NewDraft(name) with { Directory = Folder(name, packageJson), LaunchCommand = command });
 
     [Fact]
-    public async Task ANewProjectSavedFromTheEditorAppearsOnThePage()
+    public Task ANewProjectSavedFromTheEditorAppearsOnThePage() => HeadlessUi.RunAsync(async () =>
     {
         var page = await PageAsync();
         var editor = Get<ProjectEditorViewModel>();
@@ -81,10 +82,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         var card = Assert.Single(page.Items);
         Assert.Equal("webapp", card.Name);
         Assert.Equal(folder, card.RootPath);
-    }
+    });
 
     [Fact]
-    public async Task TheEditorRefusesAnEmptyName()
+    public Task TheEditorRefusesAnEmptyName() => HeadlessUi.RunAsync(async () =>
     {
         var editor = Get<ProjectEditorViewModel>();
         editor.LoadDraft();
@@ -96,10 +97,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
 
         Assert.NotNull(editor.ErrorMessage);
         Assert.Empty(await Get<ProjectManager>().ListAsync());
-    }
+    });
 
     [Fact]
-    public async Task TheTextAndLanguageFiltersNarrowTheCards()
+    public Task TheTextAndLanguageFiltersNarrowTheCards() => HeadlessUi.RunAsync(async () =>
     {
         var page = await PageAsync();
         await SaveAsync("alpha", packageJson: """{"name":"alpha"}""");
@@ -113,10 +114,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         page.Filter = "";
         page.SelectedLanguage = Assert.Single(page.AvailableLanguages, o => !o.IsAll);
         Assert.Equal("alpha", Assert.Single(page.Items).Name);
-    }
+    });
 
     [Fact]
-    public async Task ARunThroughTheLauncherStartsASessionAndASecondRunReturnsIt()
+    public Task ARunThroughTheLauncherStartsASessionAndASecondRunReturnsIt() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SaveAsync("runner");
         var launcher = Get<IProjectLauncher>();
@@ -137,10 +138,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
         card.RefreshRunningState();
         Assert.False(card.IsRunning);
-    }
+    });
 
     [Fact]
-    public async Task APreflightWithErrorsIsShownAndNothingRuns()
+    public Task APreflightWithErrorsIsShownAndNothingRuns() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SaveAsync("gone");
         Directory.Delete(project.Directory);
@@ -148,10 +149,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         Assert.Null(await Get<IProjectLauncher>().LaunchAsync(project));
         Assert.Single(_dialogs.Preflights);
         Assert.Empty(Get<SessionManager>().ActiveSessions);
-    }
+    });
 
     [Fact]
-    public async Task TheProjectCapStopsCreationOnTheFreePlan()
+    public Task TheProjectCapStopsCreationOnTheFreePlan() => HeadlessUi.RunAsync(async () =>
     {
         Assert.Equal(1, Get<IFeatureGate>().MaxProjects);
         await SaveAsync("first");
@@ -162,10 +163,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         Assert.Single(_dialogs.Confirms);
         Assert.IsType<SettingsPageViewModel>(Get<INavigationService>().CurrentPage);
         Assert.Single(await Get<ProjectManager>().ListAsync());
-    }
+    });
 
     [Fact]
-    public async Task RemovingKeepsTheProjectForRetentionUnlessTheOptionIsChecked()
+    public Task RemovingKeepsTheProjectForRetentionUnlessTheOptionIsChecked() => HeadlessUi.RunAsync(async () =>
     {
         var kept = await SaveAsync("kept");
         var gone = await SaveAsync("gone");
@@ -181,10 +182,10 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         Assert.Empty(await Get<ProjectManager>().ListAsync());
         Assert.NotNull(await store.GetAnyAsync(kept.Id));
         Assert.Null(await store.GetAnyAsync(gone.Id));
-    }
+    });
 
     [Fact]
-    public async Task SavingSettingsStoresTheNewValues()
+    public Task SavingSettingsStoresTheNewValues() => HeadlessUi.RunAsync(async () =>
     {
         var pin = new RuntimeSelection(RuntimeKind.Python, "/usr/bin/python3", "3.11.2");
         var project = await Get<ProjectManager>().SaveAsync(
@@ -207,7 +208,7 @@ public sealed class ProjectsPageTests : IAsyncDisposable
         Assert.True(stored.ScorePrivateMemory);
         Assert.Equal(30, stored.IntervalSnapshotSeconds);
         Assert.Equal(pin, stored.Runtime);
-    }
+    });
 
     /// <summary>Answers the modal dialogs the way the test sets, and records what was shown.</summary>
     private sealed class AnsweringDialogs : IDialogService

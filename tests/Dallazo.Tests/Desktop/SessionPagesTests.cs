@@ -14,6 +14,7 @@ namespace Dallazo.Tests.Desktop;
 /// The Session detail and Session comparison pages through their view models, as the program
 /// builds them, on runs stored in a temporary database (free plan).
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class SessionPagesTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-sessions-").FullName;
@@ -64,7 +65,7 @@ public sealed class SessionPagesTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task DetailLoadsAStoredRunsAveragesAndPagesItsAnomalies()
+    public Task DetailLoadsAStoredRunsAveragesAndPagesItsAnomalies() => HeadlessUi.RunAsync(async () =>
     {
         var run = await StoreRunAsync(DateTimeOffset.UtcNow.AddHours(-1), cpu: 40, anomalies: 12);
         var page = _provider.GetRequiredService<SessionDetailPageViewModel>();
@@ -82,10 +83,10 @@ public sealed class SessionPagesTests : IAsyncDisposable
         page.SelectedAnomalyMetricFilter = 2;
         Assert.Equal((4, 1, 0), (page.VisibleAnomalies.Count, page.AnomaliesPageCount, page.AnomaliesPageIndex));
         Assert.All(page.VisibleAnomalies, a => Assert.Equal(AnomalyMetric.MemoryAvg, a.Metric));
-    }
+    });
 
     [Fact]
-    public async Task DetailLocksTheComparedTabOnTheFreePlan()
+    public Task DetailLocksTheComparedTabOnTheFreePlan() => HeadlessUi.RunAsync(async () =>
     {
         var run = await StoreRunAsync(DateTimeOffset.UtcNow.AddHours(-1), cpu: 40);
         var page = _provider.GetRequiredService<SessionDetailPageViewModel>();
@@ -97,18 +98,16 @@ public sealed class SessionPagesTests : IAsyncDisposable
         Assert.True(page.IsComparedLockedVisible);
         Assert.False(page.IsComparedRealContentVisible);
         Assert.False(page.IsSessionAvgTabSelected);
-    }
+    });
 
     [Fact]
-    public async Task ComparisonOfRunsWhoseCpuDiffersReportsCpuAndTheFreePlanHidesTheVerdict()
+    public Task ComparisonOfRunsWhoseCpuDiffersReportsCpuAndTheFreePlanHidesTheVerdict() => HeadlessUi.RunAsync(async () =>
     {
         var start = DateTimeOffset.UtcNow.AddDays(-1);
         await StoreRunAsync(start, cpu: 10);
         await StoreRunAsync(start.AddHours(1), cpu: 60);
         await StoreRunAsync(start.AddHours(2), cpu: 61);
 
-        using var session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
-        await session.Dispatch(async () =>
         {
             var page = _provider.GetRequiredService<SessionComparisonPageViewModel>();
             page.Load(_project);
@@ -125,15 +124,10 @@ public sealed class SessionPagesTests : IAsyncDisposable
 
             Assert.True(page.HasResult);
             Assert.True(page.RegressionDetected);
-            Assert.Contains("SessionComparison_Metric_Cpu", page.RegressionNote);
+            Assert.Equal("1 metrics regressed: CPU", page.RegressionNote);
             Assert.True(page.IsVerdictLockVisible);
             Assert.False(page.IsVerdictRealVisible);
-        }, CancellationToken.None);
-    }
+        }
+    });
 
-    private sealed class TestApp : Application
-    {
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-    }
 }

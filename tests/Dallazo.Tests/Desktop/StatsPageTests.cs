@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dallazo.Tests.Desktop;
 
 /// <summary>The Stats page's view model over stored sessions, as the program composes it.</summary>
+[Collection(DesktopCollection.Name)]
 public sealed class StatsPageTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-stats-").FullName;
@@ -46,7 +47,7 @@ public sealed class StatsPageTests : IAsyncDisposable
         => _provider.GetRequiredService<ProjectManager>().SaveAsync(Project.NewDraft("web") with { Directory = _dir });
 
     [Fact]
-    public async Task ShowsTheStreakAndRecordsOfStoredSessions()
+    public Task ShowsTheStreakAndRecordsOfStoredSessions() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SaveProjectAsync();
         foreach (var (daysAgo, cpu) in new[] { (0, 40.0), (1, 25.0), (2, 60.0), (5, 90.0) })
@@ -67,10 +68,10 @@ public sealed class StatsPageTests : IAsyncDisposable
         Assert.True(page.StreakDays[8].IsFuture);
         var streaks = Assert.Single(page.AchievementGroups, g => g.Category == AchievementCategory.Streak);
         Assert.True(Assert.Single(streaks.Achievements, a => a.Code == AchievementCode.Streak3Days).IsUnlocked);
-    }
+    });
 
     [Fact]
-    public async Task OnlyAnAchievementUnlockedSinceTheLastRefreshPlaysItsConfetti()
+    public Task OnlyAnAchievementUnlockedSinceTheLastRefreshPlaysItsConfetti() => HeadlessUi.RunAsync(async () =>
     {
         var project = await SaveProjectAsync();
         await StoreRunAsync(project, 0, 10);
@@ -86,10 +87,10 @@ public sealed class StatsPageTests : IAsyncDisposable
         var cards = page.AchievementGroups.SelectMany(g => g.Achievements).ToList();
         Assert.Equal([AchievementCode.Streak3Days, AchievementCode.RuntimeOneHour], cards.Where(a => a.JustUnlocked).Select(a => a.Code));
         Assert.True(Assert.Single(cards, a => a.Code == AchievementCode.FirstSession).IsUnlocked);
-    }
+    });
 
     [Fact]
-    public async Task WithNoStoredRunThePageIsEmpty()
+    public Task WithNoStoredRunThePageIsEmpty() => HeadlessUi.RunAsync(async () =>
     {
         var page = _provider.GetRequiredService<StatsPageViewModel>();
 
@@ -98,5 +99,5 @@ public sealed class StatsPageTests : IAsyncDisposable
         Assert.True(page.IsEmpty);
         Assert.False(page.HasData);
         Assert.False(page.HasPersonalRecords);
-    }
+    });
 }

@@ -14,6 +14,7 @@ namespace Dallazo.Tests.Desktop;
 /// The Utilities pages (overlay, Toolchains), through the view models and services as the desktop's
 /// container builds them (on a temporary database).
 /// </summary>
+[Collection(DesktopCollection.Name)]
 public sealed class UtilitiesPagesTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-utilities-").FullName;
@@ -33,7 +34,7 @@ public sealed class UtilitiesPagesTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task TheToolchainsPageListsAToolThisMachineHas()
+    public Task TheToolchainsPageListsAToolThisMachineHas() => HeadlessUi.RunAsync(async () =>
     {
         // The page's first scan starts when it is built; Rescan (disabled meanwhile) follows it.
         var page = _provider.GetRequiredService<ToolchainPageViewModel>();
@@ -46,7 +47,7 @@ public sealed class UtilitiesPagesTests : IAsyncDisposable
         Assert.True(git.IsDetected);
         Assert.False(string.IsNullOrEmpty(git.Version));
         Assert.All(page.VisibleTools, t => Assert.Equal(ToolCategory.Tool, t.Category));
-    }
+    });
 
     [Fact]
     public Task TheOverlayControllerShowsAndHidesItsWindow() => HeadlessUi.RunAsync(async () =>

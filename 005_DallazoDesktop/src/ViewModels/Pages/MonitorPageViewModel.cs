@@ -350,12 +350,10 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         if (sessionId is not Guid sid || ActiveProject is null) return;
         try
         {
-#if ISSUE16_PAGES // until SessionDetailPageViewModel lands (issue 16)
             var page = _services.Services.GetService<SessionDetailPageViewModel>();
             if (page is null) return;
             page.Load(ActiveProject.Id, sid);
             _navigation.NavigateTo(page);
-#endif
         }
         catch (Exception ex)
         {
@@ -820,33 +818,27 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
     private void OpenOverview()
     {
         if (ActiveProject is null) return;
-#if ISSUE14_PAGES // until ProjectOverviewViewModel builds (issue 14; it waits for issues 15 and 16)
         var page = _services.Services.GetRequiredService<ProjectOverviewViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
-#endif
     }
 
     [RelayCommand]
     private void GoToHistory()
     {
         if (ActiveProject is null) return;
-#if ISSUE15_PAGES // until ProjectHistoryPageViewModel lands (issue 15)
         var page = _services.Services.GetRequiredService<ProjectHistoryPageViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
-#endif
     }
 
     [RelayCommand]
     private void GoToComparison()
     {
         if (ActiveProject is null) return;
-#if ISSUE16_PAGES // until SessionComparisonPageViewModel lands (issue 16)
         var page = _services.Services.GetRequiredService<SessionComparisonPageViewModel>();
         page.Load(ActiveProject);
         _navigation.NavigateTo(page);
-#endif
     }
 
     /// <summary>
