@@ -30,7 +30,11 @@ public static class CoreServiceCollectionExtensions
     {
         ArgumentNullException.ThrowIfNull(services);
 
-        services.AddOptions<MonitoringOptions>();
+        // The sampling interval is the one the user set (AppSettings.MonitoringInterval), read at start.
+        services.AddOptions<MonitoringOptions>().Configure<SettingsService>((options, settings) =>
+        {
+            if (settings.Current.MonitoringInterval > TimeSpan.Zero) options.SampleInterval = settings.Current.MonitoringInterval;
+        });
         services.AddSingleton<ISystemClock, SystemClock>();
 
         // Storage: one database file; XDG_DATA_HOME moves it on Linux.
