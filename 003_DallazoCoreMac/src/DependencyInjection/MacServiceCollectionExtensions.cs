@@ -120,6 +120,9 @@ public static class MacServiceCollectionExtensions
         // ---- Terminal process registration ------------------------------
         services.Replace(ServiceDescriptor.Singleton<ITerminalProcessRegistrar, MacTerminalProcessRegistrar>());
 
+        // ---- Global overlay ---------------------------------------------
+        services.AddSingleton<ISystemMonitorSampler, MacSystemMonitorSampler>();
+
         return services;
     }
 }

@@ -22,8 +22,8 @@ public sealed class MacRegistrationTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     /// <summary>
-    /// What the desktop's view models and services take, minus ISystemMonitorSampler (only the
-    /// Windows backend has one) and the CLI bridge (it also needs the desktop's own services).
+    /// What the desktop's view models and services take, minus the CLI bridge (it also needs the
+    /// desktop's own services).
     /// </summary>
     private static readonly Type[] DesktopServices =
     [
@@ -33,6 +33,7 @@ public sealed class MacRegistrationTests : IDisposable
         typeof(IProjectBaselineService), typeof(IProjectTrendService), typeof(IProjectLongTermTrendService),
         typeof(IProjectBranchComparisonService), typeof(ISessionComparisonService), typeof(IDockerClient),
         typeof(IPlatformBackend), typeof(IShellResolver), typeof(IExternalLauncher), typeof(IElevationService),
+        typeof(ISystemMonitorSampler),
     ];
 
     // Every Mac service is built lazily or reads macOS only when used, so the whole graph can be
