@@ -978,7 +978,14 @@ public sealed class CliBridge : ICliBridge
                 // Whichever finishes first decides teardown: output closing, input channel
                 // completing, or the shell exiting. exitWatch is not awaited afterwards, since
                 // cancellation or exit settles it.
-                await Task.WhenAny(outputPump, inputPump, exitWatch).ConfigureAwait(false);
+                var first = await Task.WhenAny(outputPump, inputPump, exitWatch).ConfigureAwait(false);
+                // A shell that exits first can leave output unread in the pty: the output pump
+                // drains it (it ends at the pty's end) before the loops are cancelled.
+                if (first == exitWatch)
+                {
+                    try { await outputPump.WaitAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false); }
+                    catch { /* still open or failed: cancelled below */ }
+                }
 
                 // Best-effort: cancel siblings and let them unwind.
                 try { pumpCts.Cancel(); } catch { /* shutting down */ }
