@@ -6,6 +6,7 @@ using System.Runtime.Versioning;
 using Dallazo.Core.Abstractions;
 using Dallazo.Core.Mac.Interop;
 using Dallazo.Core.Models;
+using Dallazo.Core.Networking;
 
 namespace Dallazo.Core.Mac.Networking;
 
@@ -40,7 +41,7 @@ public sealed class MacNetworkInspector : INetworkInspector
     private const int AF_INET6 = 30;
     private const byte INI_IPV4 = 0x1;
 
-    private readonly Lazy<Dictionary<(int Port, NetworkProtocol Protocol), string>> _services = new(ReadServices);
+    private readonly Lazy<Dictionary<(int Port, NetworkProtocol Protocol), string>> _services = new(ServicesFile.Read);
 
     public IReadOnlyList<NetworkConnectionSnapshot> Snapshot(IReadOnlySet<int> pids)
     {
@@ -119,33 +120,4 @@ public sealed class MacNetworkInspector : INetworkInspector
         10 => TcpConnectionState.TimeWait,
         _ => TcpConnectionState.Unknown,
     };
-
-    /// <summary>"http 80/tcp www # WorldWideWeb HTTP" -> (80, Tcp) = "http". The first name wins.</summary>
-    private static Dictionary<(int Port, NetworkProtocol Protocol), string> ReadServices()
-    {
-        var map = new Dictionary<(int, NetworkProtocol), string>();
-        try
-        {
-            foreach (var raw in File.ReadLines("/etc/services"))
-            {
-                var hash = raw.IndexOf('#');
-                var parts = (hash >= 0 ? raw[..hash] : raw).Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length < 2) continue;
-                var slash = parts[1].IndexOf('/');
-                if (slash < 0 || !int.TryParse(parts[1].AsSpan(0, slash), NumberStyles.Integer, CultureInfo.InvariantCulture, out var port)) continue;
-                var protocol = parts[1][(slash + 1)..] switch
-                {
-                    "tcp" => NetworkProtocol.Tcp,
-                    "udp" => NetworkProtocol.Udp,
-                    _ => (NetworkProtocol?)null,
-                };
-                if (protocol is { } p) map.TryAdd((port, p), parts[0]);
-            }
-        }
-        catch
-        {
-            // No services database: names stay empty.
-        }
-        return map;
-    }
 }
