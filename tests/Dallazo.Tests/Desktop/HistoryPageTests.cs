@@ -14,22 +14,11 @@ namespace Dallazo.Tests.Desktop;
 /// temporary database (free plan: the sign-in stand-in refuses, so no licence is held).
 /// </summary>
 [Collection(DesktopCollection.Name)]
-public sealed class HistoryPageTests : IAsyncDisposable
+public sealed class HistoryPageTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-history-").FullName;
-    private readonly ServiceProvider _provider;
-
     public HistoryPageTests()
+        : base("history")
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        _provider = services.BuildServiceProvider();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _provider.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
     }
 
     /// <summary>A project with one finished run at each of the given ages (in days).</summary>

@@ -11,37 +11,16 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dallazo.Tests.Desktop;
 
 /// <summary>
-/// The Monitor page's view model as the program builds it, attached to real running scripts. Its
-/// posts to the UI thread run on the headless UI thread when another test has started one, else
-/// on the test's thread, which pumps them while it waits.
+/// The Monitor page's view model as the program builds it, attached to real running scripts, on
+/// the headless UI thread.
 /// </summary>
 [Collection(DesktopCollection.Name)]
-public sealed class MonitorPageTests : IAsyncDisposable
+public sealed class MonitorPageTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-monitor-").FullName;
-    private readonly ServiceProvider _provider;
-
     public MonitorPageTests()
+        : base("monitor", services => services.Configure<MonitoringOptions>(o => o.SampleInterval = TimeSpan.FromMilliseconds(200)))
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        services.Configure<MonitoringOptions>(o => o.SampleInterval = TimeSpan.FromMilliseconds(200));
-        _provider = services.BuildServiceProvider();
     }
-
-    public async ValueTask DisposeAsync()
-    {
-        var sessions = _provider.GetRequiredService<SessionManager>();
-        foreach (var s in sessions.ActiveSessions.ToList()) await sessions.StopAsync(s.Id);
-        await _provider.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
-    }
-
-    /// <summary>
-    /// Runs <paramref name="test"/> where Avalonia allows it: the headless UI thread once one runs
-    /// (it stays for the process), else this thread (Avalonia's dispatcher has no thread of its own then).
-    /// </summary>
-    private static Task OnUiThread(Func<Task> test) => HeadlessUi.RunAsync(test);
 
     /// <summary>Runs <paramref name="command"/> as a project and opens its Monitor page.</summary>
     private async Task<MonitorPageViewModel> RunAndAttachAsync(string command)
@@ -67,7 +46,7 @@ public sealed class MonitorPageTests : IAsyncDisposable
     }
 
     [Fact]
-    public Task AttachingToARunningSessionFillsStatsProcessesAndOutputAndStopEndsIt() => OnUiThread(async () =>
+    public Task AttachingToARunningSessionFillsStatsProcessesAndOutputAndStopEndsIt() => HeadlessUi.RunAsync(async () =>
     {
         var monitor = await RunAndAttachAsync("echo started; while true; do :; done");
 
@@ -86,7 +65,7 @@ public sealed class MonitorPageTests : IAsyncDisposable
     });
 
     [Fact]
-    public Task ASpikeFromTheAnomalyHubShowsTheInlineAlertAndCountsOnceInItsSummary() => OnUiThread(async () =>
+    public Task ASpikeFromTheAnomalyHubShowsTheInlineAlertAndCountsOnceInItsSummary() => HeadlessUi.RunAsync(async () =>
     {
         var monitor = await RunAndAttachAsync("while true; do sleep 1; done");
         var hub = _provider.GetRequiredService<IAnomalyHub>();
@@ -117,7 +96,7 @@ public sealed class MonitorPageTests : IAsyncDisposable
     });
 
     [Fact]
-    public Task TheConnectionFilterAndTheListeningSwitchNarrowTheList() => OnUiThread(async () =>
+    public Task TheConnectionFilterAndTheListeningSwitchNarrowTheList() => HeadlessUi.RunAsync(async () =>
     {
         var script = "import socket,time\ns=socket.socket();s.bind(('127.0.0.1',0));s.listen();c=socket.create_connection(s.getsockname());a=s.accept()\nprint(s.getsockname()[1],flush=True)\ntime.sleep(60)";
         File.WriteAllText(Path.Combine(_dir, "listen.py"), script);

@@ -12,22 +12,11 @@ namespace Dallazo.Tests.Desktop;
 /// folders the tests make (and a temporary database).
 /// </summary>
 [Collection(DesktopCollection.Name)]
-public sealed class ProjectOverviewTests : IAsyncDisposable
+public sealed class ProjectOverviewTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-overview-").FullName;
-    private readonly ServiceProvider _provider;
-
     public ProjectOverviewTests()
+        : base("overview")
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        _provider = services.BuildServiceProvider();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _provider.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
     }
 
     [Fact]

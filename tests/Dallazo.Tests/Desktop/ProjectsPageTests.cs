@@ -18,26 +18,14 @@ namespace Dallazo.Tests.Desktop;
 /// temporary database). Only the modal dialogs are answered by the test.
 /// </summary>
 [Collection(DesktopCollection.Name)]
-public sealed class ProjectsPageTests : IAsyncDisposable
+public sealed class ProjectsPageTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-projects-").FullName;
-    private readonly AnsweringDialogs _dialogs = new();
-    private readonly ServiceProvider _provider;
+    private readonly AnsweringDialogs _dialogs;
 
     public ProjectsPageTests()
+        : base("projects", services => services.AddSingleton<IDialogService, AnsweringDialogs>())
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        services.AddSingleton<IDialogService>(_dialogs);
-        _provider = services.BuildServiceProvider();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        foreach (var session in _provider.GetRequiredService<SessionManager>().ActiveSessions.ToList())
-            await _provider.GetRequiredService<SessionManager>().StopAsync(session.Id);
-        await _provider.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
+        _dialogs = (AnsweringDialogs)_provider.GetRequiredService<IDialogService>();
     }
 
     private T Get<T>() where T : notnull => _provider.GetRequiredService<T>();

@@ -15,25 +15,15 @@ namespace Dallazo.Tests.Desktop;
 /// builds them, on runs stored in a temporary database (free plan).
 /// </summary>
 [Collection(DesktopCollection.Name)]
-public sealed class SessionPagesTests : IAsyncDisposable
+public sealed class SessionPagesTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-sessions-").FullName;
-    private readonly ServiceProvider _provider;
     private readonly Project _project;
 
     public SessionPagesTests()
+        : base("sessions")
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        _provider = services.BuildServiceProvider();
         _project = Project.NewDraft("shop") with { Directory = _dir, LaunchCommand = "true" };
         _provider.GetRequiredService<IProjectStore>().SaveAsync(_project).GetAwaiter().GetResult();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _provider.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
     }
 
     /// <summary>Stores a finished ten-minute run averaging <paramref name="cpu"/> percent CPU.</summary>

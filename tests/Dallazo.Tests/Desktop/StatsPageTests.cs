@@ -13,23 +13,11 @@ namespace Dallazo.Tests.Desktop;
 
 /// <summary>The Stats page's view model over stored sessions, as the program composes it.</summary>
 [Collection(DesktopCollection.Name)]
-public sealed class StatsPageTests : IAsyncDisposable
+public sealed class StatsPageTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-stats-").FullName;
-    private readonly ServiceProvider _provider;
-
     public StatsPageTests()
+        : base("stats")
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        _provider = services.BuildServiceProvider();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _provider.DisposeAsync();
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
     }
 
     /// <summary>Stores a 20-minute run of <paramref name="project"/> at local noon <paramref name="daysAgo"/> days ago.</summary>

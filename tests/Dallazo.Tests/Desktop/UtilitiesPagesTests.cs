@@ -15,22 +15,11 @@ namespace Dallazo.Tests.Desktop;
 /// container builds them (on a temporary database).
 /// </summary>
 [Collection(DesktopCollection.Name)]
-public sealed class UtilitiesPagesTests : IAsyncDisposable
+public sealed class UtilitiesPagesTests : DesktopTestHost
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-utilities-").FullName;
-    private readonly ServiceProvider _provider;
-
     public UtilitiesPagesTests()
+        : base("utilities")
     {
-        var services = new ServiceCollection().AddDallazoApp();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "dallazo.db")));
-        _provider = services.BuildServiceProvider();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        await _provider.DisposeAsync();
-        Directory.Delete(_dir, recursive: true);
     }
 
     [Fact]
