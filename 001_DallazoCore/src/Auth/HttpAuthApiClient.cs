@@ -274,10 +274,11 @@ namespace Dallazo.Core.Auth
 
         /// <summary>
         /// Only "pro", in any letter case, maps to Pro. Null, an empty string or any other value
-        /// maps to Free.
+        /// maps to Free, and so does every answer while <see cref="CloudConfig.IsOverridden"/>:
+        /// a server that the variable points at grants no tier.
         /// </summary>
         private static Tier ParseTier(string? value) =>
-            string.Equals(value, "pro", StringComparison.OrdinalIgnoreCase) ? Tier.Pro : Tier.Free;
+            !CloudConfig.IsOverridden && string.Equals(value, "pro", StringComparison.OrdinalIgnoreCase) ? Tier.Pro : Tier.Free;
 
         /// <summary>Dispose the underlying <see cref="HttpClient"/> when this client owns it.</summary>
         public void Dispose()

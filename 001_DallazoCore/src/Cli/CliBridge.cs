@@ -269,13 +269,12 @@ public sealed class CliBridge : ICliBridge
                 WasAutoRegistered: wasAutoRegistered), ct).ConfigureAwait(false);
         }
 
-        // Forward logs as [CliLogEvent]. Dispose unsubscribes on exit/cancel. A session launched
-        // here first replays what it wrote before the subscription; an attached one is tailed live.
+        // Forward logs as [CliLogEvent]. A session launched here is read from its first line until
+        // it exits; an attached one is tailed live (Dispose unsubscribes on exit/cancel).
         var live = Channel.CreateUnbounded<LogEntry>(new UnboundedChannelOptions { SingleReader = true });
-        using var logSubscription = session.SubscribeLogs(entry => live.Writer.TryWrite(entry));
+        using var logSubscription = weLaunchedThisSession ? null : session.SubscribeLogs(entry => live.Writer.TryWrite(entry));
         var forwarding = ForwardLogsAsync(
-            weLaunchedThisSession ? session.SnapshotLogTail(LogChannel.DefaultTailSize) : Array.Empty<LogEntry>(),
-            live.Reader, writer, ct);
+            weLaunchedThisSession ? session.ReadLogsAsync(ct) : live.Reader.ReadAllAsync(ct), writer, ct);
 
         // Race session exit against client disconnect. If the client disconnects FIRST (Ctrl-C,
         // terminal-window close, broken pipe on the response stream), we treat it as an intent to
@@ -319,27 +318,16 @@ public sealed class CliBridge : ICliBridge
     }
 
     /// <summary>
-    /// Writes <paramref name="replay"/>, then the live lines in arrival order until
-    /// <paramref name="live"/> completes, so every line precedes the exit event. The live lines
-    /// that open the queue and are also in the replay (published between subscription and
-    /// snapshot) are skipped.
+    /// Writes every line of <paramref name="logs"/> in order until it completes, so every line
+    /// precedes the exit event.
     /// </summary>
     private static async Task ForwardLogsAsync(
-        IReadOnlyList<LogEntry> replay,
-        ChannelReader<LogEntry> live,
+        IAsyncEnumerable<LogEntry> logs,
         CliResponseWriter writer,
         CancellationToken ct)
     {
-        var overlap = new HashSet<LogEntry>(replay);
-        foreach (var entry in replay)
+        await foreach (var entry in logs.ConfigureAwait(false))
             await writer.WriteAsync(new CliLogEvent(entry.Stream, entry.Text), ct).ConfigureAwait(false);
-
-        await foreach (var entry in live.ReadAllAsync(ct).ConfigureAwait(false))
-        {
-            if (overlap.Remove(entry)) continue;
-            overlap.Clear();
-            await writer.WriteAsync(new CliLogEvent(entry.Stream, entry.Text), ct).ConfigureAwait(false);
-        }
     }
 
     /// <summary>
@@ -802,9 +790,7 @@ public sealed class CliBridge : ICliBridge
             ProjectName: launchProject.Name,
             WasAutoRegistered: false), ct).ConfigureAwait(false);
 
-        var live = Channel.CreateUnbounded<LogEntry>(new UnboundedChannelOptions { SingleReader = true });
-        using var logSubscription = session.SubscribeLogs(entry => live.Writer.TryWrite(entry));
-        var forwarding = ForwardLogsAsync(session.SnapshotLogTail(LogChannel.DefaultTailSize), live.Reader, writer, ct);
+        var forwarding = ForwardLogsAsync(session.ReadLogsAsync(ct), writer, ct);
 
         // Race session exit against client disconnect — same pattern as HandleStartAsync.
         // If the client disconnects (Ctrl-C, terminal-window close, broken pipe on the
@@ -843,7 +829,6 @@ public sealed class CliBridge : ICliBridge
             return;
         }
 
-        live.Writer.TryComplete();
         await forwarding.ConfigureAwait(false);
         await writer.WriteAsync(new CliSessionExitedEvent(session.ExitCode), ct).ConfigureAwait(false);
     }

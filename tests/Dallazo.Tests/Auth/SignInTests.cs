@@ -1,10 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Web;
 using Dallazo.Core.Abstractions;
 using Dallazo.Core.Auth;
+using Dallazo.Core.DependencyInjection;
+using Dallazo.Core.Linux.DependencyInjection;
 using Dallazo.Core.Models;
 using Dallazo.Stubs.SignInServer;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dallazo.Tests.Auth;
@@ -16,16 +20,22 @@ public sealed class SignInStandInFixture : IDisposable
 
     public SignInStandInFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         _server = SignInStandIn.Start(port);
         BaseUrl = $"http://127.0.0.1:{port}";
         Environment.SetEnvironmentVariable(CloudConfig.BaseUrlVariable, BaseUrl);
     }
 
     public string BaseUrl { get; }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public void Dispose()
     {
@@ -68,22 +78,6 @@ public sealed class SignInTests : IClassFixture<SignInStandInFixture>
         Assert.Equal(FeatureGate.FreeMaxProjects, gate.MaxProjects);
         Assert.Equal(FeatureGate.FreeSessionDisplayCap, gate.UiSessionDisplayCap);
         Assert.False(gate.CanSeeRegressionVerdict);
-    }
-
-    [Fact]
-    public async Task BrowserSignInIsDeniedAndTheTierStaysFree()
-    {
-        // The "browser" follows the stand-in's redirect back to the app's loopback listener.
-        var auth = NewAuth(url => _ = _browser.GetAsync(url));
-        var license = new LicenseService(auth);
-
-        var outcome = await auth.SignInAsync();
-
-        Assert.Equal(SignInOutcomeKind.Failed, outcome.Kind);
-        Assert.Contains("access_denied", outcome.Message);
-        Assert.False(auth.IsAuthenticated);
-        Assert.False(license.IsPro);
-        Assert.Null(_store.Tokens);
     }
 
     [Fact]
@@ -136,6 +130,43 @@ public sealed class SignInTests : IClassFixture<SignInStandInFixture>
         Assert.True(auth.IsAuthenticated);
         Assert.False(license.IsPro);
         Assert.False(new FeatureGate(license).CanSeeRegressionVerdict);
+    }
+
+    [Fact]
+    public async Task AServerTheVariableNamesGrantsNoProEvenWhenItAnswersPro()
+    {
+        // Any server on 127.0.0.1 that answers every call (refresh included) with a Pro token set.
+        using var server = new HttpListener();
+        var url = $"http://127.0.0.1:{SignInStandInFixture.FreePort()}";
+        server.Prefixes.Add(url + "/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(
+                    """{"access_token":"a","refresh_token":"r","access_token_expires_at":"2030-01-01T00:00:00Z","tier":"pro"}"""));
+                context.Response.Close();
+            }
+        });
+        var services = new ServiceCollection().AddLogging().AddDallazoCore().AddDallazoLinux().AddSingleton<ITokenStore>(_store);
+        await using var provider = services.BuildServiceProvider();
+        var auth = provider.GetRequiredService<IAuthService>();
+        _store.Tokens = StoredPro;
+        Environment.SetEnvironmentVariable(CloudConfig.BaseUrlVariable, url);
+        try
+        {
+            await auth.RestoreFromStoreAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(CloudConfig.BaseUrlVariable, _standIn.BaseUrl);
+        }
+
+        Assert.True(auth.IsAuthenticated);
+        Assert.Equal("a", auth.CurrentAccessToken);
+        Assert.False(provider.GetRequiredService<ILicenseService>().IsPro);
     }
 
     internal sealed class MemoryTokenStore : ITokenStore

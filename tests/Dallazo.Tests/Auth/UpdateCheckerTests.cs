@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
 using Dallazo.Core.Updates;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -23,6 +24,13 @@ public sealed class UpdateCheckerTests
         }
         """;
 
+    /// <summary>
+    /// The manifest has a slot for this platform: x64 (Windows, macOS, Linux) and Arm64 on macOS.
+    /// Elsewhere (Linux or Windows on Arm) the checker makes no request and reports nothing.
+    /// </summary>
+    private static readonly bool Slotted =
+        RuntimeInformation.OSArchitecture == Architecture.X64 || OperatingSystem.IsMacOS() && RuntimeInformation.OSArchitecture == Architecture.Arm64;
+
     private static HttpUpdateChecker Checker(string runningVersion, ManifestHandler handler) =>
         new(new HttpClient(handler), NullLogger<HttpUpdateChecker>.Instance, ManifestUrl, runningVersion);
 
@@ -33,16 +41,19 @@ public sealed class UpdateCheckerTests
 
         var update = await Checker("1.3.2", handler).CheckAsync();
 
-        Assert.Equal(ManifestUrl, handler.RequestedUrl);
-        Assert.NotNull(update);
-        Assert.Equal("1.4.0", update.Version);
-        Assert.StartsWith("https://updates.example/dallazo-1.4.0-", update.DownloadUrl);
+        Assert.Equal(Slotted ? ManifestUrl : null, handler.RequestedUrl);
+        Assert.Equal(Slotted ? "1.4.0" : null, update?.Version);
+        if (Slotted) Assert.StartsWith("https://updates.example/dallazo-1.4.0-", update!.DownloadUrl);
     }
 
     [Fact]
     public async Task ReportsNothingWhenTheManifestIsNotNewer()
     {
-        Assert.Null(await Checker("1.4.0", new ManifestHandler()).CheckAsync());
+        // 1.10.0 is newer than 1.4.0 only when the versions are compared by number, not as text.
+        var handler = new ManifestHandler();
+
+        Assert.Null(await Checker("1.10.0", handler).CheckAsync());
+        Assert.Equal(Slotted ? ManifestUrl : null, handler.RequestedUrl);
     }
 
     private sealed class ManifestHandler : HttpMessageHandler

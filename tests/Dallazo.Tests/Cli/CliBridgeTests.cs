@@ -44,13 +44,26 @@ public sealed class CliBridgeTests : IAsyncDisposable
         Directory.Delete(_dir, recursive: true);
     }
 
+    /// <summary>A token that ends a wait that would otherwise run until CI's time limit.</summary>
+    private static CancellationToken Bounded => new CancellationTokenSource(Patience).Token;
+
     private static async Task<List<CliEvent>> SendAsync(CliRequest request)
     {
         var events = new List<CliEvent>();
-        using var cts = new CancellationTokenSource(Patience);
-        await foreach (var ev in IpcClient.StreamAsync(request, ct: cts.Token))
+        await foreach (var ev in IpcClient.StreamAsync(request, ct: Bounded))
             events.Add(ev);
         return events;
+    }
+
+    /// <summary>Polls <paramref name="probe"/> until it gives a value, failing after <see cref="Patience"/>.</summary>
+    private static async Task<T> UntilAsync<T>(Func<Task<T?>> probe) where T : class
+    {
+        var ct = Bounded;
+        while (true)
+        {
+            if (await probe() is { } value) return value;
+            await Task.Delay(100, ct);
+        }
     }
 
     private CliStartRequest Start(string command) => new(_project, command, NameArg: "demo");
@@ -59,33 +72,51 @@ public sealed class CliBridgeTests : IAsyncDisposable
         (await SendAsync(new CliListRequest())).OfType<CliProjectListEvent>().Single().Projects.Single();
 
     /// <summary>History once the newest session has been stored with its exit.</summary>
-    private static async Task<List<CliHistorySessionEvent>> FinishedHistoryAsync(int sessions)
+    private static Task<List<CliHistorySessionEvent>> FinishedHistoryAsync(int sessions) => UntilAsync(async () =>
     {
-        while (true)
+        var rows = (await SendAsync(new CliHistoryRequest("demo", 10))).OfType<CliHistorySessionEvent>().ToList();
+        return rows.Count == sessions && rows.All(r => r.ExitedAt is not null) ? rows : null;
+    });
+
+    /// <summary>Started, then every line the command wrote at once, in order, then the exit code and done.</summary>
+    private static void AssertStreamedEveryLine(List<CliEvent> events, int exitCode)
+    {
+        Assert.IsType<CliSessionStartedEvent>(events[0]);
+        Assert.Equal(Enumerable.Range(1, 500).Select(i => i.ToString()), events[1..^2].Select(e => Assert.IsType<CliLogEvent>(e).Line));
+        Assert.Equal(new CliSessionExitedEvent(exitCode), events[^2]);
+        Assert.IsType<CliDoneEvent>(events[^1]);
+    }
+
+    [Fact]
+    public async Task PingAfterALivenessProbeIsAnsweredAndEndsWithDone()
+    {
+        // As every CLI verb does: probe, then send the request straight away; a few times, since
+        // a request landing while the server hands off the previous connection is the risk.
+        for (var i = 0; i < 5; i++)
         {
-            var rows = (await SendAsync(new CliHistoryRequest("demo", 10))).OfType<CliHistorySessionEvent>().ToList();
-            if (rows.Count == sessions && rows.All(r => r.ExitedAt is not null)) return rows;
-            await Task.Delay(100);
+            Assert.True(await IpcClient.IsServerAliveAsync(Bounded));
+            Assert.Equal(new CliEvent[] { new CliAckEvent("pong"), new CliDoneEvent() }, await SendAsync(new CliPingRequest()));
         }
     }
 
     [Fact]
-    public async Task StartRegistersTheFolderAndStreamsEveryLineThenTheExitCode()
+    public async Task StartRegistersTheFolderAndExecRunsANewCommandBothStreamingEveryLine()
     {
-        var events = await SendAsync(Start("echo first; echo second; exit 3"));
+        var events = await SendAsync(Start("seq 1 500; exit 3"));
 
         var started = Assert.IsType<CliSessionStartedEvent>(events[0]);
         Assert.True(started.WasAutoRegistered);
         Assert.Equal("demo", started.ProjectName);
-        Assert.Equal(["first", "second"], events.OfType<CliLogEvent>().Select(l => l.Line));
-        Assert.Equal(new CliSessionExitedEvent(3), events[^2]);
-        Assert.IsType<CliDoneEvent>(events[^1]);
+        AssertStreamedEveryLine(events, exitCode: 3);
+
+        AssertStreamedEveryLine(await SendAsync(new CliExecRequest("demo", "seq 1 500")), exitCode: 0);
+        Assert.Equal("seq 1 500", (await ListedAsync()).LaunchCommand);
     }
 
     [Fact]
     public async Task RunningProjectIsListedSampledAttachedToStoppedAndKeptInHistory()
     {
-        await using var first = IpcClient.StreamAsync(Start("echo up; while true; do echo tick; sleep 0.2; done")).GetAsyncEnumerator();
+        await using var first = IpcClient.StreamAsync(Start("echo up; while true; do echo tick; sleep 0.2; done"), ct: Bounded).GetAsyncEnumerator();
         Assert.True(await first.MoveNextAsync());
         var started = Assert.IsType<CliSessionStartedEvent>(first.Current);
 
@@ -93,13 +124,12 @@ public sealed class CliBridgeTests : IAsyncDisposable
         Assert.True(listed.IsRunning);
         Assert.Equal(started.SessionId, listed.SessionId);
 
-        CliStatusEvent status;
-        while ((status = (await SendAsync(new CliStatusRequest("demo"))).OfType<CliStatusEvent>().Single()).CurrentSession?.LatestSample is null)
-            await Task.Delay(100);
+        var status = await UntilAsync(async () => (await SendAsync(new CliStatusRequest("demo"))).OfType<CliStatusEvent>()
+            .SingleOrDefault(s => s.CurrentSession?.LatestSample is not null));
         Assert.Equal(started.SessionId, status.CurrentSession!.SessionId);
 
         // A second start in the folder tails the running session instead of launching another.
-        await using (var attach = IpcClient.StreamAsync(Start("echo other")).GetAsyncEnumerator())
+        await using (var attach = IpcClient.StreamAsync(Start("echo other"), ct: Bounded).GetAsyncEnumerator())
         {
             Assert.True(await attach.MoveNextAsync());
             Assert.Equal(started.SessionId, Assert.IsType<CliAlreadyRunningEvent>(attach.Current).SessionId);

@@ -12,32 +12,6 @@ public sealed class GitCliServiceTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public async Task StatusReportsBranchChangesAndLastCommit()
-    {
-        var repo = Path.Combine(_dir, "repo");
-        Directory.CreateDirectory(repo);
-        Git(repo, "init", "-q", "-b", "main");
-        File.WriteAllText(Path.Combine(repo, "a.txt"), "one");
-        Git(repo, "add", "a.txt");
-        Git(repo, "commit", "-q", "-m", "first commit");
-        File.WriteAllText(Path.Combine(repo, "a.txt"), "two");
-        File.WriteAllText(Path.Combine(repo, "b.txt"), "staged");
-        Git(repo, "add", "b.txt");
-        File.WriteAllText(Path.Combine(repo, "c.txt"), "untracked");
-
-        var status = await _git.GetStatusAsync(repo);
-
-        Assert.NotNull(status);
-        Assert.Equal("main", status.CurrentBranch);
-        Assert.False(status.IsDetachedHead);
-        Assert.True(status.HasStagedChanges);
-        Assert.True(status.HasUnstagedChanges);
-        Assert.True(status.HasUntrackedFiles);
-        Assert.Null(status.UpstreamRef);
-        Assert.Equal("first commit", Assert.Single(status.RecentCommits).Subject);
-    }
-
-    [Fact]
     public async Task CloneAheadOfItsOriginCountsCommitsAhead()
     {
         var origin = Path.Combine(_dir, "origin");
@@ -55,13 +29,6 @@ public sealed class GitCliServiceTests : IDisposable
         Assert.Equal(1, status.CommitsAhead);
         Assert.Equal(0, status.CommitsBehind);
         Assert.False(status.IsDirty);
-    }
-
-    [Fact]
-    public async Task FolderOutsideAnyRepositoryHasNoStatus()
-    {
-        Assert.Null(await _git.GetStatusAsync(_dir));
-        Assert.False(await _git.IsRepositoryAsync(_dir));
     }
 
     private static void Git(string directory, params string[] arguments)

@@ -8,7 +8,7 @@ namespace Dallazo.Tests.Desktop;
 
 /// <summary>
 /// The program's service container (AddDallazoApp) on a database in a temporary folder, for a
-/// desktop test class. Disposing stops what the test left running and removes the folder.
+/// test class. Disposing stops what the test left running and removes the folder.
 /// </summary>
 public abstract class DesktopTestHost : IAsyncDisposable
 {

@@ -73,13 +73,16 @@ public sealed class MonitorPageTests : DesktopTestHost
         var spike = new Anomaly(Guid.NewGuid(), session.Id, monitor.ActiveProject!.Id, AnomalyKind.Spike, AnomalyMetric.Cpu,
             DateTimeOffset.UtcNow, AnomalySeverity.Critical, 5, 90, 10, "+89% over the run's baseline", "{}");
 
-        hub.Publish(spike);
-        hub.Publish(spike);
-        hub.Publish(spike with { Id = Guid.NewGuid(), SessionId = Guid.NewGuid() });
-        await UntilAsync(() => monitor.IsInlineAlertVisible);
-        await UntilAsync(() => true);
-        await Task.Delay(200);
-        await UntilAsync(() => true);
+        // The page posts each of its session's anomalies to the UI thread; a post made after the
+        // page's, for each event, runs once the page has handled that event.
+        var handled = 0;
+        using (hub.Subscribe(_ => Dispatcher.UIThread.Post(() => handled++)))
+        {
+            hub.Publish(spike);
+            hub.Publish(spike);
+            hub.Publish(spike with { Id = Guid.NewGuid(), SessionId = Guid.NewGuid() });
+            await UntilAsync(() => handled == 3);
+        }
 
         Assert.Equal("CPU spike", monitor.InlineAlertTitle);
         Assert.Equal("+89%", monitor.InlineAlertDeltaLabel);

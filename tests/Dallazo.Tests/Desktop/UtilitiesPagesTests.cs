@@ -1,5 +1,8 @@
+using System.Text;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using Dallazo.Core.Cli;
 using Dallazo.Core.Models;
 using Dallazo.Core.Storage;
 using Dallazo.Desktop.DependencyInjection;
@@ -11,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dallazo.Tests.Desktop;
 
 /// <summary>
-/// The Utilities pages (overlay, Toolchains), through the view models and services as the desktop's
+/// The Utilities pages (overlay, Toolchains, System information), through the view models and services as the desktop's
 /// container builds them (on a temporary database).
 /// </summary>
 [Collection(DesktopCollection.Name)]
@@ -52,11 +55,34 @@ public sealed class UtilitiesPagesTests : DesktopTestHost
         Assert.NotNull(opened);
         Assert.True(opened.IsVisible);
 
-        // The CLI's overlay verb goes through IGlobalOverlayControl, posted to the UI thread.
-        ((Dallazo.Core.Cli.IGlobalOverlayControl)overlay).Toggle();
+        // `dallazo overlay` reaches the controller through the desktop's CliBridge, posted to the UI thread.
+        Assert.Equal("overlay toggled", (await OverlayVerbAsync("toggle")).Message);
         await HeadlessUi.Until(() => !overlay.IsActive);
         Assert.False(opened.IsVisible);
         Assert.False(utilities.IsGlobalMonitoringActive);
+        Assert.Equal("overlay is off", (await OverlayVerbAsync("status")).Message);
         overlay.Dispose();
+    });
+
+    private async Task<CliAckEvent> OverlayVerbAsync(string action)
+    {
+        using var stream = new MemoryStream();
+        await using (var writer = new CliResponseWriter(stream))
+            await _provider.GetRequiredService<ICliBridge>().HandleAsync(new CliOverlayRequest(action), writer, CancellationToken.None);
+        var line = Encoding.UTF8.GetString(stream.ToArray()).Split('\n')[0];
+        return Assert.IsType<CliAckEvent>(JsonSerializer.Deserialize<CliEvent>(line, CliProtocol.JsonOptions));
+    }
+
+    [Fact]
+    public Task TheSystemInformationPageDescribesThisMachine() => HeadlessUi.RunAsync(async () =>
+    {
+        var page = _provider.GetRequiredService<SystemInformationPageViewModel>();
+        await HeadlessUi.Until(() => page.HasSnapshot);
+
+        Assert.Null(page.ErrorMessage);
+        Assert.Equal(Environment.MachineName, page.HostName);
+        Assert.EndsWith($"{Environment.ProcessorCount} threads", page.CoresText);
+        Assert.NotNull(page.MemoryText);
+        Assert.NotEmpty(page.Disks);
     });
 }

@@ -16,7 +16,9 @@ public sealed class LinuxNftablesNetworkBlockServiceTests
         var blocker = new LinuxNftablesNetworkBlockService(NullLogger<LinuxNftablesNetworkBlockService>.Instance, throttler);
         var changes = new List<NetworkBlockState>();
         blocker.StateChanged += (_, e) => changes.Add(e.State);
-        await using var session = await new LinuxProcessLauncher(NullLogger<LinuxProcessLauncher>.Instance, throttler)
+        // The launcher's own throttler holds whatever cgroup the session gets, so the blocker's never
+        // knows one and no rule is set, whether or not this machine has nft and a writable cgroup v2.
+        await using var session = await new LinuxProcessLauncher(NullLogger<LinuxProcessLauncher>.Instance, new LinuxCgroupsThrottler(NullLogger<LinuxCgroupsThrottler>.Instance))
             .LaunchAsync(new LaunchRequest("sleep", ["5"], null, null, null, false, true, LaunchSource.Gui));
 
         var state = await blocker.BlockAsync(session);

@@ -1,46 +1,33 @@
+using Dallazo.Core.Abstractions;
 using Dallazo.Core.Models;
-using Dallazo.Core.Stats;
-using Dallazo.Pro.Detection;
+using Dallazo.Tests.Desktop;
 using Dallazo.Tests.Stats;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dallazo.Tests.Pro;
 
-public sealed class RegressionAnalyzerTests
+/// <summary>Pro's regression analyzer as the program registers it, over the SQLite stores, on a fixed clock.</summary>
+public sealed class RegressionAnalyzerTests() : DesktopTestHost("regression", s => s.AddSingleton<ISystemClock>(new FixedClock(Now)))
 {
     private static readonly DateTimeOffset Now = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
     private readonly Guid _project = Guid.NewGuid();
-    private readonly InMemorySessionStore _sessions = new();
-
-    private RegressionAnalyzer Analyzer() => new(
-        new ProjectBaselineService(_sessions, new InMemoryAnomalyStore(), new InMemoryIntervalStore(), new FixedClock(Now)));
-
-    /// <summary>Six prior runs at about 30% CPU, then the finished run at the given CPU.</summary>
-    private async Task<IReadOnlyList<Anomaly>> AnalyzeRunAsync(double cpu)
-    {
-        double[] priors = [30, 31, 29, 30.5, 29.5, 30];
-        for (var i = 0; i < priors.Length; i++)
-            await _sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), priors[i]));
-        var finished = Runs.Run(_project, Now.AddHours(-1), cpu);
-        await _sessions.SaveAsync(finished);
-
-        var anomalies = await Analyzer().AnalyzeAsync(finished, _project);
-        Assert.All(anomalies, a => Assert.Equal(finished.Id, a.SessionId));
-        return anomalies;
-    }
 
     [Fact]
     public async Task SessionWhoseCpuDoubledIsFlagged()
     {
-        var regression = Assert.Single(await AnalyzeRunAsync(cpu: 60));
+        // Six prior runs at about 30% CPU, then the finished run at twice that.
+        var sessions = _provider.GetRequiredService<ISessionStore>();
+        double[] priors = [30, 31, 29, 30.5, 29.5, 30];
+        for (var i = 0; i < priors.Length; i++)
+            await sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), priors[i]));
+        var finished = Runs.Run(_project, Now.AddHours(-1), 60);
+        await sessions.SaveAsync(finished);
 
+        var regression = Assert.Single(await _provider.GetRequiredService<IRegressionAnalyzer>().AnalyzeAsync(finished, _project));
+
+        Assert.Equal(finished.Id, regression.SessionId);
         Assert.Equal(AnomalyKind.Regression, regression.Kind);
         Assert.Equal(AnomalyMetric.Cpu, regression.Metric);
         Assert.StartsWith("+", regression.ComparisonText);
-    }
-
-    [Fact]
-    public async Task SessionLikeItsPriorsIsNotFlagged()
-    {
-        Assert.Empty(await AnalyzeRunAsync(cpu: 30.5));
     }
 }

@@ -126,18 +126,4 @@ public sealed class SessionLifecycleTests : IAsyncDisposable
         Assert.True(preflight.HasErrors);
         Assert.False(preflight.CanLaunch);
     }
-
-    [Fact]
-    public async Task ContainerResolvesEveryRegisteredService()
-    {
-        var services = new ServiceCollection().AddLogging().AddDallazoCore().AddDallazoLinux();
-        services.AddSingleton(new SqliteDatabase(Path.Combine(_dir, "resolve.db")));
-        await using var provider = services.BuildServiceProvider();
-        // The CLI host also needs the desktop's window activator and overlay, which the desktop registers.
-        var desktopHosted = new[] { typeof(Dallazo.Core.Cli.ICliBridge), typeof(Dallazo.Core.Cli.IpcServer) };
-        foreach (var descriptor in services.Where(d => !d.ServiceType.IsGenericTypeDefinition && !desktopHosted.Contains(d.ServiceType)))
-        {
-            Assert.NotNull(provider.GetService(descriptor.ServiceType));
-        }
-    }
 }

@@ -1,22 +1,26 @@
+using Dallazo.Core.Abstractions;
 using Dallazo.Core.Models;
 using Dallazo.Core.Stats;
+using Dallazo.Tests.Desktop;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dallazo.Tests.Stats;
 
-public sealed class OtherStatsServicesTests
+/// <summary>The stats services and the SQLite stores as the program joins them; the clock is fixed for the streak.</summary>
+public sealed class OtherStatsServicesTests() : DesktopTestHost("stats", s => s.AddSingleton<ISystemClock>(new FixedClock(StreakNow)))
 {
+    private static readonly DateTimeOffset StreakNow = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
     private readonly Guid _project = Guid.NewGuid();
-    private readonly InMemorySessionStore _sessions = new();
+    private ISessionStore Sessions => _provider.GetRequiredService<ISessionStore>();
 
     [Fact]
     public async Task RisingDailyCpuGivesARisingLongTermTrend()
     {
         var now = DateTimeOffset.UtcNow;
         for (var day = 0; day < 10; day++)
-            await _sessions.SaveAsync(Runs.Run(_project, now.AddDays(-day).AddMinutes(-20), 40 - 2 * day));
+            await Sessions.SaveAsync(Runs.Run(_project, now.AddDays(-day).AddMinutes(-20), 40 - 2 * day));
 
-        var trend = await new ProjectLongTermTrendService(new ProjectTrendService(_sessions), new InMemoryAnomalyStore())
-            .GetTrendAsync(_project);
+        var trend = (await _provider.GetRequiredService<IProjectLongTermTrendService>().GetTrendAsync(_project))!;
 
         Assert.True(trend.TrendFired);
         var cpu = Assert.Single(trend.Trends, t => t.Metric == AnomalyMetric.Cpu);
@@ -29,12 +33,12 @@ public sealed class OtherStatsServicesTests
         var start = DateTimeOffset.UtcNow.AddDays(-2);
         for (var i = 0; i < 3; i++)
         {
-            await _sessions.SaveAsync(Runs.Run(_project, start.AddHours(i), 30 + i, branch: "main"));
-            await _sessions.SaveAsync(Runs.Run(_project, start.AddHours(10 + i), 60 + i, branch: "feature"));
+            await Sessions.SaveAsync(Runs.Run(_project, start.AddHours(i), 30 + i, branch: "main"));
+            await Sessions.SaveAsync(Runs.Run(_project, start.AddHours(10 + i), 60 + i, branch: "feature"));
         }
-        var service = new ProjectBranchComparisonService(_sessions);
+        var service = _provider.GetRequiredService<IProjectBranchComparisonService>();
 
-        var comparison = await service.CompareAsync(_project, "main", "feature");
+        var comparison = (await service.CompareAsync(_project, "main", "feature"))!;
 
         Assert.Equal(new[] { "feature", "main" }, await service.GetKnownBranchesAsync(_project));
         Assert.True(comparison.HasEnoughData);
@@ -52,11 +56,10 @@ public sealed class OtherStatsServicesTests
         {
             var run = Runs.Run(_project, start.AddDays(i), 20 + 10 * i);
             ids.Add(run.Id);
-            await _sessions.SaveAsync(run);
+            await Sessions.SaveAsync(run);
         }
 
-        var result = await new SessionComparisonService(_sessions, new InMemoryAnomalyStore(), new InMemoryIntervalStore())
-            .GetComparisonAsync(_project, ids);
+        var result = await _provider.GetRequiredService<ISessionComparisonService>().GetComparisonAsync(_project, ids);
 
         Assert.Equal(ComparisonTrend.Regressing, result!.OverallTrend);
         Assert.Equal(AnomalyMetric.Cpu, result.OverallDriver);
@@ -67,10 +70,9 @@ public sealed class OtherStatsServicesTests
     [Fact]
     public async Task RunsOnConsecutiveDaysMakeAStreakAndUnlockItsAchievement()
     {
-        var now = new DateTimeOffset(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
         for (var day = 0; day < 3; day++)
-            await _sessions.SaveAsync(Runs.Run(_project, now.AddDays(-day).AddHours(-1), 10));
-        var stats = new StatsService(_sessions, new InMemoryPeakSnapshotStore(), new FixedClock(now));
+            await Sessions.SaveAsync(Runs.Run(_project, StreakNow.AddDays(-day).AddHours(-1), 10));
+        var stats = _provider.GetRequiredService<IStatsService>();
 
         var usage = await stats.GetUsageStatsAsync();
         var board = await stats.GetAchievementBoardAsync();

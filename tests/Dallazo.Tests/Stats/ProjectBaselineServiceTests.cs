@@ -1,29 +1,31 @@
+using Dallazo.Core.Abstractions;
 using Dallazo.Core.Models;
-using Dallazo.Core.Stats;
+using Dallazo.Tests.Desktop;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dallazo.Tests.Stats;
 
-public sealed class ProjectBaselineServiceTests
+/// <summary>The baseline service and the SQLite stores as the program joins them, on a fixed clock.</summary>
+public sealed class ProjectBaselineServiceTests() : DesktopTestHost("baseline", s => s.AddSingleton<ISystemClock>(new FixedClock(Now)))
 {
     private static readonly DateTimeOffset Now = new(2026, 3, 10, 12, 0, 0, TimeSpan.Zero);
     private readonly Guid _project = Guid.NewGuid();
-    private readonly InMemorySessionStore _sessions = new();
-    private readonly InMemoryIntervalStore _intervals = new();
+    private ISessionStore Sessions => _provider.GetRequiredService<ISessionStore>();
+    private ISessionIntervalStore Intervals => _provider.GetRequiredService<ISessionIntervalStore>();
 
-    private ProjectBaselineService Service() =>
-        new(_sessions, new InMemoryAnomalyStore(), _intervals, new FixedClock(Now));
+    private IProjectBaselineService Service() => _provider.GetRequiredService<IProjectBaselineService>();
 
     private async Task SavePriorsAsync(params double[] cpu)
     {
         for (var i = 0; i < cpu.Length; i++)
-            await _sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), cpu[i]));
+            await Sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), cpu[i]));
     }
 
     [Fact]
     public async Task DoubledCpuIsARegressionDrivenByCpu()
     {
         await SavePriorsAsync(30, 31, 29, 30.5, 29.5, 30);
-        await _sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 60));
+        await Sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 60));
 
         var health = (await Service().GetSummaryAsync(_project))!.Health!;
 
@@ -39,7 +41,7 @@ public sealed class ProjectBaselineServiceTests
     public async Task RunLikeItsPriorsIsStable()
     {
         await SavePriorsAsync(30, 31, 29, 30.5, 29.5, 30);
-        await _sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 30.5));
+        await Sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 30.5));
 
         var health = (await Service().GetSummaryAsync(_project))!.Health!;
 
@@ -50,7 +52,7 @@ public sealed class ProjectBaselineServiceTests
     [Fact]
     public async Task SingleRunIsTheFirstRunBaseline()
     {
-        await _sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 42));
+        await Sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 42));
 
         var summary = await Service().GetSummaryAsync(_project);
 
@@ -66,11 +68,11 @@ public sealed class ProjectBaselineServiceTests
         for (var i = 0; i < 6; i++)
         {
             var prior = Runs.Run(_project, Now.AddDays(-(i + 1)), 30 + i % 2);
-            await _sessions.SaveAsync(prior);
+            await Sessions.SaveAsync(prior);
             await SaveIntervalsAsync(prior, 30 + i % 2);
         }
         var target = Runs.Run(_project, Now.AddHours(-1), 0) with { Aggregates = null };
-        await _sessions.SaveAsync(target);
+        await Sessions.SaveAsync(target);
         await SaveIntervalsAsync(target, 60);
 
         var health = (await Service().GetSummaryAsync(_project))!.Health!;
@@ -86,7 +88,7 @@ public sealed class ProjectBaselineServiceTests
     {
         for (var i = 0; i < 10; i++)
         {
-            await _intervals.SaveAsync(new SessionIntervalSnapshot(
+            await Intervals.SaveAsync(new SessionIntervalSnapshot(
                 Guid.NewGuid(), run.Id, run.StartedAt.AddMinutes(i), 60, 60,
                 AvgCpuPercent: cpu, PeakCpuPercent: cpu + 10,
                 AvgMemoryBytes: 500L * 1024 * 1024, PeakMemoryBytes: 510L * 1024 * 1024,
@@ -101,8 +103,8 @@ public sealed class ProjectBaselineServiceTests
     {
         const long gb = 1024L * 1024 * 1024;
         for (var i = 0; i < 5; i++)
-            await _sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), 30, vramBytes: gb));
-        await _sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 30, vramBytes: 2 * gb));
+            await Sessions.SaveAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), 30, vramBytes: gb));
+        await Sessions.SaveAsync(Runs.Run(_project, Now.AddHours(-1), 30, vramBytes: 2 * gb));
 
         var without = (await Service().GetSummaryAsync(_project))!.Health!;
         var with = (await Service().GetSummaryAsync(_project, scoreGpuVram: true))!.Health!;
