@@ -4,18 +4,20 @@ using Dallazo.Core.Models;
 namespace Dallazo.Core.Networking;
 
 /// <summary>
-/// The service names of /etc/services, which the Linux and macOS network inspectors show beside
-/// each port.
+/// The service names of /etc/services (on Windows, the same file under drivers\etc), which the
+/// network inspectors show beside each port.
 /// </summary>
 public static class ServicesFile
 {
+    public static Dictionary<(int Port, NetworkProtocol Protocol), string> Read() => Read("/etc/services");
+
     /// <summary>"http 80/tcp www # WorldWideWeb HTTP" -> (80, Tcp) = "http". The first name wins.</summary>
-    public static Dictionary<(int Port, NetworkProtocol Protocol), string> Read()
+    public static Dictionary<(int Port, NetworkProtocol Protocol), string> Read(string path)
     {
         var map = new Dictionary<(int, NetworkProtocol), string>();
         try
         {
-            foreach (var raw in File.ReadLines("/etc/services"))
+            foreach (var raw in File.ReadLines(path))
             {
                 var hash = raw.IndexOf('#');
                 var parts = (hash >= 0 ? raw[..hash] : raw).Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);

@@ -296,7 +296,7 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
         }
     }
 
-    private static (long? used, long? total) ReadRam()
+    internal static (long? used, long? total) ReadRam()
     {
         try
         {

@@ -21,11 +21,16 @@ public static class DesktopComposition
 {
     public static ServiceProvider BuildServices() => new ServiceCollection().AddDallazoApp().BuildServiceProvider();
 
-    /// <summary>Every registration of the program, in the order above.</summary>
-    public static IServiceCollection AddDallazoApp(this IServiceCollection services)
+    /// <summary>
+    /// Every registration of the program, in the order above; <paramref name="platform"/>, when
+    /// given, stands in for the running system's registrations (tests build another system's).
+    /// </summary>
+    public static IServiceCollection AddDallazoApp(this IServiceCollection services, Action<IServiceCollection>? platform = null)
     {
         services.AddDallazoCore();
-        if (OperatingSystem.IsLinux())
+        if (platform is not null)
+            platform(services);
+        else if (OperatingSystem.IsLinux())
             services.AddDallazoLinux();
         else if (OperatingSystem.IsWindows())
             services.AddDallazoWindows();

@@ -1,32 +1,45 @@
 using Dallazo.Core.Abstractions;
-using Dallazo.Core.DependencyInjection;
+using Dallazo.Core.Cli;
+using Dallazo.Core.Containers;
+using Dallazo.Core.Sessions;
+using Dallazo.Core.Storage;
 using Dallazo.Core.Windows.DependencyInjection;
-using Dallazo.Core.Windows.Performance;
-using Dallazo.Core.Windows.Processes;
 using Dallazo.Core.Windows.SystemInfo;
-using Dallazo.Core.Windows.Throttling;
+using Dallazo.Desktop.DependencyInjection;
+using Dallazo.Desktop.Services;
+using Dallazo.Desktop.ViewModels;
+using Dallazo.Desktop.ViewModels.Pages;
+using Dallazo.Tests.Desktop;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dallazo.Tests.Windows;
 
+[Collection(DesktopCollection.Name)]
 public sealed class WindowsRegistrationTests
 {
-    // The Windows services need kernel32, job objects and ETW, so only the registrations are read
-    // here; nothing is resolved.
-    [Fact]
-    public void CoreAndWindowsRegisterTheWindowsLauncherSamplerAndSystemMonitor()
-    {
-        var services = new ServiceCollection().AddLogging().AddDallazoCore().AddDallazoWindows();
+    /// <summary>What App takes from the container at start.</summary>
+    private static readonly Type[] AtStart =
+    [
+        typeof(IpcServer), typeof(SessionGpuInclusionTracker), typeof(ComposeAttachService), typeof(IAuthService),
+        typeof(IHeartbeatService), typeof(TrayService), typeof(INavigationService), typeof(GamingOverlayController),
+        typeof(MainWindowViewModel),
+    ];
 
-        Assert.Contains(services, d => d.ServiceType == typeof(WindowsProcessLauncher));
-        Assert.Contains(services, d => d.ServiceType == typeof(WindowsResourceSampler));
-        Assert.Contains(services, d => d.ServiceType == typeof(WindowsJobObjectThrottler));
-        Assert.Single(services, d => d.ServiceType == typeof(IProcessLauncher));
-        Assert.Single(services, d => d.ServiceType == typeof(IResourceSampler));
-        Assert.Single(services, d => d.ServiceType == typeof(IThrottlingService));
-        Assert.Equal(typeof(WindowsSystemMonitorSampler),
-            Assert.Single(services, d => d.ServiceType == typeof(ISystemMonitorSampler)).ImplementationType);
-        Assert.Equal(typeof(WindowsFrameRateSampler),
-            Assert.Single(services, d => d.ServiceType == typeof(IFrameRateSampler)).ImplementationType);
-    }
+    // The desktop's container as DesktopComposition builds it on Windows, validated whole on build
+    // (dialogs included). The Windows classes reach Windows only when used, so what the app takes
+    // at start and every page's view model are made here; nothing is called.
+    [Fact]
+    public Task TheDesktopBuildsWhatItStartsWithAndEveryPageOnWindows() => HeadlessUi.RunAsync(async () =>
+    {
+        var dir = Directory.CreateTempSubdirectory("dallazo-windows-").FullName;
+        var services = new ServiceCollection().AddDallazoApp(s => s.AddDallazoWindows());
+        services.AddSingleton(new SqliteDatabase(Path.Combine(dir, "dallazo.db")));
+        await using (var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true }))
+        {
+            foreach (var type in services.Select(d => d.ServiceType).Where(t => t.Namespace == typeof(DashboardPageViewModel).Namespace).Concat(AtStart))
+                Assert.NotNull(provider.GetRequiredService(type));
+            Assert.IsType<WindowsSystemMonitorSampler>(provider.GetRequiredService<ISystemMonitorSampler>());
+        }
+        Directory.Delete(dir, recursive: true);
+    });
 }
