@@ -90,6 +90,10 @@ public sealed class CliBridgeTests : IAsyncDisposable
     [Fact]
     public async Task PingAfterALivenessProbeIsAnsweredAndEndsWithDone()
     {
+        // Start opens its first listener in the background, as DesktopBoot's polling expects.
+        var starting = Bounded;
+        while (!await IpcClient.IsServerAliveAsync(starting)) { }
+
         // As every CLI verb does: probe, then send the request straight away; a few times, since
         // a request landing while the server hands off the previous connection is the risk.
         for (var i = 0; i < 5; i++)
