@@ -90,6 +90,8 @@ public sealed partial class App : Application
                 window.Show();
                 WindowActivity.Initialize();
             }
+            // The update check runs after the first window shows, off the UI thread.
+            _ = services.GetRequiredService<UpdateBannerViewModel>().CheckAtStartAsync();
 
             desktop.ShutdownRequested += (_, _) => services.GetRequiredService<ILogger<App>>().LogInformation("Dallazo is shutting down");
             desktop.Exit += (_, _) =>

@@ -99,10 +99,10 @@ public static class CoreServiceCollectionExtensions
         services.AddSingleton<IHeartbeatService, HeartbeatService>();
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<IFeatureGate, FeatureGate>();
-        services.AddSingleton<IUpdateChecker>(sp => UpdateCheckerFactory.Create(
-            sp.GetRequiredService<SettingsService>().Current,
+        services.AddSingleton<IUpdateChecker>(sp => new HttpUpdateChecker(
             new HttpClient(),
-            sp.GetRequiredService<ILoggerFactory>(),
+            sp.GetRequiredService<ILogger<HttpUpdateChecker>>(),
+            sp.GetRequiredService<SettingsService>().Current.UpdateManifestUrl,
             typeof(CoreServiceCollectionExtensions).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"));
         services.AddSingleton<IUpdateDownloader>(sp => new HttpUpdateDownloader(new HttpClient(), sp.GetRequiredService<ILogger<HttpUpdateDownloader>>()));
 

@@ -61,6 +61,7 @@ public static class DesktopComposition
 
         // Page view models subscribe to long-lived events, so they are singletons.
         services.AddSingleton<MainWindowViewModel>();
+        services.AddSingleton<UpdateBannerViewModel>();
         services.AddSingleton<DashboardPageViewModel>();
         services.AddSingleton<SettingsPageViewModel>();
         services.AddSingleton<StatsPageViewModel>();

@@ -8,7 +8,7 @@ namespace Dallazo.Desktop.ViewModels;
 
 /// <summary>
 /// The main window: the sidebar's entries (collapsible, as <c>AppSettings.IsSidebarCollapsed</c>
-/// says) and the page host showing <see cref="INavigationService.CurrentPage"/>.
+/// says), the page host showing <see cref="INavigationService.CurrentPage"/> and the update banner above it.
 /// </summary>
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
@@ -24,10 +24,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(SidebarWidth))]
     private bool _isSidebarCollapsed;
 
-    public MainWindowViewModel(INavigationService navigation, SettingsService settings)
+    public MainWindowViewModel(INavigationService navigation, SettingsService settings, UpdateBannerViewModel updateBanner)
     {
         _navigation = navigation;
         _settings = settings;
+        UpdateBanner = updateBanner;
         _isSidebarCollapsed = settings.Current.IsSidebarCollapsed;
         _navigation.CurrentPageChanged += (_, page) =>
         {
@@ -40,6 +41,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     public ViewModelBase? CurrentPage => _navigation.CurrentPage;
+
+    public UpdateBannerViewModel UpdateBanner { get; }
 
     public double SidebarWidth => IsSidebarCollapsed ? 64 : 220;
 

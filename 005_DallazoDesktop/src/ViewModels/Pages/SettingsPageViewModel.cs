@@ -1,6 +1,9 @@
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Dallazo.Core.Models;
 using Dallazo.Core.Settings;
+using Dallazo.Desktop.Localization;
 using Microsoft.Extensions.Logging;
 
 namespace Dallazo.Desktop.ViewModels.Pages;
@@ -9,12 +12,14 @@ namespace Dallazo.Desktop.ViewModels.Pages;
 /// Edits the <see cref="AppSettings"/> fields the program reads: look (theme, accent, language),
 /// terminal shell, monitoring interval, tray, deleted-project retention, update check, GPU stats
 /// and the overlay's look. Each change is saved at once through <see cref="SettingsService"/>,
-/// whose <see cref="SettingsService.Changed"/> applies it (theme, strings, overlay).
+/// whose <see cref="SettingsService.Changed"/> applies it (theme, strings, overlay). "Check now" runs
+/// the update check whatever the toggle says.
 /// </summary>
 public sealed partial class SettingsPageViewModel : ViewModelBase
 {
     private readonly SettingsService _settings;
     private readonly ILogger<SettingsPageViewModel> _logger;
+    private readonly UpdateBannerViewModel _updateBanner;
 
     // The enum-backed choices are lists of localized items in the view, so they bind by index:
     // ThemeMode, AccentTint, AppLanguage, ShellKind and GamingOverlayStyle in declaration order.
@@ -31,13 +36,15 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
     [ObservableProperty] private double _gamingOverlayOpacity;
     [ObservableProperty] private double _overlayFontScalePercent;
     [ObservableProperty] private bool _gamingOverlayShowFps;
+    [ObservableProperty] private string? _updateCheckResult;
 
     private bool _loading;
 
-    public SettingsPageViewModel(SettingsService settings, ILogger<SettingsPageViewModel> logger)
+    public SettingsPageViewModel(SettingsService settings, ILogger<SettingsPageViewModel> logger, UpdateBannerViewModel updateBanner)
     {
         _settings = settings;
         _logger = logger;
+        _updateBanner = updateBanner;
         Load(settings.Current);
     }
 
@@ -73,6 +80,17 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
     partial void OnGamingOverlayOpacityChanged(double value) => Save(s => s with { GamingOverlayOpacity = (int)Math.Round(value) });
     partial void OnOverlayFontScalePercentChanged(double value) => Save(s => s with { OverlayFontScalePercent = (int)Math.Round(value) });
     partial void OnGamingOverlayShowFpsChanged(bool value) => Save(s => s with { GamingOverlayShowFps = value });
+
+    /// <summary>"Check now": the check made at start; a newer version also brings up the main window's banner.</summary>
+    [RelayCommand]
+    private async Task CheckForUpdatesAsync()
+    {
+        UpdateCheckResult = Loc.Get("Settings_UpdateChecking");
+        var update = await _updateBanner.CheckAsync();
+        UpdateCheckResult = update is null
+            ? Loc.Get("Settings_UpdateNone")
+            : string.Format(CultureInfo.CurrentCulture, Loc.Get("Update_AvailableFmt"), update.Version);
+    }
 
     /// <summary>Saves one edit (not the values <see cref="Load"/> puts in place).</summary>
     private async void Save(Func<AppSettings, AppSettings> update)
