@@ -1,5 +1,8 @@
 using Avalonia.Controls.ApplicationLifetimes;
+using Dallazo.Core.Bridge;
 using Dallazo.Core.Cli;
+using Dallazo.Core.Models;
+using Dallazo.Core.Storage;
 using Dallazo.Desktop;
 using Dallazo.Desktop.ViewModels;
 using Dallazo.Tests.Cli;
@@ -18,6 +21,9 @@ public sealed class DesktopStartTests
     public Task TheTrayStartAnswersTheCliAndOpensNoWindow() => HeadlessUi.RunAsync(async () =>
     {
         CliProtocol.PipeName = CliPipeCollection.PrivatePipeName();
+        // No request leaves the machine: the automatic update check is off in the stored settings.
+        await new SqliteSettingsStore(new SqliteDatabase(DallazoSharedPaths.DatabaseFile))
+            .SaveAsync(AppSettings.Default with { AutoUpdateCheckEnabled = false });
         using var lifetime = new ClassicDesktopStyleApplicationLifetime();
         var app = new App { ApplicationLifetime = lifetime };
         App.StartHidden = true;
