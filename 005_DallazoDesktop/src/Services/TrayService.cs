@@ -2,15 +2,18 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Dallazo.Core.Sessions;
+using Dallazo.Core.Settings;
 
 namespace Dallazo.Desktop.Services;
 
 /// <summary>
 /// Owns the tray icon and the main window lifecycle. Closing the main window hides it to the tray
-/// (the user's processes keep running) instead of exiting the application; a dedicated <c>Quit</c>
+/// (the user's processes keep running) instead of exiting the application, and so does minimizing
+/// it when the "Minimize to tray" setting is on; a dedicated <c>Quit</c>
 /// tray menu item routes through <see cref="QuitAsync"/>, which stops every tracked session
 /// before letting Avalonia actually exit.
 /// </summary>
@@ -39,6 +42,7 @@ public sealed class TrayService : IDisposable
     private const string TrayIconAssetUriMac = "avares://DallazoMonitor/Assets/dallazo-tray-mac.png";
 
     private readonly SessionManager _sessions;
+    private readonly SettingsService _settings;
     private readonly ILogger<TrayService> _logger;
 
     private TrayIcon? _trayIcon;
@@ -57,9 +61,10 @@ public sealed class TrayService : IDisposable
     /// menu-item exceptions surface in the log instead of vanishing into the Avalonia dispatcher's
     /// last-chance handler.
     /// </summary>
-    public TrayService(SessionManager sessions, ILogger<TrayService> logger)
+    public TrayService(SessionManager sessions, SettingsService settings, ILogger<TrayService> logger)
     {
         _sessions = sessions ?? throw new ArgumentNullException(nameof(sessions));
+        _settings = settings;
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
 
@@ -89,6 +94,7 @@ public sealed class TrayService : IDisposable
         {
             _mainWindow = initialWindow;
             initialWindow.Closing += OnMainWindowClosing;
+            initialWindow.PropertyChanged += OnMainWindowPropertyChanged;
         }
 
         BuildTrayIcon();
@@ -116,6 +122,7 @@ public sealed class TrayService : IDisposable
         _mainWindow = window;
         // Every main window gets this hook, so closing it hides to the tray instead of exiting.
         window.Closing += OnMainWindowClosing;
+        window.PropertyChanged += OnMainWindowPropertyChanged;
         return window;
     }
 
@@ -226,6 +233,12 @@ public sealed class TrayService : IDisposable
         // running.
         e.Cancel = true;
         _mainWindow?.Hide();
+    }
+
+    private void OnMainWindowPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == Window.WindowStateProperty && _mainWindow?.WindowState == WindowState.Minimized && _settings.Current.MinimizeToTray)
+            _mainWindow.Hide();
     }
 
     /// <summary>

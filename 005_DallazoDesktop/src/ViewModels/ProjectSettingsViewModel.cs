@@ -553,8 +553,7 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
     private void Upgrade()
     {
         CloseRequested?.Invoke(this, null);
-        // Until the Licence page (issue 17) lands, the upgrade opens Settings, as the project cap does.
-        _navigation.NavigateTo<SettingsPageViewModel>();
+        _navigation.NavigateTo<LicensePageViewModel>();
     }
 
     public void Cleanup()

@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Dallazo.Core.Abstractions;
 using Dallazo.Core.Models;
 using Dallazo.Core.Settings;
@@ -6,6 +8,7 @@ using Dallazo.Desktop.DependencyInjection;
 using Dallazo.Desktop.Services;
 using Dallazo.Desktop.ViewModels;
 using Dallazo.Desktop.ViewModels.Pages;
+using Dallazo.Desktop.Views;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dallazo.Tests.Desktop;
@@ -76,5 +79,18 @@ public sealed class DesktopCompositionTests : IAsyncDisposable
 
         Assert.Equal(AppLanguage.French, (await changed.Task.WaitAsync(TimeSpan.FromSeconds(5))).Language);
         Assert.Equal(AppLanguage.French, (await _provider.GetRequiredService<ISettingsStore>().LoadAsync()).Language);
+    });
+
+    [Fact]
+    public Task WithMinimizeToTrayOnMinimizingTheMainWindowHidesIt() => HeadlessUi.RunAsync(async () =>
+    {
+        await _provider.GetRequiredService<SettingsService>().UpdateAsync(s => s with { MinimizeToTray = true });
+        var window = new MainWindow { DataContext = _provider.GetRequiredService<MainWindowViewModel>() };
+        _provider.GetRequiredService<TrayService>().Initialize(window, () => window, new ClassicDesktopStyleApplicationLifetime());
+        window.Show();
+
+        window.WindowState = WindowState.Minimized;
+
+        Assert.False(window.IsVisible);
     });
 }

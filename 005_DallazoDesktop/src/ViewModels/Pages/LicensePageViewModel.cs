@@ -54,11 +54,13 @@ public sealed partial class LicensePageViewModel : ViewModelBase
         _license = license;
         _logger = logger;
 
-        var features = Enumerable.Range(0, ProofCount)
-            .Select(i => new LicenseProofFeature(i, Loc.Get($"License_Proof_{i}"), i >= FreeProofCount))
-            .ToList();
-        FreeProofFeatures = features.Where(f => !f.IsPro).ToList();
-        ProProofFeatures = features.Where(f => f.IsPro).ToList();
+        LoadProofFeatures();
+        // The feature lines and the other texts read through Loc follow a language switch.
+        LocalizationManager.LanguageChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            LoadProofFeatures();
+            OnPropertyChanged(string.Empty);
+        });
 
         // Sign-in, sign-out and tier changes may arrive off the UI thread.
         _auth.AuthStateChanged += (_, _) => Dispatcher.UIThread.Post(RaiseAccountChanged);
@@ -71,8 +73,17 @@ public sealed partial class LicensePageViewModel : ViewModelBase
     public string UserDisplayName => _auth.AccountEmail ?? string.Empty;
     public string UserPlanDisplay => Loc.Get(UserIsPro ? "License_Pro_Name" : "License_Free_Name");
 
-    public IReadOnlyList<LicenseProofFeature> FreeProofFeatures { get; }
-    public IReadOnlyList<LicenseProofFeature> ProProofFeatures { get; }
+    public IReadOnlyList<LicenseProofFeature> FreeProofFeatures { get; private set; } = [];
+    public IReadOnlyList<LicenseProofFeature> ProProofFeatures { get; private set; } = [];
+
+    private void LoadProofFeatures()
+    {
+        var features = Enumerable.Range(0, ProofCount)
+            .Select(i => new LicenseProofFeature(i, Loc.Get($"License_Proof_{i}"), i >= FreeProofCount))
+            .ToList();
+        FreeProofFeatures = features.Where(f => !f.IsPro).ToList();
+        ProProofFeatures = features.Where(f => f.IsPro).ToList();
+    }
 
     public string BuyButtonText => Loc.Get("License_BuyPro");
     public string BuyStatusText => Loc.Get("License_WaitingForSignIn");

@@ -1,6 +1,8 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Dallazo.Core.Models;
 using Dallazo.Core.Settings;
+using Dallazo.Desktop.Localization;
 using Microsoft.Extensions.Logging;
 
 namespace Dallazo.Desktop.ViewModels.Pages;
@@ -23,9 +25,9 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
     [ObservableProperty] private int _languageIndex;
     [ObservableProperty] private int _shellIndex;
     [ObservableProperty] private int _overlayStyleIndex;
-    [ObservableProperty] private decimal _monitoringIntervalSeconds;
+    [ObservableProperty] private decimal? _monitoringIntervalSeconds;
     [ObservableProperty] private bool _minimizeToTray;
-    [ObservableProperty] private decimal _deletedProjectRetentionDays;
+    [ObservableProperty] private decimal? _deletedProjectRetentionDays;
     [ObservableProperty] private bool _autoUpdateCheckEnabled;
     [ObservableProperty] private bool _showGpuStats;
     [ObservableProperty] private double _gamingOverlayOpacity;
@@ -34,11 +36,21 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
 
     private bool _loading;
 
+    /// <summary>The Accent and Shell choices, in AccentTint and ShellKind order.</summary>
+    public IReadOnlyList<SettingsChoice> AccentChoices { get; } =
+        [new("Settings_AccentBlue"), new("Settings_AccentSky"), new("Settings_AccentEmerald"), new("Settings_AccentOrange"), new("Settings_AccentRose"), new("Settings_AccentViolet")];
+    public IReadOnlyList<SettingsChoice> ShellChoices { get; } =
+        [new("Settings_ShellDefault"), new("cmd", false), new("ConPTY", false), new("Git Bash", false), new("PowerShell", false), new("WSL", false)];
+
     public SettingsPageViewModel(SettingsService settings, ILogger<SettingsPageViewModel> logger)
     {
         _settings = settings;
         _logger = logger;
         Load(settings.Current);
+        LocalizationManager.LanguageChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            foreach (var choice in AccentChoices.Concat(ShellChoices)) choice.RefreshLocalization();
+        });
     }
 
     private void Load(AppSettings s)
@@ -65,9 +77,10 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
     partial void OnLanguageIndexChanged(int value) => Save(s => s with { Language = (AppLanguage)value });
     partial void OnShellIndexChanged(int value) => Save(s => s with { PreferredShell = (ShellKind)value });
     partial void OnOverlayStyleIndexChanged(int value) => Save(s => s with { GamingOverlayStyle = (GamingOverlayStyle)value });
-    partial void OnMonitoringIntervalSecondsChanged(decimal value) => Save(s => s with { MonitoringInterval = TimeSpan.FromSeconds((double)value) });
+    // A cleared box (null) is not saved.
+    partial void OnMonitoringIntervalSecondsChanged(decimal? value) { if (value is { } v) Save(s => s with { MonitoringInterval = TimeSpan.FromSeconds((double)v) }); }
     partial void OnMinimizeToTrayChanged(bool value) => Save(s => s with { MinimizeToTray = value });
-    partial void OnDeletedProjectRetentionDaysChanged(decimal value) => Save(s => s with { DeletedProjectRetentionDays = (int)value });
+    partial void OnDeletedProjectRetentionDaysChanged(decimal? value) { if (value is { } v) Save(s => s with { DeletedProjectRetentionDays = (int)v }); }
     partial void OnAutoUpdateCheckEnabledChanged(bool value) => Save(s => s with { AutoUpdateCheckEnabled = value });
     partial void OnShowGpuStatsChanged(bool value) => Save(s => s with { ShowGpuStats = value });
     partial void OnGamingOverlayOpacityChanged(double value) => Save(s => s with { GamingOverlayOpacity = (int)Math.Round(value) });
@@ -88,4 +101,12 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
             _logger.LogWarning(ex, "Saving settings failed");
         }
     }
+}
+
+/// <summary>A choice of a Settings dropdown: a string key, read again after a language switch, or a name shown as it is.</summary>
+public sealed class SettingsChoice(string keyOrName, bool isKey = true) : ObservableObject
+{
+    public string Label => isKey ? Loc.Get(keyOrName) : keyOrName;
+
+    public void RefreshLocalization() => OnPropertyChanged(nameof(Label));
 }
