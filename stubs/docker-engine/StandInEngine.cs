@@ -1,5 +1,5 @@
-// Stand-in for the Docker Engine, which can't run on the machines Dallazo is built on (shared/DESIGN.md,
-// "Stand-ins"). It listens on a Unix socket and answers the Engine API calls that Dallazo.Core's
+// Stand-in for the Docker Engine, which can't run on the machines Dallazo is built on. It listens on a
+// Unix socket and answers the Engine API calls that Dallazo.Core's
 // DockerEngineClient makes (_ping, version, containers list/inspect/stats/logs/start/stop/restart,
 // events) about the containers listed in a JSON file (see sample-containers.json). Each container
 // has a state, resource figures (CPU % of the machine, memory, pids, byte rates) and log lines;

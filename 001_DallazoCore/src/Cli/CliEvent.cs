@@ -3,12 +3,6 @@ using Dallazo.Core.Models;
 namespace Dallazo.Core.Cli;
 
 /// <summary>
-/// Peristiwa yang dipancarkan sepanjang siklus hidup operasi CLI <c>dallazo</c>.
-/// Setiap peristiwa adalah <c>record</c> immutable, sehingga aman dibagikan
-/// lintas thread serta mudah diuji. Konsumen membedakannya dengan mencocokkan
-/// tipe peristiwanya (<c>switch (e) { case CliLogEvent...; }</c>).
-/// </summary>
-/// <summary>
 /// Sesi proyek berhasil dimulai.
 /// </summary>
 /// <param name="SessionId">ID unik sesi yang baru dimulai.</param>

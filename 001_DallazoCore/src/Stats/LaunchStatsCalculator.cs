@@ -29,7 +29,7 @@ public static class LaunchStatsCalculator
         }
         // Sessions excluded from health, and sessions with no launch duration, never count as
         // launches.
-        var candidates = sessions.Where(s => !s.ExcludedFromHealth).Where(s => s.Aggregates.LaunchDurationMs is not null).ToList();
+        var candidates = sessions.Where(s => !s.ExcludedFromHealth).Where(s => s.Aggregates?.LaunchDurationMs is not null).ToList();
         // Launches without a detection method are counted but left out of every statistic, so the
         // caller can report how many were set aside.
         var legacyExcludedCount = candidates.Count(s => s.Aggregates.LaunchDetectionMethod is null);

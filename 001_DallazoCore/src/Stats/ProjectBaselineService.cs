@@ -130,7 +130,9 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
 
         var anomaliesBySession = GroupAnomaliesBySession(anomalies);
 
-        var baseline = ComputeBaseline(wellFormed, anomaliesBySession, windowSize);
+        // The baseline's medians come from the newest windowSize scoreable runs, as its label says;
+        // the health below scores against the wider comparison window.
+        var baseline = ComputeBaseline(wellFormed.Take(windowSize).ToList(), anomaliesBySession, windowSize);
 
         ProjectHealth health;
         // This case means sessions exist but none are scoreable. An Unavailable health with Low

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Runtime.Versioning;
 using Dallazo.Core.Abstractions;
@@ -28,10 +29,11 @@ public sealed class LinuxResourceSampler : IResourceSampler
     private readonly IProcessGpuMeter _gpuMeter;
     private readonly SessionGpuRegistry _gpuRegistry;
     /// <summary>
-    /// Keeps per-pid CPU baselines between ticks. Entries are dropped for exited pids and for pids
-    /// no longer in the tree.
+    /// Keeps per-pid CPU baselines between ticks, one cache per session, so one session's prune
+    /// leaves the others' baselines alone. Entries are dropped for exited pids and for pids no
+    /// longer in the session's tree.
     /// </summary>
-    private readonly ProcessPerfCache _cache = new();
+    private readonly ConcurrentDictionary<Guid, ProcessPerfCache> _cacheBySession = new();
     private readonly int _cpuCount = Environment.ProcessorCount;
 
     /// <summary>
@@ -82,6 +84,7 @@ public sealed class LinuxResourceSampler : IResourceSampler
         // One timestamp is shared by every pid in this tick, so CPU deltas in the cache are
         // measured over the same interval.
         var nowTicks = DateTime.UtcNow.Ticks;
+        var cache = _cacheBySession.GetOrAdd(session.Id, _ => new ProcessPerfCache());
         double cpuSum = 0;
         long rss = 0;
         long vms = 0;
@@ -110,13 +113,13 @@ public sealed class LinuxResourceSampler : IResourceSampler
             seen.Add(pid);
             if (!ProcFs.ProcessExists(pid))
             {
-                _cache.Forget(pid);
+                cache.Forget(pid);
                 continue;
             }
 
             try
             {
-                var cpu = _cache.SampleCpu(pid, nowTicks);
+                var cpu = cache.SampleCpu(pid, nowTicks);
                 var r = ProcFs.TryReadResidentBytes(pid);
                 var v = ProcFs.TryReadVirtualBytes(pid);
                 var p = ProcFs.TryReadPrivateResidentBytes(pid);
@@ -153,7 +156,7 @@ public sealed class LinuxResourceSampler : IResourceSampler
 
         // Drops CPU baselines for pids that left the tree, so a reused pid does not inherit a
         // stale baseline.
-        _cache.PruneNotIn(seen);
+        cache.PruneNotIn(seen);
 
         var (netSent, netRecv) = SampleNetworkRates(session.Id, seen);
         var (diskReadRate, diskWriteRate) = SampleSessionDiskRates(session.Id, diskReadSum, diskWriteSum);

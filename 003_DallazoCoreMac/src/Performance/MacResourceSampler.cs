@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Runtime.Versioning;
 using Dallazo.Core.Abstractions;
@@ -30,7 +31,8 @@ public sealed class MacResourceSampler : IResourceSampler
     private readonly IProcessNetworkMeter _networkMeter;
     private readonly IProcessGpuMeter _gpuMeter;
     private readonly SessionGpuRegistry _gpuRegistry;
-    private readonly ProcessPerfCache _cache = new();
+    /// <summary>Per-pid CPU baselines, one cache per session, so one session's prune leaves the others' alone.</summary>
+    private readonly ConcurrentDictionary<Guid, ProcessPerfCache> _cacheBySession = new();
     /// <summary>Nominal clock (Intel only; Apple silicon has no hw.cpufrequency and reports 0).</summary>
     private readonly long _cpuFrequencyMhz = (SysctlNative.TryGetInt64("hw.cpufrequency") ?? 0) / 1_000_000;
 
@@ -68,6 +70,7 @@ public sealed class MacResourceSampler : IResourceSampler
         var ppidByPid = WalkTree(root);
 
         var nowTicks = DateTime.UtcNow.Ticks;
+        var cache = _cacheBySession.GetOrAdd(session.Id, _ => new ProcessPerfCache());
         double cpuSum = 0;
         long resident = 0;
         long footprint = 0;
@@ -88,11 +91,11 @@ public sealed class MacResourceSampler : IResourceSampler
                 // Fails for a process that exited since the walk, or one we may not inspect.
                 if (LibProc.proc_pid_rusage(pid, LibProc.RUSAGE_INFO_V2, out var usage) != 0)
                 {
-                    _cache.Forget(pid);
+                    cache.Forget(pid);
                     continue;
                 }
 
-                var cpu = _cache.SampleCpu(pid, usage, nowTicks);
+                var cpu = cache.SampleCpu(pid, usage, nowTicks);
                 var (name, t) = LibProc.TryGetNameAndThreads(pid);
                 var f = LibProc.ListFds(pid).Count;
                 var path = LibProc.TryGetPath(pid) ?? name ?? "?";
@@ -118,7 +121,7 @@ public sealed class MacResourceSampler : IResourceSampler
             }
         }
 
-        _cache.PruneNotIn(seen);
+        cache.PruneNotIn(seen);
 
         var (netSent, netRecv) = SampleNetworkRates(session.Id, seen);
         var (diskReadRate, diskWriteRate) = SampleSessionDiskRates(session.Id, diskReadSum, diskWriteSum);

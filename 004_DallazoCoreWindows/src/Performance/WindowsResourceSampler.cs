@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
@@ -47,9 +48,9 @@ public sealed class WindowsResourceSampler : IResourceSampler
     private readonly IProcessGpuMeter _gpuMeter;
     private readonly SessionGpuRegistry _gpuRegistry;
 
-    // Cache holds the per-process CPU baseline; pruned against the current
-    // pid set on each tick.
-    private readonly ProcessPerfCache _cache = new();
+    // One cache per session holds the per-process CPU baselines; each is pruned
+    // against its own session's pid set on each tick.
+    private readonly ConcurrentDictionary<Guid, ProcessPerfCache> _cacheBySession = new();
 
     public WindowsResourceSampler(
         ILogger<WindowsResourceSampler> logger,
@@ -95,6 +96,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
         var tickUtc = DateTime.UtcNow;
         var nowTicks = tickUtc.Ticks;
+        var cache = _cacheBySession.GetOrAdd(session.Id, _ => new ProcessPerfCache());
         double totalCore = 0.0;
         long sumWs = 0, sumPriv = 0, sumPrivWs = 0;
         int sumThreads = 0, sumHandles = 0, liveCount = 0;
@@ -120,16 +122,16 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
             Process? p = null;
             try { p = Process.GetProcessById(pid); }
-            catch { _cache.Forget(pid); continue; } // vanished between snapshots.
+            catch { cache.Forget(pid); continue; } // vanished between snapshots.
 
             try
             {
-                if (p.HasExited) { _cache.Forget(pid); continue; }
+                if (p.HasExited) { cache.Forget(pid); continue; }
 
                 // The CPU reading comes from the cache's stored baseline for this pid and tick, so
                 // the first sample of a new pid depends on how the cache treats a missing
                 // baseline.
-                var cpu = _cache.SampleCpu(p.Handle, pid, nowTicks);
+                var cpu = cache.SampleCpu(p.Handle, pid, nowTicks);
                 long wsBytes = SafeWorkingSet(p);
                 long privateBytes = SafePrivateBytes(p);
                 long privateWsBytes = SafePrivateWorkingSet(p);
@@ -177,7 +179,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
         // Pruning uses every enumerated pid, including those that failed to open or had exited, so
         // the cache may keep entries for them until they drop out of the job's pid list.
-        _cache.PruneNotIn(alivePids);
+        cache.PruneNotIn(alivePids);
 
         var (netSentRate, netDownRate) = SampleNetworkRates(session.Id, alivePids);
         var (diskRead, diskWrite) = SampleJobDiskRates(session.Id);

@@ -15,7 +15,7 @@ namespace Dallazo.Desktop.DependencyInjection;
 
 /// <summary>
 /// The desktop's composition root: Core's registrations, then the platform's, then Pro's, then
-/// logging, then the desktop's own services and view models (shared/DESIGN.md, "Start").
+/// logging, then the desktop's own services and view models.
 /// </summary>
 public static class DesktopComposition
 {
@@ -49,7 +49,7 @@ public static class DesktopComposition
         // One overlay, toggled from the Utilities page and by the CLI's overlay verb.
         services.AddSingleton<GamingOverlayController>();
         services.AddSingleton<IGlobalOverlayControl>(sp => sp.GetRequiredService<GamingOverlayController>());
-        // Projects page (issue 12): dialogs, launching and creating projects; the editor and the
+        // Projects page: dialogs, launching and creating projects; the editor and the
         // settings dialog's view model are made per use.
         services.AddSingleton<IDialogService, DialogService>();
         services.AddSingleton<IProjectLauncher, ProjectLauncher>();
@@ -57,7 +57,6 @@ public static class DesktopComposition
         services.AddTransient<ProjectEditorViewModel>();
         services.AddTransient<ProjectSettingsViewModel>();
         services.AddSingleton<ProjectsPageViewModel>();
-        // Later pages add theirs here.
 
         // Page view models subscribe to long-lived events, so they are singletons.
         services.AddSingleton<MainWindowViewModel>();
@@ -65,17 +64,17 @@ public static class DesktopComposition
         services.AddSingleton<SettingsPageViewModel>();
         services.AddSingleton<StatsPageViewModel>();
         services.AddSingleton<LicensePageViewModel>();
-        // Project overview, Utilities, Toolchains, System information (issue 14).
+        // Project overview, Utilities, Toolchains, System information.
         services.AddSingleton<ProjectOverviewViewModel>();
         services.AddSingleton<UtilitiesPageViewModel>();
         services.AddSingleton<ToolchainPageViewModel>();
         services.AddSingleton<SystemInformationPageViewModel>();
-        // Monitor page (issue 13): the page keeps the attached session, so it and its parts live as long as the app.
+        // Monitor page: the page keeps the attached session, so it and its parts live as long as the app.
         services.AddTransient<ProcessListViewModel>();
         services.AddTransient<TerminalPanelViewModel>();
         services.AddSingleton<MonitorPageViewModel>();
         services.AddSingleton<FloatingWindowController>();
-        // Project history (issue 15), Session detail and comparison (issue 16).
+        // Project history, Session detail and comparison.
         services.AddSingleton<ProjectHistoryPageViewModel>();
         services.AddSingleton<SessionDetailPageViewModel>();
         services.AddSingleton<SessionComparisonPageViewModel>();

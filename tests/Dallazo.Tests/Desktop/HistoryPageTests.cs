@@ -101,4 +101,18 @@ public sealed class HistoryPageTests : DesktopTestHost
         Assert.False(page.IsHealthRealContentVisible);
         Assert.False(page.IsRegressionBannerVisible);
     });
+
+    [Fact]
+    public Task ARunRecoveredAsOrphanedIsListed() => HeadlessUi.RunAsync(async () =>
+    {
+        var project = await SeedAsync();
+        var store = _provider.GetRequiredService<ISessionStore>();
+        await store.SaveAsync(new PersistedSession(Guid.NewGuid(), "run", new LaunchRequest("true", [], _dir, null, null, false, true, LaunchSource.Cli),
+            DateTimeOffset.UtcNow.AddDays(-1), null, null, ThrottlingProfile.Unlimited, project.Id));
+        await store.RecoverOrphanedSessionsAsync(DateTimeOffset.UtcNow);
+
+        var page = await LoadAsync(_provider.GetRequiredService<ProjectHistoryPageViewModel>(), project, 1);
+
+        Assert.True(page.SessionRows[0].Session.WasOrphaned);
+    });
 }

@@ -12,6 +12,10 @@ namespace Dallazo.Tests.Linux;
 public sealed class LinuxProcessLauncherTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dallazo-run-").FullName;
+    private static readonly LinuxCgroupsThrottler Throttler = new(NullLogger<LinuxCgroupsThrottler>.Instance);
+    private readonly LinuxProcessLauncher _launcher = new(NullLogger<LinuxProcessLauncher>.Instance, Throttler);
+    private readonly LinuxResourceSampler _sampler = new(NullLogger<LinuxResourceSampler>.Instance, Throttler,
+        new LinuxNetworkInspector(), new LinuxProcessNetworkMeter(), new LinuxProcessGpuMeter(), new SessionGpuRegistry());
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -20,19 +24,14 @@ public sealed class LinuxProcessLauncherTests : IDisposable
     {
         var script = Path.Combine(_dir, "work.sh");
         File.WriteAllText(script, "echo started\nSECONDS=0\nwhile (( SECONDS < 2 )); do :; done\necho finished >&2\nexit 7\n");
-        var throttler = new LinuxCgroupsThrottler(NullLogger<LinuxCgroupsThrottler>.Instance);
-        var launcher = new LinuxProcessLauncher(NullLogger<LinuxProcessLauncher>.Instance, throttler);
-        var sampler = new LinuxResourceSampler(NullLogger<LinuxResourceSampler>.Instance, throttler,
-            new LinuxNetworkInspector(), new LinuxProcessNetworkMeter(), new LinuxProcessGpuMeter(), new SessionGpuRegistry());
-
-        await using var session = await launcher.LaunchAsync(new LaunchRequest(
+        await using var session = await _launcher.LaunchAsync(new LaunchRequest(
             "/bin/bash", [script], _dir, null, null, AppContainerRequired: false, AllowInternet: true, LaunchSource.Gui));
         var logs = new List<LogEntry>();
         var reading = Task.Run(async () => { await foreach (var e in session.ReadLogsAsync()) logs.Add(e); });
 
-        await sampler.SampleAsync(session);
+        await _sampler.SampleAsync(session);
         await Task.Delay(800);
-        var sample = await sampler.SampleAsync(session);
+        var sample = await _sampler.SampleAsync(session);
         await session.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(10));
         await reading.WaitAsync(TimeSpan.FromSeconds(10));
 
@@ -43,5 +42,21 @@ public sealed class LinuxProcessLauncherTests : IDisposable
         Assert.Equal(7, session.ExitCode);
         Assert.Contains(new LogEntry(logs[0].Timestamp, LogStream.StdOut, "started"), logs);
         Assert.Contains(logs, e => e.Stream == LogStream.StdErr && e.Text == "finished");
+    }
+
+    [Fact]
+    public async Task TwoBusySessionsSampledByTheOneSamplerBothReadCpu()
+    {
+        var busy = new LaunchRequest("/bin/bash", ["-c", "SECONDS=0; while (( SECONDS < 3 )); do :; done"], _dir, null, null,
+            AppContainerRequired: false, AllowInternet: true, LaunchSource.Gui);
+        await using var a = await _launcher.LaunchAsync(busy);
+        await using var b = await _launcher.LaunchAsync(busy);
+
+        await _sampler.SampleAsync(a);
+        await _sampler.SampleAsync(b);
+        await Task.Delay(800);
+
+        Assert.True((await _sampler.SampleAsync(a)).Aggregate.CpuPercent > 0);
+        Assert.True((await _sampler.SampleAsync(b)).Aggregate.CpuPercent > 0);
     }
 }
