@@ -44,11 +44,13 @@ public sealed class SignInStandInFixture : IDisposable
     }
 }
 
-/// <summary>Tests that point <see cref="CloudConfig.BaseUrlVariable"/> at a stand-in run one at a time.</summary>
-[CollectionDefinition(Name)]
-public sealed class SignInStandInCollection
+/// <summary>
+/// Tests that point <see cref="CloudConfig.BaseUrlVariable"/> at a stand-in run one at a time, in
+/// the desktop tests' collection, since the Licence page's test does both.
+/// </summary>
+public static class SignInStandInCollection
 {
-    public const string Name = "Sign-in stand-in";
+    public const string Name = Desktop.DesktopCollection.Name;
 }
 
 [Collection(SignInStandInCollection.Name)]

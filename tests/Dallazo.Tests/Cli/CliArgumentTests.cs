@@ -38,11 +38,13 @@ public sealed class CliArgumentTests
     }
 }
 
-[CollectionDefinition(Name)]
-public sealed class CliPipeCollection
+public static class CliPipeCollection
 {
-    /// <summary>Tests that set <see cref="CliProtocol.PipeName"/> run one at a time.</summary>
-    public const string Name = "CLI pipe";
+    /// <summary>
+    /// Tests that set <see cref="CliProtocol.PipeName"/> run one at a time, in the desktop tests'
+    /// collection, since the desktop's start test does both.
+    /// </summary>
+    public const string Name = Desktop.DesktopCollection.Name;
 
     public static string PrivatePipeName() => "dallazo-test-" + Guid.NewGuid().ToString("N")[..12];
 }

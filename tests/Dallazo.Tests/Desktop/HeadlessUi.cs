@@ -35,7 +35,10 @@ internal static class HeadlessUi
     }
 }
 
-/// <summary>The desktop tests share one headless UI thread and application, so they run one at a time.</summary>
+/// <summary>
+/// The desktop tests share one headless UI thread, whose application and dispatcher each test's
+/// <see cref="HeadlessUi.RunAsync"/> replaces, so they run one at a time.
+/// </summary>
 [CollectionDefinition(Name)]
 public sealed class DesktopCollection
 {
