@@ -238,7 +238,12 @@ public sealed class TrayService : IDisposable
     private void OnMainWindowPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         if (e.Property == Window.WindowStateProperty && _mainWindow?.WindowState == WindowState.Minimized && _settings.Current.MinimizeToTray)
+        {
+            // Hidden from the normal state: a window hidden while minimized stays listed as
+            // minimized by the window manager (X11).
+            _mainWindow.WindowState = WindowState.Normal;
             _mainWindow.Hide();
+        }
     }
 
     /// <summary>
