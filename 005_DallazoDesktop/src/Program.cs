@@ -1,4 +1,5 @@
 using Avalonia;
+using Dallazo.Core.Cli;
 
 namespace Dallazo.Desktop;
 
@@ -12,7 +13,19 @@ public static class Program
     public static int Main(string[] args)
     {
         App.StartHidden = args.Contains("--tray");
+        // A desktop that already answers on the CLI pipe is brought forward instead of starting a
+        // second copy; the CLI's --tray start only happens when none answers, so it just returns.
+        if (IpcClient.IsServerAliveAsync().GetAwaiter().GetResult())
+        {
+            if (!App.StartHidden) ActivateRunningAsync().GetAwaiter().GetResult();
+            return 0;
+        }
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, Avalonia.Controls.ShutdownMode.OnExplicitShutdown);
+    }
+
+    private static async Task ActivateRunningAsync()
+    {
+        await foreach (var _ in IpcClient.StreamAsync(new CliActivateRequest())) { }
     }
 
     public static AppBuilder BuildAvaloniaApp()

@@ -32,6 +32,7 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
     {
         Request = request;
         _process = process;
+        RootPid = process.Id;
         _logs = logs;
         Id = Guid.NewGuid();
         StartedAt = DateTimeOffset.UtcNow;
@@ -95,7 +96,7 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
 
     public Guid Id { get; }
 
-    public int RootPid => _process.Id;
+    public int RootPid { get; }
 
     public LaunchRequest Request { get; }
 

@@ -27,6 +27,7 @@ public sealed class WindowsProcessSession : IProcessSession
     {
         Request = request;
         _process = process;
+        RootPid = process.Id;
         _logs = logs;
         Id = Guid.NewGuid();
         StartedAt = DateTimeOffset.UtcNow;
@@ -87,7 +88,7 @@ public sealed class WindowsProcessSession : IProcessSession
     }
 
     public Guid Id { get; }
-    public int RootPid => _process.Id;
+    public int RootPid { get; }
     public LaunchRequest Request { get; }
     public SessionState State { get; private set; }
     public DateTimeOffset StartedAt { get; }

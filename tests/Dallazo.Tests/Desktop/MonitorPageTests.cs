@@ -65,6 +65,27 @@ public sealed class MonitorPageTests : DesktopTestHost
     });
 
     [Fact]
+    public Task RunOnACommandThatEndsAtOnceEndsStopped() => HeadlessUi.RunAsync(async () =>
+    {
+        var projects = _provider.GetRequiredService<ProjectManager>();
+        var project = await projects.SaveAsync(Project.NewDraft("quick") with { Directory = _dir, LaunchCommand = "true" });
+        var monitor = _provider.GetRequiredService<MonitorPageViewModel>();
+        await monitor.AttachToProjectAsync(project);
+
+        // The UI thread is held until the session's exit is recorded and the session disposed, as
+        // when the command ends before the page has attached.
+        using var exited = new ManualResetEventSlim();
+        _provider.GetRequiredService<SessionManager>().SessionExited += (_, _) => exited.Set();
+        var run = monitor.RunActiveProjectCommand.ExecuteAsync(null);
+        Assert.True(exited.Wait(TimeSpan.FromSeconds(20)));
+        Thread.Sleep(200);
+        await run;
+        await UntilAsync(() => monitor.StatusText == "Stopped · exit code 0");
+        Assert.False(monitor.IsMonitoring);
+        Assert.True(monitor.ShowStartButton);
+    });
+
+    [Fact]
     public Task ASpikeFromTheAnomalyHubShowsTheInlineAlertAndCountsOnceInItsSummary() => HeadlessUi.RunAsync(async () =>
     {
         var monitor = await RunAndAttachAsync("while true; do sleep 1; done");

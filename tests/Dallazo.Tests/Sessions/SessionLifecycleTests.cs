@@ -104,6 +104,22 @@ public sealed class SessionLifecycleTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task RunStartsFromTheStoredProjectAndKeepsWhatWasSavedSinceTheCallerLoadedIt()
+    {
+        var projects = _provider.GetRequiredService<ProjectManager>();
+        var loaded = await SaveProjectAsync("exit 3");
+        await projects.SaveAsync(loaded with { LaunchCommand = "exit 5" });
+
+        await WaitForExitEventAsync(_provider.GetRequiredService<SessionManager>(),
+            () => projects.RunAsync(loaded, LaunchSource.Gui, plan: null));
+
+        Assert.Equal(5, (await _provider.GetRequiredService<ISessionStore>().LoadForProjectAsync(loaded.Id, 10)).Single().ExitCode);
+        var stored = await _provider.GetRequiredService<IProjectStore>().GetAsync(loaded.Id);
+        Assert.Equal("exit 5", stored!.LaunchCommand);
+        Assert.NotNull(stored.LastRunAt);
+    }
+
+    [Fact]
     public async Task SoftDeletedProjectIsGoneFromTheListAndComesBackBySavingItsFolder()
     {
         var projects = _provider.GetRequiredService<ProjectManager>();

@@ -757,6 +757,8 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         // paths is deduplicated in AppendAnomaly, and replayed rows never start a recovery timer.
         _ = LoadHistoricalAnomaliesAsync(session.Id);
         IsMonitoring = true;
+        // A session that ended before the page attached raised its exit while it was not yet active.
+        if (session.State != SessionState.Running) OnSessionExited(this, session);
 
         _gitCts?.Cancel();
         _gitCts = new CancellationTokenSource();
