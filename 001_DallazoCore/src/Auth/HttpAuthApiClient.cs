@@ -117,7 +117,7 @@ namespace Dallazo.Core.Auth
                 _logger.LogDebug("Refresh server error {Status}; treating as unreachable", status);
                 return RefreshResult.Unreachable;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 // Cancellation is rethrown so that a caller's cancel is not reported as
                 // Unreachable. This catch must stay above the general one.

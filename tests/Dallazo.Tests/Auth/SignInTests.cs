@@ -135,6 +135,25 @@ public sealed class SignInTests : IClassFixture<SignInStandInFixture>
     }
 
     [Fact]
+    public async Task ARefreshThatOutlastsTheClientTimeoutIsUnreachable()
+    {
+        // A server that takes the connection and never answers.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var api = new HttpAuthApiClient(new HttpClient { Timeout = TimeSpan.FromMilliseconds(300) }, NullLogger<HttpAuthApiClient>.Instance);
+        Environment.SetEnvironmentVariable(CloudConfig.BaseUrlVariable, $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        try
+        {
+            Assert.Same(RefreshResult.Unreachable, await api.RefreshAsync("refresh", "fp-0123456789abcdef"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(CloudConfig.BaseUrlVariable, _standIn.BaseUrl);
+            silent.Stop();
+        }
+    }
+
+    [Fact]
     public async Task AServerTheVariableNamesGrantsNoProEvenWhenItAnswersPro()
     {
         // Any server on 127.0.0.1 that answers every call (refresh included) with a Pro token set.
