@@ -160,8 +160,8 @@ public sealed class IpcClient
     private static NamedPipeClientStream OpenClientPipe()
     {
         var options = PipeOptions.Asynchronous;
-        // The client options mirror the server's, where CurrentUserOnly is also set only on
-        // Windows.
+        // CurrentUserOnly is set only on Windows here; the server checks the connecting user on
+        // every platform.
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
             // Restrict the connection to a pipe owned by the current user.

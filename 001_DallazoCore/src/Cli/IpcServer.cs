@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
@@ -13,7 +12,7 @@ namespace Dallazo.Core.Cli;
 ///
 /// SECURITY
 ///   * Pipe name comes only from <see cref="CliProtocol.PipeName"/>.
-///   * On Windows the pipe ACL restricts to the current user (`PipeOptions.CurrentUserOnly`).
+///   * The pipe is restricted to the current user (`PipeOptions.CurrentUserOnly`) on every platform.
 /// </summary>
 public sealed class IpcServer : IAsyncDisposable
 {
@@ -107,13 +106,11 @@ public sealed class IpcServer : IAsyncDisposable
     {
         // Asynchronous IO is required so the server can keep many clients warm without
         // dedicating a thread per OS async operation.
-        var options = PipeOptions.Asynchronous;
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-        {
-            // CurrentUserOnly builds a security descriptor restricting the pipe to the
-            // current user's primary token.
-            options |= PipeOptions.CurrentUserOnly;
-        }
+        // CurrentUserOnly is applied on every platform; on Unix it limits the socket to the
+        // current user and checks the connecting peer's user.
+        // On Windows it builds a security descriptor restricting the pipe to the current user's
+        // primary token.
+        var options = PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly;
 
         // All instances share one name and the same maxNumberOfServerInstances value; when all 16
         // are connected, the next create throws and the listener backs off.
