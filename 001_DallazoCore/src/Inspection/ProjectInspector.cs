@@ -1342,14 +1342,13 @@ namespace Dallazo.Core.Inspection
         private static string SuggestRubyCommand(string dir, string? framework)
         {
             if (framework == "Rails") return "bundle exec rails server";
-            // When a Gemfile exists this returns before the entry-file loop, so app.rb or
-            // server.rb are only considered for Gemfile-less projects.
-            if (File.Exists(Path.Combine(dir, "Gemfile"))) return "bundle exec ruby main.rb";
+            // When a Gemfile exists the chosen entry file is run through Bundler.
+            bool bundled = File.Exists(Path.Combine(dir, "Gemfile"));
             foreach (string entry in new[] { "main.rb", "app.rb", "server.rb" })
             {
-                if (File.Exists(Path.Combine(dir, entry))) return $"ruby {entry}";
+                if (File.Exists(Path.Combine(dir, entry))) return bundled ? $"bundle exec ruby {entry}" : $"ruby {entry}";
             }
-            return "ruby main.rb";
+            return bundled ? "bundle exec ruby main.rb" : "ruby main.rb";
         }
 
         private static string SuggestScriptCommand(string dir, string globPattern, string prefix)
@@ -1432,7 +1431,7 @@ namespace Dallazo.Core.Inspection
 
         /// <summary>Directories that, when they're the parent layer, contain multiple child projects.</summary>
         private static readonly string[] MonorepoContainers =
-            { "apps", "packages", "services", "modules", "libs", "frontend", "backend", "client", "server" };
+            { "apps", "packages", "services", "modules", "libs" };
 
         private static readonly HashSet<string> SkipDirectories = new(StringComparer.OrdinalIgnoreCase)
         {

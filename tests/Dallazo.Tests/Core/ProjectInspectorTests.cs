@@ -33,4 +33,19 @@ public sealed class ProjectInspectorTests : IDisposable
         Assert.Equal(TechnologyKind.Python, detection.Primary?.Kind);
         Assert.Equal("python app.py", detection.SuggestedLaunchCommand);
     }
+
+    [Fact]
+    public async Task BundledRubyRunsItsEntryFileAndAFrontendFolderIsANestedProject()
+    {
+        File.WriteAllText(Path.Combine(_dir, "Gemfile"), "source 'https://rubygems.org'\ngem 'sinatra'\n");
+        File.WriteAllText(Path.Combine(_dir, "app.rb"), "puts 'hi'\n");
+        Directory.CreateDirectory(Path.Combine(_dir, "frontend"));
+        File.WriteAllText(Path.Combine(_dir, "frontend", "package.json"), """{ "name": "ui", "scripts": { "dev": "vite" } }""");
+
+        var detection = await new ProjectInspector(NullLogger<ProjectInspector>.Instance).InspectAsync(_dir);
+
+        Assert.Equal(TechnologyKind.Ruby, detection.Primary?.Kind);
+        Assert.Equal("bundle exec ruby app.rb", detection.SuggestedLaunchCommand);
+        Assert.Equal("frontend", Assert.Single(detection.NestedProjects).RelativePath);
+    }
 }
