@@ -529,16 +529,18 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         // but emitted in the same list so the UI can render uniformly.
         var targetHasAnomalies = CountSpikes(target, anomaliesBySession, AnomalyMetric.Cpu, AnomalyMetric.LaunchPeakCpu);
         // CollectSpikePrior keeps zeros and skips nothing, so its list stays aligned with
-        // effectiveWeights by position.
+        // the reversed (oldest-first) effectiveWeights by position.
         var priorAnomalies = CollectSpikePrior(sessions, anomaliesBySession);
+        var priorAnomalyWeights = effectiveWeights.Reverse().ToArray();
+        var launchMsDelta = FindDelta(impacts, AnomalyMetric.LaunchPeakCpu);
         // The spike score also uses the LaunchPeakCpu key, so the impact list holds two
-        // LaunchPeakCpu entries. FindDelta returns whichever comes first after sorting. This score
-        // carries half the CPU weight.
+        // LaunchPeakCpu entries; the launch duration's delta is read above, before this one is
+        // added. This score carries half the CPU weight.
         var spikeCpuImpact = RegressionImpactCalculator.Compute(
             AnomalyMetric.LaunchPeakCpu,
             targetHasAnomalies,
             priorAnomalies,
-            effectiveWeights,
+            priorAnomalyWeights,
             resourceWeight: _weights.CpuWeight * 0.5,
             absoluteFloor: 0.0,
             phaseFactor: _weights.RuntimePhaseFactor);
@@ -601,7 +603,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
             CpuDeltaPercent: FindDelta(impacts, AnomalyMetric.Cpu),
             MemoryDeltaPercent: FindDelta(impacts, AnomalyMetric.MemoryAvg),
             NetworkDeltaPercent: FindDelta(impacts, AnomalyMetric.NetworkSent),
-            LaunchMsDeltaPercent: FindDelta(impacts, AnomalyMetric.LaunchPeakCpu),
+            LaunchMsDeltaPercent: launchMsDelta,
             Confidence: confidenceTier,
             WindowCount: sessions.Count,
             LatestCpuPercent: ag?.AvgCpuPercent,

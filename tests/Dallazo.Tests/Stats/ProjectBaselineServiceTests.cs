@@ -83,6 +83,28 @@ public sealed class ProjectBaselineServiceTests() : DesktopTestHost("baseline", 
         Assert.Equal(5, health.Selection!.EligibleCount); // the sixth is past the 5-day primary window
     }
 
+    [Fact]
+    public async Task LaunchDeltaComesFromLaunchDurationsWhenSpikesLead()
+    {
+        var anomalies = _provider.GetRequiredService<IAnomalyStore>();
+        async Task SaveWithSpikesAsync(Dallazo.Core.Sessions.PersistedSession run, int spikes)
+        {
+            await Sessions.SaveAsync(run);
+            for (var i = 0; i < spikes; i++)
+                await anomalies.SaveAsync(new Anomaly(Guid.NewGuid(), run.Id, _project, AnomalyKind.Spike,
+                    AnomalyMetric.Cpu, run.StartedAt.AddMinutes(i), AnomalySeverity.Warning, 3, 90, 30, "", "{}"));
+        }
+        for (var i = 0; i < 5; i++)
+            await SaveWithSpikesAsync(Runs.Run(_project, Now.AddDays(-(i + 1)), 30), 1);
+        await SaveWithSpikesAsync(Runs.Run(_project, Now.AddHours(-1), 30), 4);
+
+        var health = (await Service().GetSummaryAsync(_project))!.Health!;
+
+        Assert.Equal(AnomalyMetric.LaunchPeakCpu, health.Impacts[0].Metric);
+        Assert.Equal(300, health.Impacts[0].DeltaPercent!.Value, 3);
+        Assert.Equal(0, health.LaunchMsDeltaPercent);
+    }
+
     // Ten one-minute rows at a steady CPU, as the monitor records them.
     private async Task SaveIntervalsAsync(Dallazo.Core.Sessions.PersistedSession run, double cpu)
     {
