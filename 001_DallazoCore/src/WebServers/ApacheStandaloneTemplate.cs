@@ -10,10 +10,10 @@ namespace Dallazo.Core.WebServers;
 /// </summary>
 public sealed class ApacheStandaloneTemplate : IServerTemplate
 {
-    // mpm_winnt is Windows-only; mpm_event is the production-grade Unix MPM
-    // under either Homebrew or the system Apache packages on Linux.
+    // mpm_winnt is Windows-only; mpm_prefork is used on Unix because the
+    // usual non-thread-safe mod_php cannot run under a threaded MPM.
     private static string MpmModuleForHost =>
-        OperatingSystem.IsWindows() ? "mpm_winnt_module" : "mpm_event_module";
+        OperatingSystem.IsWindows() ? "mpm_winnt_module" : "mpm_prefork_module";
     // Base modules loaded by the rendered config.
     //
     // On Unix, these resolve as "<modules-dir>/mod_<short-name>.so".
@@ -361,6 +361,10 @@ public sealed class ApacheStandaloneTemplate : IServerTemplate
 
         // ── Core modules ───────────────────────────────────────────────────
         b.AppendLine($"LoadModule {MpmModuleForHost} \"{ModulePath(MpmModuleForHost)}\"");
+        if (!isWindows)
+        {
+            b.AppendLine($"LoadModule unixd_module \"{ModulePath("unixd_module")}\"");
+        }
         foreach (var module in BaseModules)
         {
             b.AppendLine($"LoadModule {module} \"{ModulePath(module)}\"");
