@@ -404,15 +404,15 @@ public sealed class LinuxSystemInfoProvider : SystemInfoProviderBase
             {
                 return null;
             }
-            var stdout = process.StandardOutput.ReadToEnd();
-            // The timeout only starts after standard output has been read to the end.
+            var stdoutTask = process.StandardOutput.ReadToEndAsync();
+            // Standard output is read in the background, so the timeout bounds the whole run.
             if (!process.WaitForExit((int)timeout.TotalMilliseconds))
             {
                 // Kill errors are swallowed because the process may already have exited.
                 try { process.Kill(entireProcessTree: true); } catch { }
                 return null;
             }
-            return stdout;
+            return stdoutTask.GetAwaiter().GetResult();
         }
         catch
         {
