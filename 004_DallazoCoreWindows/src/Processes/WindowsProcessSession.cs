@@ -34,9 +34,6 @@ public sealed class WindowsProcessSession : IProcessSession
         State = SessionState.Running;
         ProcessHandle = process.Handle;
 
-        // Without this the Exited event is never raised, so the session would stay Running and
-        // WaitForExitAsync would never finish.
-        _process.EnableRaisingEvents = true;
         _process.Exited += (_, _) =>
         {
             // Reading ExitCode can throw InvalidOperationException, in which case the session ends
@@ -53,6 +50,12 @@ public sealed class WindowsProcessSession : IProcessSession
             }
             finally
             {
+                // Exited can fire before the last redirected lines arrive, so those are drained
+                // first (at most 2 s, in case a grandchild keeps the pipes open).
+                using (var drain = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                {
+                    try { _process.WaitForExitAsync(drain.Token).Wait(); } catch { }
+                }
                 _logs.Complete();
                 _exited.TrySetResult();
             }
@@ -85,6 +88,10 @@ public sealed class WindowsProcessSession : IProcessSession
         {
             // Output is not redirected for this process.
         }
+
+        // Without this the Exited event is never raised, so the session would stay Running and
+        // WaitForExitAsync would never finish.
+        _process.EnableRaisingEvents = true;
     }
 
     public Guid Id { get; }
