@@ -87,6 +87,7 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
     {
         var dxgi = DxgiAdapters();
         var list = new List<GpuMetric>();
+        var matchedLhm = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         long maxVram = 0;
         string? dedName = null;
@@ -109,6 +110,8 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
             foreach (var a in dxgi)
             {
                 var m = MatchLhm(lhm, a.Name);
+                if (m?.Name is { } mName)
+                    matchedLhm.Add(mName);
                 var vramTotal = m?.VramTotalBytes;
                 // Sensor VRAM total wins when positive; otherwise the DXGI dedicated size fills
                 // in, and it stays null if both are missing.
@@ -128,11 +131,11 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
 
             if (lhm != null)
             {
-                // Sensor readings that no DXGI adapter matched by exact name are appended as
+                // Sensor readings that no DXGI adapter matched are appended as
                 // non-dedicated, so a GPU seen only by the sensors still shows up.
                 foreach (var L in lhm)
                 {
-                    if (ContainsName(list, L.Name))
+                    if (ContainsName(list, L.Name) || matchedLhm.Contains(L.Name))
                         continue;
                     list.Add(FromReading(L, isDedicated: false));
                 }
