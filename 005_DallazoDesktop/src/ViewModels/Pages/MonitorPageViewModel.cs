@@ -402,14 +402,14 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
         if (session is null) return;
         try
         {
-            await _sessions.StopAsync(session.Id).ConfigureAwait(false);
+            await _sessions.StopAsync(session.Id).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Stopping session failed");
             // The session may have exited between the user's click and our call —
             // detach locally so the UI does not stick on a dead Stop button.
-            await DetachInternalAsync().ConfigureAwait(false);
+            await DetachInternalAsync().ConfigureAwait(true);
             StatusText = "Stopped";
         }
     }
@@ -628,7 +628,7 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
 
         // No live session — publish project context, clear stale metrics,
         // and wait for the next launch to subscribe.
-        await DetachInternalAsync().ConfigureAwait(false);
+        await DetachInternalAsync().ConfigureAwait(true);
         ActiveProject = project;
         _lastSessionId = null;
         ProjectName = project.Name;
@@ -694,7 +694,7 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
 
         // Detach first so the previous session's sample and anomaly callbacks are gone before the
         // histories below are cleared and resubscribed.
-        await DetachInternalAsync().ConfigureAwait(false);
+        await DetachInternalAsync().ConfigureAwait(true);
 
         ActiveSession = session;
         ActiveProject = project;
@@ -737,7 +737,7 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
 
         ResetAnomalyState();
 
-        await Terminal.AttachAsync(session).ConfigureAwait(false);
+        await Terminal.AttachAsync(session).ConfigureAwait(true);
         // Subscribing after the histories and anomaly state have been reset keeps samples from the
         // new session from mixing with the previous run's buffers.
         _sampleSubscription = _hub.Subscribe(session.Id, OnSampled);
@@ -901,7 +901,7 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
     {
         // The detach runs before the project and session fields are cleared, so the subscriptions
         // are released while the ids are still set.
-        await DetachInternalAsync().ConfigureAwait(false);
+        await DetachInternalAsync().ConfigureAwait(true);
         ActiveSession = null;
         ActiveProject = null;
         _lastSessionId = null;
