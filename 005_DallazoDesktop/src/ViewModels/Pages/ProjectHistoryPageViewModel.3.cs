@@ -207,10 +207,10 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // Populate the branch dropdowns on the UI thread.
             IReadOnlyList<string> knownBranches;
             try {
-                // The continuation may resume off the UI thread, so the dropdown update is posted
+                // The continuation resumes on the captured context; the dropdown update is posted
                 // to the UI rather than applied here.
                 knownBranches = await _branchService.GetKnownBranchesAsync(project.Id, ct)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
                 if (!ct.IsCancellationRequested)
                     _ui.Post(() => ApplyKnownBranches(knownBranches));
             } catch {
