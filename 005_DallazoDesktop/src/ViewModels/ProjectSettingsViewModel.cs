@@ -447,8 +447,9 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
                 }
             }
 
-            // The dialog closes with the saved project even when a warning was just set.
-            CloseRequested?.Invoke(this, result.Project);
+            // The dialog closes with the saved project unless a warning was just set, which stays visible.
+            if (WarningMessage is null)
+                CloseRequested?.Invoke(this, result.Project);
         }
         catch (Exception ex)
         {
