@@ -126,7 +126,7 @@ public partial class TrendChartsSection : UserControl
         charts.Children.Add(CreateChartCard(
             "IsCpuChartSelected", CreateCardTitle("ProjectHistory_CpuTitle"), "OverallAvgCpuLabel",
             "CpuSeries", "CpuAnnotations", "CpuBaselineReference",
-            100, "{0:0} %", "ProjectHistory_CpuSeriesLabel", "Accent", SampleTrendData.Cpu));
+            100, "{0:0} %", "ProjectHistory_CpuSeriesLabel", "AccentBrush", SampleTrendData.Cpu));
 
         charts.Children.Add(CreateChartCard(
             "IsRamChartSelected", CreateCardTitle("ProjectHistory_RamTitle"), "OverallAvgRamLabel",
@@ -138,7 +138,7 @@ public partial class TrendChartsSection : UserControl
         charts.Children.Add(CreateChartCard(
             "IsNetworkChartSelected", networkTitle, "TotalNetworkLabel",
             "NetworkSeries", "NetworkAnnotations", "NetworkBaselineReferenceMb",
-            null, "{0:0.#} MB", "ProjectHistory_NetworkSeriesLabel", "Warning", SampleTrendData.Network));
+            null, "{0:0.#} MB", "ProjectHistory_NetworkSeriesLabel", "WarningBrush", SampleTrendData.Network));
 
         charts.Children.Add(CreateChartCard(
             "IsGpuChartSelected", CreateCardTitle("ProjectHistory_GpuTitle"), "OverallAvgGpuVramLabel",
