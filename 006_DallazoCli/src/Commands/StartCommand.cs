@@ -61,9 +61,10 @@ internal static class StartCommand
                             CliJson.WriteEvent(new AlreadyRunningJsonEvent(
                                 already.SessionId, already.ProjectId, already.ProjectName,
                                 already.LaunchSourceLabel, already.StartedAt));
-                            // In JSON mode the attach decision is skipped entirely: the stream
-                            // keeps tailing as if --attach were given, and no prompt or status
-                            // text is mixed into the JSON Lines output.
+                            // In JSON mode there is no prompt: --no-attach exits at once, otherwise
+                            // the stream keeps tailing as if --attach were given, and no prompt or
+                            // status text is mixed into the JSON Lines output.
+                            if (attachMode == AttachMode.Refuse) return 0;
                             break;
                         }
                         PrintAlreadyRunningBanner(already);
@@ -166,8 +167,9 @@ internal static class StartCommand
             if (stream is not null) await stream.DisposeAsync();
         }
 
-        // If the stream ends without a CliSessionExitedEvent, this still returns 0; "ended" is set
-        // but not consulted.
+        // If the stream ends without a CliSessionExitedEvent (and was not cancelled), this is a
+        // runtime failure and returns 1.
+        if (!ended && !ct.IsCancellationRequested) return 1;
         return exitCode;
     }
 

@@ -154,6 +154,28 @@ public sealed class CliBridgeTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task StartInTheProjectFolderExitsWithOneWhenTheDesktopGoesAwayMidRun()
+    {
+        var cwd = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(_project);
+        Task<int> cli;
+        try
+        {
+            cli = Dallazo.Cli.Program.Main(["start", "sleep 30"]);
+            await UntilAsync(async () => (await SendAsync(new CliListRequest())).OfType<CliProjectListEvent>()
+                .SingleOrDefault(l => l.Projects.Any(p => p.IsRunning)));
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(cwd);
+        }
+
+        await _provider.GetRequiredService<IpcServer>().DisposeAsync();
+
+        Assert.Equal(1, await cli.WaitAsync(Patience));
+    }
+
+    [Fact]
     public async Task DiffComparesTwoSessionsAndVerifyJudgesTheLatestAgainstItsLimits()
     {
         await SendAsync(Start("sleep 0.3"));
