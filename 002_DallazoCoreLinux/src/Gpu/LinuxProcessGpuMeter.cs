@@ -87,15 +87,15 @@ public sealed class LinuxProcessGpuMeter : IProcessGpuMeter
                 },
             };
             if (!process.Start()) return null;
-            // Output is read to the end before the wait, so a full pipe cannot stall the child.
-            // This means the timeout only bounds the wait after the output stream closes.
-            string output = process.StandardOutput.ReadToEnd();
+            // Output is read in the background, so a full pipe cannot stall the child and the
+            // timeout bounds the whole run.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
             if (!process.WaitForExit((int)timeout.TotalMilliseconds))
             {
                 try { process.Kill(entireProcessTree: true); } catch { }
                 return null;
             }
-            return output;
+            return outputTask.GetAwaiter().GetResult();
         }
         catch { return null; }
     }
