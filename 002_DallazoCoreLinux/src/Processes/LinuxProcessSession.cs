@@ -38,9 +38,6 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
         StartedAt = DateTimeOffset.UtcNow;
         State = SessionState.Running;
 
-        // Without this the Exited event is never raised, so the log channel would never complete
-        // and WaitForExitAsync would never finish.
-        _process.EnableRaisingEvents = true;
         _process.Exited += (_, _) =>
         {
             // Reading ExitCode can throw if the process handle is no longer usable; the session is
@@ -69,6 +66,10 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
                 _exited.TrySetResult();
             }
         };
+
+        // Without this the Exited event is never raised, so the log channel would never complete
+        // and WaitForExitAsync would never finish.
+        _process.EnableRaisingEvents = true;
 
         _process.OutputDataReceived += (_, e) =>
         {
