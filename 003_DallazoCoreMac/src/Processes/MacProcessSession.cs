@@ -29,8 +29,6 @@ public sealed class MacProcessSession : IProcessSession
         StartedAt = DateTimeOffset.UtcNow;
         State = SessionState.Running;
 
-        // Without this, Exited never fires, and ExitCode, State and the exit task are never set.
-        _process.EnableRaisingEvents = true;
         _process.Exited += (_, _) =>
         {
             try
@@ -57,6 +55,9 @@ public sealed class MacProcessSession : IProcessSession
                 _exited.TrySetResult();
             }
         };
+
+        // Without this, Exited never fires, and ExitCode, State and the exit task are never set.
+        _process.EnableRaisingEvents = true;
 
         _process.OutputDataReceived += (_, e) =>
         {
