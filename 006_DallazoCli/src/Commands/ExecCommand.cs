@@ -47,7 +47,7 @@ internal static class ExecCommand
         // Stamped locally when session_started arrives and used only to derive durationMs. If no
         // start event came first, the duration falls back to 0.
         DateTimeOffset? sessionStartedAt = null;
-        int exitCode = 0;
+        int exitCode = 1;
         await foreach (CliEvent evt in IpcClient.StreamAsync(request, ct: ct))
         {
             switch (evt)
@@ -126,7 +126,8 @@ internal static class ExecCommand
             }
         }
 
-        // If the stream ends without an exit event, this is still the initial 0.
+        // If the stream ends without an exit event (the desktop quit or the pipe broke), this is
+        // still the initial 1, a runtime failure.
         return exitCode;
     }
 
