@@ -135,7 +135,7 @@ internal static class ShellCommand
         return 1;
       }
 
-      // This is 0 unless a CliSessionExitedEvent reported a code.
+      // This is 0 unless a CliSessionExitedEvent reported a code or the stream ended without one.
       return exitCode;
     }
     finally
@@ -245,6 +245,8 @@ internal static class ShellCommand
 
         if (evt is null)
         {
+          // The stream ended before any exit event: the desktop quit or the pipe broke.
+          setExitCode(1);
           try { sessionCts.Cancel(); } catch { }
           return;
         }
