@@ -3,7 +3,7 @@ using System;
 namespace Dallazo.Core.Models;
 
 /// <summary>
-/// Tuning parameters for the adaptive regression detector. Defaults per issue #81.
+/// Tuning parameters for the adaptive regression detector.
 /// </summary>
 public sealed record RegressionWeights(
     double CpuWeight,
