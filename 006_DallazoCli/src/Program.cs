@@ -36,7 +36,7 @@ public static class Program
             // Only the message is printed, not the stack trace. Any uncaught failure maps to exit
             // code 1.
             CliConsole.Error($"unexpected error: {ex.Message}");
-            return 1;
+            return CliExit.Error;
         }
     }
 
@@ -47,14 +47,14 @@ public static class Program
             CliConsole.Error($"unknown command: {verb}");
             CliConsole.Error("run `dallazo help` for usage.");
             // Exit code 2 marks a usage error, distinct from 1 for a runtime failure.
-            return Task.FromResult(2);
+            return Task.FromResult(CliExit.UsageError);
         }
 
         // Running with no arguments counts as success: it prints help and exits 0.
         if (args.Length == 0)
         {
             HelpCommand.Print();
-            return Task.FromResult(0);
+            return Task.FromResult(CliExit.Ok);
         }
 
         var verb = args[0];
@@ -87,6 +87,6 @@ public static class Program
     {
         // Any exception from the action propagates to Main's catch and becomes exit code 1.
         a();
-        return Task.FromResult(0);
+        return Task.FromResult(CliExit.Ok);
     }
 }

@@ -17,12 +17,12 @@ internal static class DeleteCommand
         if (args.Length == 0)
         {
             CliConsole.Error("missing project ref. Usage: dallazo delete <project-ref>");
-            return 2;
+            return CliExit.UsageError;
         }
 
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
-            return 1;
+            return CliExit.Error;
         }
 
         var request = new CliDeleteRequest(args[0]);
@@ -37,10 +37,10 @@ internal static class DeleteCommand
                 case CliErrorEvent err:
                     CliConsole.Error(err.Message);
                     // The first error event ends the command, so events after it are never read.
-                    return 1;
+                    return CliExit.Error;
             }
         }
 
-        return 0;
+        return CliExit.Ok;
     }
 }

@@ -23,12 +23,12 @@ internal static class DiffCommand
         if (!TryParseArgs(args, out string? refA, out string? refB, out bool json, out string? parseError))
         {
             CliConsole.Error(parseError!);
-            return 2;
+            return CliExit.UsageError;
         }
 
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
-            return 1;
+            return CliExit.Error;
         }
 
         var metrics = new List<CliDiffMetricEvent>();
@@ -68,7 +68,7 @@ internal static class DiffCommand
                     }
                     // If an error follows some metrics, JSON output has already streamed them,
                     // while human output drops the buffered rows.
-                    return 1;
+                    return CliExit.Error;
             }
         }
 
@@ -77,7 +77,7 @@ internal static class DiffCommand
             RenderHuman(refA!, refB!, metrics);
         }
 
-        return 0;
+        return CliExit.Ok;
     }
 
     private static bool TryParseArgs(string[] args, out string? refA, out string? refB, out bool json, out string? error)
@@ -159,7 +159,7 @@ internal static class DiffCommand
             string percent = (row.DeltaPercent is { } p ? $"{p:+0.0;-0.0;0.0}%" : "-").PadRight(percentWidth);
             // This holds the coloured delta and percent cells, not a prefix. Directions other than
             // "up" and "down", including null, fall through to dim.
-            string colorPrefix = row.Direction switch
+            string coloredChangeCells = row.Direction switch
             {
                 "up" => AnsiColors.Stdout(delta, AnsiColors.Red + AnsiColors.Bold) + "  " +
                         AnsiColors.Stdout(percent, AnsiColors.Red),
@@ -169,7 +169,7 @@ internal static class DiffCommand
                      AnsiColors.Stdout(percent, AnsiColors.Dim),
             };
             // Padding is applied before colouring, so escape codes do not affect column alignment.
-            CliConsole.Out($"{metric}  {a}  {b}  {colorPrefix}");
+            CliConsole.Out($"{metric}  {a}  {b}  {coloredChangeCells}");
         }
     }
 

@@ -33,21 +33,21 @@ internal static class ExecCommand
         if (!TryParseArgs(args, out string? projectRef, out string? command, out bool json, out string? parseError))
         {
             CliConsole.Error(parseError!);
-            return 2;
+            return CliExit.UsageError;
         }
 
         // Nothing has been written to stdout yet, so a failed boot leaves JSON consumers with an
         // empty stream.
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
-            return 1;
+            return CliExit.Error;
         }
 
         var request = new CliExecRequest(projectRef!, command!);
         // Stamped locally when session_started arrives and used only to derive durationMs. If no
         // start event came first, the duration falls back to 0.
         DateTimeOffset? sessionStartedAt = null;
-        int exitCode = 1;
+        int exitCode = CliExit.Error;
         await foreach (CliEvent evt in IpcClient.StreamAsync(request, ct: ct))
         {
             switch (evt)
@@ -122,7 +122,7 @@ internal static class ExecCommand
                     }
                     // Returning here leaves the await foreach, which disposes the stream
                     // enumerator.
-                    return 1;
+                    return CliExit.Error;
             }
         }
 

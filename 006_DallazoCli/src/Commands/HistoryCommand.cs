@@ -18,12 +18,12 @@ internal static class HistoryCommand
         if (!TryParseArgs(args, out var projectRef, out var limit, out var json, out var error))
         {
             CliConsole.Error(error!);
-            return 2;
+            return CliExit.UsageError;
         }
 
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
-            return 1;
+            return CliExit.Error;
         }
 
         var rows = new List<CliHistorySessionEvent>();
@@ -37,8 +37,7 @@ internal static class HistoryCommand
             // column output waits for the whole stream.
             while (await enumerator.MoveNextAsync())
             {
-                var evt = enumerator.Current;
-                switch (evt)
+                switch (enumerator.Current)
                 {
                     case CliHistorySessionEvent session:
                         if (json)
@@ -50,19 +49,19 @@ internal static class HistoryCommand
                             rows.Add(session);
                         }
                         break;
-                    case CliErrorEvent error1:
+                    case CliErrorEvent err:
                         if (json)
                         {
-                            CliJson.WriteEvent(new ErrorJsonEvent(error1.Message));
+                            CliJson.WriteEvent(new ErrorJsonEvent(err.Message));
                         }
                         else
                         {
-                            CliConsole.Error(error1.Message);
+                            CliConsole.Error(err.Message);
                         }
                         // Reading stops at the first error event. Sessions already buffered for
                         // the table are never rendered, so the exit code is 1 with only the error
                         // shown.
-                        return 1;
+                        return CliExit.Error;
                 }
             }
         }
@@ -71,7 +70,7 @@ internal static class HistoryCommand
         {
             RenderHuman(rows);
         }
-        return 0;
+        return CliExit.Ok;
     }
 
     private static bool TryParseArgs(string[] args, out string? projectRef, out int limit, out bool json, out string? error)
@@ -212,8 +211,8 @@ internal static class HistoryCommand
             }
 
             // Ids shorter than 8 characters are shown whole instead of throwing on the slice.
-            var short8 = session.SessionId.Length >= 8 ? session.SessionId[..8] : session.SessionId;
-            var sessionIdCell = AnsiColors.Stdout(short8, AnsiColors.Dim);
+            var shortId = session.SessionId.Length >= 8 ? session.SessionId[..8] : session.SessionId;
+            var sessionIdCell = AnsiColors.Stdout(shortId, AnsiColors.Dim);
             CliConsole.Out($"{started}  {outcome}  {duration}  {cpuCell}  {ramCell}  {sessionIdCell}");
         }
     }

@@ -14,12 +14,12 @@ internal static class ListCommand
         if (!TryParseArgs(args, out var json, out var error))
         {
             CliConsole.Error(error!);
-            return 2;
+            return CliExit.UsageError;
         }
 
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
-            return 1;
+            return CliExit.Error;
         }
 
         var request = new CliListRequest();
@@ -28,8 +28,7 @@ internal static class ListCommand
         {
             while (await enumerator.MoveNextAsync())
             {
-                var evt = enumerator.Current;
-                switch (evt)
+                switch (enumerator.Current)
                 {
                     case CliProjectListEvent projects:
                         if (json)
@@ -46,22 +45,22 @@ internal static class ListCommand
                             Render(projects.Projects);
                         }
                         break;
-                    case CliErrorEvent error1:
+                    case CliErrorEvent err:
                         if (json)
                         {
-                            CliJson.WriteEvent(new ErrorJsonEvent(error1.Message));
+                            CliJson.WriteEvent(new ErrorJsonEvent(err.Message));
                         }
                         else
                         {
-                            CliConsole.Error(error1.Message);
+                            CliConsole.Error(err.Message);
                         }
                         // Reading stops at the first error event, with exit code 1.
-                        return 1;
+                        return CliExit.Error;
                 }
             }
         }
 
-        return 0;
+        return CliExit.Ok;
     }
 
     private static bool TryParseArgs(string[] args, out bool json, out string? error)

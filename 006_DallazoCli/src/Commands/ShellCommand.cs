@@ -24,10 +24,10 @@ internal static class ShellCommand
     if (!TryParseArgs(args, out var projectRef, out var parseError))
     {
       CliConsole.Error(parseError);
-      return 2;
+      return CliExit.UsageError;
     }
 
-    if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false)) return 1;
+    if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false)) return CliExit.Error;
 
     // Sent in the request so the shell starts at the terminal's real size. Resize polling compares
     // against these same values.
@@ -47,11 +47,11 @@ internal static class ShellCommand
         (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? PipeOptions.CurrentUserOnly : 0));
 
       // Waits at most 5000 ms. A timeout gives exit 1; cancellation through ct still propagates.
-      try { await pipe.ConnectAsync(5000, ct).ConfigureAwait(false); }
+      try { await pipe.ConnectAsync((int)IpcClient.DefaultConnectTimeout.TotalMilliseconds, ct).ConfigureAwait(false); }
       catch (TimeoutException)
       {
         CliConsole.Error("could not connect to Dallazo desktop (timeout).");
-        return 1;
+        return CliExit.Error;
       }
 
       var request = new CliShellRequest(projectRef!, initialCols, initialRows);
@@ -83,7 +83,7 @@ internal static class ShellCommand
         if (evt is null)
         {
           CliConsole.Error("desktop closed the connection before the shell session started.");
-          return 1;
+          return CliExit.Error;
         }
 
         switch (evt)
@@ -94,9 +94,9 @@ internal static class ShellCommand
             break;
           case CliErrorEvent err:
             CliConsole.Error(err.Message);
-            return 1;
+            return CliExit.Error;
           case CliDoneEvent:
-            return 1;
+            return CliExit.Error;
           // Any other event before the shell starts is ignored.
           default:
             break;
@@ -132,7 +132,7 @@ internal static class ShellCommand
       if (sessionError is not null)
       {
         CliConsole.Error($"shell session ended with error: {sessionError.Message}");
-        return 1;
+        return CliExit.Error;
       }
 
       // This is 0 unless a CliSessionExitedEvent reported a code or the stream ended without one.
@@ -246,7 +246,7 @@ internal static class ShellCommand
         if (evt is null)
         {
           // The stream ended before any exit event: the desktop quit or the pipe broke.
-          setExitCode(1);
+          setExitCode(CliExit.Error);
           try { sessionCts.Cancel(); } catch { }
           return;
         }

@@ -23,13 +23,13 @@ internal static class StartCommand
         if (!TryParseArgs(args, out var name, out var command, out var json, out var attachMode, out var error))
         {
             CliConsole.Error(error!);
-            return 2;
+            return CliExit.UsageError;
         }
 
         // Make sure the desktop app is up and its IPC listener is reachable before sending the request.
         if (!await Dallazo.Cli.DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
-            return 1;
+            return CliExit.Error;
         }
 
         var req = new CliStartRequest(
@@ -47,8 +47,7 @@ internal static class StartCommand
             stream = IpcClient.StreamAsync(req, ct: ct).GetAsyncEnumerator();
             while (await stream.MoveNextAsync())
             {
-                var evt = stream.Current;
-                switch (evt)
+                switch (stream.Current)
                 {
                     case CliAlreadyRunningEvent already:
                         // Some session is already alive for the project we resolved. Surface this
@@ -64,7 +63,7 @@ internal static class StartCommand
                             // In JSON mode there is no prompt: --no-attach exits at once, otherwise
                             // the stream keeps tailing as if --attach were given, and no prompt or
                             // status text is mixed into the JSON Lines output.
-                            if (attachMode == AttachMode.Refuse) return 0;
+                            if (attachMode == AttachMode.Refuse) return CliExit.Ok;
                             break;
                         }
                         PrintAlreadyRunningBanner(already);
@@ -92,7 +91,7 @@ internal static class StartCommand
                                 $"not attaching. The session keeps running; tail it later with `dallazo start --attach` in the project's folder.");
                             // Returning exits the loop and the finally disposes the stream; the
                             // session itself is left running in the desktop app.
-                            return 0;
+                            return CliExit.Ok;
                         }
                         CliConsole.Status("tailing live output. Press Ctrl+C to detach (the session keeps running).");
                         break;
@@ -156,7 +155,7 @@ internal static class StartCommand
                         else CliConsole.Error(err.Message);
                         // An error event ends the CLI at once with code 1, regardless of any exit
                         // code received earlier.
-                        return 1;
+                        return CliExit.Error;
                 }
             }
         }
@@ -169,7 +168,7 @@ internal static class StartCommand
 
         // If the stream ends without a CliSessionExitedEvent (and was not cancelled), this is a
         // runtime failure and returns 1.
-        if (!ended && !ct.IsCancellationRequested) return 1;
+        if (!ended && !ct.IsCancellationRequested) return CliExit.Error;
         return exitCode;
     }
 

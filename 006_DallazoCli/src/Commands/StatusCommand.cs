@@ -18,13 +18,13 @@ internal static class StatusCommand
         if (!TryParseArgs(args, out var projectRef, out var json, out var error))
         {
             CliConsole.Error(error!);
-            return 2;
+            return CliExit.UsageError;
         }
 
         // Argument errors are reported before any attempt to start the desktop app, so a typo
         // never launches it.
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
-            return 1;
+            return CliExit.Error;
 
         var request = new CliStatusRequest(projectRef!);
 
@@ -46,11 +46,11 @@ internal static class StatusCommand
                         CliConsole.Error(err.Message);
                     // The first error event ends the command, and any events after it are never
                     // read.
-                    return 1;
+                    return CliExit.Error;
             }
         }
         // An empty stream also returns 0, so success does not require a status event to arrive.
-        return 0;
+        return CliExit.Ok;
     }
 
     /// <summary>

@@ -13,11 +13,11 @@ internal static class StopCommand
         if (args.Length == 0)
         {
             CliConsole.Error("missing project ref. Usage: dallazo stop <project-ref>");
-            return 2;
+            return CliExit.UsageError;
         }
 
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
-            return 1;
+            return CliExit.Error;
 
         // Only the first argument is used as the ref, and any extra arguments are ignored.
         var request = new CliStopRequest(args[0]);
@@ -32,9 +32,9 @@ internal static class StopCommand
                     break;
                 case CliErrorEvent err:
                     CliConsole.Error(err.Message);
-                    return 1;
+                    return CliExit.Error;
             }
 
-        return 0;
+        return CliExit.Ok;
     }
 }

@@ -23,13 +23,13 @@ internal static partial class VerifyCommand
         {
             CliConsole.Error(error!);
             // Usage errors exit with 2 before the background app is started or contacted.
-            return 2;
+            return CliExit.UsageError;
         }
 
         if (!await DesktopBoot.EnsureRunningAsync(ct).ConfigureAwait(false))
         {
             // Exits 1 with no message printed here.
-            return 1;
+            return CliExit.Error;
         }
 
         var request = new CliVerifyRequest(
@@ -64,7 +64,7 @@ internal static partial class VerifyCommand
                 else CliConsole.Error(err.Message);
                 // An error event ends the run at once with 1, even if a verdict was already
                 // printed and had set a different code.
-                return 1;
+                return CliExit.Error;
             }
         }
         return exitCode;

@@ -23,8 +23,8 @@ internal sealed class DockerStandIn : IAsyncDisposable, IDockerSocketProvider
     public static async Task<DockerStandIn> StartAsync()
     {
         var standIn = new DockerStandIn();
-        var json = Path.Combine(standIn._dir, "containers.json");
-        File.WriteAllText(json, $$"""
+        var containersFile = Path.Combine(standIn._dir, "containers.json");
+        File.WriteAllText(containersFile, $$"""
             { "containers": [
               { "id": "{{WebId}}", "name": "shop-web-1", "image": "nginx:1.27", "running": true, "pid": 4242, "exitCode": 137,
                 "labels": { "com.docker.compose.service": "web" },
@@ -34,7 +34,7 @@ internal sealed class DockerStandIn : IAsyncDisposable, IDockerSocketProvider
               { "name": "shop-db-1", "image": "postgres:16", "running": false, "pid": 4300 }
             ] }
             """);
-        standIn._app = StandInEngine.Create(json, standIn.SocketPath);
+        standIn._app = StandInEngine.Create(containersFile, standIn.SocketPath);
         await standIn._app.StartAsync();
         standIn.Client = new DockerEngineClient(standIn, NullLogger<DockerEngineClient>.Instance);
         return standIn;
