@@ -19,14 +19,14 @@ public sealed record RegressionWeights(
     long MemoryFloorBytes,
     long DiskFloorBytesPerSec,
     long NetworkFloorBytesPerSec,
-    // Dedicated duration-matcher tunables (#66). Kept distinct from
+    // Dedicated duration-matcher tunables. Kept distinct from
     // CpuWeight/MemoryWeight/DiskWeight/NetworkWeight, which serve a different
     // purpose (relative per-metric importance in the composite score) and must
     // retain their own tuning surface.
     double DurationSimilarityFactor,
     int MinSessionDurationSeconds,
     int DurationFilterMinSamples,
-    // Predictive side (#67). DurationDecayExponent and MinDurationWeight shape the
+    // Predictive side. DurationDecayExponent and MinDurationWeight shape the
     // decay curve in DurationWeight.ComputeWeight; ShortSessionThresholdSeconds is
     // the ShortSession classification boundary; CrashMinSampleCount is the floor
     // below which GlobalHealthScore omits a stability component;
@@ -37,7 +37,7 @@ public sealed record RegressionWeights(
     int ShortSessionThresholdSeconds,
     int CrashMinSampleCount,
     double CrashedSessionQualityFactor,
-    // Comparison-window selection (#92). ComparisonWindowMaxSize bounds the
+    // Comparison-window selection. ComparisonWindowMaxSize bounds the
     // recency window fed to the comparator; RecencyHalfLifeDays and the two
     // EffectiveN thresholds shape WindowStatisticsCalculator's recency decay
     // and confidence tier - distinct from the duration-matcher decay curve.
@@ -45,7 +45,7 @@ public sealed record RegressionWeights(
     double RecencyHalfLifeDays,
     double HighConfidenceEffectiveN,
     double MediumConfidenceEffectiveN,
-    // Age-tiered window selection (#92 follow-up). MinSteadyStateSeconds bounds the
+    // Age-tiered window selection. MinSteadyStateSeconds bounds the
     // steady-state filter; PrimaryComparisonAgeDays/ExtendedComparisonAgeDays and
     // MaxComparisonAgeDays are the age-tier thresholds that drive ComparisonWindowType;
     // MinPriorsForFreshWindow is the cold-start floor for the Fresh tier.
@@ -56,13 +56,13 @@ public sealed record RegressionWeights(
     double MaxComparisonAgeDays,
     int MinPriorsForFreshWindow,
     double WorkloadShapeFactor,
-    // Steady-state quality gate (#98). SteadyStateRollingWindow bounds the
+    // Steady-state quality gate. SteadyStateRollingWindow bounds the
     // newest-first sessions used to compute the projected resource values;
     // ProjectionMinStability is the Stable/Unstable coefficient-of-variation
     // ceiling CpuMedian and DiskWritePeakBytesPerSec must stay under.
     int SteadyStateRollingWindow,
     double ProjectionMinStability,
-    // Regression-detection steady-state gate (#99). All four durations are
+    // Regression-detection steady-state gate. All four durations are
     // seconds. The weights are decreasing dwell-time weights used by
     // SteadyStateResourceSelector to select representative resource metrics
     // from the steady-state window; SmallPoolBypassThreshold is the
