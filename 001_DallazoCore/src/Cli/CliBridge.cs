@@ -612,8 +612,7 @@ public sealed class CliBridge : ICliBridge
         // if one is set. Examples: 0 becomes 1, 5000 becomes 1000, and 50 with a cap of 20 becomes
         // 20. A cap larger than the clamped limit has no effect.
         var safeLimit = Math.Clamp(request.Limit, 1, 1000);
-        var freeWindow = _featureGate.UiSessionDisplayCap;
-        if (freeWindow is { } cap && cap < safeLimit)
+        if (_featureGate.UiSessionDisplayCap is { } cap && cap < safeLimit)
             safeLimit = cap;
 
         IReadOnlyList<PersistedSession> sessions;
@@ -1200,7 +1199,7 @@ public sealed class CliBridge : ICliBridge
             {
                 // The tuple holds "is outside the window" flags. The (false, false) arm cannot be
                 // reached because the enclosing if requires at least one flag to be true.
-                var idsFound = (!aInWindow, !bInWindow) switch
+                var outsideWindowSubject = (!aInWindow, !bInWindow) switch
                 {
                     (true, true) => "both sessions are",
                     (true, false) => "session A is",
@@ -1209,7 +1208,7 @@ public sealed class CliBridge : ICliBridge
                 };
                 await writer.WriteAsync(new CliErrorEvent(
                     $"Free tier can only diff sessions within the last {freeWindowSize} runs " +
-                    $"of a project, but {idsFound} older. Upgrade to Pro to compare across " +
+                    $"of a project, but {outsideWindowSubject} older. Upgrade to Pro to compare across " +
                     $"the full retention window."), ct).ConfigureAwait(false);
                 return;
             }
@@ -1244,17 +1243,17 @@ public sealed class CliBridge : ICliBridge
         yield return BuildMetric("avg_cpu_percent", "percent", aa?.AvgCpuPercent, ba?.AvgCpuPercent);
         yield return BuildMetric("peak_cpu_percent", "percent", aa?.PeakCpuPercent, ba?.PeakCpuPercent);
         yield return BuildMetric("p95_cpu_percent", "percent", aa?.P95CpuPercent, ba?.P95CpuPercent);
-        yield return BuildMetric("avg_memory_bytes", "bytes", aa?.AvgMemoryBytes is { } am ? (double)am : null, ba?.AvgMemoryBytes is { } bm ? (double)bm : null);
-        yield return BuildMetric("peak_memory_bytes", "bytes", aa?.PeakMemoryBytes is { } pm ? (double)pm : null, ba?.PeakMemoryBytes is { } pm2 ? (double)pm2 : null);
-        yield return BuildMetric("peak_disk_read_bps", "bytes_per_second", aa?.PeakDiskReadBps is { } prd ? (double)prd : null, ba?.PeakDiskReadBps is { } pbr ? (double)pbr : null);
-        yield return BuildMetric("peak_disk_write_bps", "bytes_per_second", aa?.PeakDiskWriteBps is { } pwd ? (double)pwd : null, ba?.PeakDiskWriteBps is { } pbw ? (double)pbw : null);
-        yield return BuildMetric("total_disk_read_bytes", "bytes", aa?.TotalDiskReadBytes is { } trd ? (double)trd : null, ba?.TotalDiskReadBytes is { } tbr ? (double)tbr : null);
-        yield return BuildMetric("total_disk_write_bytes", "bytes", aa?.TotalDiskWriteBytes is { } twd ? (double)twd : null, ba?.TotalDiskWriteBytes is { } tbw ? (double)tbw : null);
-        yield return BuildMetric("peak_net_sent_bps", "bytes_per_second", aa?.PeakNetSentBps is { } pns ? (double)pns : null, ba?.PeakNetSentBps is { } pbs ? (double)pbs : null);
-        yield return BuildMetric("peak_net_received_bps", "bytes_per_second", aa?.PeakNetReceivedBps is { } pnr ? (double)pnr : null, ba?.PeakNetReceivedBps is { } pbr2 ? (double)pbr2 : null);
-        yield return BuildMetric("total_net_sent_bytes", "bytes", aa?.TotalNetSentBytes is { } tns ? (double)tns : null, ba?.TotalNetSentBytes is { } tbs ? (double)tbs : null);
-        yield return BuildMetric("total_net_received_bytes", "bytes", aa?.TotalNetReceivedBytes is { } tnr ? (double)tnr : null, ba?.TotalNetReceivedBytes is { } tbr2 ? (double)tbr2 : null);
-        yield return BuildMetric("sample_count", "count", aa?.SampleCount is { } sa ? (double)sa : null, ba?.SampleCount is { } sb ? (double)sb : null);
+        yield return BuildMetric("avg_memory_bytes", "bytes", aa?.AvgMemoryBytes, ba?.AvgMemoryBytes);
+        yield return BuildMetric("peak_memory_bytes", "bytes", aa?.PeakMemoryBytes, ba?.PeakMemoryBytes);
+        yield return BuildMetric("peak_disk_read_bps", "bytes_per_second", aa?.PeakDiskReadBps, ba?.PeakDiskReadBps);
+        yield return BuildMetric("peak_disk_write_bps", "bytes_per_second", aa?.PeakDiskWriteBps, ba?.PeakDiskWriteBps);
+        yield return BuildMetric("total_disk_read_bytes", "bytes", aa?.TotalDiskReadBytes, ba?.TotalDiskReadBytes);
+        yield return BuildMetric("total_disk_write_bytes", "bytes", aa?.TotalDiskWriteBytes, ba?.TotalDiskWriteBytes);
+        yield return BuildMetric("peak_net_sent_bps", "bytes_per_second", aa?.PeakNetSentBps, ba?.PeakNetSentBps);
+        yield return BuildMetric("peak_net_received_bps", "bytes_per_second", aa?.PeakNetReceivedBps, ba?.PeakNetReceivedBps);
+        yield return BuildMetric("total_net_sent_bytes", "bytes", aa?.TotalNetSentBytes, ba?.TotalNetSentBytes);
+        yield return BuildMetric("total_net_received_bytes", "bytes", aa?.TotalNetReceivedBytes, ba?.TotalNetReceivedBytes);
+        yield return BuildMetric("sample_count", "count", aa?.SampleCount, ba?.SampleCount);
     }
 
     private static CliDiffMetricEvent BuildMetric(string name, string unit, double? a, double? b)
@@ -1441,7 +1440,7 @@ public sealed class CliBridge : ICliBridge
         {
             // The comparison is on the underlying integer values. Every severity declared at or
             // above Warning counts, so reordering the enum members changes this check.
-            if ((int)e.Severity >= (int)AnomalySeverity.Warning) elevated++;
+            if (e.Severity >= AnomalySeverity.Warning) elevated++;
         }
 
         if (elevated == 0)
@@ -1636,10 +1635,10 @@ public sealed class CliBridge : ICliBridge
         if (trimmed.Length < 8)
             return null;
 
-        IReadOnlyList<PersistedSession> all2;
+        IReadOnlyList<PersistedSession> allSessions;
         try
         {
-            all2 = await _sessionStore.LoadAllAsync(ct).ConfigureAwait(false);
+            allSessions = await _sessionStore.LoadAllAsync(ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1651,7 +1650,7 @@ public sealed class CliBridge : ICliBridge
         // from that form, hyphens included, therefore matches. The 8-char form from ShortenId has
         // no hyphens, but its first 8 characters coincide with the first hyphen-free group, so it
         // also matches. Two or more matches return null, as do zero.
-        var prefixMatches = all2.Where(s => s.Id.ToString().StartsWith(trimmed, StringComparison.OrdinalIgnoreCase)).ToList();
+        var prefixMatches = allSessions.Where(s => s.Id.ToString().StartsWith(trimmed, StringComparison.OrdinalIgnoreCase)).ToList();
         return prefixMatches.Count == 1 ? prefixMatches[0] : null;
     }
 
