@@ -30,9 +30,9 @@ public sealed class TerminalProcessSessionAdapter : IProcessSession, IAsyncDispo
     {
         _terminal = terminal ?? throw new ArgumentNullException(nameof(terminal));
         Request = request ?? throw new ArgumentNullException(nameof(request));
-        // 8192 and 200 are passed straight to LogChannel; this class gives them no meaning of its
+        // LogChannel's own default capacity and tail size; this class gives them no meaning of its
         // own.
-        _logs = new LogChannel(8192, 200);
+        _logs = new LogChannel(LogChannel.DefaultCapacity, LogChannel.DefaultTailSize);
         Id = Guid.NewGuid();
         StartedAt = DateTimeOffset.UtcNow;
         _state = SessionState.Running;
@@ -53,8 +53,7 @@ public sealed class TerminalProcessSessionAdapter : IProcessSession, IAsyncDispo
     {
         try
         {
-            int exit = await _terminal.WaitForExitAsync().ConfigureAwait(false);
-            _exitCode = exit;
+            _exitCode = await _terminal.WaitForExitAsync().ConfigureAwait(false);
             _state = SessionState.Exited;
         }
         catch (OperationCanceledException)
