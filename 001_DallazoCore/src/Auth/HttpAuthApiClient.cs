@@ -211,8 +211,7 @@ namespace Dallazo.Core.Auth
             {
                 await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
                 // Besides malformed input, a literal JSON null body also parses to null here.
-                var doc = await JsonNode.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
-                return doc;
+                return await JsonNode.ParseAsync(stream, cancellationToken: cancellationToken).ConfigureAwait(false);
             }
             catch
             {
