@@ -80,8 +80,7 @@ namespace Dallazo.Core.Inspection
             {
                 try
                 {
-                    var uri = new Uri(dir);
-                    dir = uri.LocalPath;
+                    dir = new Uri(dir).LocalPath;
                 }
                 catch
                 {
@@ -577,7 +576,7 @@ namespace Dallazo.Core.Inspection
             try
             {
                 int packageRefs = 0;
-                string? uiFramework = null;
+                string? matchedFramework = null;
                 // At most 8 project files are read, so the package count and framework covers only
                 // those first 8 files.
                 foreach (string projFile in projFiles.Take(8))
@@ -591,38 +590,38 @@ namespace Dallazo.Core.Inspection
                         if (m.Success) targetFramework = m.Groups[1].Value.Trim();
                     }
                     // Detect UI framework type from project content, most specific first
-                    if (uiFramework is null)
+                    if (matchedFramework is null)
                     {
                         if (content.Contains("Uno.WinUI", StringComparison.OrdinalIgnoreCase) ||
                             content.Contains("Uno.UI", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "Uno Platform";
+                            matchedFramework = "Uno Platform";
                         else if (content.Contains("<UseWinUI>true", StringComparison.OrdinalIgnoreCase) ||
                                  content.Contains("Microsoft.WindowsAppSDK", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "WinUI 3";
+                            matchedFramework = "WinUI 3";
                         else if (content.Contains("Microsoft.NET.Sdk.Web", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "ASP.NET Core";
+                            matchedFramework = "ASP.NET Core";
                         else if (content.Contains("Microsoft.NET.Sdk.Worker", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "Worker Service";
+                            matchedFramework = "Worker Service";
                         else if (content.Contains("Microsoft.NET.Sdk.BlazorWebAssembly", StringComparison.OrdinalIgnoreCase) ||
                                  content.Contains("Microsoft.AspNetCore.Components", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "Blazor";
+                            matchedFramework = "Blazor";
                         else if (content.Contains("<UseWPF>true", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "WPF";
+                            matchedFramework = "WPF";
                         else if (content.Contains("<UseWindowsForms>true", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = "Windows Forms";
+                            matchedFramework = "Windows Forms";
                         else if (content.Contains("<UseMaui>true", StringComparison.OrdinalIgnoreCase))
-                            uiFramework = ".NET MAUI";
+                            matchedFramework = ".NET MAUI";
                         // Avalonia detection: check for an actual Avalonia package reference, not just a bare "Avalonia" substring
                         // (which would false-positive on class names like MyAvaloniaHelper or comment text)
                         else if (System.Text.RegularExpressions.Regex.IsMatch(content,
                                  @"PackageReference\s+Include=""Avalonia""", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
-                            uiFramework = "Avalonia";
+                            matchedFramework = "Avalonia";
                     }
                     // Package references are summed across all scanned project files, so a package
                     // used by two projects counts twice.
                     packageRefs += System.Text.RegularExpressions.Regex.Matches(content, "<PackageReference\\b").Count;
                 }
-                detectedFramework = uiFramework;
+                detectedFramework = matchedFramework;
                 deps = packageRefs > 0 ? packageRefs : null;
             }
             catch { /* unparseable project — best-effort */ }
@@ -961,8 +960,8 @@ namespace Dallazo.Core.Inspection
                 isFlutter = System.Text.RegularExpressions.Regex.IsMatch(content, "^\\s*flutter\\s*:", System.Text.RegularExpressions.RegexOptions.Multiline);
                 // The first "sdk:" line anywhere in the file is taken, which may come from a
                 // dependency block rather than the environment section.
-                var environmentMatch = System.Text.RegularExpressions.Regex.Match(content, "^\\s*sdk\\s*:\\s*['\"]?([^'\"\\r\\n]+)", System.Text.RegularExpressions.RegexOptions.Multiline);
-                if (environmentMatch.Success) sdk = environmentMatch.Groups[1].Value.Trim();
+                var sdkMatch = System.Text.RegularExpressions.Regex.Match(content, "^\\s*sdk\\s*:\\s*['\"]?([^'\"\\r\\n]+)", System.Text.RegularExpressions.RegexOptions.Multiline);
+                if (sdkMatch.Success) sdk = sdkMatch.Groups[1].Value.Trim();
                 deps = CountPubspecDependencies(content);
             }
             catch { /* unreadable manifest — best-effort */ }
@@ -993,9 +992,8 @@ namespace Dallazo.Core.Inspection
         {
             int count = 0;
             bool inDeps = false;
-            foreach (string rawLine in content.Split('\n'))
+            foreach (string line in content.Split('\n'))
             {
-                string line = rawLine;
                 // A line with no leading whitespace is a top-level YAML key; it both ends any
                 // previous section and may start a new dependencies section.
                 if (line.Length > 0 && !char.IsWhiteSpace(line[0]))
@@ -1061,10 +1059,10 @@ namespace Dallazo.Core.Inspection
 
         private static void DetectHaskell(string dir, IReadOnlyList<string> files, List<DetectedTechnology> techs)
         {
-            bool hasStack = File.Exists(Path.Combine(dir, "stack.yaml")) ||
-                            File.Exists(Path.Combine(dir, "cabal.project")) ||
-                            files.Any(f => f.EndsWith(".cabal", StringComparison.OrdinalIgnoreCase));
-            if (!hasStack) return;
+            bool hasHaskellManifest = File.Exists(Path.Combine(dir, "stack.yaml")) ||
+                                      File.Exists(Path.Combine(dir, "cabal.project")) ||
+                                      files.Any(f => f.EndsWith(".cabal", StringComparison.OrdinalIgnoreCase));
+            if (!hasHaskellManifest) return;
 
             techs.Add(new DetectedTechnology(TechnologyKind.Haskell, "Haskell", null));
         }
