@@ -89,7 +89,7 @@ public sealed class ComposeAttachService : IDisposable
         // basename as the default project name (sanitised to lowercase letters + digits + "-_").
         // The user could override via `-p NAME` or `COMPOSE_PROJECT_NAME=NAME`, but that path
         // would have embedded the override in LaunchCommand and we'd ideally parse it. Keep
-        // simple for v1 — directory-name default covers the common case.
+        // simple — directory-name default covers the common case.
         var projectName = DeriveComposeProjectName(project);
 
         // The token cancels itself after PollTimeout, which is what ends the loop when no
@@ -235,8 +235,7 @@ public sealed class ComposeAttachService : IDisposable
         }
 
         var sb = new System.Text.StringBuilder(basename.Length);
-        var lower = basename.ToLowerInvariant();
-        foreach (var ch in lower)
+        foreach (var ch in basename.ToLowerInvariant())
         {
             // char.IsLetterOrDigit also admits non-ASCII letters and digits, so "Café App" becomes
             // "caféapp" rather than a strict [a-z0-9-_] name.

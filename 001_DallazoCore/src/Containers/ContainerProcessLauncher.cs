@@ -35,10 +35,9 @@ public sealed class ContainerProcessLauncher : IProcessLauncher
             throw new InvalidOperationException($"Container '{container.ContainerIdOrName}' is not running or Docker is unavailable.");
         }
 
-        var state = detail.State;
         // A missing state is treated the same as not running, so the session is only built for a
         // container that reports Running.
-        if (state is null or { Running: false })
+        if (detail.State is null or { Running: false })
         {
             throw new InvalidOperationException($"Container '{container.ContainerIdOrName}' exists but is not running.");
         }
