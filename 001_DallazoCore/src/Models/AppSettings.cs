@@ -31,7 +31,7 @@ public sealed record AppSettings(
     bool ShowGpuStats = false,
     /// <summary>MSI Afterburner strip vs compact prototype grid.</summary>
     GamingOverlayStyle GamingOverlayStyle = GamingOverlayStyle.Afterburner,
-    /// <summary>Full-panel opacity 10–100% (50% = see-through). Default 10 per spec.</summary>
+    /// <summary>Full-panel opacity 10–100% (50% = see-through). Default 10.</summary>
     int GamingOverlayOpacity = 10,
     /// <summary>Whole control scale (text, sparklines, icons) 50–150%; Lift resizes border.</summary>
     int OverlayFontScalePercent = 100,
