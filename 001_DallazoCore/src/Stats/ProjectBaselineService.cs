@@ -71,7 +71,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         // Fetch enough to fill whichever is bigger: the requested statistics
         // window or the comparison-window max (so PriorSelector has room to
         // pick a cohort instead of being starved). Also exclude unhealthy
-        // sessions (B-14) upstream.
+        // sessions upstream.
         var effectiveWindow = Math.Max(windowSize, _weights.ComparisonWindowMaxSize);
         // With the defaults (windowSize 10, overfetch 3), at least 30 sessions are requested. If
         // ComparisonWindowMaxSize were 20, the request would be 60. The extra sessions absorb ones
@@ -246,9 +246,8 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
                     QualityBand.Smoke));
                 fallbackQualityWeights.Add(qualityWeight);
             }
-            // The effective sample size here is the median quality weight, not a count. For
-            // example, weights 0.5, 1.0 and 1.0 give 1.0, and an empty list gives 0.0.
-            var fallbackEffectiveSampleSize = fallbackQualityWeights.Count > 0
+            // Weights 0.5, 1.0 and 1.0 give 1.0, and an empty list gives 0.0.
+            var fallbackMedianQualityWeight = fallbackQualityWeights.Count > 0
                 ? RobustStats.Median(fallbackQualityWeights)
                 : 0.0;
 
@@ -260,7 +259,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
                 ExcludedWorkloadMismatch: 0,
                 ExcludedNoUsableData: 0,
                 Decisions: fallbackDecisions,
-                MedianQualityWeight: fallbackEffectiveSampleSize,
+                MedianQualityWeight: fallbackMedianQualityWeight,
                 WindowTier: PriorWindowTier.Maximum,
                 ActiveWindowDays: _weights.MaxComparisonAgeDays,
                 SelectedBand: QualityBand.Smoke);
@@ -315,7 +314,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         // ISystemClock, use it so recency weighting reflects the controlled
         // tick. When unset fall back to wall clock.
         var now = _clock?.UtcNow ?? DateTimeOffset.UtcNow;
-        var selector = PriorSelector.Select(
+        var selection = PriorSelector.Select(
             target: target,
             targetProfile: targetProfile,
             candidates: allPriors,
@@ -324,7 +323,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
             weights: _weights,
             maxKeep: _weights.ComparisonWindowMaxSize);
 
-        return (targetProfile, priorProfiles, selector.Report);
+        return (targetProfile, priorProfiles, selection.Report);
     }
 
     private ProjectBaseline ComputeBaseline(
@@ -527,7 +526,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         // Spike-count metric: count how many anomalies the target has
         // versus the priors. Different mechanism than the telemetry impacts
         // but emitted in the same list so the UI can render uniformly.
-        var targetHasAnomalies = CountSpikes(target, anomaliesBySession, AnomalyMetric.Cpu, AnomalyMetric.LaunchPeakCpu);
+        var targetSpikeCount = CountSpikes(target, anomaliesBySession, AnomalyMetric.Cpu, AnomalyMetric.LaunchPeakCpu);
         // CollectSpikePrior keeps zeros and skips nothing, so its list stays aligned with
         // the reversed (oldest-first) effectiveWeights by position.
         var priorAnomalies = CollectSpikePrior(sessions, anomaliesBySession);
@@ -538,7 +537,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         // added. This score carries half the CPU weight.
         var spikeCpuImpact = RegressionImpactCalculator.Compute(
             AnomalyMetric.LaunchPeakCpu,
-            targetHasAnomalies,
+            targetSpikeCount,
             priorAnomalies,
             priorAnomalyWeights,
             resourceWeight: _weights.CpuWeight * 0.5,
@@ -582,10 +581,9 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
         var medCpu = Median(sessions, s => s.Aggregates?.AvgCpuPercent);
         var medMemory = MedianLong(sessions, s => s.Aggregates?.AvgMemoryBytes);
         var medNetwork = Median(sessions, BytesPerSec);
-        // Despite its name, this is the target's own disk rate, not a median.
-        var medDiskObservedPerSec = SumDiskPerSec(target);
+        var latestDiskPerSec = SumDiskPerSec(target);
         var medDiskBaselinePerSec = Median(sessions, SumDiskPerSec);
-        var diskDelta = SignedDeltaPercent(medDiskObservedPerSec, medDiskBaselinePerSec);
+        var diskDelta = SignedDeltaPercent(latestDiskPerSec, medDiskBaselinePerSec);
         var medFreq = MedianLong(sessions, s => s.Aggregates?.AvgCpuFrequencyMhz);
         var vramDedicatedFinding = FindImpact(impacts, AnomalyMetric.GpuDedicatedVram);
         var gpuUtilFinding = FindImpact(impacts, AnomalyMetric.GpuPercent);
@@ -614,7 +612,7 @@ public sealed partial class ProjectBaselineService : IProjectBaselineService
             BaselineMemoryBytes: medMemory,
             LatestNetworkBytesPerSec: BytesPerSec(target),
             BaselineNetworkBytesPerSec: medNetwork,
-            LatestDiskBytesPerSec: medDiskObservedPerSec,
+            LatestDiskBytesPerSec: latestDiskPerSec,
             BaselineDiskBytesPerSec: medDiskBaselinePerSec,
             DiskDeltaPercent: diskDelta,
             LatestSessionDurationSeconds: RegressionImpactCalculator.DurationSeconds(target),
