@@ -4,13 +4,13 @@ using Dallazo.Core.Sessions;
 namespace Dallazo.Core.Stats;
 
 /// <summary>
-/// Pure computation of <see cref="LaunchStats"/> from persisted sessions (spec §8.5). No
+/// Pure computation of <see cref="LaunchStats"/> from persisted sessions. No
 /// persistence knowledge — callers fetch the per-application session list and pass it in.
 /// Robust statistics (median) are used throughout because launches are noisy and
 /// occasionally outlier-heavy; the mean would let one anomalous launch dominate.
 ///
 /// <para>Sessions where <c>LaunchDurationMs</c> is non-null are exactly the ones
-/// LAUNCH_DETECT captured — the method is implied by the data, not gated behind a
+/// the launch segmenter detected — the method is implied by the data, not gated behind a
 /// separate "is this a launch session" flag (there isn't one).</para>
 /// </summary>
 public static class LaunchStatsCalculator
@@ -56,9 +56,8 @@ public static class LaunchStatsCalculator
         var medianPeakMemory = MedianOf<long>(ordered, static s => s.Aggregates.LaunchPeakMemoryBytes);
         var last = ordered[^1];
         var lastMs = last.Aggregates.LaunchDurationMs is { } v ? (double?)v : null;
-        // The dominant method is taken from the latest launch, not from the most frequent method
-        // in the breakdown.
-        var dominant = last.Aggregates.LaunchDetectionMethod!.Value;
+        // The latest launch's method, which need not be the most frequent method in the breakdown.
+        var latestMethod = last.Aggregates.LaunchDetectionMethod!.Value;
 
         var (trend, deltaPercent) = ComputeTrend(durations);
 
@@ -83,7 +82,7 @@ public static class LaunchStatsCalculator
             Trend: trend,
             TrendDeltaPercent: deltaPercent,
             LatestDurationMs: lastMs,
-            LatestMethod: dominant,
+            LatestMethod: latestMethod,
             LatestAt: last.StartedAt,
             DurationsChronological: durations,
             MethodBreakdown: breakdown,
