@@ -171,7 +171,7 @@ public sealed class HttpUpdateChecker : IUpdateChecker
 			return null;
 		}
 
-		var minimumSupported = !string.IsNullOrWhiteSpace(doc.MinimumSupportedVersion)
+		var runningBelowMinimum = !string.IsNullOrWhiteSpace(doc.MinimumSupportedVersion)
             && IsNewer(doc.MinimumSupportedVersion!, _runningVersion);
 
 		return new UpdateInfo(
@@ -181,7 +181,7 @@ public sealed class HttpUpdateChecker : IUpdateChecker
 			Sha256: slot.Sha256 ?? string.Empty,
 			SizeBytes: slot.SizeBytes ?? 0L,
 			ReleaseNotesUrl: doc.ReleaseNotesUrl,
-			IsMinimumSupported: minimumSupported);
+			IsMinimumSupported: runningBelowMinimum);
 	}
 
 	/// <summary>

@@ -161,13 +161,13 @@ public sealed class HttpUpdateDownloader : IUpdateDownloader
 		var fileName = Path.GetFileName(uri.LocalPath);
 		var ext = Path.GetExtension(fileName);
 
-		var split = ext.Equals(".exe", StringComparison.OrdinalIgnoreCase)
+		var looksLikeInstaller = ext.Equals(".exe", StringComparison.OrdinalIgnoreCase)
 			|| ext.Equals(".dmg", StringComparison.OrdinalIgnoreCase)
 			|| ext.Equals(".appimage", StringComparison.OrdinalIgnoreCase)
 			|| ext.Equals(".msi", StringComparison.OrdinalIgnoreCase)
 			|| ext.Equals(".pkg", StringComparison.OrdinalIgnoreCase);
 
-		var safeName = split && !string.IsNullOrWhiteSpace(fileName)
+		var safeName = looksLikeInstaller && !string.IsNullOrWhiteSpace(fileName)
 			? fileName
 			: $"DallazoSetup-{Sanitize(update.Version)}{(string.IsNullOrEmpty(ext) ? ".exe" : ext)}";
 
