@@ -303,12 +303,12 @@ public sealed class StatsService : IStatsService
         // 14th to the 20th and last week covers the 7th to the 13th.
         var endOfLastWeek = todayLocal.AddDays(-6);
 
-        double? avgCpuWeek1 = null;
-        var avgCpuWeek1Sum = 0.0;
-        var avgCpuWeek1Count = 0;
-        double? avgCpuWeek2 = null;
-        var avgCpuWeek2Sum = 0.0;
-        var avgCpuWeek2Count = 0;
+        double? thisWeekAvgCpu = null;
+        var thisWeekCpuSum = 0.0;
+        var thisWeekCpuCount = 0;
+        double? lastWeekAvgCpu = null;
+        var lastWeekCpuSum = 0.0;
+        var lastWeekCpuCount = 0;
 
         foreach (var session in recentSessions)
         {
@@ -323,28 +323,27 @@ public sealed class StatsService : IStatsService
             // The trend ignores the minimum-duration filter used for the records.
             if (localDay >= startOfThisWeek)
             {
-                avgCpuWeek1Sum += avgCpu;
-                avgCpuWeek1Count++;
+                thisWeekCpuSum += avgCpu;
+                thisWeekCpuCount++;
             }
             else if (localDay >= startOfLastWeek && localDay < endOfLastWeek)
             {
-                avgCpuWeek2Sum += avgCpu;
-                avgCpuWeek2Count++;
+                lastWeekCpuSum += avgCpu;
+                lastWeekCpuCount++;
             }
         }
 
-        if (avgCpuWeek1Count > 0)
+        if (thisWeekCpuCount > 0)
         {
-            avgCpuWeek1 = avgCpuWeek1Sum / avgCpuWeek1Count;
+            thisWeekAvgCpu = thisWeekCpuSum / thisWeekCpuCount;
         }
-        if (avgCpuWeek2Count > 0)
+        if (lastWeekCpuCount > 0)
         {
-            avgCpuWeek2 = avgCpuWeek2Sum / avgCpuWeek2Count;
+            lastWeekAvgCpu = lastWeekCpuSum / lastWeekCpuCount;
         }
 
         // "All clear" streak: how many consecutive recent sessions are below 30% CPU?
         // This streak is not filtered by MinimumQualifyingDuration.
-        const double allClearCpuThreshold = 30.0;
         int silentStreakRuns = 0;
         // The count starts at the first session in the list as the store returns it. It stops at
         // the first session that has no CPU data or reaches 30%.
@@ -355,7 +354,7 @@ public sealed class StatsService : IStatsService
                 break; // no data point — streak ends here
             }
 
-            if (avgCpu >= allClearCpuThreshold)
+            if (avgCpu >= OutcomeStats.LowCpuThresholdPercent)
             {
                 break;
             }
@@ -367,8 +366,8 @@ public sealed class StatsService : IStatsService
             ProjectId: projectId,
             BestPeakCpuPercent: bestCpu,
             BestAvgMemoryBytes: bestMemory,
-            ThisWeekAvgCpu: avgCpuWeek1,
-            LastWeekAvgCpu: avgCpuWeek2,
+            ThisWeekAvgCpu: thisWeekAvgCpu,
+            LastWeekAvgCpu: lastWeekAvgCpu,
             SustainedLowCpuStreak: silentStreakRuns,
             QualifyingSessionCount: totalQualifying);
     }
@@ -443,21 +442,21 @@ public sealed class StatsService : IStatsService
         var longestStreak = ComputeLongestStreak(activeDays);
 
         // Days since the earliest active day.
-        var userStreakStart = activeDays.Count > 0
+        var firstActiveDay = activeDays.Count > 0
             ? (DateTime?)activeDays.Min()
             : null;
-        // This counts whole days from the earliest active day to today, not a run of consecutive
-        // days. A value of 6 means the history spans at least seven calendar days.
-        var streakDays = userStreakStart.HasValue
-            ? (todayLocal - userStreakStart.Value).Days
+        // Whole days from the earliest active day to today. A value of 6 means the history spans at
+        // least seven calendar days.
+        var daysSinceFirstActiveDay = firstActiveDay.HasValue
+            ? (todayLocal - firstActiveDay.Value).Days
             : 0;
 
         // Efficient week: some project whose runs in the last seven days all stayed below 30% CPU.
-        var efficientWeek = streakDays >= 6
+        var efficientWeek = daysSinceFirstActiveDay >= 6
             && ScanEfficientWindow(perProjectHistory, todayLocal, daysBack: 6);
 
         // Efficient month: same shape, thirty-day window.
-        var efficientMonth = streakDays >= 29
+        var efficientMonth = daysSinceFirstActiveDay >= 29
             && ScanEfficientWindow(perProjectHistory, todayLocal, daysBack: 29);
 
         // Memory discipline: five consecutive runs of a project below the memory threshold.
@@ -593,7 +592,7 @@ public sealed class StatsService : IStatsService
                 hasRecentRun = true;
                 // A single run at or above 30% disqualifies that project. Another project can
                 // still satisfy the check.
-                if (avgCpu >= 30.0)
+                if (avgCpu >= OutcomeStats.LowCpuThresholdPercent)
                 {
                     allSilent = false;
                     break;
