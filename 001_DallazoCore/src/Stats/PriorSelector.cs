@@ -4,8 +4,7 @@ using Dallazo.Core.Sessions;
 namespace Dallazo.Core.Stats;
 
 /// <summary>
-/// v0.3.52 (release-stats spec §4.2 / §15 US2 T036) — restrictive
-/// prior selection for <see cref="RobustRegressionEngine"/>.
+/// Restrictive prior selection for <see cref="ProjectBaselineService"/>.
 ///
 /// Selection
 /// ---------
@@ -68,7 +67,7 @@ public static class PriorSelector {
                 nameof(candidateProfiles));
         }
 
-        // v0.6.12 small-pool bypass: with N ≤ threshold candidates, the
+        // Small-pool bypass: with N ≤ threshold candidates, the
         // absolute floor on viable priors is meaningless — there's no larger
         // pool to draw from. Skip the age / shape / band gates and rely on the
         // downstream robust fit to discriminate.
@@ -79,7 +78,7 @@ public static class PriorSelector {
         var eligible = new List<(PersistedSession, SessionNormalizedProfile, double)>(candidates.Count);
 
         // Counters surfaced on the envelope's regressions.selection_report_json.
-        int fallback = 0,
+        int weakSteadyStateCount = 0,
             tooOld = 0,
             workloadMismatch = 0,
             noData = 0;
@@ -109,7 +108,7 @@ public static class PriorSelector {
             var candidateProfile = candidateProfiles[i];
             double ageDays = perCandidateAgeDays[i];
 
-            // §4.2 — quality score is always exposed for telemetry / picker
+            // Quality score is always exposed for telemetry / picker
             // display, regardless of eligibility outcome.
             double qualityScore = RegressionImpactCalculator.ComputeQualityWeight(
                 candidate, weights);
@@ -151,9 +150,9 @@ public static class PriorSelector {
                 outcome = PriorEligibility.Eligible;
                 rankScore = ComputeRankScore(targetProfile, candidateProfile, ageDays, weights);
                 eligible.Add((candidate, candidateProfile, rankScore));
-                // Fallback counts eligible priors whose profile is not reliable. It is taken
-                // before truncation, so it can include priors later cut by maxKeep.
-                if (!candidateProfile.IsReliable) fallback++;
+                // weakSteadyStateCount counts eligible priors whose profile is not reliable. It is
+                // taken before truncation, so it can include priors later cut by maxKeep.
+                if (!candidateProfile.IsReliable) weakSteadyStateCount++;
             }
 
             decisions.Add(new PriorSelectionDecision(
@@ -181,7 +180,7 @@ public static class PriorSelector {
         var report = new PriorSelectionReport(
             TotalCandidates: candidates.Count,
             EligibleCount: eligible.Count,
-            WeakSteadyStateCount: fallback,
+            WeakSteadyStateCount: weakSteadyStateCount,
             ExcludedTooOld: tooOld,
             ExcludedWorkloadMismatch: workloadMismatch,
             ExcludedNoUsableData: noData,
@@ -195,7 +194,7 @@ public static class PriorSelector {
     }
 
     /// <summary>
-    /// v0.3.52 quality-band classification (release-stats spec §15 T010).
+    /// Quality-band classification.
     /// Reuses the reliability gate as the cleanliness signal; duration is
     /// the trust proxy. PREMIUM / SOLID / STANDARD require a reliable
     /// profile; LEAN / BRIEF / SMOKE fall through purely on duration
@@ -237,7 +236,7 @@ public static class PriorSelector {
         }
 
         // BRIEF tier — short runs that captured some signal but lack the
-        // duration for confident placement (per spec §15 T010 & user
+        // duration for confident placement (per user
         // framing: "Brief = short run but still useful").
         if (durationSeconds >= weights.BriefMinDurationSeconds) {
             return QualityBand.Brief;
@@ -249,7 +248,7 @@ public static class PriorSelector {
     }
 
     /// <summary>
-    /// v0.3.52 band weight lookup (release-stats spec §15 T010 / FR-032).
+    /// Band weight lookup.
     /// Clamps to [0, 1] in case odd weight configs are persisted on the
     /// device.
     /// </summary>
@@ -268,7 +267,7 @@ public static class PriorSelector {
     private static double Clamp01(double v) => v < 0 ? 0 : v > 1 ? 1 : v;
 
     /// <summary>
-    /// v0.3.52 adaptive band-tier ladder: walk every combination of
+    /// Adaptive band-tier ladder: walk every combination of
     /// band tier (narrow → wide) crossed with age window
     /// (Primary → Extended → Maximum) and return at the first
     /// combination that yields at least
@@ -313,7 +312,7 @@ public static class PriorSelector {
         // QualityBand's values run 0..5 in that order. The ladder stops at the first band-by-age
         // pair that reaches minFresh; band is the outer loop, so a narrow band with the Maximum
         // window wins over a wider band with the Primary window.
-        for (int bandTier = 0; bandTier <= 5; bandTier++) {
+        for (int bandTier = 0; bandTier <= (int)QualityBand.Smoke; bandTier++) {
             foreach (var (age, tier) in ageAxis) {
                 int fresh = 0;
                 for (int i = 0; i < candidates.Count; i++) {
@@ -363,7 +362,7 @@ public static class PriorSelector {
     }
 
     /// <summary>
-    /// v0.3.52 (release-stats spec §15 T013 — FR-031). Workload-mismatch
+    /// Workload-mismatch
     /// gate: a candidate is mismatched if its
     /// <see cref="SessionNormalizedProfile.WorkloadSignature"/>
     /// (<c>log10(totalOps/s)</c>) is more than log10(factor) decades away
@@ -387,7 +386,7 @@ public static class PriorSelector {
     }
 
     /// <summary>
-    /// v0.3.52 spec §4.2 — rank score = recency × 0.5
+    /// Rank score = recency × 0.5
     /// + workloadShape × 0.3 + usefulDuration × 0.2. Range [0, 1]
     /// throughout for bounded comparison.
     /// </summary>
