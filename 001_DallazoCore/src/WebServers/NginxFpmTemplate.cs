@@ -60,7 +60,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
         ArgumentNullException.ThrowIfNull(project);
         ArgumentNullException.ThrowIfNull(snapshot);
 
-        var errors = new List<PreflightIssue>();
+        var issues = new List<PreflightIssue>();
         bool isWindows = OperatingSystem.IsWindows();
         string phpCgiExeName = isWindows ? "php-cgi.exe" : "php-cgi";
 
@@ -71,21 +71,21 @@ public sealed class NginxFpmTemplate : IServerTemplate
         var nginx = snapshot.Nginx;
         if (nginx is null)
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 isWindows
                     ? "Nginx (nginx.exe) was not detected. Install Nginx, Laragon, or add nginx.exe to your PATH."
                     : "Nginx was not detected. Install via `brew install nginx` (macOS) or your distro's package manager (Linux)."));
             // Each blocking check returns at once with a single error, so the caller never sees
             // more than one Error per run.
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         var php = snapshot.Php;
         if (php is null)
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"PHP was not detected. Nginx + PHP-CGI needs {phpCgiExeName} to handle .php requests."));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         // php-cgi is looked up only in the same directory as the detected php executable; a
@@ -94,27 +94,27 @@ public sealed class NginxFpmTemplate : IServerTemplate
         string phpCgiPath = Path.Combine(phpDir, phpCgiExeName);
         if (!File.Exists(phpCgiPath))
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"{phpCgiExeName} was not found next to {(isWindows ? "php.exe" : "php")} in {phpDir}. " +
                 "The PHP install does not include the FastCGI binary. On macOS, `brew install php` ships php-cgi alongside php-fpm; on Linux, install the `php-cgi` package."));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         // 2. Project basics.
         if (string.IsNullOrWhiteSpace(project.Directory) || !Directory.Exists(project.Directory))
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"Project directory does not exist: {project.Directory}"));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
         // A rooted or "." DocumentRootRelative resolves to the project directory itself; see
         // ResolveDocumentRoot.
         string documentRoot = ResolveDocumentRoot(project);
         if (!Directory.Exists(documentRoot))
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"Document root does not exist: {documentRoot}"));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         // 3. Two ports: the user-facing web port (preferred if set) and a
@@ -126,15 +126,15 @@ public sealed class NginxFpmTemplate : IServerTemplate
         {
             if (preferred is < 1 or > 65535)
             {
-                errors.Add(new PreflightIssue(PreflightSeverity.Error,
+                issues.Add(new PreflightIssue(PreflightSeverity.Error,
                     $"Configured port {preferred} is outside the valid range 1–65535."));
-                return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+                return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
             }
             if (!_ports.IsPortFree(preferred))
             {
-                errors.Add(new PreflightIssue(PreflightSeverity.Error,
+                issues.Add(new PreflightIssue(PreflightSeverity.Error,
                     $"Port {preferred} is already in use."));
-                return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+                return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
             }
             webPort = preferred;
         }
@@ -155,15 +155,15 @@ public sealed class NginxFpmTemplate : IServerTemplate
         }
         catch (Exception ex)
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"Could not allocate a FastCGI port for php-cgi.exe: {ex.Message}"));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         // This is only a warning: the plan is still returned Ready and carries the warning.
         if (!snapshot.Database.IsRunning)
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Warning,
+            issues.Add(new PreflightIssue(PreflightSeverity.Warning,
                 "No local MySQL/MariaDB process detected. WordPress and Magento need a running database."));
         }
 
@@ -188,9 +188,9 @@ public sealed class NginxFpmTemplate : IServerTemplate
         }
         catch (Exception ex)
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"Could not create instance directory: {ex.Message}"));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         string nginxConfPath = Path.Combine(instanceDir, "nginx.conf");
@@ -228,9 +228,9 @@ public sealed class NginxFpmTemplate : IServerTemplate
         }
         catch (Exception ex)
         {
-            errors.Add(new PreflightIssue(PreflightSeverity.Error,
+            issues.Add(new PreflightIssue(PreflightSeverity.Error,
                 $"Could not write nginx config or launch script: {ex.Message}"));
-            return Task.FromResult(ServerLaunchPreflight.Blocked(errors.ToArray()));
+            return Task.FromResult(ServerLaunchPreflight.Blocked(issues.ToArray()));
         }
 
         // 5. Launcher: cmd.exe on Windows (Job Object inheritance), /bin/sh on Unix.
@@ -255,7 +255,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
             PreviewUrl: new Uri($"http://127.0.0.1:{webPort}/"),
             TempFilesToCleanup: new[] { nginxConfPath, launchScriptPath });
 
-        return Task.FromResult(ServerLaunchPreflight.Ready(plan, errors.ToArray()));
+        return Task.FromResult(ServerLaunchPreflight.Ready(plan, issues.ToArray()));
     }
 
     /// <summary>
