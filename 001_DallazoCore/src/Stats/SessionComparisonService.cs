@@ -90,9 +90,9 @@ public sealed class SessionComparisonService : ISessionComparisonService
 
         ComparisonTrend overall;
         AnomalyMetric? drivingMetric = null;
-        double resourceFactor = 0;
+        double overallScore = 0;
         // With fewer than two scoreable sessions no trend exists, so the verdict is Insufficient
-        // and ResourceFactor stays 0.
+        // and OverallScore stays 0.
         if (selected.Count < 2)
         {
             overall = ComparisonTrend.Insufficient;
@@ -101,19 +101,19 @@ public sealed class SessionComparisonService : ISessionComparisonService
         {
             // WeightedImpact decides which metric drives the verdict; metrics without data never
             // compete.
-            var regressingMetric = metrics
+            var topImpactMetric = metrics
                 .Where(m => m.HasData)
                 .OrderByDescending(m => m.WeightedImpact)
                 .FirstOrDefault();
             var hasImprovingStrength = metrics.Any(m => m.HasData && m.Trend == ComparisonTrend.Improving);
 
-            resourceFactor = regressingMetric?.WeightedImpact ?? 0;
+            overallScore = topImpactMetric?.WeightedImpact ?? 0;
             // The overall verdict is Regressing when the metric with the highest weighted impact
             // reaches the watch threshold, even if other metrics improve.
-            if (resourceFactor >= _weights.WatchThreshold)
+            if (overallScore >= _weights.WatchThreshold)
             {
                 overall = ComparisonTrend.Regressing;
-                drivingMetric = regressingMetric!.Metric;
+                drivingMetric = topImpactMetric!.Metric;
             }
             else if (hasImprovingStrength)
             {
@@ -176,7 +176,7 @@ public sealed class SessionComparisonService : ISessionComparisonService
             Spikes: spikes,
             OverallTrend: overall,
             OverallDriver: drivingMetric,
-            OverallScore: resourceFactor,
+            OverallScore: overallScore,
             ImprovingCount: improvingCount,
             StableCount: stableCount,
             RegressingCount: regressingCount,
@@ -374,11 +374,11 @@ public sealed class SessionComparisonService : ISessionComparisonService
 
         // Only a rising slope feeds the regression score, and only a falling one the improvement
         // score, so a flat fit (slope 0) is always Stable whatever its spread.
-        var signedZ = slope > 0 ? robustZ : 0;
-        var negZ = slope < 0 ? robustZ : 0;
+        var risingZ = slope > 0 ? robustZ : 0;
+        var fallingZ = slope < 0 ? robustZ : 0;
 
-        var tentativeRegress = signedZ * resourceWeight;
-        var tentativeImprove = negZ * resourceWeight;
+        var tentativeRegress = risingZ * resourceWeight;
+        var tentativeImprove = fallingZ * resourceWeight;
 
         ComparisonTrend trend;
         if (tentativeRegress >= _weights.WatchThreshold)
@@ -474,7 +474,7 @@ public sealed class SessionComparisonService : ISessionComparisonService
 
         // BuildMetricLoad is the pure, sync path — no ISessionIntervalStore call here,
         // so the timeline falls back to single-aggregate mode (one observation per session).
-        var emptyIntervals = (IReadOnlyDictionary<Guid, List<SessionIntervalSnapshot>>)new Dictionary<Guid, List<SessionIntervalSnapshot>>();
+        var emptyIntervals = new Dictionary<Guid, List<SessionIntervalSnapshot>>();
         var list = new List<MetricComparison>(6)
         {
             Build(AnomalyMetric.Cpu, ordered, emptyIntervals, _weights.CpuWeight, Cpu, IvlCpu),
