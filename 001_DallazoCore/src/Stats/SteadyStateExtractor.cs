@@ -28,8 +28,7 @@ public static class SteadyStateExtractor
 
         var startIndex = DetectWarmUpEnd(intervals, weights.SteadyStateRollingWindow);
         var warmUpSeconds = (double)startIndex * intervalSeconds;
-        var actualIndex = startIndex;
-        var actualCount = intervals.Count - actualIndex;
+        var actualCount = intervals.Count - startIndex;
         var actualSeconds = (double)actualCount * intervalSeconds;
 
         if (actualSeconds < weights.MinSteadyStateSeconds || actualCount < 2)
@@ -38,7 +37,7 @@ public static class SteadyStateExtractor
             // rather than reported as unreliable.
             if (actualCount >= 2 && actualSeconds >= weights.MinSteadyStateSeconds / 2.0)
             {
-                var projected = TryProject(intervals, actualIndex, intervalSeconds, weights);
+                var projected = TryProject(intervals, startIndex, intervalSeconds, weights);
                 if (projected != null)
                 {
                     // TryProject fills both durations with 0.0, so the real values are set here.
@@ -46,10 +45,10 @@ public static class SteadyStateExtractor
                 }
             }
 
-            return BuildFromSlice(intervals, actualIndex, intervalSeconds, warmUpSeconds, actualSeconds, false, false);
+            return BuildFromSlice(intervals, startIndex, intervalSeconds, warmUpSeconds, actualSeconds, false, false);
         }
 
-        return BuildFromSlice(intervals, actualIndex, intervalSeconds, warmUpSeconds, actualSeconds, true, false);
+        return BuildFromSlice(intervals, startIndex, intervalSeconds, warmUpSeconds, actualSeconds, true, false);
     }
 
     private static int DetectWarmUpEnd(IReadOnlyList<SessionIntervalSnapshot> intervals, int rollingWindow)
@@ -236,7 +235,7 @@ public static class SteadyStateExtractor
             return null;
         }
 
-        var slope = RobustStats.TheilSen(values).Item1;
+        var slope = RobustStats.TheilSen(values).Slope;
         // Theil-Sen gives the change per slot. For example, with 30-second slots this multiplies
         // the slope by 2.
         return slope * (60.0 / slotSeconds);
