@@ -92,10 +92,10 @@ public sealed class ProjectTrendService : IProjectTrendService
             if (agg is null) continue;
 
             if (agg.AvgCpuPercent is { } c) cpu.Add(c);
-            if (agg.AvgMemoryBytes is { } m) mem.Add((double)m);
+            if (agg.AvgMemoryBytes is { } m) mem.Add(m);
             if (NetBytesPerSec(s) is { } n) net.Add(n);
             if (DiskBytesPerSec(s) is { } d) disk.Add(d);
-            if (agg.AvgGpuDedicatedVramBytes is { } v) vram.Add((double)v);
+            if (agg.AvgGpuDedicatedVramBytes is { } v) vram.Add(v);
         }
 
         return new TrendPoint(
