@@ -3,8 +3,8 @@ using Dallazo.Core.Models;
 namespace Dallazo.Core.Stats;
 
 /// <summary>
-/// Maps a session's <see cref="Anomaly"/>s to chart bar slot indices for annotation
-/// (spec §9.5.5). Slot = floor((capturedAt − sessionStartTime) / intervalSeconds);
+/// Maps a session's <see cref="Anomaly"/>s to chart bar slot indices for annotation.
+/// Slot = floor((capturedAt − sessionStartTime) / intervalSeconds);
 /// slots outside [0, slotCount) are dropped.
 ///
 /// <para>This is the pure core of the interval-specific annotations feature: the chart

@@ -9,7 +9,7 @@ namespace Dallazo.Core.Stats
     ///   - Score Card pre/post before/after column
     ///   - Diagnostic Report lifetime outcome section
     /// Computed on demand by OutcomeStatsService over closed sessions only
-    /// (live, un-sealed sessions are excluded per spec).
+    /// (live, un-sealed sessions are excluded).
     /// </summary>
     public sealed record OutcomeStats(
         Guid ProjectId,
