@@ -137,7 +137,7 @@ public sealed class PhpBuiltInServerTemplate : IServerTemplate
     /// <summary>
     /// Resolves the absolute path of the directory the built-in server
     /// should serve from. Joins <c>project.Directory</c> with
-    /// <see cref="WebServerConfiguration.DocumentRootRelative"/> when set;
+    /// <see cref="WebServerProfile.DocumentRootRelative"/> when set;
     /// otherwise returns the project directory itself.
     /// </summary>
     private static string ResolveDocumentRoot(Project project)
