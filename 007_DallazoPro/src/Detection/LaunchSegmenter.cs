@@ -211,7 +211,7 @@ internal sealed class LaunchSegmenter : ILaunchSegmenter
         }
         catch
         {
-            // best-effort — leave ok=false; readiness falls through to PortListen after the fallback window
+            // best-effort — leave ok=false; readiness falls through to PortBind after the fallback window
         }
         finally
         {
