@@ -28,9 +28,7 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
         _projectId = projectId;
 
         // Every spike detector keeps the last 60 samples as its rolling baseline.
-        const int windowSize = 60;
-
-        _cpu = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _cpu = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 15.0,
@@ -39,44 +37,44 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
         });
         // The memory floor of 50 MB keeps small working-set wiggles from firing even when the
         // score clears 3.0; cooldown spans a full window so one growth step reports once.
-        _memory = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _memory = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 50.0 * 1024 * 1024,
             HoldSamples = 3,
-            CooldownSamples = windowSize,
+            CooldownSamples = WindowSize,
         });
         // Byte-rate floors (1 MB/s disk, 256 KB/s network) stop an idle baseline near zero from
         // turning tiny transfers into huge scores.
-        _diskRead = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _diskRead = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 1024.0 * 1024,
             HoldSamples = 2,
             CooldownSamples = 30,
         });
-        _diskWrite = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _diskWrite = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 1024.0 * 1024,
             HoldSamples = 2,
             CooldownSamples = 30,
         });
-        _netSent = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _netSent = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 256.0 * 1024,
             HoldSamples = 2,
             CooldownSamples = 30,
         });
-        _netRecv = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _netRecv = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 256.0 * 1024,
             HoldSamples = 2,
             CooldownSamples = 30,
         });
-        _gpu = new SpikeDetector(windowSize, new SpikeDetector.Config
+        _gpu = new SpikeDetector(WindowSize, new SpikeDetector.Config
         {
             ScoreThreshold = 3.0,
             AbsoluteFloor = 15.0,
@@ -87,7 +85,7 @@ internal sealed class AnomalyOrchestrator : IAnomalyDetector
     }
 
     /// <summary>
-    /// Mirrors the constructor's local windowSize; the two must be changed together.
+    /// Rolling-baseline length, in samples, that every spike detector is built with.
     /// </summary>
     public const int WindowSize = 60;
 
