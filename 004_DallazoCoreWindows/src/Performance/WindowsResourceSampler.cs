@@ -94,10 +94,9 @@ public sealed class WindowsResourceSampler : IResourceSampler
             pids = new[] { session.RootPid };
         }
 
-        var tickUtc = DateTime.UtcNow;
-        var nowTicks = tickUtc.Ticks;
+        var nowTicks = DateTime.UtcNow.Ticks;
         var cache = _cacheBySession.GetOrAdd(session.Id, _ => new ProcessPerfCache());
-        double totalCore = 0.0;
+        double cpuPercentSum = 0.0;
         long sumWs = 0, sumPriv = 0, sumPrivWs = 0;
         int sumThreads = 0, sumHandles = 0, liveCount = 0;
         var snapshots = new List<ProcessSnapshot>(pids.Count);
@@ -113,12 +112,12 @@ public sealed class WindowsResourceSampler : IResourceSampler
         }
         var pidsWithChildren = ProcessRoleClassifier.PidsWithChildren(parentByPid);
 
-        var alivePids = new HashSet<int>(pids.Count);
+        var seenPids = new HashSet<int>(pids.Count);
         foreach (var pid in pids)
         {
             // The pid is added before the process is opened, so pids that fail to open or have
             // exited still go to the network, connection and GPU meters.
-            alivePids.Add(pid);
+            seenPids.Add(pid);
 
             Process? p = null;
             try { p = Process.GetProcessById(pid); }
@@ -138,9 +137,8 @@ public sealed class WindowsResourceSampler : IResourceSampler
                 int threads = SafeThreadCount(p);
                 int handles = SafeHandleCount(p);
 
-                // Both branches yield a parseable string, so parent is always the mapped parent
-                // pid, or 0 when the parent map has no entry.
-                int.TryParse(parentByPid.TryGetValue(pid, out var ppid) ? ppid.ToString() : "0", out var parent);
+                // Parent is the mapped parent pid, or 0 when the parent map has no entry.
+                var parent = parentByPid.TryGetValue(pid, out var ppid) ? ppid : 0;
 
                 // Only processes classified as CoreApp count toward the
                 // session totals; every process still gets a snapshot row.
@@ -148,7 +146,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
                 if (role == ProcessRole.CoreApp)
                 {
-                    totalCore += cpu;
+                    cpuPercentSum += cpu;
                     sumWs += wsBytes;
                     sumPriv += privateBytes;
                     sumPrivWs += privateWsBytes;
@@ -179,18 +177,18 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
         // Pruning uses every enumerated pid, including those that failed to open or had exited, so
         // the cache may keep entries for them until they drop out of the job's pid list.
-        cache.PruneNotIn(alivePids);
+        cache.PruneNotIn(seenPids);
 
-        var (netSentRate, netDownRate) = SampleNetworkRates(session.Id, alivePids);
+        var (netSentRate, netDownRate) = SampleNetworkRates(session.Id, seenPids);
         var (diskRead, diskWrite) = SampleJobDiskRates(session.Id);
-        var connections = TrySnapshotConnections(alivePids);
+        var connections = TrySnapshotConnections(seenPids);
 
         // One sample of current CPU clock frequency; attached to the session
         // aggregate.
         var cpuFreqMhz = SampleCpuFrequencyMhz();
 
         var gpu = _gpuRegistry.IsEnabled(session.Id)
-            ? SampleGpu(session.Id, alivePids)
+            ? SampleGpu(session.Id, seenPids)
             : ProcessGpuSample.Unsupported;
 
         // When no process is classified as owned, the aggregate reports zero CPU, memory and
@@ -219,15 +217,13 @@ public sealed class WindowsResourceSampler : IResourceSampler
                 connections));
         }
 
-        var cpuRawCores = totalCore;
-
         // Core-equivalent reading: scale the summed CPU figure by the
         // logical processor count.
-        var cpuPercentNormalised = cpuRawCores * _cpuCount / 100.0;
+        var cpuCoresUsed = cpuPercentSum * _cpuCount / 100.0;
 
         var agg = new ResourceSnapshot(
             DateTimeOffset.UtcNow,
-            Math.Min(100.0, cpuRawCores),
+            Math.Min(100.0, cpuPercentSum),
             sumWs,
             sumPriv,
             diskRead,
@@ -238,7 +234,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
             sumThreads,
             sumHandles,
             sumPrivWs,
-            cpuPercentNormalised,
+            cpuCoresUsed,
             CpuFrequencyMhz: cpuFreqMhz,
             GpuPercent: gpu.UtilizationPercent,
             GpuDedicatedVramBytes: gpu.DedicatedVramBytes,
@@ -326,11 +322,11 @@ public sealed class WindowsResourceSampler : IResourceSampler
     }
 
 
-    private readonly Dictionary<Guid, (ulong PrevRead, ulong PrevWrite, DateTime PrevTickUtc)> _lastDiskByJob = new();
+    private readonly Dictionary<Guid, (ulong PrevRead, ulong PrevWrite, DateTime PrevTickUtc)> _lastDiskBySession = new();
 
     // Per-session per-app network delta state (keyed by session id, not pid —
-    // same recycled-pid concern as _lastDiskByJob).
-    private readonly Dictionary<Guid, (ulong PrevSent, ulong PrevRecv, DateTime PrevTickUtc)> _lastAppNetByJob = new();
+    // same recycled-pid concern as _lastDiskBySession).
+    private readonly Dictionary<Guid, (ulong PrevSent, ulong PrevRecv, DateTime PrevTickUtc)> _lastAppNetBySession = new();
 
     /// <summary>
     /// Per-session read/write B/s from the job's kernel I/O accounting.
@@ -343,22 +339,20 @@ public sealed class WindowsResourceSampler : IResourceSampler
     /// </summary>
     private (long Read, long Write) SampleJobDiskRates(Guid sessionId)
     {
-        var io = _throttler.QueryIoCounters(sessionId);
-        if (io is null)
+        if (_throttler.QueryIoCounters(sessionId) is not { } counters)
         {
             // No job, in-flight child respawn, or genuinely empty — same
             // contract the throttler exposes elsewhere.
             return (0, 0);
         }
 
-        var io0 = io.Value;
         var now = DateTime.UtcNow;
         // Each session keeps its own baseline, keyed by session id, so recycled pids or other
         // sessions cannot skew the delta.
-        if (!_lastDiskByJob.TryGetValue(sessionId, out var prev))
+        if (!_lastDiskBySession.TryGetValue(sessionId, out var prev))
         {
             // First sample — record baseline, return 0 this tick.
-            _lastDiskByJob[sessionId] = (io0.TotalReadBytes, io0.TotalWriteBytes, now);
+            _lastDiskBySession[sessionId] = (counters.TotalReadBytes, counters.TotalWriteBytes, now);
             return (0, 0);
         }
 
@@ -369,11 +363,11 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
         // If the counters go backwards the delta clamps at 0 — the user
         // perceives a brief dip back to zero rather than a wild spike.
-        var deltaReadBytes = SafeUnsignedDelta(io0.TotalReadBytes, prev.PrevRead);
-        var deltaWriteBytes = SafeUnsignedDelta(io0.TotalWriteBytes, prev.PrevWrite);
+        var deltaReadBytes = SafeUnsignedDelta(counters.TotalReadBytes, prev.PrevRead);
+        var deltaWriteBytes = SafeUnsignedDelta(counters.TotalWriteBytes, prev.PrevWrite);
         // The baseline is stored only after a positive interval, so a skipped tick folds its bytes
         // into the next delta.
-        _lastDiskByJob[sessionId] = (io0.TotalReadBytes, io0.TotalWriteBytes, now);
+        _lastDiskBySession[sessionId] = (counters.TotalReadBytes, counters.TotalWriteBytes, now);
 
         // Example: 10,485,760 bytes read over 2.0 s gives 5,242,880 B/s.
         return ((long)(deltaReadBytes / elapsedSeconds),
@@ -429,9 +423,9 @@ public sealed class WindowsResourceSampler : IResourceSampler
     private (long Sent, long Recv) DiffAppNetworkRates(Guid sessionId, ProcessNetworkTotals totals)
     {
         var now = DateTime.UtcNow;
-        if (!_lastAppNetByJob.TryGetValue(sessionId, out var prev))
+        if (!_lastAppNetBySession.TryGetValue(sessionId, out var prev))
         {
-            _lastAppNetByJob[sessionId] = (totals.SentBytes, totals.ReceivedBytes, now);
+            _lastAppNetBySession[sessionId] = (totals.SentBytes, totals.ReceivedBytes, now);
             return (0, 0);
         }
 
@@ -441,7 +435,7 @@ public sealed class WindowsResourceSampler : IResourceSampler
 
         var sent = SafeUnsignedDelta(totals.SentBytes, prev.PrevSent);
         var recv = SafeUnsignedDelta(totals.ReceivedBytes, prev.PrevRecv);
-        _lastAppNetByJob[sessionId] = (totals.SentBytes, totals.ReceivedBytes, now);
+        _lastAppNetBySession[sessionId] = (totals.SentBytes, totals.ReceivedBytes, now);
 
         return ((long)(sent / elapsedSeconds), (long)(recv / elapsedSeconds));
     }
