@@ -75,13 +75,12 @@ public sealed class LinuxProcessLauncher : IProcessLauncher
         var process = new Process { StartInfo = startInfo };
         // The child starts before it joins the cgroup. Processes it forks before the write below
         // stay outside the cgroup.
-        var started = process.Start();
-        if (!started)
+        if (!process.Start())
         {
             throw new InvalidOperationException($"Failed to start {request.Executable}");
         }
 
-        var logChannel = new LogChannel(capacity: 8192, tailSize: 200);
+        var logChannel = new LogChannel(capacity: LogChannel.DefaultCapacity, tailSize: LogChannel.DefaultTailSize);
         var session = new LinuxProcessSession(request, process, logChannel);
 
         var cgroup = CgroupHandle.TryCreate(session.Id);
