@@ -135,11 +135,11 @@ internal sealed class WindowsFrameRateSampler : IFrameRateSampler, IDisposable
 
             // Inclusive span from the first to the last present of the chosen process inside the 1
             // s window; a single-tick span gives zero seconds and is rejected below.
-            double rateTicks = gameSpan.max - gameSpan.min;
-            double seconds = rateTicks / TimeSpan.TicksPerSecond;
+            double spanTicks = gameSpan.max - gameSpan.min;
+            double seconds = spanTicks / TimeSpan.TicksPerSecond;
             if (seconds <= 0.0)
             {
-                // Backlog flush (§6.5): do not guess — unreadable this cycle.
+                // Backlog flush: do not guess — unreadable this cycle.
                 return null;
             }
 
@@ -250,7 +250,7 @@ internal sealed class WindowsFrameRateSampler : IFrameRateSampler, IDisposable
         if (data.Opcode != Microsoft.Diagnostics.Tracing.TraceEventOpcode.Start) return;
 
         // Each timestamp carries its presenting PID so CurrentFps can compute
-        // per-process cadence (§6.2). 0 means "unknown" and is never counted.
+        // per-process cadence. 0 means "unknown" and is never counted.
         int pid = data.ProcessID;
         if (pid <= 0) return;
 
