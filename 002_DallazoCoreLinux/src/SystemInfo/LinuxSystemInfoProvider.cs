@@ -32,8 +32,7 @@ public sealed class LinuxSystemInfoProvider : SystemInfoProviderBase
         {
             // Enrich disk rotational state via rotational bit of the
             // block device exposed by the mount path.
-            var probe = d with { IsSolidState = ProbeSolidState(d.Name) };
-            return probe;
+            return d with { IsSolidState = ProbeSolidState(d.Name) };
         }).ToList();
 
         return snapshot with
