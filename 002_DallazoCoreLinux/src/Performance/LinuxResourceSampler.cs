@@ -198,8 +198,6 @@ public sealed class LinuxResourceSampler : IResourceSampler
 
         // Per-core (vCPU) units: each logical core contributes 100%. CpuPercent divides by core count for the
         // HUD/DRS percent; cores used is the same sum over 100.
-        var machineCpu = cpuSum / 100.0;
-
         return ValueTask.FromResult(new SessionSnapshot(
             SessionId: session.Id,
             Aggregate: new ResourceSnapshot(
@@ -215,7 +213,7 @@ public sealed class LinuxResourceSampler : IResourceSampler
                 ThreadCount: threads,
                 HandleCount: fds,
                 PrivateWorkingSetBytes: privateResident,
-                CpuCoresUsed: machineCpu,
+                CpuCoresUsed: cpuSum / 100.0,
                 CpuFrequencyMhz: freq,
                 GpuPercent: gpu.UtilizationPercent,
                 GpuDedicatedVramBytes: gpu.DedicatedVramBytes,
