@@ -17,7 +17,7 @@ public sealed class LinuxProcessGpuMeter : IProcessGpuMeter
     // never blocks on a synchronous lspci invocation.
     private volatile string? _adapterName;
     /// <summary>
-    /// 0 until the first Sample call, then 1. The Interchange ensures detection starts only once,
+    /// 0 until the first Sample call, then 1. Interlocked.Exchange ensures detection starts only once,
     /// even under concurrent sampling.
     /// </summary>
     private int _detectStarted;
