@@ -128,14 +128,14 @@ public sealed class MacProcessLauncher : IProcessLauncher
         var session = new MacProcessSession(request, process, logChannel);
 
         // Register limits BEFORE any ApplyAsync so a concurrent Teardown can't miss the session.
-        var registerLimits = new SessionResourceLimits(session.Id, process.Id)
+        var limits = new SessionResourceLimits(session.Id, process.Id)
         {
             MemoryEnforcedByUlimit = memoryRequested,
             MemoryBytesRequested = memoryRequested ? memoryCapBytes : null,
         };
         // Registration happens synchronously, before the fire-and-forget Apply, so the session is
         // known to the throttler by the time LaunchAsync returns.
-        _throttler.Register(session.Id, registerLimits);
+        _throttler.Register(session.Id, limits);
 
         // Still call Apply so the caller's CpuPriority hint + stale-value warnings are recorded.
         var throttling = request.Throttling;
@@ -198,8 +198,7 @@ public sealed class MacProcessLauncher : IProcessLauncher
             }
         });
 
-        IProcessSession result = session;
-        return Task.FromResult(result);
+        return Task.FromResult<IProcessSession>(session);
     }
 
     /// <summary>Single-quote an argument for /bin/sh. Embedded single quotes are closed out as '\''.</summary>
