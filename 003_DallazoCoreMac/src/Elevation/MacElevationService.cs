@@ -136,8 +136,7 @@ public sealed class MacElevationService : IElevationService
     {
         try
         {
-            var euid = LibcNative.GetEuid();
-            return euid == 0;
+            return LibcNative.GetEuid() == 0;
         }
         catch
         {
