@@ -133,11 +133,11 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
             {
                 // Sensor readings that no DXGI adapter matched are appended as
                 // non-dedicated, so a GPU seen only by the sensors still shows up.
-                foreach (var L in lhm)
+                foreach (var reading in lhm)
                 {
-                    if (ContainsName(list, L.Name) || matchedLhm.Contains(L.Name))
+                    if (ContainsName(list, reading.Name) || matchedLhm.Contains(reading.Name))
                         continue;
-                    list.Add(FromReading(L, isDedicated: false));
+                    list.Add(FromReading(reading, isDedicated: false));
                 }
             }
 
@@ -148,21 +148,21 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
         // sensor-reported VRAM, using the same 256 MiB threshold.
         if (lhm != null)
         {
-            long maxL = 0;
-            string? nameL = null;
-            foreach (var L in lhm)
+            long maxSensorVram = 0;
+            string? largestSensorGpuName = null;
+            foreach (var reading in lhm)
             {
-                if (L.VramTotalBytes is { } vt && vt > maxL)
+                if (reading.VramTotalBytes is { } vt && vt > maxSensorVram)
                 {
-                    maxL = vt;
-                    nameL = L.Name;
+                    maxSensorVram = vt;
+                    largestSensorGpuName = reading.Name;
                 }
             }
 
-            foreach (var L in lhm)
+            foreach (var reading in lhm)
             {
-                bool isDed = maxL >= 256L << 20 && NameEquals(L.Name, nameL);
-                list.Add(FromReading(L, isDed));
+                bool isDed = maxSensorVram >= 256L << 20 && NameEquals(reading.Name, largestSensorGpuName);
+                list.Add(FromReading(reading, isDed));
             }
         }
 
@@ -259,26 +259,26 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
         {
             try
             {
-                if (!GetSystemTimes(out var ft0Idle, out var ft0Kernel, out var ft0User))
+                if (!GetSystemTimes(out var idle, out var kernel, out var user))
                     return null;
 
                 // The first call only seeds the baseline and reports null, because a percentage
                 // needs two readings to form a delta.
                 if (!_hasPrev)
                 {
-                    _prevIdle = ft0Idle;
-                    _prevKernel = ft0Kernel;
-                    _prevUser = ft0User;
+                    _prevIdle = idle;
+                    _prevKernel = kernel;
+                    _prevUser = user;
                     _hasPrev = true;
                     return null;
                 }
 
-                var idleDelta = ft0Idle - _prevIdle;
-                var kernelDelta = ft0Kernel - _prevKernel;
-                var userDelta = ft0User - _prevUser;
-                _prevIdle = ft0Idle;
-                _prevKernel = ft0Kernel;
-                _prevUser = ft0User;
+                var idleDelta = idle - _prevIdle;
+                var kernelDelta = kernel - _prevKernel;
+                var userDelta = user - _prevUser;
+                _prevIdle = idle;
+                _prevKernel = kernel;
+                _prevUser = user;
 
                 // Kernel time from GetSystemTimes includes idle time, which is why busy is total
                 // minus idle. Example: kernel 600, user 200, idle 400 gives busy 400 of 800, so
