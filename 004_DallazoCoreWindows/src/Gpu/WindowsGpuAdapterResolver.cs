@@ -43,10 +43,10 @@ internal sealed unsafe class WindowsGpuAdapterResolver
 
     public WindowsGpuAdapterResolver()
     {
-        Memories = Enumerate();
+        Adapters = Enumerate();
     }
 
-    public IReadOnlyList<AdapterMemory> Memories { get; }
+    public IReadOnlyList<AdapterMemory> Adapters { get; }
 
     private static List<AdapterMemory> Enumerate()
     {

@@ -13,7 +13,7 @@ public sealed class WindowsProcessGpuMeter : IProcessGpuMeter
 {
     private readonly Lazy<string?> _adapterName = new(() =>
     {
-        try { return new WindowsGpuAdapterResolver().Memories.Select(a => a.Name).FirstOrDefault(); }
+        try { return new WindowsGpuAdapterResolver().Adapters.Select(a => a.Name).FirstOrDefault(); }
         catch { return null; } // GPU enumeration is best-effort
     });
 

@@ -39,7 +39,7 @@ public sealed class WindowsSystemInfoProvider : SystemInfoProviderBase
             TotalRamBytes = total,
             UsedRamBytes = used,
             // An adapter counts as discrete with at least 256 MiB of its own memory, as on the overlay.
-            Gpus = Safe(() => new WindowsGpuAdapterResolver().Memories
+            Gpus = Safe(() => new WindowsGpuAdapterResolver().Adapters
                 .Select(a => new GpuInfo(a.Name, a.DedicatedVideoMemory, DriverVersion: null, IsDiscrete: a.DedicatedVideoMemory >= 256L << 20))
                 .ToList(), new List<GpuInfo>()),
         };

@@ -330,7 +330,7 @@ internal sealed class WindowsSystemMonitorSampler : ISystemMonitorSampler
         _dxgiProbed = true;
         try
         {
-            _dxgiAdapters = new WindowsGpuAdapterResolver().Memories;
+            _dxgiAdapters = new WindowsGpuAdapterResolver().Adapters;
         }
         catch
         {
