@@ -390,9 +390,9 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             return;
         }
 
-        var eco = _services.Services.GetRequiredService<ProjectOverviewViewModel>();
-        eco.Load(_project);
-        _navigation.NavigateTo(eco);
+        var overview = _services.Services.GetRequiredService<ProjectOverviewViewModel>();
+        overview.Load(_project);
+        _navigation.NavigateTo(overview);
     }
 
     [RelayCommand]
