@@ -1235,13 +1235,13 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
             // 100 it is -0.92, giving "-92%"; the minus sign comes from ToString, which is why
             // only the positive branch adds a sign.
             var deltaPct = (a.ObservedValue - baseline) / baseline;
-            var abs2 = Math.Abs(deltaPct);
+            var absDelta = Math.Abs(deltaPct);
             // From a delta of 10 (1000 % above baseline) the chip switches to a multiplier of the
             // delta itself. Observed 1200 against baseline 100 gives a delta of 11, so the chip
             // reads "+11×", not "12×".
-            if (abs2 >= 10)
+            if (absDelta >= 10)
             {
-                return (deltaPct >= 0 ? "+" : "-") + Math.Round(abs2).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "×";
+                return (deltaPct >= 0 ? "+" : "-") + Math.Round(absDelta).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "×";
             }
             var whole = (int)Math.Round(deltaPct * 100);
             return (whole >= 0 ? "+" : string.Empty) + whole.ToString(System.Globalization.CultureInfo.InvariantCulture) + "%";
@@ -1277,7 +1277,7 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
             _ => "Metric"
         };
 
-        var prefix = a.Kind switch
+        return a.Kind switch
         {
             AnomalyKind.Spike => $"{section} spike",
             AnomalyKind.Drift => $"{section} drift",
@@ -1285,8 +1285,6 @@ public sealed partial class MonitorPageViewModel : ViewModelBase, IAsyncDisposab
             AnomalyKind.LaunchAnomaly => $"Launch anomaly · {section}",
             _ => section
         };
-
-        return prefix;
     }
 
     partial void OnSelectedTabIndexChanged(int value)
