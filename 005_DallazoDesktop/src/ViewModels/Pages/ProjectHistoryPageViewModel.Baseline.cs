@@ -377,15 +377,15 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
                 FormatRate(spike.SpikesPerDayEnd));
 
             // Directions without their own case use the Rising headline text but muted colours.
-            var (bg, border, icon) = spike.Direction switch
+            var (brushKey, softBrushKey, icon) = spike.Direction switch
             {
                 LongTermTrendDirection.StrongIncrease => ("ErrorBrush", "ErrorSoftBrush", "fa-solid fa-triangle-exclamation"),
                 LongTermTrendDirection.MildIncrease => ("WarningBrush", "WarningSoftBrush", "fa-solid fa-bolt"),
                 LongTermTrendDirection.Improving => ("SuccessBrush", "SuccessSoftBrush", "fa-solid fa-arrow-trend-down"),
                 _ => ("TextMutedBrush", "InputBackgroundBrush", "fa-solid fa-bolt"),
             };
-            SpikeTrendBrushKey = bg;
-            SpikeTrendSoftBrushKey = border;
+            SpikeTrendBrushKey = brushKey;
+            SpikeTrendSoftBrushKey = softBrushKey;
             SpikeTrendIconValue = icon;
 
             HasSpikeTrend = true;
@@ -492,8 +492,8 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             // MemoryPercent to the byte floor, so the absolute colouring stays in bytes.
             ApplySmartMetricDelta(
                 AnomalyMetric.MemoryAvg, health.MemoryDeltaPercent,
-                health.BaselineMemoryBytes is { } mb ? (double?)mb : null,
-                health.LatestMemoryBytes is { } mo ? (double?)mo : null,
+                health.BaselineMemoryBytes,
+                health.LatestMemoryBytes,
                 out var ramText, out var ramIcon, out var ramBrush, out var ramDetail);
             BranchRamDeltaText = ramText;
             BranchRamDeltaIcon = ramIcon;
@@ -707,13 +707,12 @@ public sealed partial class ProjectHistoryPageViewModel : ViewModelBase
             {
                 // Score bands: 0.75 and above is Success, 0.60 up to 0.75 is Warning, and anything
                 // lower is Error. For example, 0.72 gives Warning.
-                var rgb = score switch
+                return score switch
                 {
                     >= 0.75 => ("SuccessBrush", "SuccessSoftBrush", "fa-solid fa-shield-halved"),
                     >= 0.60 => ("WarningBrush", "WarningSoftBrush", "fa-solid fa-triangle-exclamation"),
                     _ => ("ErrorBrush", "ErrorSoftBrush", "fa-solid fa-circle-xmark"),
                 };
-                return rgb;
             }
             // Without a score, Medium uses the accent colour rather than the warning colour used
             // in the score bands.
