@@ -23,7 +23,7 @@ public sealed partial class SessionDetailPageViewModel : ViewModelBase
     [ObservableProperty]
     private string anomalyBannerSummary = string.Empty;
 
-    // ---- Phase F: comparison-confidence banner ---------------------------
+    // ---- Comparison-confidence banner ---------------------------
 
     [ObservableProperty]
     private string comparisonConfidenceLabel = string.Empty;
@@ -50,7 +50,7 @@ public sealed partial class SessionDetailPageViewModel : ViewModelBase
     [ObservableProperty]
     private bool hasComparisonDurationHint;
 
-    // ---- Phase F: per-metric confidence breakdown ------------------------
+    // ---- Per-metric confidence breakdown ------------------------
 
     [ObservableProperty]
     private bool hasConfidenceBreakdown;
@@ -61,7 +61,7 @@ public sealed partial class SessionDetailPageViewModel : ViewModelBase
     [ObservableProperty]
     private string confidenceOverallLabel = string.Empty;
 
-    // ---- Phase G: lightweight selection summary ----
+    // ---- Lightweight selection summary ----
 
     [ObservableProperty]
     private bool hasSelectionSummary;
