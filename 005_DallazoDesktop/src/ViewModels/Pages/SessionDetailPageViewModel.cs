@@ -170,10 +170,10 @@ public sealed partial class SessionDetailPageViewModel
         // above 8 pin the marker to the end of the bar.
         const double scaleMax = 8.0;
         const double barWidth = 240.0;
-        var pct = score > scaleMax ? scaleMax : score;
+        var clampedScore = score > scaleMax ? scaleMax : score;
         // Example: a score of 4 gives 4 / 8 × 240 − 2 = 118 px. A score of 10 is clamped to 8,
         // which gives 238 px.
-        var fillablePx = ((pct / scaleMax) * barWidth) - 2; // 2 px slack: stay inside rounded ends
+        var fillablePx = ((clampedScore / scaleMax) * barWidth) - 2; // 2 px slack: stay inside rounded ends
         // A score of 0 would give −2 px from the slack, so the margin is held at 0.
         if (fillablePx < 0)
         {
@@ -197,12 +197,12 @@ public sealed partial class SessionDetailPageViewModel
             return;
         }
 
-        var cultureN = System.Globalization.CultureInfo.CurrentCulture;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
 
         // The headline is built from up to four pieces joined by " · ": eligible over total,
         // window days, band, and median quality.
         var headline = string.Format(
-            cultureN,
+            culture,
             Loc.Get("PriorSelection_HeadlineFmt"),
             sr.EligibleCount,
             sr.TotalCandidates);
@@ -212,7 +212,7 @@ public sealed partial class SessionDetailPageViewModel
         if (sr.EligibleCount > 0 && sr.ActiveWindowDays > 0)
         {
             var windowPart = string.Format(
-                cultureN,
+                culture,
                 Loc.Get("PriorSelection_WindowFmt"),
                 sr.ActiveWindowDays);
             headline = $"{headline} · {windowPart}";
@@ -239,7 +239,7 @@ public sealed partial class SessionDetailPageViewModel
         if (sr.EligibleCount > 0 && sr.MedianQualityWeight < 0.85)
         {
             var medianPart = string.Format(
-                cultureN,
+                culture,
                 Loc.Get("PriorSelection_MedianQualityFmt"),
                 sr.MedianQualityWeight);
             headline = $"{headline} · {medianPart}";
@@ -253,7 +253,7 @@ public sealed partial class SessionDetailPageViewModel
         if (sr.WeakSteadyStateCount > 0)
         {
             parts.Add(string.Format(
-                cultureN,
+                culture,
                 Loc.Get("PriorSelection_WeakSteadyStateFmt"),
                 sr.WeakSteadyStateCount));
         }
@@ -261,7 +261,7 @@ public sealed partial class SessionDetailPageViewModel
         if (sr.ExcludedTooOld > 0)
         {
             parts.Add(string.Format(
-                cultureN,
+                culture,
                 Loc.Get("PriorSelection_Excluded_TooOldFmt"),
                 sr.ExcludedTooOld));
         }
@@ -269,7 +269,7 @@ public sealed partial class SessionDetailPageViewModel
         if (sr.ExcludedWorkloadMismatch > 0)
         {
             parts.Add(string.Format(
-                cultureN,
+                culture,
                 Loc.Get("PriorSelection_Excluded_WorkloadFmt"),
                 sr.ExcludedWorkloadMismatch));
         }
@@ -277,7 +277,7 @@ public sealed partial class SessionDetailPageViewModel
         if (sr.ExcludedNoUsableData > 0)
         {
             parts.Add(string.Format(
-                cultureN,
+                culture,
                 Loc.Get("PriorSelection_Excluded_NoDataFmt"),
                 sr.ExcludedNoUsableData));
         }
