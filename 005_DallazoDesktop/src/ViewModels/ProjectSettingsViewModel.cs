@@ -496,9 +496,8 @@ public sealed partial class ProjectSettingsViewModel : ViewModelBase
         ProjectName = project.Name;
 
         var throttling = project.Throttling;
-        var selectedCores = CpuCoreOptions.FirstOrDefault(o => o.Cores == throttling?.CpuCores)
-                            ?? CpuCoreOptions[0];
-        SelectedCpuCores = selectedCores;
+        SelectedCpuCores = CpuCoreOptions.FirstOrDefault(o => o.Cores == throttling?.CpuCores)
+                           ?? CpuCoreOptions[0];
 
         if (throttling?.MemoryBytes is { } bytes && bytes > 0)
         {
