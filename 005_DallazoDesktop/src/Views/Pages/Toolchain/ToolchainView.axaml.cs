@@ -100,8 +100,8 @@ public partial class ToolchainView : UserControl
             [!ItemsControl.ItemsSourceProperty] = new Binding("Categories"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedCategory") { Mode = BindingMode.TwoWay },
             HorizontalAlignment = HorizontalAlignment.Left,
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1956.Build(serviceProvider!)),
-            ItemTemplate = new FuncDataTemplate<ToolCategory>((_, _) => (Control)XamlClosure_1957.Build(serviceProvider!)),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CategoryPillsPanel.Build(serviceProvider!)),
+            ItemTemplate = new FuncDataTemplate<ToolCategory>((_, _) => (Control)CategoryPillTemplate.Build(serviceProvider!)),
         });
 
         // This loading block shows only while HasScanned is false. The tool list below binds
@@ -137,8 +137,8 @@ public partial class ToolchainView : UserControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("VisibleTools"),
             [!Visual.IsVisibleProperty] = new Binding("HasScanned"),
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_1958.Build(serviceProvider!)),
-            ItemTemplate = new FuncDataTemplate<Dallazo.Desktop.ViewModels.ToolRowViewModel>((_, _) => (Control)XamlClosure_1959.Build(serviceProvider!)),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ToolListItemsPanel.Build(serviceProvider!)),
+            ItemTemplate = new FuncDataTemplate<Dallazo.Desktop.ViewModels.ToolRowViewModel>((_, _) => (Control)ToolRowTemplate.Build(serviceProvider!)),
         });
 
         // The Docker card comes last in the column and shows or hides itself through
@@ -536,14 +536,14 @@ public partial class ToolchainView : UserControl
         };
     }
     /// <summary>Items panel of the category pills: one row.</summary>
-    private static class XamlClosure_1956
+    private static class CategoryPillsPanel
     {
         public static object Build(IServiceProvider serviceProvider)
             => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
     }
 
     /// <summary>A category pill: the category's name in the current language.</summary>
-    private static class XamlClosure_1957
+    private static class CategoryPillTemplate
     {
         private static readonly IValueConverter CategoryName =
             new FuncValueConverter<ToolCategory, string>(c => Loc.Get("Toolchain_Category_" + c));
@@ -558,7 +558,7 @@ public partial class ToolchainView : UserControl
     }
 
     /// <summary>Items panel of the tool list: rows stacked with a small gap.</summary>
-    private static class XamlClosure_1958
+    private static class ToolListItemsPanel
     {
         public static object Build(IServiceProvider serviceProvider) => new StackPanel { Spacing = 8 };
     }
@@ -567,7 +567,7 @@ public partial class ToolchainView : UserControl
     /// A tool row: name and executable path on the left; version, where it was found and the
     /// found / not found pill on the right.
     /// </summary>
-    private static class XamlClosure_1959
+    private static class ToolRowTemplate
     {
         public static object Build(IServiceProvider serviceProvider)
             => new Border
