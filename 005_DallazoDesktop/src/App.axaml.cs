@@ -44,7 +44,7 @@ public sealed partial class App : Application
         // The shared styles come after Fluent and DataGrid (App.axaml), so they win over them.
         var styles = new Styles();
         AppStyles.Populate(Services, styles);
-        AppStyles.Populate2(Services, styles);
+        AppStyles.PopulateProjectHistory(Services, styles);
         Styles.Add(styles);
 
         var settings = Services.GetRequiredService<SettingsService>();

@@ -18,12 +18,8 @@ namespace CompiledAvaloniaXaml
         /// style override an earlier one where both match and set the same property, so the order
         /// of the Add calls below matters.
         /// </summary>
-        public static void Populate2(IServiceProvider serviceProvider, Styles styles)
+        public static void PopulateProjectHistory(IServiceProvider serviceProvider, Styles styles)
         {
-            // Fallback list is read left to right, and the first installed family is used. The
-            // generic monospace at the end keeps digits aligned on any machine.
-            const string monospaceFonts = "JetBrains Mono, Cascadia Mono, Consolas, SF Mono, Menlo, Monaco, monospace";
-
             // Chaining off a null selector builds a bare selector with no parent, so the style
             // matches the control anywhere in the tree.
             Selector Of<T>(string className) where T : StyledElement
@@ -80,7 +76,7 @@ namespace CompiledAvaloniaXaml
                 Set(TextBlock.ForegroundProperty, Res("TextPrimaryBrush")));
 
             Add(Of<TextBlock>("chart-card-summary"),
-                Set(TextBlock.FontFamilyProperty, new FontFamily(monospaceFonts)),
+                Set(TextBlock.FontFamilyProperty, new FontFamily(MonoFonts)),
                 Set(TextBlock.FontSizeProperty, 13d),
                 Set(TextBlock.FontWeightProperty, FontWeight.SemiBold),
                 Set(TextBlock.ForegroundProperty, Res("TextSecondaryBrush")));
@@ -176,7 +172,7 @@ namespace CompiledAvaloniaXaml
                 Set(TextBlock.ForegroundProperty, Res("TextMutedBrush")));
 
             Add(Of<TextBlock>("panel-stat-value"),
-                Set(TextBlock.FontFamilyProperty, new FontFamily(monospaceFonts)),
+                Set(TextBlock.FontFamilyProperty, new FontFamily(MonoFonts)),
                 Set(TextBlock.FontSizeProperty, 14d),
                 Set(TextBlock.FontWeightProperty, FontWeight.SemiBold),
                 Set(TextBlock.ForegroundProperty, Res("TextPrimaryBrush")));
@@ -188,7 +184,7 @@ namespace CompiledAvaloniaXaml
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
 
             Add(Of<TextBlock>("kpi-value"),
-                Set(TextBlock.FontFamilyProperty, new FontFamily(monospaceFonts)),
+                Set(TextBlock.FontFamilyProperty, new FontFamily(MonoFonts)),
                 Set(TextBlock.FontSizeProperty, 13d),
                 Set(TextBlock.FontWeightProperty, FontWeight.SemiBold),
                 Set(TextBlock.ForegroundProperty, Res("TextPrimaryBrush")),

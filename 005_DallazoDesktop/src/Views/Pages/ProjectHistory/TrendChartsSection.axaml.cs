@@ -36,7 +36,7 @@ public partial class TrendChartsSection : UserControl
         // Styles go on the section before any child is created, so the class names used below pick
         // them up.
         var styles = new Styles();
-        AppStyles.Populate2(serviceProvider, styles);
+        AppStyles.PopulateProjectHistory(serviceProvider, styles);
         section.Styles.Add(styles);
 
         var root = new StackPanel { Spacing = 14, Margin = new Thickness(0, 0, 0, 20) };
