@@ -297,11 +297,11 @@ public partial class ProjectOverviewView : UserControl
         aheadBehindText.Inlines.Add(BoundRun(new Binding("CommitsBehind")));
         trackingRow.Children.Add(aheadBehindText);
         trackingGrid.Children.Add(trackingRow);
-        var lastCommitText = new TextBlock { FontSize = 12 };
-        Grid.SetColumn(lastCommitText, 1);
-        lastCommitText.Classes.Add("muted");
-        lastCommitText.Bind(TextBlock.TextProperty, new Binding("LastFetchedAtText"));
-        trackingGrid.Children.Add(lastCommitText);
+        var lastFetchedText = new TextBlock { FontSize = 12 };
+        Grid.SetColumn(lastFetchedText, 1);
+        lastFetchedText.Classes.Add("muted");
+        lastFetchedText.Bind(TextBlock.TextProperty, new Binding("LastFetchedAtText"));
+        trackingGrid.Children.Add(lastFetchedText);
         gitGrid.Children.Add(trackingGrid);
 
         var gitErrorBorder = new Border
