@@ -17,7 +17,7 @@ namespace CompiledAvaloniaXaml;
 // (record-row, gam-card, gam-icon, cat-header-icon, cat-title, ...) reach them as descendants.
 
 /// <summary>Items panel of the personal records: one row per project, stacked.</summary>
-internal static class ItemsPanelSetup
+internal static class RecordItemsPanel
 {
     public static object Build(IServiceProvider serviceProvider) => new StackPanel { Spacing = 10 };
 }

@@ -439,7 +439,7 @@ public partial class StatsPageView : UserControl
         recordsLabel.Bind(TextBlock.TextProperty, Resource("Stats_PersonalRecords"));
 
         // Personal records, one row per ProjectRecordViewModel.
-        var recordsList = ItemsList(nameof(StatsPageViewModel.PersonalRecords), ItemsPanelSetup.Build, typeof(ProjectRecordViewModel), ProjectRecordTemplate.Build);
+        var recordsList = ItemsList(nameof(StatsPageViewModel.PersonalRecords), RecordItemsPanel.Build, typeof(ProjectRecordViewModel), ProjectRecordTemplate.Build);
         Grid.SetRow(recordsList, 1);
 
         var records = new Grid
