@@ -75,7 +75,7 @@ public partial class AppStyles
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(3)),
                 new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left),
                 new Setter(ItemsControl.ItemsPanelProperty,
-                    new FuncTemplate<Panel?>(() => (Panel?)ItemsPanelFactory.Build(serviceProvider))),
+                    new FuncTemplate<Panel?>(() => (Panel?)SegmentedItemsPanel.Build(serviceProvider))),
             }
         });
         // Padding of 14,7 means 14 horizontal and 7 vertical. MinHeight 0 removes the default item
