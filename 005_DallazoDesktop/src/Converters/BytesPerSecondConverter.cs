@@ -15,7 +15,7 @@ public sealed class BytesPerSecondConverter : IValueConverter
     {
         var bytes = value switch
         {
-            long l => (double)l,
+            long l => l,
             int i => i,
             double d => d,
             _ => 0d
