@@ -104,7 +104,8 @@ public partial class AppStyles
                 new Setter(ContentPresenter.CornerRadiusProperty, new CornerRadius(7)),
             }
         });
-        // Hover fill for unselected segments. Selected segments are pinned by 101 and 111.
+        // Hover fill for unselected segments. Selected segments are pinned by the two :selected
+        // styles below.
         styles.Add(new Style(x => SegmentedPresenter(SegmentedItem(x).Class(":pointerover")))
         {
             Setters =
@@ -124,7 +125,7 @@ public partial class AppStyles
             }
         });
         // Selected plus hover repeats the selected look in full. It is more specific than the
-        // hover-only style at 93, so a hovered selected segment never shows the hover brush,
+        // hover-only style above, so a hovered selected segment never shows the hover brush,
         // whatever the order of the styles.
         styles.Add(new Style(x => SegmentedPresenter(SegmentedItem(x).Class(":selected").Class(":pointerover")))
         {
@@ -278,7 +279,7 @@ public partial class AppStyles
             }
         });
         // These transitions animate the presenter fills set by the press-state styles. Variants
-        // that need instant changes replace them, as at 439.
+        // that need instant changes replace them, as the sidebar nav presenter style below does.
         styles.Add(new Style(x => PresenterOf(x.OfType<Button>()))
         {
             Setters =
@@ -524,7 +525,7 @@ public partial class AppStyles
             }
         });
         // Re-applies the active brush for hover and press, so an active item looks the same under
-        // the pointer. It must stay after the generic nav press states at 448.
+        // the pointer. It must stay after the generic nav press states above.
         AddPressStates(styles, x => x.OfType<Button>().Class("nav").Class("active"), () => Resource("SidebarItemActiveBrush"), Clear);
         // Keeps the active text color on hover. This matches the generic nav hover today, but it
         // still holds if that color is changed.
