@@ -25,8 +25,7 @@ public sealed class NavigationService(IServiceProvider services) : INavigationSe
     {
         // Instance lifetime follows the DI registration. A transient page is new on every call, so
         // the repeat check below only catches shared instances.
-        var page = _services.GetRequiredService<TViewModel>();
-        NavigateTo(page);
+        NavigateTo(_services.GetRequiredService<TViewModel>());
     }
 
     public void NavigateTo(ViewModelBase page)
