@@ -288,8 +288,7 @@ public sealed class TrayService : IDisposable
         var tasks = new Task[active.Length];
         for (var i = 0; i < active.Length; i++)
         {
-            var sessionId = active[i].Id;
-            tasks[i] = StopOneSafelyAsync(sessionId, cts.Token);
+            tasks[i] = StopOneSafelyAsync(active[i].Id, cts.Token);
         }
 
         await Task.WhenAll(tasks).ConfigureAwait(false);
