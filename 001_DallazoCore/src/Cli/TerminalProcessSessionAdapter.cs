@@ -30,9 +30,8 @@ public sealed class TerminalProcessSessionAdapter : IProcessSession, IAsyncDispo
     {
         _terminal = terminal ?? throw new ArgumentNullException(nameof(terminal));
         Request = request ?? throw new ArgumentNullException(nameof(request));
-        // LogChannel's own default capacity and tail size; this class gives them no meaning of its
-        // own.
-        _logs = new LogChannel(LogChannel.DefaultCapacity, LogChannel.DefaultTailSize);
+        // LogChannel's own default capacity and tail size.
+        _logs = new LogChannel();
         Id = Guid.NewGuid();
         StartedAt = DateTimeOffset.UtcNow;
         _state = SessionState.Running;

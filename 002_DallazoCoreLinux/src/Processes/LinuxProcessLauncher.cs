@@ -80,7 +80,7 @@ public sealed class LinuxProcessLauncher : IProcessLauncher
             throw new InvalidOperationException($"Failed to start {request.Executable}");
         }
 
-        var logChannel = new LogChannel(capacity: LogChannel.DefaultCapacity, tailSize: LogChannel.DefaultTailSize);
+        var logChannel = new LogChannel();
         var session = new LinuxProcessSession(request, process, logChannel);
 
         var cgroup = CgroupHandle.TryCreate(session.Id);

@@ -124,7 +124,7 @@ public sealed class MacProcessLauncher : IProcessLauncher
             throw new InvalidOperationException($"Failed to start {request.Executable}");
         }
 
-        var logChannel = new LogChannel(LogChannel.DefaultCapacity, LogChannel.DefaultTailSize);
+        var logChannel = new LogChannel();
         var session = new MacProcessSession(request, process, logChannel);
 
         // Register limits BEFORE any ApplyAsync so a concurrent Teardown can't miss the session.

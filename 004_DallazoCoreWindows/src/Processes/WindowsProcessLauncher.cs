@@ -86,7 +86,7 @@ public sealed class WindowsProcessLauncher : IProcessLauncher
             throw;
         }
 
-        var log = new LogChannel(LogChannel.DefaultCapacity, LogChannel.DefaultTailSize);
+        var log = new LogChannel();
         var session = new WindowsProcessSession(request, process, log);
         _throttler.Register(session.Id, job);
 
