@@ -106,10 +106,9 @@ public sealed class IpcServer : IAsyncDisposable
     {
         // Asynchronous IO is required so the server can keep many clients warm without
         // dedicating a thread per OS async operation.
-        // CurrentUserOnly is applied on every platform; on Unix it limits the socket to the
-        // current user and checks the connecting peer's user.
-        // On Windows it builds a security descriptor restricting the pipe to the current user's
-        // primary token.
+        // CurrentUserOnly restricts the pipe to the current user on every platform: on Windows
+        // through a security descriptor for the user's primary token, on Unix by checking the
+        // connecting peer's user.
         var options = PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly;
 
         // All instances share one name and the same maxNumberOfServerInstances value; when all 16
