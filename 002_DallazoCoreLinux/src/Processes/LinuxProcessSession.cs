@@ -179,7 +179,9 @@ public sealed class LinuxProcessSession : IProcessSession, IAsyncDisposable
 
         _cts.Cancel();
         _cts.Dispose();
+        // Disposing the process stops watching for its exit, so waiters are released here too.
         _logs.Complete();
+        _exited.TrySetResult();
         _process.Dispose();
     }
 

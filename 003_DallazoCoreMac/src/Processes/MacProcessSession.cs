@@ -190,8 +190,10 @@ public sealed class MacProcessSession : IProcessSession
 
         _cts.Cancel();
         _cts.Dispose();
-        // Completes the log channel here too, so readers end even if Exited never fired.
+        // Completes the log channel and the exit task here too, so readers and waiters end even if
+        // Exited never fired (disposing the process stops watching for its exit).
         _logs.Complete();
+        _exited.TrySetResult();
         _process.Dispose();
     }
 }

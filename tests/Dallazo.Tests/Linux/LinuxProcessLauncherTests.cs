@@ -59,4 +59,16 @@ public sealed class LinuxProcessLauncherTests : IDisposable
         Assert.True((await _sampler.SampleAsync(a)).Aggregate.CpuPercent > 0);
         Assert.True((await _sampler.SampleAsync(b)).Aggregate.CpuPercent > 0);
     }
+
+    [Fact]
+    public async Task DisposingARunningSessionEndsItsExitWaiters()
+    {
+        var session = await _launcher.LaunchAsync(new LaunchRequest("/bin/sleep", ["30"], _dir, null, null,
+            AppContainerRequired: false, AllowInternet: true, LaunchSource.Gui));
+        var waiting = session.WaitForExitAsync();
+
+        await session.DisposeAsync();
+
+        await waiting.WaitAsync(TimeSpan.FromSeconds(5));
+    }
 }
