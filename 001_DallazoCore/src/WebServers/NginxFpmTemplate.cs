@@ -198,15 +198,16 @@ public sealed class NginxFpmTemplate : IServerTemplate
         string launchScriptPath = Path.Combine(instanceDir, launchScriptName);
         try
         {
-            // Both files are rewritten on every preflight, so any hand edits to them are lost.
+            // Both files are rewritten on every preflight, so any hand edits to them are lost. They
+            // are written without a BOM, which neither nginx nor the shell skips on the first line.
             File.WriteAllText(nginxConfPath,
-                BuildNginxConfig(webPort, fpmPort, documentRoot, instanceDir),
-                Encoding.UTF8);
+                BuildNginxConfig(webPort, fpmPort, documentRoot, instanceDir, nginx.ConfDirectory),
+                new UTF8Encoding(false));
 
             string launchScriptContent = isWindows
                 ? BuildWindowsLaunchScript(nginx.Executable, nginx.Prefix, nginxConfPath, phpCgiPath, fpmPort, phpTempDir)
                 : BuildUnixLaunchScript(nginx.Executable, nginx.Prefix, nginxConfPath, phpCgiPath, fpmPort, phpTempDir);
-            File.WriteAllText(launchScriptPath, launchScriptContent, Encoding.UTF8);
+            File.WriteAllText(launchScriptPath, launchScriptContent, new UTF8Encoding(false));
 
             // A failure to set the mode is swallowed, because the script is run as an argument to
             // /bin/sh and does not need its own execute bit.
@@ -274,7 +275,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
     /// down Windows installs where <c>C:\nginx\</c> is admin-only.
     /// </para>
     /// </summary>
-    private static string BuildNginxConfig(int webPort, int fpmPort, string documentRoot, string instanceDir)
+    private static string BuildNginxConfig(int webPort, int fpmPort, string documentRoot, string instanceDir, string confDirectory)
     {
         // Only backslashes are changed. A path containing a double quote would still break the
         // quoted Nginx string.
@@ -292,9 +293,9 @@ public sealed class NginxFpmTemplate : IServerTemplate
         sb.AppendLine("}");
         sb.AppendLine();
         sb.AppendLine("http {");
-        // The relative includes mime.types and fastcgi_params resolve against the -p prefix that
-        // the launch script passes, not against instanceDir.
-        sb.AppendLine("    include       mime.types;");
+        // nginx resolves a relative include against this config's own folder (instanceDir), so
+        // mime.types and fastcgi_params are named in the install's conf folder.
+        sb.AppendLine($"    include       \"{NginxPath(Path.Combine(confDirectory, "mime.types"))}\";");
         sb.AppendLine("    default_type  application/octet-stream;");
         sb.AppendLine($"    access_log    \"{NginxPath(Path.Combine(instanceDir, "access.log"))}\";");
         sb.AppendLine();
@@ -328,7 +329,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
         // SCRIPT_FILENAME is built from the root set above plus the matched URI. For example, root
         // C:/site and URI /a/b.php give C:/site/a/b.php.
         sb.AppendLine("            fastcgi_param SCRIPT_FILENAME $document_root$fastcgi_script_name;");
-        sb.AppendLine("            include fastcgi_params;");
+        sb.AppendLine($"            include \"{NginxPath(Path.Combine(confDirectory, "fastcgi_params"))}\";");
         sb.AppendLine("        }");
         sb.AppendLine();
         sb.AppendLine("        # Don't serve dotfiles by default — keeps .git, .env etc. private.");
@@ -371,8 +372,7 @@ public sealed class NginxFpmTemplate : IServerTemplate
         sb.AppendLine($"start \"\" /B \"{phpCgi}\" -d \"session.save_path={phpTmpDir}\" -d \"upload_tmp_dir={phpTmpDir}\" -d \"sys_temp_dir={phpTmpDir}\" -b 127.0.0.1:{fpmPort}");
         sb.AppendLine();
         sb.AppendLine("REM 2. Run nginx in the foreground so the wrapper stays alive while it serves");
-        sb.AppendLine("REM    requests. -p sets the prefix Nginx uses to resolve relative includes");
-        sb.AppendLine("REM    (mime.types, fastcgi_params); -c points at our generated config.");
+        sb.AppendLine("REM    requests. -p sets the Nginx prefix; -c points at our generated config.");
         // -g "daemon off;" keeps nginx in the foreground, so the script, and with it the launched
         // process, lives as long as nginx does.
         sb.AppendLine($"\"{nginxExecutable}\" -p \"{nginxPrefix}\" -c \"{nginxConfPath}\" -g \"daemon off;\"");
@@ -421,9 +421,8 @@ public sealed class NginxFpmTemplate : IServerTemplate
         sb.AppendLine();
         sb.AppendLine("# 2. Run nginx in the foreground. exec replaces the shell with nginx so the");
         sb.AppendLine("#    wrapper's PID becomes nginx's PID — clean signal delivery, no extra sh");
-        sb.AppendLine("#    process sitting between Dallazo and the server. -p sets the prefix nginx");
-        sb.AppendLine("#    uses to resolve relative includes (mime.types, fastcgi_params); -c points");
-        sb.AppendLine("#    at our generated config.");
+        sb.AppendLine("#    process sitting between Dallazo and the server. -p sets the nginx prefix;");
+        sb.AppendLine("#    -c points at our generated config.");
         // exec must come last because it replaces the shell, and nothing after it would run.
         sb.AppendLine($"exec {QuoteForShell(nginxExecutable)} \\");
         sb.AppendLine($"    -p {QuoteForShell(nginxPrefix)} \\");

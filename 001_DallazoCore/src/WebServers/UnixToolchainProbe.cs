@@ -126,14 +126,18 @@ public abstract partial class UnixToolchainProbe : IToolchainProbe
     private async Task<NginxInstall?> ProbeNginxAsync(CancellationToken ct)
     {
         if (Find("nginx") is not { } exe) return null;
-        // "nginx version: nginx/1.22.1" ... "configure arguments: --prefix=/usr/share/nginx ..."
+        // "nginx version: nginx/1.22.1" ... "configure arguments: --prefix=/usr/share/nginx
+        // --conf-path=/etc/nginx/nginx.conf ..."; without --conf-path the config is <prefix>/conf/nginx.conf.
         var output = await RunAsync(exe, ["-V"], ct).ConfigureAwait(false);
-        var prefix = NginxPrefixRegex().Match(output);
+        var prefixMatch = NginxPrefixRegex().Match(output);
+        var prefix = prefixMatch.Success ? prefixMatch.Groups[1].Value : Path.GetDirectoryName(Path.GetDirectoryName(exe)) ?? "/";
+        var confPath = NginxConfPathRegex().Match(output);
         return new NginxInstall(
             exe,
-            prefix.Success ? prefix.Groups[1].Value : Path.GetDirectoryName(Path.GetDirectoryName(exe)) ?? "/",
+            prefix,
             ParseVersion(output) ?? string.Empty,
-            ToolSource.Path);
+            ToolSource.Path,
+            confPath.Success ? Path.GetDirectoryName(Path.Combine(prefix, confPath.Groups[1].Value))! : Path.Combine(prefix, "conf"));
     }
 
     private async Task<DetectedTool?> ProbeToolAsync(ToolKind kind, string executable, string[] versionArgs, CancellationToken ct)
@@ -241,4 +245,7 @@ public abstract partial class UnixToolchainProbe : IToolchainProbe
 
     [GeneratedRegex(@"--prefix=(\S+)")]
     private static partial Regex NginxPrefixRegex();
+
+    [GeneratedRegex(@"--conf-path=(\S+)")]
+    private static partial Regex NginxConfPathRegex();
 }

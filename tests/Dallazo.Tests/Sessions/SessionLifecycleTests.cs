@@ -104,6 +104,33 @@ public sealed class SessionLifecycleTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task NginxProjectServesItsPhpPageThroughTheGeneratedConfig()
+    {
+        File.WriteAllText(Path.Combine(_dir, "index.php"), "<?php echo 6 * 7;");
+        // Run as root, nginx serves through workers that run as nobody.
+        File.SetUnixFileMode(_dir, (UnixFileMode)Convert.ToInt32("755", 8));
+        var projects = _provider.GetRequiredService<ProjectManager>();
+        var project = await projects.SaveAsync(Project.NewDraft("site") with { Directory = _dir, WebServer = WebServerProfile.NginxFpm() });
+        var plan = (await projects.PreflightAsync(project)).Plan!;
+        var session = await projects.RunAsync(project, LaunchSource.Gui, plan);
+        try
+        {
+            using var http = new HttpClient();
+            string? body = null;
+            for (var i = 0; i < 50 && body is null && session.State == SessionState.Running; i++)
+            {
+                try { body = await http.GetStringAsync(plan.PreviewUrl); }
+                catch (HttpRequestException) { await Task.Delay(200); }
+            }
+            Assert.Equal("42", body);
+        }
+        finally
+        {
+            await _provider.GetRequiredService<SessionManager>().StopAsync(session.Id);
+        }
+    }
+
+    [Fact]
     public async Task RunStartsFromTheStoredProjectAndKeepsWhatWasSavedSinceTheCallerLoadedIt()
     {
         var projects = _provider.GetRequiredService<ProjectManager>();
