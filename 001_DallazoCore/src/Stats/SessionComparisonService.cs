@@ -144,8 +144,8 @@ public sealed class SessionComparisonService : ISessionComparisonService
                 case ComparisonTrend.Regressing: regressingCount++; break;
                 default: stableCount++; break;
             }
-            // The weight is applied again here on top of the weight already inside TrendScore, so
-            // this ranking score scales with the square of the resource weight.
+            // TrendScore holds the robust z (unweighted, rising or falling), so this ranking score is
+            // the resource-weighted strength of the trend in either direction.
             maxTrendScore = Math.Max(maxTrendScore, m.TrendScore * ResourceWeightFor(m.Metric));
         }
 
@@ -388,9 +388,9 @@ public sealed class SessionComparisonService : ISessionComparisonService
         else
             trend = ComparisonTrend.Stable;
 
-        // TrendScore is the regression side only (0 when the slope is zero or negative), which is
-        // why ImprovingMagnitude multiplies it rather than using the negative-slope strength
-        // directly.
+        // The last value is the regression side only (0 when the slope is zero or negative) and
+        // becomes the record's WeightedImpact; the record's TrendScore takes robustZ, which
+        // ImprovingMagnitude weighs for a falling slope.
         return (slope, robustZ, percentChange, trend, tentativeRegress);
     }
 
