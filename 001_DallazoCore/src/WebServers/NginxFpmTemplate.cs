@@ -199,15 +199,15 @@ public sealed class NginxFpmTemplate : IServerTemplate
         try
         {
             // Both files are rewritten on every preflight, so any hand edits to them are lost. They
-            // are written without a BOM, which neither nginx nor the shell skips on the first line.
+            // are written as UTF-8 without a BOM (WriteAllText's default), which neither nginx nor
+            // the shell would skip on the first line.
             File.WriteAllText(nginxConfPath,
-                BuildNginxConfig(webPort, fpmPort, documentRoot, instanceDir, nginx.ConfDirectory),
-                new UTF8Encoding(false));
+                BuildNginxConfig(webPort, fpmPort, documentRoot, instanceDir, nginx.ConfDirectory));
 
             string launchScriptContent = isWindows
                 ? BuildWindowsLaunchScript(nginx.Executable, nginx.Prefix, nginxConfPath, phpCgiPath, fpmPort, phpTempDir)
                 : BuildUnixLaunchScript(nginx.Executable, nginx.Prefix, nginxConfPath, phpCgiPath, fpmPort, phpTempDir);
-            File.WriteAllText(launchScriptPath, launchScriptContent, new UTF8Encoding(false));
+            File.WriteAllText(launchScriptPath, launchScriptContent);
 
             // A failure to set the mode is swallowed, because the script is run as an argument to
             // /bin/sh and does not need its own execute bit.
